@@ -1,0 +1,7 @@
+namespace DalraTor.Services;
+
+public enum SignatureKind
+{
+    Signature = 0,
+    Initials = 1,
+}

@@ -1,0 +1,3 @@
+namespace DalraTor.Views;
+
+public sealed record ScanResult(string Path, int Pages, bool Recognise);

@@ -1,0 +1,6 @@
+namespace Garrobex.Pdf.Objects;
+
+public interface IPdfResolver
+{
+    PdfObject Resolve(PdfObject obj);
+}

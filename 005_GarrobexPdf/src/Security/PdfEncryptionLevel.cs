@@ -1,0 +1,7 @@
+namespace Garrobex.Pdf.Security;
+
+public enum PdfEncryptionLevel
+{
+    Aes128 = 0,
+    Aes256 = 1,
+}
