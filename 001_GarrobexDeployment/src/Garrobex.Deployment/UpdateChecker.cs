@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Net.Http;
+using System.Security.Cryptography;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -53,4 +55,37 @@ public sealed class UpdatePackage
 
     /// <summary>The kind of installer: "msi", "appinstaller" or "msix".</summary>
     [JsonPropertyName("kind")] public string Kind { get; set; } = "msi";
+}
+
+/// <summary>
+/// Asks the update server what this channel is running and compares versions.
+/// </summary>
+public static class UpdateChecker
+{
+    /// <summary>Reads the channel document at <paramref name="url"/>.</summary>
+    public static async Task<UpdateManifest> FetchAsync(HttpClient http, string url, CancellationToken ct = default)
+        => UpdateManifest.Parse(await http.GetStringAsync(url, ct));
+
+    /// <summary>True when <paramref name="candidate"/> is a later version than <paramref name="current"/>,
+    /// compared part by part as numbers (3.10.2 is later than 3.9.9).</summary>
+    public static bool IsNewer(string candidate, string current)
+    {
+        int[] a = Parts(candidate), b = Parts(current);
+        for (int i = 0; i < Math.Max(a.Length, b.Length); i++)
+        {
+            int x = i < a.Length ? a[i] : 0, y = i < b.Length ? b[i] : 0;
+            if (x != y) return x > y;
+        }
+        return false;
+    }
+
+    /// <summary>The SHA-256 of a file as lower-case hex.</summary>
+    public static string Sha256File(string path)
+    {
+        using var stream = File.OpenRead(path);
+        return Convert.ToHexStringLower(SHA256.HashData(stream));
+    }
+
+    private static int[] Parts(string version)
+        => version.Split('-', '+')[0].Split('.').Select(p => int.TryParse(p, out int n) ? n : 0).ToArray();
 }
