@@ -116,7 +116,7 @@ public sealed class AcroForm
         _all.SelectMany(f => f.Widgets).Where(w => w.PageIndex == pageIndex);
 
     /// <summary>Terminal fields with at least one widget.</summary>
-    public IEnumerable<FormField> TerminalFields => _all.Where(f => f.Type != FieldType.None && f.Widgets.Count > 0);
+    public IEnumerable<FormField> TerminalFields => _all.Where(f => f.Type != FieldType.Unknown && f.Widgets.Count > 0);
 
     /// <summary>Topmost visible, non-hidden widget containing the point (PDF space), or null.</summary>
     public FormWidget? HitTest(int pageIndex, double x, double y) =>

@@ -60,7 +60,7 @@ public sealed class FormField
                 "Tx"  => FieldType.Text,
                 "Btn" =>
                     ff.HasFlag(FieldFlags.PushButton) ? FieldType.PushButton :
-                    ff.HasFlag(FieldFlags.Radio)      ? FieldType.Radio : FieldType.CheckBox,
+                    ff.HasFlag(FieldFlags.Radio)      ? FieldType.RadioButton : FieldType.CheckBox,
                 "Ch"  => ff.HasFlag(FieldFlags.Combo) ? FieldType.ComboBox : FieldType.ListBox,
                 "Sig" => FieldType.Signature,
                 _     => FieldType.Unknown,
@@ -107,7 +107,7 @@ public sealed class FormField
                 PdfString s => s.ToText(),
                 PdfName n => n.Value,
                 PdfArray arr when arr.Count > 0 => string.Join("\n", Enumerable(arr)),
-                _ => Type is FieldType.CheckBox or FieldType.Radio ? "Off" : "",
+                _ => Type is FieldType.CheckBox or FieldType.RadioButton ? "Off" : "",
             };
 
             static IEnumerable<string> Enumerable(PdfArray arr)
@@ -129,7 +129,7 @@ public sealed class FormField
         }
     }
 
-    public bool IsChecked => Type is FieldType.CheckBox or FieldType.Radio && Value != "Off";
+    public bool IsChecked => Type is FieldType.CheckBox or FieldType.RadioButton && Value != "Off";
 
     /// <summary>All distinct non-Off appearance states across widgets (usually one).</summary>
     public IEnumerable<string> OnStates =>
@@ -140,7 +140,7 @@ public sealed class FormField
         PdfDocument doc = Form.Document;
         FieldType type = Type;
 
-        if (type is FieldType.CheckBox or FieldType.Radio)
+        if (type is FieldType.CheckBox or FieldType.RadioButton)
         {
             string state = string.IsNullOrEmpty(value) || value == "Off" ? "Off" : value;
             if (state != "Off" && !OnStates.Contains(state)) state = OnStates.FirstOrDefault() ?? "Yes";

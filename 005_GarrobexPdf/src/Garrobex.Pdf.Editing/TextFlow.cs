@@ -1,5 +1,4 @@
 using Garrobex.Pdf.Content;
-using Garrobex.Pdf.Content.Graphics;
 using Garrobex.Pdf.Document;
 using Garrobex.Pdf.Fonts;
 using Garrobex.Pdf.Text;

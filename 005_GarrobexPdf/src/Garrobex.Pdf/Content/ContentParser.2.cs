@@ -45,7 +45,7 @@ public sealed class ContentParser
         while (true)
         {
             Token token = _lexer.Next();
-            if (token.Kind == TokenKind.End)
+            if (token.Kind == TokenKind.EndOfInput)
             {
                 operation = null!;
                 return false;
@@ -89,7 +89,7 @@ public sealed class ContentParser
                 return true;
             }
 
-            if (token.Kind is TokenKind.ArrayClose or TokenKind.DictionaryClose or TokenKind.Unknown)
+            if (token.Kind is TokenKind.ArrayClose or TokenKind.DictClose)
                 continue;
 
             PdfObject value = _parser.ParseFromToken(token);
@@ -126,7 +126,7 @@ public sealed class ContentParser
         while (true)
         {
             Token key = _lexer.Next();
-            if (key.Kind == TokenKind.End)
+            if (key.Kind == TokenKind.EndOfInput)
                 return new ContentOperation("BI", new List<PdfObject>(), start, _lexer.Position, new InlineImage(dict, Array.Empty<byte>()));
             if (key.IsKeyword("ID"))
                 break;

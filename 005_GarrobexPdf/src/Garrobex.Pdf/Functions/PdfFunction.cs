@@ -228,11 +228,11 @@ public sealed class SampledFunction : PdfFunction
 
         var inputs = _size.Length;
         var encode = dict.GetArray("Encode");
-        _encode = encode is { Count: >= 2 * inputs } ? encode.ToDoubleArray()
+        _encode = encode is not null && encode.Count >= 2 * inputs ? encode.ToDoubleArray()
             : Enumerable.Range(0, inputs).SelectMany(i => new[] { 0.0, _size[i] - 1.0 }).ToArray();
 
         var decode = dict.GetArray("Decode");
-        _decode = decode is { Count: >= 2 * _outputs } ? decode.ToDoubleArray() : Range;
+        _decode = decode is not null && decode.Count >= 2 * _outputs ? decode.ToDoubleArray() : Range;
 
         _samples = stream.GetDecodedData(diagnostics);
     }

@@ -562,7 +562,7 @@ public sealed partial class ContentRenderer
         var savedPath = _path;
         bool savedHasPt = _hasCurrentPoint;
         var savedPending = _pendingClip;
-        var savedTm = _tm, savedTlm = _tlm;
+        var savedTm = _tm; var savedTlm = _tlm;
         var savedForced = _forcedColor;
         var savedBase = _patternBase;
         try

@@ -112,8 +112,8 @@ public static class PdfProtection {
 
         byte[] id = RandomNumberGenerator.GetBytes(16);
         var arr = new PdfArray(doc);
-        arr.Add(new PdfString(id, hex: true));
-        arr.Add(new PdfString(id, hex: true));
+        arr.Add(new PdfString(id, isHex: true));
+        arr.Add(new PdfString(id, isHex: true));
         doc.Trailer.Set(PdfName.ID, arr);
         return id;
     }
@@ -162,11 +162,11 @@ public static class PdfProtection {
         enc.Set((PdfName)"StmF", "StdCF");
         enc.Set((PdfName)"StrF", "StdCF");
         enc.Set((PdfName)"P", p);
-        enc.Set((PdfName)"O", new PdfString(o, hex: true));
-        enc.Set((PdfName)"U", new PdfString(u, hex: true));
-        enc.Set((PdfName)"OE", new PdfString(oe, hex: true));
-        enc.Set((PdfName)"UE", new PdfString(ue, hex: true));
-        enc.Set((PdfName)"Perms", new PdfString(permsCt, hex: true));
+        enc.Set((PdfName)"O", new PdfString(o, isHex: true));
+        enc.Set((PdfName)"U", new PdfString(u, isHex: true));
+        enc.Set((PdfName)"OE", new PdfString(oe, isHex: true));
+        enc.Set((PdfName)"UE", new PdfString(ue, isHex: true));
+        enc.Set((PdfName)"Perms", new PdfString(permsCt, isHex: true));
         enc.Set((PdfName)"EncryptMetadata", encryptMetadata);
         return enc;
     }
@@ -244,8 +244,8 @@ public static class PdfProtection {
         enc.Set((PdfName)"StmF", "StdCF");
         enc.Set((PdfName)"StrF", "StdCF");
         enc.Set((PdfName)"P", p);
-        enc.Set((PdfName)"O", new PdfString(o, hex: true));
-        enc.Set((PdfName)"U", new PdfString(u, hex: true));
+        enc.Set((PdfName)"O", new PdfString(o, isHex: true));
+        enc.Set((PdfName)"U", new PdfString(u, isHex: true));
         enc.Set((PdfName)"EncryptMetadata", encryptMetadata);
         return enc;
     }

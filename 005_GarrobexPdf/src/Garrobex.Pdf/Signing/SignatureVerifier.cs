@@ -158,7 +158,7 @@ public static class SignatureVerifier
 
             var status = !r.SignatureValid ? SignatureStatus.Invalid
                 : chainTrusted ? SignatureStatus.Valid
-                : SignatureStatus.UntrustedCert;
+                : SignatureStatus.ValidUntrusted;
 
             result.Add(MakeInfo(status, r, coversWhole, chainTrusted, chainStatus));
 

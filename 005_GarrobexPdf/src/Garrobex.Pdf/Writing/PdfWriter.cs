@@ -378,7 +378,7 @@ public static class PdfWriter
     {
         byte[] flated = FlateFilter.Encode(plain, System.IO.Compression.CompressionLevel.Optimal);
         stm.Dictionary.Set(PdfName.Filter, FilterPipeline.FlateDecode);
-        stm.SetData(flated, expectedFilter: true);
+        stm.SetData(flated, alreadyEncoded: true);
     }
 
     // ------------------------------------------------------------------ writing
@@ -422,7 +422,7 @@ public static class PdfWriter
         }
 
         sb.Append("trailer\n");
-        PdfWriterContext ctx = new PdfWriterContext(newline: false);
+        PdfWriterContext ctx = new PdfWriterContext();
         trailer.Write(ctx);
         sb.Append(ctx).Append('\n');
         return WriteAscii(output, sb.ToString());
@@ -486,7 +486,7 @@ public static class PdfWriter
     private static long WriteIndirect(Stream output, int number, int generation, PdfObject obj,
         StandardSecurityHandler? security, Func<PdfReference, PdfReference> mapRef)
     {
-        PdfWriterContext ctx = new PdfWriterContext(newline: false);
+        PdfWriterContext ctx = new PdfWriterContext();
         ctx.Write($"{number} {generation} obj\n");
         Serialize(obj, ctx, security, number, generation, mapRef);
         ctx.Write("\nendobj\n");

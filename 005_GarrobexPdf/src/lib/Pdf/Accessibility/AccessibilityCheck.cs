@@ -1,4 +1,3 @@
-using Garrobex.Pdf.Common;
 using Garrobex.Pdf.Document;
 using Garrobex.Pdf.Forms;
 using Garrobex.Pdf.Objects;

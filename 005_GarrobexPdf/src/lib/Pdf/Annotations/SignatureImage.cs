@@ -1,7 +1,6 @@
 using Garrobex.Pdf.Fonts;
 using Garrobex.Pdf.Graphics;
 using Garrobex.Pdf.Images;
-using Garrobex.Pdf.Tools;
 
 namespace Garrobex.Pdf.Annotations;
 

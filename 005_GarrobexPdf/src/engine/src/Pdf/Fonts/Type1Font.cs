@@ -139,7 +139,7 @@ public sealed class Type1Font
                 while (guard++ < 100000)
                 {
                     t = lx.Next();
-                    if (t.Kind == TokenKind.Eof) break;
+                    if (t.Kind == TokenKind.EndOfInput) break;
                     if (t.IsKeyword("dup"))
                     {
                         var c = lx.Next();
@@ -197,12 +197,12 @@ public sealed class Type1Font
             while (guard++ < 10)
             {
                 var t = lx.Next();
-                if (t.IsKeyword("begin") || t.Kind == TokenKind.Eof) break;
+                if (t.IsKeyword("begin") || t.Kind == TokenKind.EndOfInput) break;
             }
             while (true)
             {
                 var nameTok = lx.Next();
-                if (nameTok.Kind == TokenKind.Eof || nameTok.IsKeyword("end")) break;
+                if (nameTok.Kind == TokenKind.EndOfInput || nameTok.IsKeyword("end")) break;
                 if (nameTok.Kind != TokenKind.Name) continue;
                 var lenTok = lx.Next();
                 if (lenTok.Kind != TokenKind.Number) continue;
@@ -226,7 +226,7 @@ public sealed class Type1Font
         while (guard++ < 1000)
         {
             var t = lx.Next();
-            if (t.Kind == TokenKind.Eof) return false;
+            if (t.Kind == TokenKind.EndOfInput) return false;
             if (t.IsKeyword(kw)) return true;
         }
         return false;
