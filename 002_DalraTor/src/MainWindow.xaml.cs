@@ -25,14 +25,14 @@ public sealed partial class MainWindow : Window
 
         // First run: ask about being the default PDF app.
         if (Environment.GetCommandLineArgs().Contains("--first-run"))
-            await OfferDefaultHandlerAsync(explicitRequest: false);
+            await OfferDefaultHandlerAsync(force: false);
 
         await Task.Delay(TimeSpan.FromSeconds(8)); // keep cold start snappy
         await CrashReporter.SendPendingAsync();
         await LicenseService.RefreshInBackgroundAsync();
         await UsageService.ReportAsync();
 
-        var update = await UpdateService.CheckAsync(silent: false);
+        var update = await UpdateService.CheckAsync();
         if (update is not null)
             await AppDialogs.OfferUpdateAsync(Root.XamlRoot, update);
     }
@@ -62,14 +62,5 @@ public sealed partial class MainWindow : Window
     {
         if (e.DataView.Contains(StandardDataFormats.StorageItems))
             e.AcceptedOperation = DataPackageOperation.Copy;
-    }
-
-    private async void Root_Drop(object sender, DragEventArgs e)
-    {
-        if (!e.DataView.Contains(StandardDataFormats.StorageItems)) return;
-        var items = await e.DataView.GetStorageItemsAsync();
-        foreach (var item in items.OfType<Windows.Storage.StorageFile>()
-                                  .Where(f => f.FileType.Equals(".pdf", StringComparison.OrdinalIgnoreCase)))
-            View.OpenFile(item.Path);
     }
 }

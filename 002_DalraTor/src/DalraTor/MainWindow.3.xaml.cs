@@ -17,7 +17,7 @@ namespace DalraTor
 {
     public sealed partial class MainWindow : Window
     {
-        private void AddAccelerator(Windows.System.VirtualKey key,
+        private void Accel(Windows.System.VirtualKey key,
                 Windows.System.VirtualKeyModifiers mods,
                 System.Action action)
         {
@@ -103,7 +103,7 @@ namespace DalraTor
                 doc.FlattenForm();
         }
 
-        private async void OnAddLtv(object sender, RoutedEventArgs e)
+        private async void Ltv_Click(object sender, RoutedEventArgs e)
         {
             if (Active is not DocumentView doc) return;
             if (!doc.HasSignatures)
@@ -175,7 +175,7 @@ namespace DalraTor
             return await dlg.ShowAsync() == ContentDialogResult.Primary ? box.Password : null;
         }
 
-        private async void OnSignIn(object sender, RoutedEventArgs e)
+        private async void AccountSignOut_Click(object sender, RoutedEventArgs e)
         {
             ((Microsoft.UI.Xaml.Controls.Button)AccountButton).Flyout?.Hide();
 

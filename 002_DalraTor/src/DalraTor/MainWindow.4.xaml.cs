@@ -54,7 +54,7 @@ namespace DalraTor
             if (target == null) return;
 
             long before = File.Exists(view.FilePath) ? new FileInfo(view.FilePath).Length : 0;
-            if (await view.SaveAsync(target.Path, forceFullRewrite: true, compress: compress))
+            if (await view.SaveAsync(target.Path, fullRewrite: true, compress: compress))
             {
                 UpdateTabHeader(view);
                 if (compress)
@@ -65,19 +65,6 @@ namespace DalraTor
                         $"({(before > 0 ? 100.0 * (before - after) / before : 0):N0}% smaller).");
                 }
             }
-        }
-
-        // ---------- Helpers ----------
-
-        private async System.Threading.Tasks.Task ShowMessageAsync(string title, string message)
-        {
-            await new ContentDialog
-            {
-                Title = title,
-                Content = message,
-                CloseButtonText = "OK",
-                XamlRoot = Root.XamlRoot
-            }.ShowAsync();
         }
     }
 }

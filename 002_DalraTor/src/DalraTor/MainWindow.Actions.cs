@@ -19,33 +19,6 @@ public sealed partial class MainWindow
         if (Tabs.SelectedItem is TabViewItem item) _ = CloseTabAsync(item);
     }
 
-    private async Task CloseTabAsync(TabViewItem item)
-    {
-        if (item.Tag is DocumentView view)
-        {
-            if (view.IsModified)
-            {
-                var dialog = new ContentDialog
-                {
-                    Title = "Save changes to " + Path.GetFileName(view.FilePath) + "?",
-                    Content = "This document has unsaved changes.",
-                    PrimaryButtonText = "Save",
-                    SecondaryButtonText = "Don't save",
-                    CloseButtonText = "Cancel",
-                    DefaultButton = ContentDialogButton.Primary,
-                    XamlRoot = Root.XamlRoot
-                };
-                var choice = await dialog.ShowAsync();
-                if (choice == ContentDialogResult.Primary) await view.SaveAsync();
-                else if (choice == ContentDialogResult.None) return;
-            }
-            view.Dispose();
-            if (!ReferenceEquals(view, Active)) DocumentHost.Children.Remove(view);
-        }
-        Tabs.TabItems.Remove(item);
-        UpdateChrome();
-    }
-
     private void UpdateTabHeader(DocumentView? view)
     {
         if (view is null) return;
@@ -92,7 +65,7 @@ public sealed partial class MainWindow
         var files = await picker.PickMultipleFilesAsync();
         if (files is null || files.Count == 0) return;
         var driver = new DalraTor.Services.MergeJobDriver();
-        driver.Add(Active!.File);
+        driver.Add(Active!.Document);
         for (var i = 0; i < files.Count; i++)
             driver.Add(await Task.Run(() => Garrobex.Pdf.Document.PdfDocument.Load(files[i].Path)));
         var merged = await TaskProgressDialog.RunWithResultAsync(Root.XamlRoot, "Merging",
@@ -125,13 +98,13 @@ public sealed partial class MainWindow
         await SaveActiveAsync();                // adding a text layer is a save
     }
 
-    private void SavePictures_Click(object sender, RoutedEventArgs e) { if (AllowExport()) Active?.SaveAsPicturesAsync(); }
+    private void SavePictures_Click(object sender, RoutedEventArgs e) { if (AllowExport()) Active?.SaveAsImagesAsync(); }
 
     // ---------------------------------------------------------------- organize
 
     private void Crop_Click(object sender, RoutedEventArgs e) { if (AllowOrganize()) Active?.CropAsync(); }
     private void ResetCrop_Click(object sender, RoutedEventArgs e) { if (AllowOrganize()) Active?.ResetCrop(); }
-    private void Split_Click(object sender, RoutedEventArgs e) { if (AllowOrganize()) Active?.SplitAsync(); }
+    private void Split_Click(object sender, RoutedEventArgs e) { if (AllowOrganize()) Active?.SplitDocumentAsync(); }
     private void Compare_Click(object sender, RoutedEventArgs e) => Active?.CompareAsync();
     private void Undo_Click(object sender, RoutedEventArgs e) => Active?.Undo();
     private void Redo_Click(object sender, RoutedEventArgs e) => Active?.Redo();
@@ -168,7 +141,7 @@ public sealed partial class MainWindow
     private void OrgRotateRight_Click(object sender, RoutedEventArgs e) => Active?.RotatePages(new[] { Active!.CurrentPage }, 90);
     private void OrgDelete_Click(object sender, RoutedEventArgs e) => Active?.DeletePagesAsync(new[] { Active!.CurrentPage });
     private void OrgInsertBlank_Click(object sender, RoutedEventArgs e) => Active?.InsertBlankPage(Active!.CurrentPage);
-    private void OrgInsertFile_Click(object sender, RoutedEventArgs e) => Active?.InsertFromFileAsync(Active!.CurrentPage);
+    private void OrgInsertFile_Click(object sender, RoutedEventArgs e) => Active?.ImportPagesIntoAsync(Active!.CurrentPage);
     private void OrgExtract_Click(object sender, RoutedEventArgs e) => Active?.ExtractPagesAsync(new[] { Active!.CurrentPage });
     private void OrgShowPages_Click(object sender, RoutedEventArgs e) => Active?.ShowPagesPanel();
     private void CycleTab(int dir)

@@ -10,13 +10,13 @@ using Microsoft.UI.Xaml.Shapes;
 using Microsoft.Windows.System;
 using Garrobex.Pdf;
 using Garrobex.Pdf.Document;
-using Garrobex.Pdf.Reading;
 using Garrobex.Pdf.Writing;
 using Garrobex.Pdf.Xfa.Runtime;
 using DalraTor.Services;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Storage.Pickers;
 using Windows.UI.ViewManagement;
+using Path = System.IO.Path;
 
 namespace DalraTor.Views;
 
@@ -26,7 +26,7 @@ public sealed partial class DocumentView
     /// Saves every page of the chosen range as a PNG in a folder the reader
     /// picks. Render and encode run on a background thread.
     /// </summary>
-    private async Task SaveAsImagesAsync()
+    public async Task SaveAsImagesAsync()
     {
         if (_doc is null) return;
 

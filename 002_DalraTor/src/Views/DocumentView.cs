@@ -22,7 +22,7 @@ public sealed partial class DocumentView : UserControl, Garrobex.Pdf.Xfa.Runtime
         /// <summary>
         /// Inserts pages from other PDF files after the given page. This saves nothing.
         /// </summary>
-        private async Task ImportPagesIntoAsync(int afterIndex)
+        public async Task ImportPagesIntoAsync(int afterIndex)
         {
                 if (_doc == null) return;
 
@@ -39,7 +39,7 @@ public sealed partial class DocumentView : UserControl, Garrobex.Pdf.Xfa.Runtime
                         try
                         {
                                 // Blocking read, on the thread that can afford it.
-                                var other = await Task.Run(() => PdfDocument.Load(FileKind.Read(file.Path)));
+                                var other = await Task.Run(() => PdfDocument.Load(file.Path));
                                 inserted += PageOperations.ImportPages(_doc, other, Enumerable.Range(0, other.PageCount), after + inserted);
                         }
                         catch (PdfPasswordException)
@@ -53,7 +53,7 @@ public sealed partial class DocumentView : UserControl, Garrobex.Pdf.Xfa.Runtime
                                 await Message("Cannot insert", $"{file.Name}: {ex.Message}");
                         }
 
-                RefreshAfterEdit(insertedAt: after);
+                RefreshAfterEdit(goToPage: after);
         }
 
         private async Task Message(string title, string text)
@@ -77,7 +77,7 @@ public sealed partial class DocumentView : UserControl, Garrobex.Pdf.Xfa.Runtime
         /// PDF/A-2b by default. The picker suggests the open file's name with " (PDF-A)" added,
         /// so saving a second copy does not overwrite the original.
         /// </summary>
-        private async Task SaveAsPdfAAsync()
+        public async Task SaveAsPdfAAsync()
         {
                 if (_doc == null) return;
 
@@ -88,7 +88,7 @@ public sealed partial class DocumentView : UserControl, Garrobex.Pdf.Xfa.Runtime
                 var language = new ComboBox { Header = "Language", HorizontalAlignment = HorizontalAlignment.Stretch };
                 foreach (var (name, _) in Languages) language.Items.Add(name);
                 string current = DocumentInfo.Language(_doc) ?? System.Globalization.CultureInfo.CurrentUICulture.Name;
-                language.SelectedIndex = Math.Max(0, Array.FindIndex(Languages, l => l.Tag == current));
+                language.SelectedIndex = Math.Max(0, Array.FindIndex(Languages, l => l.Culture == current));
 
                 var panel = new StackPanel { Spacing = 10, MinWidth = 460 };
                 panel.Children.Add(flavours);
@@ -116,13 +116,20 @@ public sealed partial class DocumentView : UserControl, Garrobex.Pdf.Xfa.Runtime
                 if (destination == null) return;
 
                 var flavour = flavours.SelectedIndex == 1 ? PdfAFlavour.A2a : PdfAFlavour.A2b;
-                string language2 = Languages[Math.Max(0, language.SelectedIndex)].Tag, wantedTitle = title.Text;
+                string language2 = Languages[Math.Max(0, language.SelectedIndex)].Culture, wantedTitle = title.Text;
                 var source = _doc;
 
                 ShowStatus("Writing the archival copy…", seconds: 120);
                 try
                 {
-                        var result = await Task.Run(() => PdfAConverter.ConvertTo(source, flavour, wantedTitle, language2));
+                        var result = await Task.Run(() =>
+                        {
+                                // The copy is converted and written; the open document stays as it was.
+                                var copy = PdfDocument.Load(Garrobex.Pdf.Writing.PdfWriter.ToBytes(source));
+                                var converted = PdfAConverter.Convert(copy, flavour, wantedTitle, language2);
+                                Garrobex.Pdf.Writing.PdfWriter.Save(copy, destination.Path);
+                                return converted;
+                        });
                         ShowStatus(result.Conforming ? $"Saved as {destination.Name}, conforming to PDF/A-{(flavour == PdfAFlavour.A2a ? "2a" : "2b")}."
                                                      : $"Saved as {destination.Name}, but it does not claim conformance.", seconds: 10);
                         if (!result.Conforming)

@@ -68,9 +68,6 @@ public sealed partial class DocumentView : UserControl, IXfaHost
 
     // ---------------------------------------------------------------- history ---
 
-    private bool _restoring;
-    private bool _historyRewrote;
-
     private const int MaxSteps = 40;
     private const long MaxBytes = 512L * 1024 * 1024;
     private const long HugeDocument = 120L * 1024 * 1024;
@@ -78,7 +75,6 @@ public sealed partial class DocumentView : UserControl, IXfaHost
     // -------------------------------------------------------------------- ocr ---
 
     private Garrobex.Pdf.Editing.OcrLayerWriter? _ocrWriter;
-    private bool _ocrRunning;
 
     // ---------------------------------------------------------------- redaction ---
 
@@ -217,7 +213,7 @@ public sealed partial class DocumentView : UserControl, IXfaHost
         foreach (var (name, _) in Languages) language.Items.Add(name);
         string current = DocumentInfo.Language(_doc) ?? System.Globalization.CultureInfo.CurrentUICulture.Name;
         language.SelectedIndex = Math.Max(0, Array.FindIndex(Languages,
-            l => string.Equals(l.Language, current, StringComparison.OrdinalIgnoreCase)));
+            l => string.Equals(l.Culture, current, StringComparison.OrdinalIgnoreCase)));
 
         bool alreadyTagged = StructureTree.IsTagged(_doc);
         var note = new TextBlock
@@ -247,7 +243,7 @@ public sealed partial class DocumentView : UserControl, IXfaHost
         };
         if (await AppDialogs.ShowQueuedAsync(dlg) != ContentDialogResult.Primary) return;
 
-        string chosenLanguage = Languages[Math.Max(0, language.SelectedIndex)].Language;
+        string chosenLanguage = Languages[Math.Max(0, language.SelectedIndex)].Culture;
         try
         {
             if (alreadyTagged)
@@ -284,74 +280,13 @@ public sealed partial class DocumentView : UserControl, IXfaHost
         { Log.Error("Tagging failed: " + ex); await Message("Cannot tag this document", ex.Message); }
     }
 
-    /// <summary>
-    /// Saves a copy of the document as PDF/A-2u, leaving the original as it was.
-    /// </summary>
-    public async Task SaveAsPdfAAsync()
-    {
-        if (_doc == null) return;
-        try
-        {
-            var doc = _doc;
-            IccProfile profile;
-            try
-            {
-                profile = await System.Threading.Tasks.Task.Run(() =>
-                {
-                    PdfAConformance.Assess(doc);
-                    return IccProfile.LoadSrgb();
-                });
-            }
-            catch (PdfAConformance.PdfAException ex)
-            { await Message("Cannot make this PDF/A", ex.Message); return; }
-            catch (Exception ex)
-            {
-                Log.Error("Checking for PDF/A failed: " + ex);
-                await Message("Cannot make this PDF/A", "The document could not be examined.");
-                return;
-            }
-
-            var picker = DalraTor.Services.SaveFilePicker.ForWindow();
-            picker.SizeHint = new Windows.Graphics.SizeInt32(1000, 650);
-            picker.SuggestedFileName = (Path.GetFileNameWithoutExtension(Path.GetFileName(FilePath)) ?? "document")
-                + "-PDF-A";
-            picker.FileTypeChoices.Add("PDF/A", [".pdf"]);
-            var destination = await picker.PickSaveFileAsync();
-            if (destination == null) return;
-            string target = EnsureExtension(destination.Path, ".pdf");
-            if (!Same(target, FilePath) &&
-                !await ConfirmOverwriteAsync(target, "Make PDF/A-2u")) return;
-
-            var working = await System.Threading.Tasks.Task.Run(() => PdfDocument.Open(FilePath));
-            try
-            {
-                using var report = await AccessibilityReportDialog.RunAsync(_doc,
-                    "What will be saved", XamlRoot,
-                    "PDF/A is what a government or a library expects to be able to read in fifty years. Anything " +
-                    "listed here would not conform, and will be left as it is:");
-
-                string result = await System.Threading.Tasks.Task.Run(() =>
-                    PdfAWriter.Convert(working, FilePath, target, profile));
-
-                RefreshAfterEdit(CurrentPage);
-                ShowStatus("PDF/A-2u saved as " + Path.GetFileName(result)
-                    + ". The original is unchanged and is no longer the open document.", 12);
-            }
-            finally { working.Dispose(); }
-        }
-        catch (PdfAConformance.PdfAException ex)
-        { CancelEditing(); await Message("This document does not conform", ex.Message); }
-        catch (Exception ex)
-        { CancelEditing(); Log.Error("PDF/A conversion failed: " + ex); await Message("Cannot make this PDF/A", "The conversion did not complete: " + ex.Message); }
-    }
-
     /// <summary>One finding, coloured by how much it gets in a reader's way.</summary>
     private static Border Card(Finding finding)
     {
         var (fill, edge, label) = finding.Severity switch
         {
-            Severity.Error => (Color.FromArgb(255, 253, 231, 233), Color.FromArgb(255, 232, 176, 181), "Stops a screen reader"),
-            Severity.Warning => (Color.FromArgb(255, 255, 247, 224), Color.FromArgb(255, 232, 216, 168), "Gets in the way"),
+            Severity.Blocker => (Color.FromArgb(255, 253, 231, 233), Color.FromArgb(255, 232, 176, 181), "Stops a screen reader"),
+            Severity.Problem => (Color.FromArgb(255, 255, 247, 224), Color.FromArgb(255, 232, 216, 168), "Gets in the way"),
             _ => (Color.FromArgb(255, 242, 246, 250), Color.FromArgb(255, 207, 221, 234), "Worth knowing"),
         };
 

@@ -73,7 +73,7 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>Offer once (or always when <paramref name="force"/> is set) to open the Windows Default apps page.</summary>
-    private async Task AskDefaultAppAsync(bool force)
+    private async Task OfferDefaultHandlerAsync(bool force)
     {
         if (!force && Settings.Current.AskedDefaultHandler) return;
         Settings.Current.AskedDefaultHandler = true;
@@ -101,7 +101,7 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>Mark every occurrence of a text for redaction; the marks are applied later with Apply redactions.</summary>
-    private async void MarkAll_Click(object sender, RoutedEventArgs e)
+    private async void RedactFindAll_Click(object sender, RoutedEventArgs e)
     {
         if (!RedactionReady()) return;
         var doc = Active;

@@ -1,6 +1,5 @@
 namespace DalraTor.Help;
 
-public abstract record HelpBlock;
 public sealed record Steps(params string[] Items) : HelpBlock;
 public sealed record Bullets(params string[] Items) : HelpBlock;
 public sealed record Note(string Text) : HelpBlock;

@@ -43,7 +43,7 @@ public static class UpdateService
         {
             Http.DefaultRequestHeaders.UserAgent.Clear();
             Http.DefaultRequestHeaders.UserAgent.ParseAdd($"DalraTor/{App.Version}");
-            var manifest = await UpdateChecker.FetchAsync(Http, $"https://updates.vendor.example/updates/{Channel}.json");
+            var manifest = await UpdateChecker.FetchAsync(Http, $"{LicenseKeys.UpdateManifestBase}/{Channel}.json");
             if (manifest is null)
             {
                 Log.Info($"Update check: manifest for {Channel} unavailable");
@@ -101,7 +101,7 @@ public static class UpdateService
 
         try
         {
-            var signedBy = Authenticode.Verify(file, "Garrobex");
+            var signedBy = Authenticode.Verify(file, LicenseKeys.Publisher);
             if (signedBy is not null && !AllowUnsignedUpdates)
                 return $"The downloaded update is not correctly signed and was not installed. {signedBy}";
             if (signedBy is not null) Log.Warn($"Dev build: installing an update that failed the signature check: {signedBy}");

@@ -31,11 +31,11 @@ public static class UsageService
                 arch = System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture.ToString().ToLowerInvariant(),
                 channel = UpdateService.Channel,
                 os = Environment.OSVersion.Version.ToString(),
-                licensed = licenseInfo.Status is Garrobex.Licensing.LicenseStatus.Active or Garrobex.Licensing.LicenseStatus.Expiring,
+                licensed = licenseInfo.Status is Garrobex.Licensing.LicenseStatus.Licensed or Garrobex.Licensing.LicenseStatus.Grace,
                 license = licenseInfo.Payload?.LicenseId ?? "",
                 uninstalled = uninstalling,
             };
-            using var response = await Http.PostAsJsonAsync("https://updates.vendor.example/api/v1/ping", body);
+            using var response = await Http.PostAsJsonAsync($"{LicenseKeys.ApiBase}/ping", body);
             if (response.IsSuccessStatusCode && !uninstalling)
             {
                 settings.LastUsagePingUtc = DateTime.UtcNow;

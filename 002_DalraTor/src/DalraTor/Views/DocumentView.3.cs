@@ -26,6 +26,7 @@ using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Navigation;
 using Microsoft.UI.Xaml.Shapes;
 using DalraTor.Services;
+using TextBlock = Microsoft.UI.Xaml.Controls.TextBlock;
 
 namespace DalraTor.Views
 {
@@ -234,7 +235,7 @@ namespace DalraTor.Views
                     return;
                 }
             }
-            _ = SignAsync(page.Index, rect, field);
+            _ = OpenSigningCertificateAsync(page.Index, rect, field);
         }
 
         /// <summary>

@@ -1,36 +1,22 @@
 using System.Text.Json;
 using Microsoft.UI.Xaml.Controls;
-using DalraTor.Pdf;
 using Garrobex.Pdf;
 using Garrobex.Pdf.Annotations;
-using Garrobex.Pdf.Acro;
 using Garrobex.Pdf.Accessibility;
 using Garrobex.Pdf.Compare;
-using Garrobex.Pdf.Derived;
 using Garrobex.Pdf.Document;
-using Garrobex.Pdf.Dss;
-using Garrobex.Pdf.Emit;
 using Garrobex.Pdf.Forms;
-using Garrobex.Pdf.Layers;
-using Garrobex.Pdf.Measure;
 using Garrobex.Pdf.Redaction;
-using Garrobex.Pdf.Repair;
 using Garrobex.Pdf.Security;
-using Garrobex.Pdf.Signatures;
-using Garrobex.Pdf.Syntax;
 using Garrobex.Pdf.Text;
-using Garrobex.Pdf.Tools;
-using Garrobex.Pdf.Validation;
-using Garrobex.Pdf.Write;
 using Garrobex.Pdf.Xfa.Runtime;
 using DalraTor.Services;
-using Garrobex.Pdf.Multimedia;
 
 namespace DalraTor.Views;
 
 public sealed partial class DocumentView : UserControl, IXfaHost
 {
-    private async void AttachFile_Click()
+    private async void AttachFile_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
     {
         if (_doc is null) return;
         var picker = new Windows.Storage.Pickers.FileOpenPicker();
@@ -60,7 +46,8 @@ public sealed partial class DocumentView : UserControl, IXfaHost
         }
     }
 
-    private async Task CompareWith_Click()
+    /// <summary>Compares this document with another PDF the reader picks and shows the differences.</summary>
+    public async Task CompareAsync()
     {
         if (_doc is null) return;
 
@@ -77,8 +64,8 @@ public sealed partial class DocumentView : UserControl, IXfaHost
         {
             // The other file is opened by us, so a document the viewer holds is
             // never touched.
-            var other = await Task.Run(() => PdfDocument.Open(file.Path));
-            cmp = await Task.Run(() => Garrobex.Pdf.Compare.PdfComparer.Compare(mine, other));
+            var other = await Task.Run(() => PdfDocument.Load(file.Path));
+            cmp = await Task.Run(() => DocumentCompare.Compare(other, mine, 2000));
         }
         catch (Exception ex)
         {

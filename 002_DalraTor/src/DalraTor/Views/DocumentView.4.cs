@@ -17,7 +17,6 @@ using Windows.Storage.Pickers;
 using Garrobex.Pdf.Document;
 using Garrobex.Pdf.Fonts;
 using Garrobex.Pdf.Rendering;
-using Garrobex.Pdf.Text.Search;
 using DalraTor.Services;
 
 namespace DalraTor.Views;
@@ -41,8 +40,6 @@ public sealed partial class DocumentView : UserControl, Garrobex.Pdf.Xfa.Runtime
     private bool _highlightFields = true;
     private Garrobex.Pdf.Forms.FieldType _newFieldType = Garrobex.Pdf.Forms.FieldType.Text;
     private string _newRadioGroup = "Choice";
-    // ----- Undo / Redo over the edited in-memory document -----
-    private readonly List<Snapshot> _undo = new(), _redo = new();
     // ----- Redaction marks waiting for "apply" -----
     private readonly List<RedactionMark> _redactMarks = new();
     // ----- Copyable text selection -----
@@ -197,33 +194,19 @@ public sealed partial class DocumentView : UserControl, Garrobex.Pdf.Xfa.Runtime
         catch (Exception ex) { Log.Error("Insert blank failed: " + ex); }
     }
 
-    public async Task InsertFromFileAsync(int afterIndex)
-    {
-        if (_doc == null) return;
-        var picker = new FileOpenPicker();
-        WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(App.MainWindowRef!));
-        picker.FileTypeFilter.Add(".pdf");
-        var file = await picker.PickSingleFileAsync();
-        if (file == null) return;
-        Remember("insert pages");
-        var src = (await Task.Run(() => Garrobex.Pdf.Security.FileSafety.Open(file.Path)));
-        PageOperations.InsertPages(_doc, afterIndex + 1, src, Enumerable.Range(0, src.PageCount));
-        RefreshAfterEdit(afterIndex + 1);
-    }
-
     public async Task ExtractPagesAsync(IReadOnlyList<int> indices)
     {
         if (_doc == null || indices.Count == 0) return;
         var picker = new FileSavePicker();
-        WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(App.MainWindowRef!));
+        WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(App.MainWindow!));
         picker.FileTypeChoices.Add("PDF document", new List<string> { ".pdf" });
         picker.SuggestedFileName = System.IO.Path.GetFileNameWithoutExtension(FilePath) + "-pages";
         var file = await picker.PickSaveFileAsync();
         if (file == null) return;
         try
         {
-            var part = PageOperations.ExtractPages(_doc, indices);
-            var bytes = Garrobex.Pdf.Writing.PdfWriter.Save(part, new Garrobex.Pdf.Writing.PdfSaveOptions { CompressStreams = true });
+            var part = PageOperations.Extract(_doc, indices);
+            var bytes = Garrobex.Pdf.Writing.PdfWriter.ToBytes(part, new Garrobex.Pdf.Writing.PdfSaveOptions { CompressStreams = true });
             await Task.Run(() => System.IO.File.WriteAllBytes(file.Path, bytes));
         }
         catch (Exception ex) { Log.Error("Extract failed: " + ex); await Message("Extract failed", ex.Message); }
@@ -240,7 +223,7 @@ public sealed partial class DocumentView : UserControl, Garrobex.Pdf.Xfa.Runtime
     {
         CommitPendingEdits();
         if (_doc == null) return false;
-        await XfaBeforeSaveAsync();
+        await GateXfaSaveAsync();
         string target = path ?? FilePath;
         var doc = _doc; int cur = _currentPage;
         if (doc.XfaMaterialized) fullRewrite = true;
@@ -272,7 +255,7 @@ public sealed partial class DocumentView : UserControl, Garrobex.Pdf.Xfa.Runtime
     private void ThumbRotateRight_Click(object sender, RoutedEventArgs e) => RotatePages(SelectedPageIndices, 90);
     private void ThumbDelete_Click(object sender, RoutedEventArgs e) => _ = DeletePagesAsync(SelectedPageIndices);
     private void ThumbInsertBlank_Click(object sender, RoutedEventArgs e) => InsertBlankPage(SelectedPageIndices.Last());
-    private void ThumbInsertFile_Click(object sender, RoutedEventArgs e) => _ = InsertFromFileAsync(SelectedPageIndices.Last());
+    private void ThumbInsertFile_Click(object sender, RoutedEventArgs e) => _ = ImportPagesIntoAsync(SelectedPageIndices.Last());
     private void ThumbExtract_Click(object sender, RoutedEventArgs e) => _ = ExtractPagesAsync(SelectedPageIndices);
 
     private void ThumbList_RightTapped(object sender, RightTappedRoutedEventArgs e)
@@ -341,7 +324,7 @@ public sealed partial class DocumentView : UserControl, Garrobex.Pdf.Xfa.Runtime
         var pages = LaidOutPages.ToList();
         double maxW = pages.Max(p => p.WidthPt);
 
-        if (_fit != FitMode.Custom)
+        if (_fit != FitMode.None)
         {
             var cur = _pages[Math.Clamp(_currentPage, 0, _pages.Count - 1)];
             double rowW = perRow == 2 ? (2 * maxW * PointsToDips + Gap) : maxW * PointsToDips;

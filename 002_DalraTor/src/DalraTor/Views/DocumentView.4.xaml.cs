@@ -9,8 +9,6 @@ using Garrobex.Pdf.Content;
 using Garrobex.Pdf.Document;
 using Garrobex.Pdf.Fonts;
 using Windows.Storage.Pickers;
-using Garrobex.Pdf.Redact;
-using Garrobex.Pdf.Resources;
 using Garrobex.Pdf.Xfa;
 using Garrobex.Pdf.Xfa.Runtime;
 
@@ -207,7 +205,8 @@ public sealed partial class DocumentView : UserControl, IXfaHost
         }
     }
 
-    private async Task SplitDocumentAsync()
+    /// <summary>Splits the document into separate files in a folder the reader picks.</summary>
+    public async Task SplitDocumentAsync()
     {
         if (_doc is null)
         {
@@ -238,14 +237,7 @@ public sealed partial class DocumentView : UserControl, IXfaHost
         {
             every.Visibility = how.SelectedIndex == 1 ? Visibility.Visible : Visibility.Collapsed;
             at.Visibility = how.SelectedIndex == 3 ? Visibility.Visible : Visibility.Collapsed;
-            List<int> starts = PageSplitter.SplitStarts(_doc,
-                how.SelectedIndex switch
-                {
-                    0 => PageSplitter.Mode.Single,
-                    1 => PageSplitter.Mode.EveryN,
-                    2 => PageSplitter.Mode.Bookmarks,
-                    _ => PageSplitter.Mode.Pages,
-                },
+            var starts = PageSplitter.Plan(_doc, Mode(how.SelectedIndex),
                 (int)(double.IsNaN(every.Value) ? 10 : every.Value), Chosen(at.Text));
             summary.Text = $"That would create {starts.Count} file(s).";
         }
@@ -279,7 +271,7 @@ public sealed partial class DocumentView : UserControl, IXfaHost
         }
 
         PdfDocument source = _doc;
-        PageSplitter.Mode mode = Mode(how.SelectedIndex);
+        SplitMode mode = Mode(how.SelectedIndex);
         int size = (int)(double.IsNaN(every.Value) ? 10 : every.Value);
         List<int> chosen = Chosen(at.Text);
         string baseName = Path.GetFileNameWithoutExtension(FilePath);
@@ -287,16 +279,7 @@ public sealed partial class DocumentView : UserControl, IXfaHost
         try
         {
             List<PageSplitter.Piece> pieces = await Task.Run(() =>
-            {
-                var made = new List<PageSplitter.Piece>();
-                foreach (PageSplitter.Piece piece in PageSplitter.Split(source, mode, size, chosen))
-                {
-                    string path = Path.Combine(folder.Path, $"{baseName}-{piece.Number:D3}.pdf");
-                    File.WriteAllBytes(path, Saver.SaveToBytes(piece.Document));
-                    made.Add(piece);
-                }
-                return made;
-            });
+                PageSplitter.Split(source, folder.Path, baseName, mode, size, chosen));
             ShowStatus($"{pieces.Count} file(s) written to {folder.Name}.", 10);
             if (pieces.Count > 0)
             {
@@ -310,15 +293,15 @@ public sealed partial class DocumentView : UserControl, IXfaHost
         }
     }
 
-    private static PageSplitter.Mode Mode(int index) => index switch
+    private static SplitMode Mode(int index) => index switch
     {
-        0 => PageSplitter.Mode.Single,
-        1 => PageSplitter.Mode.EveryN,
-        2 => PageSplitter.Mode.Bookmarks,
-        _ => PageSplitter.Mode.Pages,
+        0 => SplitMode.EveryPage,
+        1 => SplitMode.EveryNPages,
+        2 => SplitMode.AtBookmarks,
+        _ => SplitMode.AtPages,
     };
 
-    /// <summary>Turns "5, 12, 30" into [5, 12, 30]; ignores anything that is not a number.</summary>
+    /// <summary>Turns the page numbers "5, 12, 30" into the page indices [4, 11, 29]; ignores anything that is not a number.</summary>
     private static List<int> Chosen(string? text)
     {
         var ints = new List<int>();
@@ -331,7 +314,7 @@ public sealed partial class DocumentView : UserControl, IXfaHost
             string trimmed = part.Trim();
             if (trimmed.Length > 0 && int.TryParse(trimmed, out int number))
             {
-                ints.Add(number);
+                ints.Add(number - 1);
             }
         }
         return ints;

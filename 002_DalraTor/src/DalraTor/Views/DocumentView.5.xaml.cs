@@ -22,7 +22,7 @@ public sealed partial class DocumentView : UserControl, IXfaHost
 
     private enum ToolMode
     {
-        Plain,
+        Read,
         Comment,
         Form,
         Sign,
@@ -53,7 +53,8 @@ public sealed partial class DocumentView : UserControl, IXfaHost
         }
     }
 
-    private async Task ValidateFormAsync()
+    /// <summary>Runs the live form's own checks and says whether everything is filled in correctly.</summary>
+    public async Task ValidateFormAsync()
     {
         if (Xfa is not { } xfa) return;
         xfa.Host = this;

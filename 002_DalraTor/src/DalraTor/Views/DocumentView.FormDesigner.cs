@@ -9,11 +9,11 @@ using Microsoft.UI.Xaml.Shapes;
 using Windows.UI;
 using Garrobex.Pdf;
 using Garrobex.Pdf.Document;
-using Garrobex.Pdf.Document.Edit;
 using Garrobex.Pdf.Forms;
 using Garrobex.Pdf.Graphics;
 using Garrobex.Pdf.Objects;
 using Garrobex.Pdf.Rendering;
+using Canvas = Microsoft.UI.Xaml.Controls.Canvas;
 
 namespace DalraTor.Views;
 

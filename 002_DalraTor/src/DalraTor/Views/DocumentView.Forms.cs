@@ -278,7 +278,7 @@ public sealed partial class DocumentView
     private void AfterFieldEdit(int pageIndex)
     {
         if (_worker == null) return;
-        _worker.Cancel(j => j.Kind == RenderWorker.RenderKind.Page && j.PageIndex == pageIndex);
+        _worker.Cancel(j => j.Kind == RenderKind.Page && j.PageIndex == pageIndex);
         foreach (var p in _pages)
         {
             p.RenderedScale = 0; p.RequestedScale = 0;

@@ -447,25 +447,6 @@ public sealed partial class DocumentView
 
     #endregion
 
-    #region Split
-
-    private static SplitMode Mode(int index) => index switch
-    {
-        0 => SplitMode.SplitAt,
-        2 => SplitMode.EveryNPages,
-        3 => SplitMode.Chosen,
-        _ => SplitMode.SplitAtPage,
-    };
-
-    private static System.Collections.Generic.List<int> Chosen(string text) =>
-        text.Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries)
-            .Select(part => int.TryParse(part.Trim(), out var page) ? page - 1 : -1)
-            .Where(page => page > 0)
-            .Distinct().OrderBy(page => page)
-            .ToList();
-
-    #endregion
-
     #region Compare
 
     private async Task ShowComparisonAsync(Comparison result, string otherName)
@@ -507,7 +488,7 @@ public sealed partial class DocumentView
             XamlRoot = XamlRoot,
         };
         if (await AppDialogs.ShowQueuedAsync(dialog) == ContentDialogResult.Primary)
-            await SaveComparisonAsync(result, otherName);
+            await SaveReportAsync(otherName, result);
     }
 
     #endregion

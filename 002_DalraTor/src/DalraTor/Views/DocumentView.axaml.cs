@@ -8,6 +8,7 @@ using Windows.Storage.Pickers;
 using WinRT.Interop;
 using Garrobex.Pdf.Editing;
 using Garrobex.Pdf.Xfa.Runtime;
+using TextBlock = Microsoft.UI.Xaml.Controls.TextBlock;
 
 namespace DalraTor.Views;
 

@@ -18,7 +18,6 @@ using Garrobex.Pdf;
 using Garrobex.Pdf.Annotations;
 using Garrobex.Pdf.Document;
 using Garrobex.Pdf.Forms;
-using Garrobex.Pdf.Render;
 using Garrobex.Pdf.Text;
 using Garrobex.Pdf.Xfa;
 using Garrobex.Pdf.Xfa.Runtime;
@@ -158,12 +157,12 @@ public sealed partial class DocumentView : IXfaHost
             case AnnotationKind.Arrow:
                 if (Distance(start, end) < 4) { ShowStatus("Drag further to draw a line.", 3); return; }
                 Remember("draw a line");
-                Annotator.AddLine(_doc, impage, start.X, start.Y, end.X, end.Y, _annotColor, 2, tool == AnnotationKind.Arrow, CommentAuthor());
+                Annotator.AddLine(_doc, impage, start.x, start.y, end.x, end.y, _annotColor, 2, tool == AnnotationKind.Arrow, CommentAuthor());
                 break;
             case AnnotationKind.Square:
             case AnnotationKind.Circle:
             {
-                var rect = PdfRectangle.Normalised(start.X, start.Y, end.X, end.Y);
+                var rect = PdfRectangle.Normalised(start.x, start.y, end.x, end.y);
                 if (rect.Width < 4 || rect.Height < 4) { ShowStatus("Drag out a larger shape.", 3); return; }
                 Remember("draw a shape");
                 Annotator.AddShape(_doc, impage, tool.Value, rect, _annotColor, null, 2, CommentAuthor());
@@ -171,7 +170,7 @@ public sealed partial class DocumentView : IXfaHost
             }
             case AnnotationKind.FreeText:
             {
-                var rect = PdfRectangle.Normalised(start.X, start.Y, end.X, end.Y);
+                var rect = PdfRectangle.Normalised(start.x, start.y, end.x, end.y);
                 if (rect.Width < 20 || rect.Height < Margin) { ShowStatus("Drag out a larger text box.", 3); return; }
                 _ = AddFreeTextAsync(page.Index, rect);
                 return;

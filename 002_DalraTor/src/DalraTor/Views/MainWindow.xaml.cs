@@ -24,7 +24,7 @@ public sealed partial class MainWindow
 
     private void SelectTool_Click(object sender, RoutedEventArgs e) { Active?.SetTool(ViewTool.Select); UpdateChrome(); }
     private void HandTool_Click(object sender, RoutedEventArgs e) { Active?.SetTool(ViewTool.Hand); UpdateChrome(); }
-    private void EditText_Click(object sender, RoutedEventArgs e) { Active?.SetTool(EditTextButton.IsChecked == true ? ViewTool.TextEdit : ViewTool.Select); UpdateChrome(); }
+    private void EditText_Click(object sender, RoutedEventArgs e) { Active?.SetTool(EditTextButton.IsChecked == true ? ViewTool.EditText : ViewTool.Select); UpdateChrome(); }
     private void Help_Click(object sender, RoutedEventArgs e) { ShowHelp(); }
 
     /// <summary>Opens help at the active document's topic, or at the start page.</summary>
@@ -176,10 +176,10 @@ public sealed partial class MainWindow
     private void SubmitForm_Click(object sender, RoutedEventArgs e) => Active?.SubmitFormAsync();
     private void ExportFormData_Click(object sender, RoutedEventArgs e) => Active?.ExportFormDataAsync();
     private void ImportFormData_Click(object sender, RoutedEventArgs e) => Active?.ImportFormDataAsync();
-    private void Ocr_Click(object sender, RoutedEventArgs e) { if (!_allowOcr) { _ = AppDialogs.ShowLicenseNeededAsync(Root!.XamlRoot, "Recognising text in scans"); return; } OcrActiveAsync(); }
+    private void Ocr_Click(object sender, RoutedEventArgs e) { if (!_allowOcr) { _ = AppDialogs.ShowLicenseNeededAsync(Root!.XamlRoot, "Recognising text in scans"); return; } _ = RecognizeTextAsync(); }
 
     private void ClearForm_Click(object sender, RoutedEventArgs e) => Active?.ClearForm();
-    private void FlattenForm_Click(object sender, RoutedEventArgs e) => FlattenActiveAsync();
+    private void FlattenForm_Click(object sender, RoutedEventArgs e) => _ = OnFlatten(sender, e);
 
     // ---- layout ----
 
@@ -305,7 +305,7 @@ public sealed partial class MainWindow
         var info = LicenseService.Current;
         var loaded = info.AllowsEditing;
 
-        LicenseBar.Visibility = loaded && info.Status != LicenseStatus.Offline
+        LicenseBar.Visibility = loaded && info.Status != LicenseStatus.Grace
             ? Visibility.Collapsed : Visibility.Visible;
         LicenseBarText.Text = LicenseService.StatusText(info);
         UpdateAccountChip(info);
@@ -329,7 +329,7 @@ public sealed partial class MainWindow
         var signedIn = LicenseService.Manager.Token != null && info.Payload is not null;
         if (signedIn && subject.Length == 0)
             subject = info.Payload!.LicenseId.Length > 0 ? info.Payload.LicenseId : "Signed in";
-        var developer = info.Status == LicenseStatus.NotEnforced && !signedIn;
+        var developer = info.Status == LicenseStatus.Bypassed && !signedIn;
 
         var brush = new SolidColorBrush(signedIn
             ? info.Status == LicenseStatus.Expired
@@ -370,7 +370,7 @@ public sealed partial class MainWindow
         var plan = payload.Plan.Length > 0
             ? char.ToUpperInvariant(payload.Plan[0]) + payload.Plan[1..]
             : "Licensed";
-        if (info.Status == LicenseStatus.Offline) return plan + " — reconnect to renew";
+        if (info.Status == LicenseStatus.Grace) return plan + " — reconnect to renew";
         if (payload.SubscriptionEndUtc is not { } end) return plan;
         return $"{plan}, until {end.LocalDateTime:d MMMM yyyy}";
     }

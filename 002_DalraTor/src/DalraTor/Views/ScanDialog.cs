@@ -89,7 +89,7 @@ public static class ScanDialog
         {
             Dpi = dpi.SelectedIndex switch { 0 => 150, 1 => 200, 3 => 400, 4 => 600, _ => 300 },
             Colour = colour.SelectedIndex switch { 1 => ScanColour.Grey, 2 => ScanColour.BlackAndWhite, _ => ScanColour.Colour },
-            Source = from.SelectedIndex == 1 ? ScanSource.Feeder : ScanSource.Glass,
+            Source = from.SelectedIndex == 1 ? ScanSource.Feeder : ScanSource.Flatbed,
             Duplex = duplex.IsChecked ?? false,
         };
 

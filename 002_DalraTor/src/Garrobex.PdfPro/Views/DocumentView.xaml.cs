@@ -25,10 +25,6 @@ using System.Collections.ObjectModel;
 
 namespace DalraTor.Views;
 
-public enum ViewTool { Hand, Select, Link, FormEdit, EditText }
-public enum FitMode { None, Width, Page }
-public enum LayoutMode { SinglePage, Continuous, TwoUp, Book }
-
 public sealed partial class DocumentView
 {
     private void PositionImage(PageHost p)
@@ -38,8 +34,8 @@ public sealed partial class DocumentView
         {
             double k = p.W / Math.Max(1, p.WidthPt * p.RenderedScale);
             p.Image.Margin = new Thickness(r.X * k, r.Y * k, 0, 0);
-            p.Image.Width = r.Width * k;
-            p.Image.Height = r.Height * k;
+            p.Image.Width = r.W * k;
+            p.Image.Height = r.H * k;
         }
         else
         {
@@ -446,6 +442,7 @@ public sealed partial class DocumentView
         CommentsToggle.IsChecked = which == "comments";
         AttachmentsToggle.IsChecked = which == "attachments";
         AttachmentPane.Visibility = which == "attachments" ? Visibility.Visible : Visibility.Collapsed;
+        AttachButton.Visibility = AttachmentPane.Visibility;
         SignatureList.Visibility = which == "signatures" ? Visibility.Visible : Visibility.Collapsed;
         CommentList.Visibility = which == "comments" ? Visibility.Visible : Visibility.Collapsed;
         ThumbList.Visibility = which == "thumbs" ? Visibility.Visible : Visibility.Collapsed;

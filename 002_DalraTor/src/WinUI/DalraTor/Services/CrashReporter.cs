@@ -52,7 +52,7 @@ public static class CrashReporter
         try
         {
             int sent = await CrashStore.SendPendingAsync(Folder, Http,
-                "https://pdf.example/api/v1", 20);
+                LicenseKeys.ApiBase, 20);
             if (sent > 0) Log.Info($"{sent} crash report(s) sent.");
         }
         catch (Exception ex) { Log.Warn("Crash reports could not be sent: " + ex.Message); }

@@ -17,9 +17,9 @@ public static class LicenseService
             if (_manager is not null) return _manager;
             _manager = new LicenseManager(
                 Log.AppDataDir,
-                "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAESDv0g3O1kZGcu/4JlLPwxeV7S6MhiNafUsuDFEKZYY7eqT8sorQvDsCgUiuVpL2LS8pFYdciTLwMhyi2m0xZnA==",
+                LicenseKeys.PublicKeyBase64,
                 () => App.IsDeveloperMachine && Settings.Current.DevLicenseBypass,
-                "https://pdf.example/api/v1",
+                LicenseKeys.ApiBase,
                 null, null, null);
             _manager.Changed += info =>
             {
@@ -52,11 +52,11 @@ public static class LicenseService
 
     public static string StatusText(LicenseInfo info) => info.Status switch
     {
-        LicenseStatus.DeveloperOverride => "Development build: licensing is not enforced.",
-        LicenseStatus.Active => $"{(string.IsNullOrWhiteSpace(info.Payload?.Subject) ? "Signed in" : "Signed in as " + info.Payload!.Subject)} ({info.Payload?.Plan}){(info.Payload?.SubscriptionEndUtc is { } e ? $", subscription until {e.ToLocalTime():yyyy-MM-dd}" : "")}.",
+        LicenseStatus.Bypassed => "Development build: licensing is not enforced.",
+        LicenseStatus.Licensed => $"{(string.IsNullOrWhiteSpace(info.Payload?.Subject) ? "Signed in" : "Signed in as " + info.Payload!.Subject)} ({info.Payload?.Plan}){(info.Payload?.SubscriptionEndUtc is { } e ? $", subscription until {e.ToLocalTime():yyyy-MM-dd}" : "")}.",
         LicenseStatus.Grace => info.Message ?? "Licence renewal pending.",
         LicenseStatus.Expired => info.Message ?? "Licence expired.",
-        LicenseStatus.Unsigned => "Not signed in: this copy can view, search and print. Editing, comments, forms, OCR, redaction and signing need a licence.",
+        LicenseStatus.Unlicensed => "Not signed in: this copy can view, search and print. Editing, comments, forms, OCR, redaction and signing need a licence.",
         LicenseStatus.DeviceMismatch => info.Message ?? "This licence was issued for another device. Sign in again here.",
         _ => info.Message ?? "Licence invalid.",
     };

@@ -9,6 +9,7 @@ using Garrobex.Pdf.Editing;
 using Garrobex.Pdf.Graphics;
 using Garrobex.Pdf.Rendering;
 using OcrWord = Garrobex.Pdf.Editing.OcrWord;
+using Buffer = System.Buffer;
 
 namespace DalraTor.Services;
 

@@ -101,7 +101,7 @@ public sealed partial class DocumentView : UserControl, IXfaHost
 
         if (isMailTo)
         {
-            string? savedPath = await SaveDataFileAsync(request);
+            string? savedPath = await SaveSubmitDataAsync(request);
             if (savedPath == null)
                 return XfaSubmitResult.Declined;
             try
@@ -136,71 +136,6 @@ public sealed partial class DocumentView : UserControl, IXfaHost
             Log.Warn("Form submit failed: " + ex.Message);
             await Message("Could not send", "The form could not be sent: " + ex.Message + "\n\nYour answers are still here. Save the form and try again later.");
             return new XfaSubmitResult(false, null, ex.Message);
-        }
-    }
-
-    /// <summary>Deletes the given pages after asking; a document always keeps at least one page.</summary>
-    private async Task DeletePagesAsync(IReadOnlyList<int> indices)
-    {
-        if (_doc == null || indices.Count == 0)
-            return;
-        if (indices.Count >= _doc.PageCount)
-        {
-            await Message("Cannot delete", "A document must keep at least one page.");
-            return;
-        }
-
-        var dialog = new ContentDialog
-        {
-            Title = indices.Count == 1 ? $"Delete page {indices[0] + 1}?" : $"Delete {indices.Count} pages?",
-            Content = "The pages will be removed from this document when you save.",
-            PrimaryButtonText = "Delete",
-            CloseButtonText = "Cancel",
-            DefaultButton = ContentDialogButton.Close,
-            XamlRoot = XamlRoot
-        };
-        if (await dialog.ShowAsync() != ContentDialogResult.Primary)
-            return;
-
-        Remember(indices.Count == 1 ? "delete page" : $"delete {indices.Count} pages");
-        try
-        {
-            PageOperations.DeletePages(_doc, indices);
-            RefreshAfterEdit(Math.Max(0, indices[0] - 1));
-        }
-        catch (Exception ex)
-        {
-            Log.Error("Delete failed: " + ex);
-        }
-    }
-
-    /// <summary>Saves the given pages as a new PDF and opens it.</summary>
-    private async Task ExtractPagesAsync(IReadOnlyList<int> indices)
-    {
-        if (_doc == null || indices.Count == 0)
-            return;
-
-        var picker = new FileSavePicker
-        {
-            SuggestedFileName = Path.GetFileNameWithoutExtension(FilePath)
-                + (indices.Count == 1 ? $" - page {indices[0] + 1}" : " - pages")
-        };
-        InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(App.MainWindow));
-        picker.FileTypeChoices.Add("PDF document", new List<string> { ".pdf" });
-        var file = await picker.PickSaveFileAsync();
-        if (file == null)
-            return;
-
-        try
-        {
-            var doc = _doc;
-            await Task.Run(() => PageOperations.ExtractPages(doc, indices, file.Path));
-            _ = App.MainWindow.OpenFileAsync(file.Path, null);
-        }
-        catch (Exception ex)
-        {
-            Log.Error("Extract failed: " + ex);
-            await Message("Cannot extract", ex.Message);
         }
     }
 }

@@ -16,6 +16,7 @@ using Garrobex.Pdf.Writing;
 using WinRT.Interop;
 using Windows.Storage;
 using Windows.Storage.Pickers;
+using TextBlock = Microsoft.UI.Xaml.Controls.TextBlock;
 
 namespace DalraTor.Views;
 

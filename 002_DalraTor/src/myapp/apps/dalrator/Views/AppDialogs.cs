@@ -298,7 +298,7 @@ public static class AppDialogs
             result.Text = "Signing in…";
             var info = await mgr.SignInAsync(email.Text, password.Password, App.Version);
             status.Text = LicenseService.StatusText(mgr.Current);
-            bool ok = info.Status is LicenseStatus.Active or LicenseStatus.Grace;
+            bool ok = info.Status is LicenseStatus.Licensed or LicenseStatus.Grace;
             result.Foreground = new Microsoft.UI.Xaml.Media.SolidColorBrush(ok ? Microsoft.UI.Colors.DarkGreen : Microsoft.UI.Colors.DarkRed);
             result.Text = ok ? "Signed in." : (info.Message ?? "");
             if (ok)
