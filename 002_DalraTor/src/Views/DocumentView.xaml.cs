@@ -330,5 +330,5 @@ public sealed partial class DocumentView : UserControl, IXfaHost
 
     private static bool IsTextMarkup(AnnotationKind k)
         => k is AnnotationKind.Highlight or AnnotationKind.Underline
-            or AnnotationKind.Strikeout or AnnotationKind.Squiggly;
+            or AnnotationKind.StrikeOut or AnnotationKind.Squiggly;
 }

@@ -44,21 +44,21 @@ public sealed partial class DocumentView
             PropType.Text = fld.Type switch
             {
                 FieldType.Text => fld.Flags.HasFlag(FieldFlags.Multiline) ? "Multiline text" : "Text field",
-                FieldType.Check => "Check box",
-                FieldType.Radio => "Radio button",
-                FieldType.Combo => "Dropdown",
-                FieldType.List => "List box",
-                FieldType.Push => "Button",
+                FieldType.CheckBox => "Check box",
+                FieldType.RadioButton => "Radio button",
+                FieldType.ComboBox => "Dropdown",
+                FieldType.ListBox => "List box",
+                FieldType.PushButton => "Button",
                 FieldType.Signature => "Signature",
                 _ => fld.Type.ToString()
             };
             PropTooltip.Text = fld.TooltipText ?? "";
             PropRequired.IsChecked = fld.IsRequired;
             PropReadOnly.IsChecked = fld.IsReadOnly;
-            PropDefault.Text = fld.Type is FieldType.Text or FieldType.Combo ? fld.Value : "";
-            PropDefault.Visibility = fld.Type is FieldType.Text or FieldType.Combo ? Visibility.Visible : Visibility.Collapsed;
+            PropDefault.Text = fld.Type is FieldType.Text or FieldType.ComboBox ? fld.Value : "";
+            PropDefault.Visibility = fld.Type is FieldType.Text or FieldType.ComboBox ? Visibility.Visible : Visibility.Collapsed;
             PropOptions.Text = string.Join("\n", fld.Options.Select(o => o.Display));
-            PropOptionsPanel.Visibility = fld.Type is FieldType.Combo or FieldType.List ? Visibility.Visible : Visibility.Collapsed;
+            PropOptionsPanel.Visibility = fld.Type is FieldType.ComboBox or FieldType.ListBox ? Visibility.Visible : Visibility.Collapsed;
             PropMultiline.IsChecked = fld.Flags.HasFlag(FieldFlags.Multiline);
             PropComb.IsChecked = fld.Flags.HasFlag(FieldFlags.Comb);
             PropMaxLen.Text = fld.MaxLength > 0 ? fld.MaxLength.ToString() : "";
@@ -113,7 +113,7 @@ public sealed partial class DocumentView
             var da = fld.DA;
             double.TryParse(PropFontSize.Text.Trim(), out double fs);
             fld.Dictionary.SetText((PdfName)"DA", new DefaultAppearance(da.FontName, fs, da.Color, da.ColorOperator).ToDaString());
-            if (fld.Type is FieldType.Combo or FieldType.List)
+            if (fld.Type is FieldType.ComboBox or FieldType.ListBox)
             {
                 var opts = new PdfArray(_doc);
                 foreach (var line in PropOptions.Text.Replace("\r", "").Split('\n'))
@@ -158,7 +158,7 @@ public sealed partial class DocumentView
                 if (aa.Count > 0) fld.Dictionary.Set((PdfName)"AA", aa);
                 else fld.Dictionary.Remove((PdfName)"AA");
             }
-            if ((fld.Type == FieldType.Text || fld.Type == FieldType.Combo) && PropDefault.Text != fld.Value)
+            if ((fld.Type == FieldType.Text || fld.Type == FieldType.ComboBox) && PropDefault.Text != fld.Value)
                 fld.SetValue(PropDefault.Text);
             _doc.MarkDirty(fld.Dictionary);
             _form.RegenerateAppearances(fld);
@@ -179,15 +179,15 @@ public sealed partial class DocumentView
         _newFieldType = kind switch
         {
             "Multiline" => FieldType.Text,
-            "Check" => FieldType.Check,
-            "Radio" => FieldType.Radio,
-            "Combo" => FieldType.Combo,
-            "List" => FieldType.List,
+            "Check" => FieldType.CheckBox,
+            "Radio" => FieldType.RadioButton,
+            "Combo" => FieldType.ComboBox,
+            "List" => FieldType.ListBox,
             "Signature" => FieldType.Signature,
-            "Button" => FieldType.Push,
+            "Button" => FieldType.PushButton,
             _ => FieldType.Text
         };
-        if (_newFieldType == FieldType.Radio) _newRadioGroup = UniqueName("Choice");
+        if (_newFieldType == FieldType.RadioButton) _newRadioGroup = UniqueName("Choice");
         foreach (var b in FieldTypePanel.Children.OfType<Microsoft.UI.Xaml.Controls.Primitives.ToggleButton>())
             b.IsChecked = ReferenceEquals(b, sender);
         FormStatus.Text = $"Click or drag on the page to place a {kind.ToLowerInvariant()} field.";

@@ -48,7 +48,7 @@ namespace DalraTor.Views
                 var (glyph, color) = s.Status switch
                 {
                     SignatureStatus.Valid => ("\uE73E", Color.FromArgb(255, 16, 124, 16)),
-                    SignatureStatus.Untrusted => ("\uE7BA", Color.FromArgb(255, 157, 93, 0)),
+                    SignatureStatus.ValidUntrusted => ("\uE7BA", Color.FromArgb(255, 157, 93, 0)),
                     _ => ("\uEA39", Color.FromArgb(255, 196, 43, 28)),
                 };
 
@@ -110,7 +110,7 @@ namespace DalraTor.Views
             }
 
             bool allValid = _signatures.All(s => s.Status == SignatureStatus.Valid);
-            bool anyModified = _signatures.Any(s => s.Status is SignatureStatus.Modified or SignatureStatus.Tampered);
+            bool anyModified = _signatures.Any(s => s.Status is SignatureStatus.Invalid);
             bool certified = _signatures.Any(s => s.CertifyPermission > 0);
 
             string who = string.Join(", ", _signatures.Select(s => s.SignerName).Where(n => n != null).Distinct());

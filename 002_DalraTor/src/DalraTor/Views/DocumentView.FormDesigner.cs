@@ -54,7 +54,7 @@ public sealed partial class DocumentView
                         page.Overlay.Children.Add(h);
                     }
             }
-            else if (_highlightFields && w.Field.Type != FieldType.Button)
+            else if (_highlightFields && w.Field.Type != FieldType.PushButton)
             {
                 if (w.Field.Type == FieldType.Signature && w.Field.Dictionary.Get((PdfName)"V") is PdfDictionary) continue;
                 var box = new Rectangle { Width = Math.Max(1, r.Width), Height = Math.Max(1, r.Height), Fill = fill };
@@ -300,13 +300,13 @@ public sealed partial class DocumentView
                 var name = UniqueName(_newFieldType switch
                 {
                     FieldType.CheckBox => "Check",
-                    FieldType.Dropdown => "Dropdown",
+                    FieldType.ComboBox => "Dropdown",
                     FieldType.ListBox => "List",
                     FieldType.Signature => "Signature",
-                    FieldType.Button => "Button",
+                    FieldType.PushButton => "Button",
                     _ => _newFieldMultiline ? "Comments" : "Text",
                 });
-                var opts = _newFieldType is FieldType.Dropdown or FieldType.ListBox ? new[] { "Option 1", "Option 2", "Option 3" } : null;
+                var opts = _newFieldType is FieldType.ComboBox or FieldType.ListBox ? new[] { "Option 1", "Option 2", "Option 3" } : null;
                 var field = _form.CreateField(_newFieldType, name, pageIndex, rect, opts);
                 if (_newFieldMultiline && _newFieldType == FieldType.Text)
                 {
@@ -314,7 +314,7 @@ public sealed partial class DocumentView
                     _doc!.MarkDirty(field.Dictionary);
                     _form.RegenerateAppearances(field);
                 }
-                if (_newFieldType == FieldType.Button)  // give the pushbutton a visible caption
+                if (_newFieldType == FieldType.PushButton)  // give the pushbutton a visible caption
                 {
                     field.Widgets[0].Dictionary.GetDictionary((PdfName)"MK")?.SetText((PdfName)"CA", "Button");
                     _form.RegenerateAppearances(field);

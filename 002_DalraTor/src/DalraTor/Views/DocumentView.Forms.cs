@@ -78,7 +78,7 @@ public sealed partial class DocumentView
             case FieldType.ListBox:
                 ShowListEditor(widget, page);
                 break;
-            case FieldType.Button:
+            case FieldType.PushButton:
                 RunButtonAction(widget);
                 break;
         }
@@ -293,7 +293,7 @@ public sealed partial class DocumentView
     {
         if (_form == null) return;
         var ordered = _form.TerminalFields
-            .Where(f => f.Type is not (FieldType.Button or FieldType.Signature) && !f.IsReadOnly)
+            .Where(f => f.Type is not (FieldType.PushButton or FieldType.Signature) && !f.IsReadOnly)
             .SelectMany(f => f.Widgets)
             .Where(w => !w.IsHidden)
             .OrderBy(w => w.PageIndex)
@@ -325,7 +325,7 @@ public sealed partial class DocumentView
         if (s == "ResetForm" && _form != null)
         {
             foreach (var f in _form.TerminalFields)
-                if (f.Type is not (FieldType.Button or FieldType.Signature))
+                if (f.Type is not (FieldType.PushButton or FieldType.Signature))
                     f.SetValue(f.Type is FieldType.CheckBox or FieldType.RadioButton ? "Off" : "");
             AfterFieldEdit(widget.PageIndex);
             return;
@@ -342,7 +342,7 @@ public sealed partial class DocumentView
         if (_form == null) return;
         Remember("clear the form");
         foreach (var f in _form.TerminalFields)
-            if (f.Type is not (FieldType.Button or FieldType.Signature) && !f.IsReadOnly)
+            if (f.Type is not (FieldType.PushButton or FieldType.Signature) && !f.IsReadOnly)
                 f.SetValue(f.Type is FieldType.CheckBox or FieldType.RadioButton ? "Off" : "");
         AfterFieldEdit(_currentPage);
     }

@@ -31,8 +31,8 @@ public sealed partial class DocumentView
             var permissions = PdfPermissions.FromFlags(_doc.Permissions);
             var method = _doc.SecurityHandler?.StreamMethod switch
             {
-                CryptMethod.Aes256 => "AES-256",
-                CryptMethod.Aes128 => "AES-128",
+                CryptMethod.AesV3 => "AES-256",
+                CryptMethod.AesV2 => "AES-128",
                 CryptMethod.Rc4 => "RC4 (legacy)",
                 _ => "unencrypted streams",
             };
@@ -73,7 +73,7 @@ public sealed partial class DocumentView
 
     /// <summary>AES-128 when the document's streams use it, otherwise AES-256.</summary>
     public PdfEncryptionLevel CurrentLevel =>
-        _doc?.SecurityHandler?.StreamMethod == CryptMethod.Aes128 ? PdfEncryptionLevel.Aes128 : PdfEncryptionLevel.Aes256;
+        _doc?.SecurityHandler?.StreamMethod == CryptMethod.AesV2 ? PdfEncryptionLevel.Aes128 : PdfEncryptionLevel.Aes256;
 
     // ============================================================== Redaction
 
