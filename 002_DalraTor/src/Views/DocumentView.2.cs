@@ -61,7 +61,7 @@ public sealed partial class DocumentView
 
         if (await AppDialogs.ShowQueuedAsync(dialog) != ContentDialogResult.Primary) return;
 
-        PageRange? range = PageRange.Parse(pages.Text, _doc.Pages.Count);
+        List<int> range = PageRange.Parse(pages.Text, _doc.Pages.Count);
         if (range!.Count == 0) { ShowStatus("That page range picks no pages.", 5); return; }
 
         // A folder, not a file: a whole document becomes a set of files.

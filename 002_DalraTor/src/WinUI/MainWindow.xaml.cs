@@ -30,7 +30,8 @@ public sealed partial class MainWindow : Window
         try
         {
             var paths = files.Select(f => f.Path).ToList();
-            await Task.Run(() => PdfEditor.Merge(paths, target.Path));
+            await Task.Run(() => Garrobex.Pdf.Writing.PdfWriter.Save(
+                Garrobex.Pdf.Document.PageOperations.Merge(paths.Select(p => Garrobex.Pdf.Document.PdfDocument.Load(p)).ToList()), target.Path));
             await OpenFileAsync(target.Path, null);
         }
         catch (PdfPasswordException)

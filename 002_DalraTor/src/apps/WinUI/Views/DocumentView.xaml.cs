@@ -125,6 +125,11 @@ public sealed partial class DocumentView : UserControl, Garrobex.Pdf.Xfa.Runtime
     /// <summary>Picks a picture to stamp and shows its name in place of the text.</summary>
     private sealed partial class ImagePick
     {
+        public byte[]? image;
+        public TextBlock picture;
+        public TextBox text;
+        public Button clearPicture;
+
         internal async void PickImage()
         {
             var picker = new FileOpenPicker();
