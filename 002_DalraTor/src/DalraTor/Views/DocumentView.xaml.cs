@@ -176,7 +176,7 @@ public sealed partial class DocumentView
                 PageText text;
                 try { text = worker.GetText(pageIndex); }
                 catch { continue; }
-                foreach (var glyphs in text.Find(term, matchCase: true))
+                foreach (var glyphs in text.Find(term, ignoreCase: false))
                 {
                     int anchor = -1;
                     for (int i = 0; i < text.PlainMap.Count; i++)
