@@ -153,8 +153,8 @@ public static class SystemFonts
         }
     }
 
-    private static int U16(byte[] b, int p) => p + 1 < b.Length ? (b[p] << 8) | b[p + 1] : 0;
-    private static int U32(byte[] b, int p) => (U16(b, p) << 16) | U16(b, p + 2);
+    internal static int U16(byte[] b, int p) => p + 1 < b.Length ? (b[p] << 8) | b[p + 1] : 0;
+    internal static int U32(byte[] b, int p) => (U16(b, p) << 16) | U16(b, p + 2);
 
     /// <summary>Parses the chosen face of an entry.</summary>
     public static TrueTypeFont? Load(Entry entry)
@@ -297,7 +297,7 @@ public static class SystemFonts
     /// <summary>Matches a PDF font's declared name and hints to an installed
     /// file: PostScript name first, then the base family out of the PDF name
     /// + bold/italic hints, then a generic serif/sans/mono fallback.</summary>
-    public static Entry? Find(string baseFont, int flags,
+    public static Entry? Find(string baseFont, int flags = 0,
         bool serifHint = false, string? cjkOrdering = null)
     {
         var all = Entries;
