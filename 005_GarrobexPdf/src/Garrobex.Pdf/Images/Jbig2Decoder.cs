@@ -499,7 +499,7 @@ public sealed class Jbig2Decoder
                             HuffTable.GetStandard(15).Decode(hr, out var rdyv);
                             HuffTable.GetStandard(1).Decode(hr, out var rsize);
                             hr.AlignToByte();
-                            var refDec = new MqDecoder(r.Data, r.Pos + (int)(hr.Position / 8), r.End);
+                            var refDec = new MqDecoder(r.Data, r.Pos + (int)(hr.Position / 8), r.End - r.Pos - (int)(hr.Position / 8));
                             var reference = idi < combined.Count ? combined[idi] : new Jbig2Bitmap(1, 1, 0);
                             decoded = DecodeRefinement(symWidth, hcHeight, rTemplate, reference, -rdxv, -rdyv, false, rAt, refDec, refCx);
                             hr.Skip(rsize * 8);
@@ -731,7 +731,7 @@ public sealed class Jbig2Decoder
                         int rdxT = FloorDiv(rdw, 2) + rdx, rdyT = FloorDiv(rdh, 2) + rdy;
                         if (p.Huff)
                         {
-                            var refDec = new MqDecoder(r.Data, r.Pos + (int)(br!.Position / 8), r.End);
+                            var refDec = new MqDecoder(r.Data, r.Pos + (int)(br!.Position / 8), r.End - r.Pos - (int)(br.Position / 8));
                             symbol = DecodeRefinement(rw, rh, p.RTemplate, symbol, -rdxT, -rdyT, false, p.RAt, refDec, refCx);
                             br!.Skip(rsize * 8);
                         }
