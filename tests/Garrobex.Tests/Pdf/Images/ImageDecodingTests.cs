@@ -1,0 +1,121 @@
+using Garrobex.Pdf;
+using Garrobex.Pdf.Images;
+using Garrobex.Pdf.Objects;
+
+namespace Garrobex.Tests.Pdf.Images;
+
+/// <summary>Scanned-image filters decoded as a page's image XObject is (ImageDecoder), and the
+/// coding rules under them.</summary>
+public class ImageDecodingTests
+{
+    // 16×8 picture; '#' is black.
+    private static readonly string[] Picture =
+    [
+        "................",
+        "..####....##....",
+        ".#....#..####...",
+        ".#....#.######..",
+        ".#....#..####...",
+        "..####....##....",
+        "......##........",
+        "################",
+    ];
+
+    // The picture as T.6 (Group 4) data, made by libtiff's `tiffcp -c g4`.
+    private const string G4 = "9766fa2aca77f4fed5a6a7b193505c004004";
+
+    // The picture as an embedded JBIG2 stream: page information, an immediate lossless generic
+    // region (template 0, arithmetic coded), end of page. Checked with jbig2dec.
+    private const string Jbig2 =
+        "000000003000010000001300000010000000080000000000000000000000000000012600010000002b0000001000000008" +
+        "0000000000000000000003fffdff02fefefe8e363bd1aef833857b24be2cde600fffac0000000231000100000000";
+
+    // A 4×4 RGB JPEG 2000 codestream (lossless 5/3, made by OpenJPEG): four 2×2 squares.
+    private const string Jpx =
+        "/0//UQAvAAAAAAAEAAAABAAAAAAAAAAAAAAABAAAAAQAAAAAAAAAAAADBwEBBwEBBwEB/1IADAAAAAEAAAQEAAH/XAAEQED/kAAKAAAAAABK" +
+        "AAH/k9+AiBwp2sx6LawgJTPIvIhRi7Dl34CAENsapw44batIuy04MeXoT9+AkBDbHPChGmFw1YSgMsFqmKBbHP/Z";
+
+    private static DecodedImage? DecodeXObject(byte[] data, string filter, int w, int h, int bpc, PdfDictionary? parms = null)
+    {
+        var dict = new PdfDictionary(NullResolver.Instance);
+        dict.Set("Type", "XObject");
+        dict.Set("Subtype", "Image");
+        dict.Set("Width", w);
+        dict.Set("Height", h);
+        dict.Set("BitsPerComponent", bpc);
+        dict.Set("ColorSpace", "DeviceGray");
+        dict.Set("Filter", filter);
+        if (parms is not null) dict.Set("DecodeParms", parms);
+        return ImageDecoder.Decode(new PdfStream(dict, data), null, NullResolver.Instance, new PdfDiagnostics());
+    }
+
+    private static void AssertPicture(DecodedImage? img)
+    {
+        Assert.NotNull(img);
+        Assert.Equal((16, 8), (img.Width, img.Height));
+        for (int y = 0; y < 8; y++)
+            for (int x = 0; x < 16; x++)
+                Assert.Equal(Picture[y][x] == '#' ? 0xFF000000u : 0xFFFFFFFFu, img.Bitmap.Pixels[y * 16 + x]);
+    }
+
+    [Fact]
+    public void CcittG4Image_DecodesToItsBlackAndWhitePixels()
+    {
+        var parms = new PdfDictionary(NullResolver.Instance);
+        parms.Set("K", -1);
+        parms.Set("Columns", 16);
+        parms.Set("Rows", 8);
+
+        AssertPicture(DecodeXObject(Convert.FromHexString(G4), "CCITTFaxDecode", 16, 8, 1, parms));
+    }
+
+    [Fact]
+    public void Jbig2GenericRegionImage_DecodesToItsBlackAndWhitePixels()
+    {
+        AssertPicture(DecodeXObject(Convert.FromHexString(Jbig2), "JBIG2Decode", 16, 8, 1));
+    }
+
+    [Fact]
+    public void JpxImage_DecodesToItsColours()
+    {
+        var img = DecodeXObject(Convert.FromBase64String(Jpx), "JPXDecode", 4, 4, 8);
+
+        Assert.NotNull(img);
+        uint[] squares = [0xFFFF0000, 0xFF0080FF, 0xFF14C828, 0xFFFAFAFA];
+        for (int y = 0; y < 4; y++)
+            for (int x = 0; x < 4; x++)
+                Assert.Equal(squares[x / 2 + 2 * (y / 2)], img.Bitmap.Pixels[y * 4 + x]);
+    }
+
+    /// <summary>Three rows "..###...", "..####..", ".......#" coded so that the 2-D rows use
+    /// horizontal, vertical (V0, VR1, VL1) and pass modes.</summary>
+    [Theory]
+    [InlineData(-1, false, "001 0111 10 1 | 1 011 1 | 0001 010 1 | 000000000001 000000000001")]                 // G4
+    [InlineData(-1, true, "001 0111 10 1 000000 | 1 011 1 000 | 0001 010 1")]                                   // G4, byte-aligned rows
+    [InlineData(0, false, "000000000001 0111 10 1000 | 000000000001 0111 011 0111 | 000000000001 1111 010")]    // G3 1-D with EOLs
+    [InlineData(2, false, "000000000001 1 0111 10 1000 | 000000000001 0 1 011 1 | 000000000001 0 0001 010 1")] // G3 2-D, tag bits
+    public void CcittDecode_HandlesEachCodingMode(int k, bool byteAlign, string bits)
+    {
+        string packed = bits.Replace(" ", "").Replace("|", "");
+        var data = new byte[(packed.Length + 7) / 8];
+        for (int i = 0; i < packed.Length; i++)
+            if (packed[i] == '1') data[i / 8] |= (byte)(0x80 >> (i % 8));
+
+        Assert.Equal(new byte[] { 0xC7, 0xC3, 0xFE }, CcittDecoder.Decode(data, k, 8, 3, false, byteAlign, null));
+        Assert.Equal(new byte[] { 0x38, 0x3C, 0x01 }, CcittDecoder.Decode(data, k, 8, 3, true, byteAlign, null));
+    }
+
+    /// <summary>The MQ decoder on the test sequence of ITU-T T.88 Annex H.2: 256 decisions in one context.</summary>
+    [Fact]
+    public void MqDecoder_DecodesTheT88TestSequence()
+    {
+        byte[] coded = Convert.FromHexString("84C73BFCE1A14304022000004 10DBB86F4317FFF88FF37471ADB6ADFFFAC".Replace(" ", ""));
+        var dec = new MqDecoder(coded, 0, coded.Length);
+        var cx = new ContextState();
+        var bits = new byte[32];
+        for (int i = 0; i < 256; i++)
+            bits[i / 8] |= (byte)(dec.Decode(ref cx) << (7 - i % 8));
+
+        Assert.Equal(Convert.FromHexString("00020051000000C00352872AAAAAAAAA82C02000FCD79EF6BF7FED904F46A3BF"), bits);
+    }
+}
