@@ -1,4 +1,3 @@
-using Garrobex.Pdf.Acroform;
 using Garrobex.Pdf.Document;
 using Garrobex.Pdf.Objects;
 

@@ -217,7 +217,7 @@ public interface IXfaHost
 {
     /// <summary>xfa.host.messageBox(message, title, icon, buttons). Returns the
     /// button pressed.</summary>
-    int MessageBox(string message, string title, int icon, int buttons);
+    int MessageBox(string message, string title, int icon = 0, int buttons = 0);
     /// <summary>xfa.host.response(question, title, default, password). Returns the
     /// entered text, or null if cancelled.</summary>
     string? Response(string question, string title, string defaultValue, bool password);

@@ -118,7 +118,7 @@ namespace Garrobex.Pdf.Xfa.Runtime
             _ => JsValue.FromObject(Engine, o),      // client type → PascalCase invocation by Jint
         };
 
-        public JsValue List(IEnumerable<JsValue> items) => new NodeListObject(Engine, items.ToList());
+        public JsValue List(params IEnumerable<JsValue> items) => new NodeListObject(Engine, items.ToList());
 
         /// <summary>A script variable as a scriptObject: a surface exposing its top-level names, run by the page scripts.</summary>
         public JsValue Variable(XfaVariable v, XfaNode owner)
@@ -165,7 +165,7 @@ namespace Garrobex.Pdf.Xfa.Runtime
                 val = new PropObject(Engine, new Dictionary<string, Func<JsValue>>
                 {
                     ["value"] = () => Str(text), ["name"] = () => Str(v.Name),
-                }, setters: new Dictionary<string, Action<JsValue>> { ["value"] = val => text = ToText(val) ?? "" });
+                }, set: new Dictionary<string, Action<JsValue>> { ["value"] = val => text = ToText(val) ?? "" });
             }
             return _variables[key] = val;
         }

@@ -1,5 +1,3 @@
-using Garrobex.Pdf.Xfa.Templates;
-
 namespace Garrobex.Pdf.Xfa.Runtime;
 
 /// <summary>The handle a repeating subform exposes to form scripts.</summary>

@@ -1,9 +1,9 @@
 using System.Linq;
 using System.Xml.Linq;
+using Jint;
 using Garrobex.Pdf.Document;
 using Garrobex.Pdf.Objects;
 using Garrobex.Pdf.Writing;
-using Garrobex.Pdf.Xfa.Templates;
 
 namespace Garrobex.Pdf.Xfa.Runtime;
 
@@ -212,7 +212,7 @@ public sealed class XfaSession
 
     // ---------- instances ----------
 
-    internal XfaSubform AddInstance(XfaSubform parent, XfaSubform template, int? at)
+    internal XfaSubform AddInstance(XfaSubform parent, XfaSubform template, int? at = null)
     {
         var instance = parent.AddInstanceOf(template, at);
         foreach (var n in Walk(instance))

@@ -8,9 +8,7 @@ using Garrobex.Pdf.Objects;
 using System.IO;
 using System.IO.Compression;
 using Garrobex.Pdf.Images;
-using Garrobex.Pdf.Xfa.Layout;
 using Garrobex.Pdf.Xfa.Runtime;
-using Garrobex.Pdf.Xfa.Template;
 
 namespace Garrobex.Pdf.Xfa;
 
@@ -461,7 +459,7 @@ internal sealed class XfaPdfBuilder
             switch (cap.Placement)
             {
                 case "right":
-                    t = cap.Reserve ?? Math.Min(bw / 2, XfaTextLayouter.Layout(cap.Text, capFont, capPara, 10000, _fonts, shrinkToFit: false).MaxWidth + capMargin.Horizontal + 1);
+                    t = cap.Reserve ?? Math.Min(bw / 2, XfaTextLayouter.Layout(cap.Text, capFont, capPara, 10000, _fonts, wrap: false).MaxWidth + capMargin.Horizontal + 1);
                     wx = bx + bw - t; wy = by; ww = t; wh = bh;
                     w = Math.Max(1, bw - t);
                     break;
@@ -479,7 +477,7 @@ internal sealed class XfaPdfBuilder
                     wx = bx; wy = by; ww = 0; wh = 0;
                     break;
                 default: // left
-                    t = cap.Reserve ?? Math.Min(bw / 2, XfaTextLayouter.Layout(cap.Text, capFont, capPara, 10000, _fonts, shrinkToFit: false).MaxWidth + capMargin.Horizontal + 1);
+                    t = cap.Reserve ?? Math.Min(bw / 2, XfaTextLayouter.Layout(cap.Text, capFont, capPara, 10000, _fonts, wrap: false).MaxWidth + capMargin.Horizontal + 1);
                     wx = bx; wy = by; ww = t; wh = bh;
                     x = bx + t; w = Math.Max(1, bw - t);
                     break;
@@ -613,7 +611,7 @@ internal sealed class XfaPdfBuilder
                 else
                 {
                     var parent2 = form.CreateField(FieldType.RadioButton, UniqueName(f.Group), p.Page, p.Rect,
-                        choices: null, value: onValue);
+                        options: null, onStateName: onValue);
                     _radios[f.Group] = parent2;
                     Style(parent2.Dictionary, true, f);
                     WidgetMap[parent2.Dictionary] = f;

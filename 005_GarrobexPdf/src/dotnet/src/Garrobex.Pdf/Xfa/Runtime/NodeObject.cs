@@ -137,12 +137,12 @@ internal sealed class NodeObject : ObjectInstance
             case "resolveNode": return _js.Fn("resolveNode", (t, a) => _js.ResolveSom(Node, XfaJs.Arg(a, 0) ?? "", false));
             case "resolveNodes": return _js.Fn("resolveNodes", (t, a) => _js.ResolveSom(Node, XfaJs.Arg(a, 0) ?? "", true));
             case "execEvent": return _js.Fn("execEvent", (t, a) => { S.RunEvent(Node, XfaJs.Arg(a, 0) ?? "click"); return JsValue.Undefined; });
-            case "execValidate": return _js.Fn("execValidate", (t, a) => S.ExecValidate(Node) ? JsValue.True : JsValue.False);
-            case "execCalculate": return _js.Fn("execCalculate", (t, a) => { S.RunEvent(Node, "calculate", null, allowChange: true); return JsValue.Undefined; });
+            case "execValidate": return _js.Fn("execValidate", (t, a) => S.ExecValidate(Node) ? JsBoolean.True : JsBoolean.False);
+            case "execCalculate": return _js.Fn("execCalculate", (t, a) => { S.RunEvent(Node, "calculate", null, assignResult: true); return JsValue.Undefined; });
             case "execInitialize": return _js.Fn("execInitialize", (t, a) => { S.RunEvent(Node, "initialize"); return JsValue.Undefined; });
             case "getAttribute": return _js.Fn("getAttribute", (t, a) => Get(XfaJs.Arg(a, 0) ?? "", this));
             case "setAttribute": return _js.Fn("setAttribute", (t, a) => { if (a.Length > 1) Set(XfaJs.Arg(a, 1) ?? "", a[0], this); return JsValue.Undefined; });
-            case "isPropertySpecified": return _js.Fn("isPropertySpecified", (t, a) => HasProperty(XfaJs.Arg(a, 0) ?? "") ? JsValue.True : JsValue.False);
+            case "isPropertySpecified": return _js.Fn("isPropertySpecified", (t, a) => HasProperty(XfaJs.Arg(a, 0) ?? "") ? JsBoolean.True : JsBoolean.False);
             case "setFocus": return _js.Fn("setFocus", (t, a) => { S.Host.SetFocus(XfaSom.Expression(S, Node)); return JsValue.Undefined; });
             case "clearItems": return _js.Fn("clearItems", (t, a) => { if (Field is not null) { foreach (var i in Field.Items) i.Values.Clear(); S.MarkDirty(); } return JsValue.Undefined; });
             case "addItem": return _js.Fn("addItem", (t, a) => { AddItem(XfaJs.Arg(a, 0) ?? "", XfaJs.Arg(a, 1)); return JsValue.Undefined; });
