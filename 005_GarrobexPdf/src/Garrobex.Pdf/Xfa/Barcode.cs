@@ -47,17 +47,17 @@ internal static class Barcode
             };
             var bits = new PDF417Writer().encode(value, BarcodeFormat.PDF_417, 0, 0, hints);
 
-            // The writer turns a symbol that is taller than wide on its side and stores the rows
-            // bottom up; both are undone so that row 0 is the first row, read left to right.
+            // The writer turns a symbol that is taller than wide on its side; that is undone so
+            // that row 0 is the first row, read left to right from its start pattern.
             bool upright = true;
             for (int x = 0; x < StartPattern.Length && upright; x++)
-                upright = x < bits.Width && bits[x, bits.Height - 1] == (StartPattern[x] == '1');
+                upright = x < bits.Width && bits[x, 0] == (StartPattern[x] == '1');
             int width = upright ? bits.Width : bits.Height;
             int count = upright ? bits.Height : bits.Width;
             var modules = new bool[count, width];
             for (int r = 0; r < count; r++)
                 for (int c = 0; c < width; c++)
-                    modules[r, c] = upright ? bits[c, count - 1 - r] : bits[count - 1 - r, width - 1 - c];
+                    modules[r, c] = upright ? bits[c, r] : bits[r, width - 1 - c];
             return new Symbol { Width = width, Rows = count, Modules = modules };
         }
     }

@@ -429,6 +429,9 @@ internal sealed class XfaLayoutEngine
         var item = NewItem(b.Node, x, y, b.W, 0);
         item.ContinuesAbove = from is not null;
         double bottom = m.Top;
+        // How far rows now sit from where they were measured, once a row split before them
+        // has taken less room on this page than it measured.
+        double adjust = 0;
         bool any = false;
         Continuation? rest = null;
 
@@ -436,7 +439,7 @@ internal sealed class XfaLayoutEngine
         {
             var row = rows[i];
             var inner = i == start ? from?.Inner : null;
-            double rowTop = m.Top + row.Top - shift;
+            double rowTop = m.Top + row.Top - shift + adjust;
             if (_breakPending || (inner is null && row.Boxes[0].Node.BreakBefore && _areaHasContent))
             {
                 rest = new Continuation { Row = i, Inner = inner };
@@ -446,7 +449,7 @@ internal sealed class XfaLayoutEngine
             if (row.Boxes.Count == 1 && row.Boxes[0].Rows is not null)
             {
                 var child = row.Boxes[0];
-                double offset = child.Y - shift;
+                double offset = child.Y - shift + adjust;
                 var placed = Place(child, inner, x + child.X, y + offset, avail - offset);
                 if (!placed.Placed)
                 {
@@ -457,6 +460,7 @@ internal sealed class XfaLayoutEngine
                 item.Children.Add(placed.Item);
                 any = true;
                 bottom = Math.Max(bottom, offset + placed.Used);
+                adjust = offset + placed.Used - (m.Top + row.Top + row.Height - shift);
                 if (placed.Rest is not null)
                 {
                     rest = new Continuation { Row = i, Inner = placed.Rest };
@@ -472,7 +476,7 @@ internal sealed class XfaLayoutEngine
             }
             foreach (var cb in row.Boxes)
             {
-                item.Children.Add(MakeItem(cb, x + cb.X, y + cb.Y - shift, item));
+                item.Children.Add(MakeItem(cb, x + cb.X, y + cb.Y - shift + adjust, item));
                 if (cb.Node.BreakAfter) _breakPending = true;
             }
             _areaHasContent = true;
@@ -483,7 +487,7 @@ internal sealed class XfaLayoutEngine
         if (!any && rest is not null)
             return new Placement(null, 0, from, false);
         item.ContinuesBelow = rest is not null;
-        item.H = rest is null ? Math.Max(bottom + m.Bottom, b.H - shift) : bottom + m.Bottom;
+        item.H = rest is null ? Math.Max(bottom + m.Bottom, b.H - shift + adjust) : bottom + m.Bottom;
         if (rest is null && b.Node.BreakAfter) _breakPending = true;
         return new Placement(item, item.H, rest, true);
     }
