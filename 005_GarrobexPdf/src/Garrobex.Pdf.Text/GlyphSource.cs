@@ -11,7 +11,7 @@ namespace Garrobex.Pdf.Text;
 /// <param name="OpOffset">Byte offset where the source operator starts.</param>
 /// <param name="OpEndOffset">Byte offset right after the source operator's closing byte. Used to slice the content for preserved ops.</param>
 /// <param name="Operator">Operator keyword that produced the glyph. Empty when Show is entered without an op path (rare).</param>
-/// <param name="Element">For multi-glyph ops (TJ array element), the 0-based index within the operand array. Always 0 otherwise.</param>
+/// <param name="Element">For multi-glyph ops (TJ array element), the 0-based index within the operand array. -1 otherwise (Tj, ', ").</param>
 /// <param name="ByteIndex">Byte index into the string operand where this glyph's code started. 0 for single-byte fonts unless TJ element offsets a multi-byte glyph.</param>
 /// <param name="NumBytes">Number of bytes of the code consumed for this glyph.</param>
 /// <param name="FormDepth">Form nesting depth (0 for page content).</param>

@@ -64,6 +64,16 @@ internal sealed partial class FunctionPaint : Paint
     private readonly double[] _domain;
     private readonly Dictionary<long, uint> _cache = new();
 
+    /// <summary>Reads /Domain (default [0 1 0 1]) and /Matrix (shading space → target space).</summary>
+    public FunctionPaint(PdfDictionary dict, ColorSpace cs, PdfFunction? fn, in Matrix shadingToDevice)
+    {
+        _cs = cs;
+        _fn = fn;
+        _domain = dict.GetArray(PdfName.Domain)?.ToDoubleArray() is { Length: >= 4 } d ? d : [0, 1, 0, 1];
+        var m = Matrix.FromArray(dict.GetArray("Matrix")) ?? Matrix.Identity;
+        _deviceToShading = (m * shadingToDevice).Invert();
+    }
+
     public override void Shade(int y, int x0, Span<uint> dest)
     {
         var comps = new double[_cs.Components];

@@ -543,12 +543,12 @@ public sealed class PdfFont
         try
         {
             if (_t1 != null && _encodingNames[code] is { } name)
-                return _glyphMatrix.TransformVector(_t1.GetAdvance(name), 0).X;
+                return _glyphMatrix.TransformVector(_t1.GetAdvance(name), 0).x;
             if (_cff != null)
             {
                 int gid = SimpleGid(code);
                 if (gid >= 0)
-                    return _glyphMatrix.TransformVector(_cff.GetAdvance(gid), 0).X;
+                    return _glyphMatrix.TransformVector(_cff.GetAdvance(gid), 0).x;
             }
             if (_ttf != null)
             {
@@ -590,7 +590,7 @@ public sealed class PdfFont
         if (IsType0 && _cmap != null)
             return _cidWidths.TryGetValue(_cmap.ToCid(code), out var w) ? w : _defaultWidth;
         double width = SimpleWidth((int)code & 0xFF);
-        return IsType3 ? Type3Matrix.TransformVector(width, 0).X : width;
+        return IsType3 ? Type3Matrix.TransformVector(width, 0).x : width;
     }
 
     /// <summary>Encodes text into this font's codes; characters without a code are
