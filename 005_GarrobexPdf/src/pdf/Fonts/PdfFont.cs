@@ -888,7 +888,7 @@ public sealed class PdfFont
                 {
                     double advance = _cff == null
                         ? (double)_ttf.GetAdvance(gid) / _ttf.UnitsPerEm
-                        : _cff.FontMatrix.TransformVector(_cff.GetAdvance(gid), 0).X;
+                        : _cff.FontMatrix.TransformVector(_cff.GetAdvance(gid), 0).x;
                     if (advance > 0.01)
                     {
                         double scale = declared / advance;
