@@ -97,6 +97,9 @@ public sealed class Bitmap
         return png.ToArray();
     }
 
+    /// <summary>Writes the bitmap to <paramref name="path"/> as a PNG file.</summary>
+    public void SavePng(string path) => File.WriteAllBytes(path, ToPng());
+
     private static void WriteChunk(Stream output, string type, byte[] data)
     {
         Span<byte> number = stackalloc byte[4];
