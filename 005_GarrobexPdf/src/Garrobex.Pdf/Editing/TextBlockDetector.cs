@@ -80,13 +80,13 @@ public static class TextBlockDetector
         l.Glyphs.Count == 0 ? 0 : Median(l.Glyphs.Select(g => g.FontSize));
 
     internal static double Baseline(TextLine l) =>
-        Median(l.Glyphs.Select(g => g.BaselineStart.y));
+        Median(l.Glyphs.Select(g => g.BaselineStart.Y));
 
     private static double LineLeft(TextLine l) =>
-        l.Glyphs.Min(g => Math.Min(g.BaselineStart.x, g.BaselineEnd.x));
+        l.Glyphs.Min(g => Math.Min(g.BaselineStart.X, g.BaselineEnd.X));
 
     private static double LineRight(TextLine l) =>
-        l.Glyphs.Max(g => Math.Max(g.BaselineStart.x, g.BaselineEnd.x));
+        l.Glyphs.Max(g => Math.Max(g.BaselineStart.X, g.BaselineEnd.X));
 
     /// <summary>
     /// A short line of at most four glyphs, set smaller than a longer line and
@@ -130,7 +130,7 @@ public static class TextBlockDetector
     private static TextLine MergeLines(TextLine a, TextLine b)
     {
         var glyphs = TextExtractor.DropOverlappedSpaces(
-            a.Glyphs.Concat(b.Glyphs).OrderBy(g => g.BaselineStart.x).ToList());
+            a.Glyphs.Concat(b.Glyphs).OrderBy(g => g.BaselineStart.X).ToList());
         return new TextLine
         {
             Text = TextFromGlyphs(glyphs, null),
@@ -154,7 +154,7 @@ public static class TextBlockDetector
         foreach (var g in glyphs)
         {
             if (prev != null
-                && g.BaselineStart.x - prev.BaselineEnd.x
+                && g.BaselineStart.X - prev.BaselineEnd.X
                 > Math.Max(prev.FontSize, g.FontSize) * 0.22
                 && !prev.Text.EndsWith(' ') && !g.Text.StartsWith(' '))
             {
@@ -319,7 +319,7 @@ public static class TextBlockDetector
                     charStyles.Add(src == null ? null
                         : new CharStyle(src.Font, src.Source.FontResource, src.FontSize,
                                         src.Source.FillArgb,
-                                        Math.Round(src.BaselineStart.y - baseline, 2)));
+                                        Math.Round(src.BaselineStart.Y - baseline, 2)));
                 }
                 if (r < p.LineCount - 1 && (to <= from || text[to - 1] != '-'))
                 {
@@ -346,8 +346,8 @@ public static class TextBlockDetector
             uneditableReason = glyphs.Any(g => g.Source.FormDepth > 0)
                 ? "This text is inside a form XObject; editing it is not supported yet."
                 : "This text has no content-stream position.";
-        else if (glyphs.Any(g => Math.Abs(g.BaselineEnd.y - g.BaselineStart.y)
-                               > Math.Abs(g.BaselineEnd.x - g.BaselineStart.x) * 0.05 + 0.01))
+        else if (glyphs.Any(g => Math.Abs(g.BaselineEnd.Y - g.BaselineStart.Y)
+                               > Math.Abs(g.BaselineEnd.X - g.BaselineStart.X) * 0.05 + 0.01))
             uneditableReason = "Rotated or vertical text cannot be edited yet.";
         else if (glyphs.Any(g => g.RenderMode >= 4))
             uneditableReason = "Text used as a clipping path cannot be edited.";

@@ -238,7 +238,7 @@ public static class FormAutoDetector
             if (string.IsNullOrEmpty(text)) return;
             var origin = textToDevice.Transform(0, descent);
             var tip = textToDevice.Transform(advance, ascent);
-            var box = PdfRectangle.Normalised(origin.X, origin.Y, tip.X, tip.Y);
+            var box = PdfRectangle.Normalised(origin.x, origin.y, tip.x, tip.y);
             Glyphs.Add(new TextGlyph
             {
                 Text = text, Box = box,

@@ -356,7 +356,7 @@ public static class PdfWriter
             return s;
         }
 
-        if (s.Dictionary.GetNameValue(PdfName.Type) == "XRef")
+        if (s.Dictionary.GetNameValue(PdfName.Type) is "XRef" or "Metadata")
         {
             return s;
         }

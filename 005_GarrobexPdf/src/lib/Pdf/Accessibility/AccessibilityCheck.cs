@@ -38,7 +38,7 @@ public static class AccessibilityCheck
 			findings.Add(new(Severity.Problem, "The document has no title",
 				"A reader announces the file name instead, which tells nobody what they are about " +
 				"to read.", CanFixAutomatically: true));
-		else if (!DocumentInfo.ShowsTitleInsteadOfFilename(doc))
+		else if (!DocumentInfo.ShowTitleInsteadOfFilename(doc, set: false))
 			findings.Add(new(Severity.Advice, "The title is set but readers show the file name",
 				$"The document is called “{title}”, but it does not ask readers to show that " +
 				"instead of the file name.", CanFixAutomatically: true));
