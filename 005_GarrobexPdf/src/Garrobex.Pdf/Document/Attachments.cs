@@ -46,7 +46,8 @@ public static class Attachments
 
     /// <summary>
     /// Attaches <paramref name="data"/> under <paramref name="name"/>, with an optional
-    /// description and MIME type. A name already in use gets a number added.
+    /// description and MIME type. When the name is already a key of the name tree, the new
+    /// entry's key gets a number added.
     /// </summary>
     public static void Add(PdfDocument doc, string name, byte[] data, string? description, string? mimeType)
     {
