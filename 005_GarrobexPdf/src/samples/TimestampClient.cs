@@ -141,7 +141,7 @@ public static class TimestampClient
         {
           var encoded = certificates.ReadEncodedValue();
           X509Certificate2 certificate;
-          try { certificate = new X509Certificate2(encoded.ToArray()); }
+          try { certificate = X509CertificateLoader.LoadCertificate(encoded.Span); }
           catch { continue; }
           if (certificate.Extensions.OfType<X509EnhancedKeyUsageExtension>()
                 .Any(extension => extension.EnhancedKeyUsages.Cast<Oid>()

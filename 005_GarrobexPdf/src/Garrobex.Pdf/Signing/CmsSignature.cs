@@ -269,7 +269,7 @@ public static class CmsSignature
                 while (certSet.HasData)
                 {
                     var raw = certSet.ReadEncodedValue();              // the certificate itself, not the [0] wrapper
-                    try { certs.Add(new X509Certificate2(raw.ToArray())); } catch { /* skip non-X.509 cert entries */ }
+                    try { certs.Add(X509CertificateLoader.LoadCertificate(raw.Span)); } catch { /* skip non-X.509 cert entries */ }
                 }
             }
             if (signedData.HasData && signedData.PeekTag().HasSameClassAndValue(

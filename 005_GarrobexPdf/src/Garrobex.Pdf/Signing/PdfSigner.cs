@@ -166,7 +166,7 @@ public static class PdfSigner
             chain.Build(cert);
             foreach (var e in chain.ChainElements)
                 if (e.Certificate.Thumbprint != cert.Thumbprint)
-                    extra.Add(new X509Certificate2(e.Certificate.RawData));
+                    extra.Add(X509CertificateLoader.LoadCertificate(e.Certificate.RawData));
         }
         catch { /* a chain that cannot be built is not fatal */ }
         return extra;

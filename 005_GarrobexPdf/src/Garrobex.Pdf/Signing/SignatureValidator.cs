@@ -34,6 +34,8 @@ public sealed class SignatureInfo
     public DateTime? TimestampTime { get; init; }
     public string? TimestampAuthority { get; init; }
     public bool TimestampValid { get; init; }
+    /// <summary>The signature carries a timestamp token, whether or not it could be checked (see <see cref="TimestampValid"/>).</summary>
+    public bool HasTimestamp => TimestampTime != null;
 
     /// <summary>Where the widget sits, in page space.</summary>
     public PdfRectangle? Rect { get; init; }
