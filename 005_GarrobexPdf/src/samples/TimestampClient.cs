@@ -70,6 +70,9 @@ public static class TimestampClient
       ?? throw new PdfException($"The time-stamp server at {options.Url} sent a token that could not be read.");
     if (!info.Covers(data))
       throw new PdfException($"The time-stamp server at {options.Url} stamped the wrong data.");
+    // Nor was one that answers another request's nonce.
+    if (!NonceOf(info.SignedContent).AsSpan().SequenceEqual(nonce))
+      throw new PdfException($"The time-stamp server at {options.Url} answered another request (the nonce differs).");
 
     return token;
   }
@@ -175,6 +178,30 @@ public static class TimestampClient
     catch (Exception ex) when (ex is AsnContentException or CryptographicException or InvalidOperationException)
     {
       return null;
+    }
+  }
+
+  /// <summary>The nonce a TSTInfo echoes back (its content bytes); empty when it has none.</summary>
+  private static byte[] NonceOf(byte[] tstInfo)
+  {
+    try
+    {
+      var tst = new AsnReader(tstInfo, AsnEncodingRules.BER).ReadSequence();
+      tst.ReadInteger();                                             // version
+      tst.ReadObjectIdentifier();                                    // policy
+      tst.ReadSequence();                                            // messageImprint
+      tst.ReadInteger();                                             // serialNumber
+      tst.ReadGeneralizedTime();                                     // genTime
+      if (tst.HasData && tst.PeekTag().HasSameClassAndValue(Asn1Tag.Sequence))
+        tst.ReadSequence();                                          // accuracy
+      if (tst.HasData && tst.PeekTag().HasSameClassAndValue(Asn1Tag.Boolean))
+        tst.ReadBoolean();                                           // ordering
+      return tst.HasData && tst.PeekTag().HasSameClassAndValue(Asn1Tag.Integer)
+        ? tst.ReadIntegerBytes().ToArray() : Array.Empty<byte>();
+    }
+    catch (AsnContentException)
+    {
+      return Array.Empty<byte>();
     }
   }
 
