@@ -266,7 +266,9 @@ public static class SignatureVerifier
                         return false;
                     continue;
                 }
-                if (xref.Type == XrefEntryType.Normal && xref.Offset >= signedEnd && !allowed.Contains(number))
+                // A cross-reference stream of a later update is bookkeeping, not content.
+                if (xref.Type == XrefEntryType.Normal && xref.Offset >= signedEnd && !allowed.Contains(number)
+                    && !doc.Xref.SectionOffsets.Contains(xref.Offset))
                     return false;
             }
 
