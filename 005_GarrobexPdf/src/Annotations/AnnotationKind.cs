@@ -14,4 +14,5 @@ public enum AnnotationKind
     Line = 9,
     Arrow = 10,
     Other = 11,
+    Stamp = 12,
 }

@@ -13,7 +13,7 @@ public sealed class AcroForm
     /// <summary>All fields (terminal and non-terminal) in document order.</summary>
     public IReadOnlyList<FormField> Fields => _all;
     public List<FormField> Roots { get; } = new();
-    public bool Exists { get; }
+    public bool Exists => Document.Catalog.GetDictionary(PdfName.AcroForm) != null;
     public bool NeedAppearances => Dictionary.GetBool(PdfName.Get("NeedAppearances"), false);
 
     private readonly List<FormField> _all = new();
@@ -22,7 +22,6 @@ public sealed class AcroForm
     private AcroForm(PdfDocument doc, PdfDictionary dict)
     {
         Document = doc;
-        Exists = dict != null;
         Dictionary = dict ?? new PdfDictionary(doc);
     }
 
@@ -102,7 +101,7 @@ public sealed class AcroForm
 
                 var rect = PdfRectangle.FromArray(d.GetArray(PdfName.Get("Rect"))) ?? default;
                 string? onState = null;
-                var nDict = d.GetDictionary(PdfName.Get("AP"))?.GetDictionary(PdfName.Get("N"));
+                var nDict = d.GetDictionary(PdfName.Get("AP"))?.Get(PdfName.Get("N")) as PdfDictionary;
                 if (nDict != null) onState = nDict.Keys.Select(k => k.Value).FirstOrDefault(k => k != "Off");
                 owner.Widgets.Add(new FormWidget { Field = owner, Dictionary = d, PageIndex = p, Rect = rect, OnState = onState });
             }

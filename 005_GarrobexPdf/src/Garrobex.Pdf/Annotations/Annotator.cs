@@ -466,6 +466,7 @@ public static class Annotator
         "Square" => AnnotationKind.Square,
         "Circle" => AnnotationKind.Circle,
         "Line" => AnnotationKind.Line,
+        "Stamp" => AnnotationKind.Stamp,
         _ => AnnotationKind.Other,
     };
 

@@ -242,6 +242,10 @@ public static class FieldCalculator
     private static readonly Regex PercentFormat = new(
         """AFPercent_Format\s*\(\s*(\d+)\s*,\s*(\d+)""", RegexOptions.IgnoreCase);
 
+    /// <summary>AFDate_FormatEx("yyyy-mm-dd"): Acrobat's m is the month and M the minute, the other way round from .NET.</summary>
+    private static readonly Regex DateFormat = new(
+        @"AFDate_FormatEx\s*\(\s*""([^""]+)""", RegexOptions.IgnoreCase);
+
     public static string FormatForDisplay(FormField field, string value)
     {
         string? script = GetScript(field, "F");
@@ -267,6 +271,9 @@ public static class FieldCalculator
             int sep = int.Parse(m.Groups[2].Value);
             return FormatWithSeparators(ToNumber(value) * 100, dec, sep) + "%";
         }
+        m = DateFormat.Match(script);
+        if (m.Success && DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out DateTime date))
+            return date.ToString(string.Concat(m.Groups[1].Value.Select(c => c == 'm' ? 'M' : c == 'M' ? 'm' : c)), CultureInfo.InvariantCulture);
         return value;
     }
 
