@@ -1,11 +1,12 @@
-using Garrobex.Pdf;
+using Garrobex.Pdf.Document;
 using Garrobex.Pdf.Images;
 using Garrobex.Pdf.Objects;
+using Garrobex.Pdf.Rendering;
 
 namespace Garrobex.Tests.Pdf.Images;
 
-/// <summary>Scanned-image filters decoded as a page's image XObject is (ImageDecoder), and the
-/// coding rules under them.</summary>
+/// <summary>Pages with scanned-image filters (CCITT, JBIG2) and JPEG 2000 rendered, and the
+/// coding rules under those decoders.</summary>
 public class ImageDecodingTests
 {
     // 16×8 picture; '#' is black.
@@ -35,9 +36,14 @@ public class ImageDecodingTests
         "/0//UQAvAAAAAAAEAAAABAAAAAAAAAAAAAAABAAAAAQAAAAAAAAAAAADBwEBBwEBBwEB/1IADAAAAAEAAAQEAAH/XAAEQED/kAAKAAAAAABK" +
         "AAH/k9+AiBwp2sx6LawgJTPIvIhRi7Dl34CAENsapw44batIuy04MeXoT9+AkBDbHPChGmFw1YSgMsFqmKBbHP/Z";
 
-    private static DecodedImage? DecodeXObject(byte[] data, string filter, int w, int h, int bpc, PdfDictionary? parms = null)
+    /// <summary>A page showing one image XObject over its whole w×h-point page, rendered at
+    /// 4 pixels per point; returns the ARGB at the centre of each image pixel.</summary>
+    private static uint[] RenderImagePage(byte[] data, string filter, int w, int h, int bpc, PdfDictionary? parms = null)
     {
-        var dict = new PdfDictionary(NullResolver.Instance);
+        var doc = PdfDocument.CreateNew();
+        PageOperations.InsertBlankPage(doc, 0, w, h);
+        var page = doc.Pages[0];
+        var dict = new PdfDictionary(doc);
         dict.Set("Type", "XObject");
         dict.Set("Subtype", "Image");
         dict.Set("Width", w);
@@ -46,45 +52,49 @@ public class ImageDecodingTests
         dict.Set("ColorSpace", "DeviceGray");
         dict.Set("Filter", filter);
         if (parms is not null) dict.Set("DecodeParms", parms);
-        return ImageDecoder.Decode(new PdfStream(dict, data), null, NullResolver.Instance, new PdfDiagnostics());
+        var xobjects = new PdfDictionary(doc);
+        xobjects.Set("Im0", doc.AddObject(new PdfStream(dict, data)));
+        page.Resources.Set("XObject", xobjects);
+        page.Dictionary.Set(PdfName.Contents, doc.AddObject(new PdfStream(
+            System.Text.Encoding.Latin1.GetBytes($"q {w} 0 0 {h} 0 0 cm /Im0 Do Q"), doc)));
+
+        var bmp = PageRenderer.Render(page, 4);
+        return [.. Enumerable.Range(0, w * h).Select(i => bmp.Pixels[(i / w * 4 + 2) * bmp.Width + i % w * 4 + 2])];
     }
 
-    private static void AssertPicture(DecodedImage? img)
+    private static void AssertPicture(uint[] pixels)
     {
-        Assert.NotNull(img);
-        Assert.Equal((16, 8), (img.Width, img.Height));
         for (int y = 0; y < 8; y++)
             for (int x = 0; x < 16; x++)
-                Assert.Equal(Picture[y][x] == '#' ? 0xFF000000u : 0xFFFFFFFFu, img.Bitmap.Pixels[y * 16 + x]);
+                Assert.Equal(Picture[y][x] == '#' ? 0xFF000000u : 0xFFFFFFFFu, pixels[y * 16 + x]);
     }
 
     [Fact]
-    public void CcittG4Image_DecodesToItsBlackAndWhitePixels()
+    public void PageWithCcittG4Image_RendersItsBlackAndWhitePixels()
     {
         var parms = new PdfDictionary(NullResolver.Instance);
         parms.Set("K", -1);
         parms.Set("Columns", 16);
         parms.Set("Rows", 8);
 
-        AssertPicture(DecodeXObject(Convert.FromHexString(G4), "CCITTFaxDecode", 16, 8, 1, parms));
+        AssertPicture(RenderImagePage(Convert.FromHexString(G4), "CCITTFaxDecode", 16, 8, 1, parms));
     }
 
     [Fact]
-    public void Jbig2GenericRegionImage_DecodesToItsBlackAndWhitePixels()
+    public void PageWithJbig2GenericRegionImage_RendersItsBlackAndWhitePixels()
     {
-        AssertPicture(DecodeXObject(Convert.FromHexString(Jbig2), "JBIG2Decode", 16, 8, 1));
+        AssertPicture(RenderImagePage(Convert.FromHexString(Jbig2), "JBIG2Decode", 16, 8, 1));
     }
 
     [Fact]
-    public void JpxImage_DecodesToItsColours()
+    public void PageWithJpxImage_RendersItsColours()
     {
-        var img = DecodeXObject(Convert.FromBase64String(Jpx), "JPXDecode", 4, 4, 8);
+        uint[] pixels = RenderImagePage(Convert.FromBase64String(Jpx), "JPXDecode", 4, 4, 8);
 
-        Assert.NotNull(img);
         uint[] squares = [0xFFFF0000, 0xFF0080FF, 0xFF14C828, 0xFFFAFAFA];
         for (int y = 0; y < 4; y++)
             for (int x = 0; x < 4; x++)
-                Assert.Equal(squares[x / 2 + 2 * (y / 2)], img.Bitmap.Pixels[y * 4 + x]);
+                Assert.Equal(squares[x / 2 + 2 * (y / 2)], pixels[y * 4 + x]);
     }
 
     /// <summary>Three rows "..###...", "..####..", ".......#" coded so that the 2-D rows use
