@@ -25,8 +25,7 @@ public sealed partial class DocumentView
                 {
                     var details = new[]
                     {
-                        attachment.Size is long size ? FormatSize(size) : null,
-                        attachment.Modified?.LocalDateTime.ToString("d MMM yyyy"),
+                        attachment.Size >= 0 ? FormatSize(attachment.Size) : null,
                         attachment.Description,
                     };
                     _attachments.Add(new AttachmentItem

@@ -117,27 +117,4 @@ public sealed partial class DocumentView
 
     /// <summary>A margin entry for the crop dialog, starting at nothing.</summary>
     private static TextBox MarginBox(string header) => new() { Header = header, Text = "0", PlaceholderText = "0" };
-
-    /// <summary>
-    /// Each page's new crop box: its present one brought in by the margins, given in the dialog's unit
-    /// (<paramref name="factor"/> points each) and measured on the page as it is seen.
-    /// </summary>
-    private Func<int, PdfRectangle> CropTo(double left, double top, double right, double bottom, double factor)
-    {
-        var doc = _doc!;
-        return index =>
-        {
-            var page = doc.Pages[index];
-            var c = page.CropBox;
-            // A turned page shows other edges of the sheet at its top, right, bottom and left.
-            var (l, b, r, t) = page.Rotate switch
-            {
-                90 => (top, left, bottom, right),
-                180 => (right, top, left, bottom),
-                270 => (bottom, right, top, left),
-                _ => (left, bottom, right, top),
-            };
-            return new PdfRectangle(c.Left + l * factor, c.Bottom + b * factor, c.Right - r * factor, c.Top - t * factor);
-        };
-    }
 }

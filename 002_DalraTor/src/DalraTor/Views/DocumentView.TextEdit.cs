@@ -412,7 +412,7 @@ public sealed partial class DocumentView
 
         if (choice == ContentDialogResult.Secondary)
         {
-            Run(() => _doc == null ? 0 : PageCropper.Crop(_doc, pages, index => _doc.Pages[index].CropBox),
+            Run(() => _doc == null ? 0 : PageCropper.CropToContent(_doc, pages, 9),
                 count => count == 0 ? "Nothing to crop: those pages' content already fits their own visible area." : $"Cropped {Described(count)} to their content.",
                 "crop to the content");
             return;
@@ -432,7 +432,7 @@ public sealed partial class DocumentView
             ShowStatus("Nothing to crop: all four margins are zero.");
             return;
         }
-        Run(() => _doc == null ? 0 : PageCropper.Crop(_doc, pages, CropTo(Margin(left), Margin(top), Margin(right), Margin(bottom), factor)),
+        Run(() => _doc == null ? 0 : PageCropper.Crop(_doc, pages, Margin(left) * factor, Margin(bottom) * factor, Margin(right) * factor, Margin(top) * factor),
             count => count == 0 ? "Those pages are empty, so there is nothing to crop." : $"Cropped {Described(count)}.",
             "crop");
     }

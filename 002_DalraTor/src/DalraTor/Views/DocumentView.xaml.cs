@@ -291,7 +291,7 @@ public sealed partial class DocumentView
 
     private IEnumerable<Windows.Foundation.Rect> LineRects(int pageIndex, IReadOnlyList<TextGlyph> glyphs)
     {
-        foreach (var line in glyphs.GroupBy(g => Math.Round(g.BaselineStart.y)))
+        foreach (var line in glyphs.GroupBy(g => Math.Round(g.BaselineStart.Y)))
         {
             PdfRectangle? u = null;
             foreach (var g in line) u = u is null ? g.Box : u.Value.Union(g.Box);

@@ -134,7 +134,7 @@ public static class ScanDialog
         }
 
         return await BuildAsync(root, pictures.Select((p, i) => ($"page {i + 1}", p)).ToList(),
-            new ImportOptions { Dpi = options.Dpi, Fit = PageFit.ToPicture },
+            new ImportOptions { Dpi = options.Dpi, Fit = PageFit.AutoScreen },
             $"Scan {DateTime.Now:yyyy-MM-dd HHmm}", recognise.IsChecked ?? false);
     }
 
@@ -184,7 +184,7 @@ public static class ScanDialog
 
         var options = new ImportOptions
         {
-            Fit = fit.SelectedIndex switch { 1 => PageFit.Letter, 2 => PageFit.A4, 3 => PageFit.FirstPicture, _ => PageFit.ToPicture },
+            Fit = fit.SelectedIndex switch { 1 => PageFit.Letter, 2 => PageFit.A4, 3 => PageFit.FirstPicture, _ => PageFit.AutoScreen },
             Dpi = dpi.SelectedIndex switch { 0 => 150, 2 => 600, 3 => 96, _ => 300 },
         };
 

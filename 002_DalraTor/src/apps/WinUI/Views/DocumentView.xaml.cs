@@ -266,7 +266,7 @@ public sealed partial class DocumentView : UserControl, Garrobex.Pdf.Xfa.Runtime
             int written = 0;
             foreach (int page in pages)
             {
-                var bitmap = PageRenderer.Render(doc.Pages[page], resolution / 72d, null);
+                var bitmap = PageRenderer.Render(doc.Pages[page], resolution / 72d);
                 string name = pages.Count == 1 ? baseName + ".png" : $"{baseName} - page {page + 1}.png";
                 bitmap.SavePng(Path.Combine(target, name));
                 written++;
