@@ -178,7 +178,7 @@ public static class FormAutoDetector
             double gap = Math.Abs((line.Box.Top + line.Box.Bottom) / 2 - (r.Top + r.Bottom) / 2);
             double right = r.Left - line.Box.Right;
             double left = line.Box.Left - r.Right;
-            double vert = r.Top - line.Box.Bottom; // text above the field
+            double vert = line.Box.Bottom - r.Top; // text above the field
             double score = double.MaxValue;
             if (gap < r.Height + 6 && right >= -2 && right < 120) score = right + gap * 2 + (preferRight ? 30 : 0);
             if (gap < r.Height + 6 && left >= -2 && left < 60) score = Math.Min(score, left + gap * 2 + (preferRight ? 0 : 40));
