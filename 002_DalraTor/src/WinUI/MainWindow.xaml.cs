@@ -30,7 +30,8 @@ public sealed partial class MainWindow : Window
         try
         {
             var paths = files.Select(f => f.Path).ToList();
-            await Task.Run(() => PdfEditor.Merge(paths, target.Path));
+            await Task.Run(() => Garrobex.Pdf.Writing.PdfWriter.Save(
+                Garrobex.Pdf.Document.PageOperations.Merge(paths.Select(p => Garrobex.Pdf.Document.PdfDocument.Load(p)).ToList()), target.Path));
             await OpenFileAsync(target.Path, null);
         }
         catch (PdfPasswordException)
@@ -73,7 +74,7 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>Offer once (or always when <paramref name="force"/> is set) to open the Windows Default apps page.</summary>
-    private async Task AskDefaultAppAsync(bool force)
+    private async Task OfferDefaultHandlerAsync(bool force)
     {
         if (!force && Settings.Current.AskedDefaultHandler) return;
         Settings.Current.AskedDefaultHandler = true;
@@ -101,7 +102,7 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>Mark every occurrence of a text for redaction; the marks are applied later with Apply redactions.</summary>
-    private async void MarkAll_Click(object sender, RoutedEventArgs e)
+    private async void RedactFindAll_Click(object sender, RoutedEventArgs e)
     {
         if (!RedactionReady()) return;
         var doc = Active;
