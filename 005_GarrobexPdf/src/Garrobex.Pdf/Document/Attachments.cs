@@ -11,8 +11,11 @@ public sealed class Attachment
     /// <summary>What the attacher said it is, or null.</summary>
     public string? Description { get; init; }
 
-    /// <summary>The size in bytes the file declares, or -1 when it declares none.</summary>
-    public long Size { get; init; } = -1;
+    /// <summary>The size in bytes the file declares, or null when it declares none.</summary>
+    public long? Size { get; init; }
+
+    /// <summary>When the file was last changed, as the entry declares it, or null.</summary>
+    public DateTimeOffset? Modified { get; init; }
 
     /// <summary>The file specification dictionary behind the entry.</summary>
     internal PdfDictionary FileSpec { get; init; } = null!;
@@ -32,12 +35,13 @@ public static class Attachments
         {
             if (doc.Resolve(value) is not PdfDictionary spec)
                 continue;
-            var size = File(spec)?.Dictionary.GetDictionary((PdfName)"Params")?.GetNumberOrNull(PdfName.Size);
+            var pars = File(spec)?.Dictionary.GetDictionary((PdfName)"Params");
             list.Add(new Attachment
             {
                 Name = spec.GetText((PdfName)"UF") ?? spec.GetText((PdfName)"F") ?? new PdfString(key).ToText(),
                 Description = spec.GetText((PdfName)"Desc"),
-                Size = size is { } s ? (long)s : -1,
+                Size = pars?.GetNumberOrNull(PdfName.Size) is { } size ? (long)size : null,
+                Modified = Annotations.Annotator.ParseDate(pars?.GetText((PdfName)"ModDate")),
                 FileSpec = spec,
             });
         }

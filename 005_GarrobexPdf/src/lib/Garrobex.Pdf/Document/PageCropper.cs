@@ -9,12 +9,9 @@ namespace Garrobex.Pdf.Document;
 /// </summary>
 public static class PageCropper
 {
-    /// <summary>
-    /// Trims the given margins, in points, off each page's visible area, the margins named as
-    /// the page is shown (after its rotation). Pages the margins would leave nothing of are skipped.
-    /// </summary>
-    /// <returns>How many pages were cropped.</returns>
-    public static int Crop(PdfDocument doc, IEnumerable<int> pages, double left, double bottom, double right, double top)
+    /// <summary>Sets each page's crop box to the box <paramref name="box"/> gives for its index; an empty box leaves the page alone.</summary>
+    /// <returns>How many pages' crop box changed.</returns>
+    public static int Crop(PdfDocument doc, IEnumerable<int> pages, Func<int, PdfRectangle> box)
     {
         var list = doc.Pages;
         var count = 0;
@@ -22,7 +19,26 @@ public static class PageCropper
         {
             if (i < 0 || i >= list.Count)
                 continue;
-            var page = list[i];
+            var b = box(i);
+            if (b.IsEmpty || b == list[i].CropBox)
+                continue;
+            list[i].Dictionary.Set(PdfName.CropBox, b.ToArray());
+            MarkDirty(doc, list[i]);
+            count++;
+        }
+        doc.InvalidatePages();
+        return count;
+    }
+
+    /// <summary>
+    /// Trims the given margins, in points, off each page's visible area, the margins named as
+    /// the page is shown (after its rotation). Pages the margins would leave nothing of are skipped.
+    /// </summary>
+    /// <returns>How many pages were cropped.</returns>
+    public static int Crop(PdfDocument doc, IEnumerable<int> pages, double left, double bottom, double right, double top) =>
+        Crop(doc, pages, i =>
+        {
+            var page = doc.Pages[i];
             // The page's own edges that are shown left, bottom, right and top.
             var (l, b, r, t) = page.Rotate switch
             {
@@ -32,30 +48,18 @@ public static class PageCropper
                 _ => (left, bottom, right, top),
             };
             var c = page.CropBox;
-            var box = new PdfRectangle(c.Left + l, c.Bottom + b, c.Right - r, c.Top - t);
-            if (box.IsEmpty)
-                continue;
-            SetCropBox(doc, page, box);
-            count++;
-        }
-        doc.InvalidatePages();
-        return count;
-    }
+            return new PdfRectangle(c.Left + l, c.Bottom + b, c.Right - r, c.Top - t);
+        });
 
     /// <summary>
     /// Crops each page to what is drawn on it, plus <paramref name="margin"/> points on every side.
     /// Pages with nothing drawn, or whose drawing already fills their visible area, are left alone.
     /// </summary>
     /// <returns>How many pages were cropped.</returns>
-    public static int CropToContent(PdfDocument doc, IEnumerable<int> pages, double margin)
-    {
-        var list = doc.Pages;
-        var count = 0;
-        foreach (var i in pages.Distinct())
+    public static int CropToContent(PdfDocument doc, IEnumerable<int> pages, double margin) =>
+        Crop(doc, pages, i =>
         {
-            if (i < 0 || i >= list.Count)
-                continue;
-            var page = list[i];
+            var page = doc.Pages[i];
             // Drawn on a transparent background, every pixel with some alpha has something on it.
             var bm = PageRenderer.Render(page, 1, new RenderOptions { Background = 0, DrawAnnotations = false });
             int x0 = bm.Width, y0 = bm.Height, x1 = -1, y1 = -1;
@@ -67,22 +71,14 @@ public static class PageCropper
                         y0 = Math.Min(y0, y); y1 = Math.Max(y1, y);
                     }
             if (x1 < 0)
-                continue;
-
+                return page.CropBox;
             var toPage = PageRenderer.BaseMatrix(page, 1, out _, out _).Invert();
             var (ax, ay) = toPage.Transform(x0, y0);
             var (bx, by) = toPage.Transform(x1 + 1, y1 + 1);
-            var box = PdfRectangle.Normalised(ax - margin, ay - margin, bx + margin, by + margin).Intersect(page.CropBox);
-            var c = page.CropBox;
-            if (box.IsEmpty || Math.Abs(box.Left - c.Left) + Math.Abs(box.Bottom - c.Bottom) +
-                Math.Abs(box.Right - c.Right) + Math.Abs(box.Top - c.Top) < 1)
-                continue;
-            SetCropBox(doc, page, box);
-            count++;
-        }
-        doc.InvalidatePages();
-        return count;
-    }
+            var drawn = PdfRectangle.Normalised(ax, ay, bx, by);
+            return new PdfRectangle(drawn.Left - margin, drawn.Bottom - margin, drawn.Right + margin, drawn.Top + margin)
+                .Intersect(page.CropBox);
+        });
 
     /// <summary>Shows the whole sheet again: each cropped page's crop box becomes its media box.</summary>
     /// <returns>How many pages were cropped before.</returns>
@@ -108,12 +104,6 @@ public static class PageCropper
         }
         doc.InvalidatePages();
         return count;
-    }
-
-    private static void SetCropBox(PdfDocument doc, PdfPage page, PdfRectangle box)
-    {
-        page.Dictionary.Set(PdfName.CropBox, box.ToArray());
-        MarkDirty(doc, page);
     }
 
     private static void MarkDirty(PdfDocument doc, PdfPage page)
