@@ -26,6 +26,7 @@ using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Navigation;
 using Microsoft.UI.Xaml.Shapes;
 using DalraTor.Services;
+using TextBlock = Microsoft.UI.Xaml.Controls.TextBlock;
 
 namespace DalraTor.Views
 {
@@ -47,7 +48,7 @@ namespace DalraTor.Views
                 var (glyph, color) = s.Status switch
                 {
                     SignatureStatus.Valid => ("\uE73E", Color.FromArgb(255, 16, 124, 16)),
-                    SignatureStatus.Untrusted => ("\uE7BA", Color.FromArgb(255, 157, 93, 0)),
+                    SignatureStatus.ValidUntrusted => ("\uE7BA", Color.FromArgb(255, 157, 93, 0)),
                     _ => ("\uEA39", Color.FromArgb(255, 196, 43, 28)),
                 };
 
@@ -109,7 +110,7 @@ namespace DalraTor.Views
             }
 
             bool allValid = _signatures.All(s => s.Status == SignatureStatus.Valid);
-            bool anyModified = _signatures.Any(s => s.Status is SignatureStatus.Modified or SignatureStatus.Tampered);
+            bool anyModified = _signatures.Any(s => s.Status is SignatureStatus.Invalid);
             bool certified = _signatures.Any(s => s.CertifyPermission > 0);
 
             string who = string.Join(", ", _signatures.Select(s => s.SignerName).Where(n => n != null).Distinct());
@@ -234,7 +235,7 @@ namespace DalraTor.Views
                     return;
                 }
             }
-            _ = SignAsync(page.Index, rect, field);
+            _ = OpenSigningCertificateAsync(page.Index, rect, field);
         }
 
         /// <summary>
