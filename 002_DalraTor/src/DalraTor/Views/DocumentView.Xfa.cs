@@ -1,6 +1,7 @@
 using System.Text.RegularExpressions;
 using DalraTor.Services;
 using Garrobex.Pdf.Forms;
+using Garrobex.Pdf.Xfa;
 using Garrobex.Pdf.Xfa.Runtime;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
