@@ -7,10 +7,19 @@ namespace DalraTor.Views;
 public sealed partial class DocumentView
 {
     /// <summary>Saves the document under another name, compressed when asked; it is then the open file.</summary>
-    public async Task<bool> SaveAsAsync(string path, bool compress = false, CancellationToken ct = default)
+    public Task<bool> SaveAsAsync(string path, bool compress = false, CancellationToken ct = default)
     {
         ct.ThrowIfCancellationRequested();
-        return await SaveAsync(path, fullRewrite: false, compress: compress);
+        if (DispatcherQueue.HasThreadAccess) return SaveAsync(path, fullRewrite: false, compress: compress);
+
+        // Asked from a worker (a progress dialog runs its work there): saving reloads the view, on its own thread.
+        var saved = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        bool queued = DispatcherQueue.TryEnqueue(async () =>
+        {
+            try { saved.TrySetResult(await SaveAsync(path, fullRewrite: false, compress: compress)); }
+            catch (Exception ex) { saved.TrySetException(ex); }
+        });
+        return queued ? saved.Task : Task.FromResult(false);
     }
 
     /// <summary>Writes the document's text, tables and pictures to a Word file and opens it.</summary>

@@ -10,8 +10,9 @@ namespace DalraTor.Views;
 public static class TaskProgressDialog
 {
     /// <summary>
-    /// Shows the dialog, runs <paramref name="work"/> once it is on screen and closes it when the work ends.
-    /// Cancel asks the work to stop through its token; what the work returns, or throws, is passed on.
+    /// Shows the dialog, runs <paramref name="work"/> off the UI thread once the dialog is on screen, and
+    /// closes it when the work ends. Cancel asks the work to stop through its token; what the work returns,
+    /// or throws, is passed on.
     /// </summary>
     public static async Task<T> RunWithResultAsync<T>(XamlRoot root, string title,
         Func<CancellationToken, Task<T>> work)
@@ -35,7 +36,8 @@ public static class TaskProgressDialog
         await Task.WhenAny(opened.Task, shown);
         try
         {
-            return await work(cts.Token);
+            // Off the UI thread, so the dialog stays alive and Cancel can be pressed while the work runs.
+            return await Task.Run(() => work(cts.Token));
         }
         catch (OperationCanceledException)
         {
