@@ -62,8 +62,8 @@ public sealed partial class DocumentView
         static double Value(NumberBox box, double fallback) => double.IsNaN(box.Value) ? fallback : box.Value;
         choice.Mark = new Watermark
         {
-            // A picture watermark has no text; the stamper takes null to mean that.
-            Text = choice.Image == null ? text.Text.Trim() : null!,
+            // A picture watermark has no text.
+            Text = choice.Image == null ? text.Text.Trim() : "",
             Image = choice.Image,
             Argb = Inks[Math.Max(0, ink.SelectedIndex)].Argb,
             Position = Positions[Math.Max(0, position.SelectedIndex)].Pos,
