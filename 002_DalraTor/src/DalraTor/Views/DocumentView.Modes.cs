@@ -1,4 +1,3 @@
-using DalraTor.Services;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 
@@ -15,6 +14,7 @@ public sealed partial class DocumentView
     {
         if (_switchingModes) return;      // putting a tool away can come back here
         _switchingModes = true;
+        string before = EditStatus.Visibility == Visibility.Visible ? EditStatusText.Text : "";
         var putAway = new List<string>();
         try
         {
@@ -32,12 +32,11 @@ public sealed partial class DocumentView
         string joined = string.Join(" and ", putAway);
         string said = char.ToUpperInvariant(joined[0]) + joined[1..]
             + (putAway.Count == 1 ? " is" : " are") + $" put away while you use {label}.";
-        Log.Info($"Mode: {label}; {said}");
-        // After the caller has shown its own hint, so the two are read together.
+        // After the caller has shown its own hint, if it has one, so the two are read together.
         DispatcherQueue.TryEnqueue(() =>
         {
             string hint = EditStatus.Visibility == Visibility.Visible ? EditStatusText.Text : "";
-            ShowStatus(hint.Length > 0 && hint != said ? said + " " + hint : said, 8);
+            ShowStatus(hint.Length > 0 && hint != before ? said + " " + hint : said, 8);
         });
     }
 
