@@ -25,7 +25,8 @@ public sealed partial class DocumentView
                 {
                     var details = new[]
                     {
-                        attachment.Size >= 0 ? FormatSize(attachment.Size) : null,
+                        attachment.Size is long size ? FormatSize(size) : null,
+                        attachment.Modified?.LocalDateTime.ToString("d MMM yyyy"),
                         attachment.Description,
                     };
                     _attachments.Add(new AttachmentItem
