@@ -11,7 +11,7 @@ public static class PageCropper
 {
     /// <summary>Sets each page's crop box to the box <paramref name="box"/> gives for its index; an empty box leaves the page alone.</summary>
     /// <returns>How many pages' crop box changed.</returns>
-    public static int Crop(PdfDocument doc, IEnumerable<int> pages, Func<int, PdfRectangle> box)
+    private static int Crop(PdfDocument doc, IEnumerable<int> pages, Func<int, PdfRectangle> box)
     {
         var list = doc.Pages;
         var count = 0;
