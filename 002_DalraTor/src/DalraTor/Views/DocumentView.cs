@@ -57,6 +57,7 @@ public sealed partial class DocumentView : IXfaHost
             AnnotationKind.Circle => "Ellipse: drag out the shape.",
             AnnotationKind.Line => "Line: drag from one end to the other.",
             AnnotationKind.Arrow => "Arrow: drag from the tail to the head.",
+            AnnotationKind.Stamp => "Stamp: drag out the box, then choose the picture.",
             _ => "",
         };
         if (text.Length > 0) ShowStatus(text + " Press Esc when you are done.", 6);
@@ -175,6 +176,13 @@ public sealed partial class DocumentView : IXfaHost
                 _ = AddFreeTextAsync(page.Index, rect);
                 return;
             }
+            case AnnotationKind.Stamp:
+            {
+                var rect = PdfRectangle.Normalised(start.x, start.y, end.x, end.y);
+                if (rect.Width < Margin || rect.Height < Margin) { ShowStatus("Drag out a larger stamp.", 3); return; }
+                _ = AddStampAsync(page.Index, rect);
+                return;
+            }
             default:
                 return;
         }
@@ -261,6 +269,23 @@ public sealed partial class DocumentView : IXfaHost
         Remember("add a text box");
         Annotator.AddFreeText(_doc, _doc.Pages[pageIndex], rect, text, size, AnnotationColor.Black, author: CommentAuthor());
         AfterAnnotationAdded(pageIndex);
+    }
+
+    private async Task AddStampAsync(int pageIndex, PdfRectangle rect)
+    {
+        var picker = new Windows.Storage.Pickers.FileOpenPicker();
+        WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(App.MainWindow));
+        foreach (var type in new[] { ".png", ".jpg", ".jpeg", ".bmp" }) picker.FileTypeFilter.Add(type);
+        var file = await picker.PickSingleFileAsync();
+        if (file is null || _doc is null) return;
+        try
+        {
+            var image = await File.ReadAllBytesAsync(file.Path);
+            Remember("add a stamp");
+            Annotator.AddImageStamp(_doc, _doc.Pages[pageIndex], rect, image, System.IO.Path.GetFileNameWithoutExtension(file.Name), CommentAuthor());
+            AfterAnnotationAdded(pageIndex);
+        }
+        catch (Exception ex) { await Message("Cannot add the stamp", ex.Message); }
     }
 
     private void AfterAnnotationAdded(int pageIndex)
