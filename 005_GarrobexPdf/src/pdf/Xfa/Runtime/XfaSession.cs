@@ -382,7 +382,7 @@ public sealed class XfaSession
         string body = format switch
         {
             XfaSubmitFormat.Xml => XfaSubmitBuilder.BuildXml(_datasets),
-            XfaSubmitFormat.UrlEncoded or XfaSubmitFormat.FormDataMime or XfaSubmitFormat.Multipart
+            XfaSubmitFormat.UrlEncoded or XfaSubmitFormat.FormData or XfaSubmitFormat.Multipart
                 => XfaSubmitBuilder.BuildUrlEncoded(_datasets),
             _ => XfaSubmitBuilder.BuildXdp(_datasets, info.XdpContent, _package.Template, _package.Config, pdfBase64),
         };
