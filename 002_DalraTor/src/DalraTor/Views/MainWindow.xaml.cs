@@ -186,7 +186,7 @@ public sealed partial class MainWindow
     private void Layout_Click(object sender, RoutedEventArgs e)
     {
         if (_updatingChrome || sender is not FrameworkElement fe) return;
-        Active?.SetLayout(fe.Tag as string switch { "1" => LayoutMode.SinglePage, "2" => LayoutMode.TwoUp, _ => LayoutMode.Continuous });
+        Active?.SetLayout(fe.Tag as string switch { "Single" => LayoutMode.SinglePage, "TwoUp" => LayoutMode.TwoUp, _ => LayoutMode.Continuous });
         UpdateChrome();
     }
 
