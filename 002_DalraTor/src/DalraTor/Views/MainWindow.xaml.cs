@@ -81,6 +81,7 @@ public sealed partial class MainWindow
             "Blue" => AnnotationColor.Blue,
             "Pink" => AnnotationColor.Pink,
             "Red" => AnnotationColor.Red,
+            "Orange" => AnnotationColor.FromBytes(255, 140, 0),
             "Black" => AnnotationColor.Black,
             _ => AnnotationColor.Yellow,
         };
