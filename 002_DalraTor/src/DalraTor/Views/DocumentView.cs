@@ -373,7 +373,7 @@ public sealed partial class DocumentView : IXfaHost
     private void CommentList_ItemClick(object sender, ItemClickEventArgs e)
     {
         if (e.ClickedItem is not CommentItem item) return;
-        GoToPage(item.PageIndex + 1);
+        GoToPage(item.PageIndex);
         // Open the comment for editing straight away.
         _ = EditCommentAsync(item);
     }
