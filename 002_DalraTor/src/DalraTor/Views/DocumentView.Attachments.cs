@@ -13,6 +13,11 @@ public sealed partial class DocumentView
     private void AttachmentsToggle_Click(object sender, RoutedEventArgs e)
         => ShowPane(AttachmentsToggle.IsChecked == true ? "attachments" : "");
 
+    private void AttachmentPane_ItemClick(object sender, ItemClickEventArgs e)
+    {
+        if (e.ClickedItem is AttachmentItem item) _ = SaveAttachmentAsync(item);
+    }
+
     /// <summary>Lists the files the document carries in the attachments pane.</summary>
     private void RefreshAttachments()
     {
@@ -40,6 +45,11 @@ public sealed partial class DocumentView
             catch (Exception ex) { Log.Warn("Attachments unreadable: " + ex.Message); }
         }
         if (!ReferenceEquals(AttachmentPane.ItemsSource, _attachments)) AttachmentPane.ItemsSource = _attachments;
+        if (_attachments.Count > 0 && AttachmentsToggle.IsChecked == true)
+        {
+            AttachmentPane.Visibility = Visibility.Visible;
+            PaneEmpty.Visibility = Visibility.Collapsed;
+        }
     }
 
     /// <summary>A size as people say it: "640 bytes", "12 KB", "3.4 MB".</summary>
