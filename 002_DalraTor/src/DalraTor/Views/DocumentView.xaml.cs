@@ -413,7 +413,7 @@ public sealed partial class DocumentView
 
         _dragging = true;
         _dragMoves = 0;
-        _dragStart = point.Position;
+        _dragStart = e.GetCurrentPoint(Scroller).Position;
         _dragScrollX = Scroller.HorizontalOffset;
         _dragScrollY = Scroller.VerticalOffset;
         PagesCanvas.CapturePointer(e.Pointer);
@@ -485,8 +485,8 @@ public sealed partial class DocumentView
         _dragMoves++;
         if (_tool == ViewTool.Hand)
         {
-            double dx = point.Position.X - _dragStart.X;
-            double dy = point.Position.Y - _dragStart.Y;
+            double dx = e.GetCurrentPoint(Scroller).Position.X - _dragStart.X;
+            double dy = e.GetCurrentPoint(Scroller).Position.Y - _dragStart.Y;
             Scroller.ChangeView(_dragScrollX - dx, _dragScrollY - dy, null, disableAnimation: true);
         }
         else if (_tool == ViewTool.Select)
@@ -534,8 +534,8 @@ public sealed partial class DocumentView
             return;
         }
         bool wasClick = _dragging && _dragMoves < 3 &&
-                        Math.Abs(point.Position.X - _dragStart.X) < 4 &&
-                        Math.Abs(point.Position.Y - _dragStart.Y) < 4;
+                        Math.Abs(e.GetCurrentPoint(Scroller).Position.X - _dragStart.X) < 4 &&
+                        Math.Abs(e.GetCurrentPoint(Scroller).Position.Y - _dragStart.Y) < 4;
         EndDrag(e.Pointer);
 
         if (_tool == ViewTool.Select && _annotTool is null) EndSelectionDrag(wasClick);
