@@ -25,7 +25,13 @@ public sealed partial class MainWindow : Window
 
         // First run: ask about being the default PDF app.
         if (Environment.GetCommandLineArgs().Contains("--first-run"))
+        {
+            // The dialog needs Root.XamlRoot, which is there once the window's content has loaded.
+            var loaded = new TaskCompletionSource();
+            Root.Loaded += (_, _) => loaded.TrySetResult();
+            await loaded.Task;
             await OfferDefaultHandlerAsync(force: false);
+        }
 
         await Task.Delay(TimeSpan.FromSeconds(8)); // keep cold start snappy
         await CrashReporter.SendPendingAsync();
