@@ -129,8 +129,8 @@ public sealed partial class DocumentView
         foreach (var part in _selParts)
             foreach (var quad in SelectionQuads(TextSelection.GlyphsOf(part.Text, part.Range)))
             {
-                var area = new PdfRectangle(Math.Min(quad.X1, quad.X3) - 1, Math.Min(quad.Y3, quad.Y1) - 1,
-                    Math.Max(quad.X2, quad.X4) + 1, Math.Max(quad.Y1, quad.Y3) + 1);
+                var area = new PdfRectangle(Math.Min(quad.X1, quad.X3), Math.Min(quad.Y3, quad.Y1) - 1,
+                    Math.Max(quad.X2, quad.X4), Math.Max(quad.Y1, quad.Y3) + 1);
                 if (!area.IsEmpty) { _redactMarks.Add(new RedactionMark(part.Page, area)); added++; }
             }
         if (added == 0) return false;
@@ -150,7 +150,7 @@ public sealed partial class DocumentView
             {
                 var box = hit[0].Box;
                 foreach (var glyph in hit) box = box.Union(glyph.Box);
-                _redactMarks.Add(new RedactionMark(p, new PdfRectangle(box.Left - 1, box.Bottom - 1, box.Right + 1, box.Top + 1)));
+                _redactMarks.Add(new RedactionMark(p, new PdfRectangle(box.Left, box.Bottom - 1, box.Right, box.Top + 1)));
                 added++;
             }
         if (added > 0) { RedrawOverlays(); RedactionMarksChanged?.Invoke(this, EventArgs.Empty); }
