@@ -588,7 +588,12 @@ public sealed partial class DocumentView
             ProtectedCursor = InputSystemCursor.Create(InputSystemCursorShape.Hand);
     }
 
-    public Task PrintAsync() => Printing.PrintAsync(this, _doc, FilePath);
+    public async Task PrintAsync()
+    {
+        // A live XFA form's prePrint scripts run first, under the form's gate, and what they change is redrawn.
+        await XfaAsync(s => { s.BeforePrint(); return true; }, changed => changed);
+        await Printing.PrintAsync(this, _doc, FilePath);
+    }
 
     // ------------------------------------------------------------------ XFA (F5)
 

@@ -23,12 +23,6 @@ public static class Printing
         _busy = true;
         try
         {
-            // A live XFA form's prePrint scripts run first, off the UI thread with the view as host, like its other events.
-            if (doc.XfaForm is { } xfa)
-            {
-                if (owner is Garrobex.Pdf.Xfa.Runtime.IXfaHost host) xfa.Host = host;
-                await Task.Run(xfa.BeforePrint);
-            }
             var hwnd = WinRT.Interop.WindowNative.GetWindowHandle(App.MainWindow);
             _manager = PrintManagerInterop.GetForWindow(hwnd);
             var ctx = new RenderContext(doc, new RenderOptions { TimeBudgetMs = 20000 });
