@@ -81,6 +81,7 @@ public sealed partial class MainWindow
             "Blue" => AnnotationColor.Blue,
             "Pink" => AnnotationColor.Pink,
             "Red" => AnnotationColor.Red,
+            "Orange" => AnnotationColor.FromBytes(255, 140, 0),
             "Black" => AnnotationColor.Black,
             _ => AnnotationColor.Yellow,
         };
@@ -186,7 +187,7 @@ public sealed partial class MainWindow
     private void Layout_Click(object sender, RoutedEventArgs e)
     {
         if (_updatingChrome || sender is not FrameworkElement fe) return;
-        Active?.SetLayout(fe.Tag as string switch { "1" => LayoutMode.SinglePage, "2" => LayoutMode.TwoUp, _ => LayoutMode.Continuous });
+        Active?.SetLayout(fe.Tag as string switch { "Single" => LayoutMode.SinglePage, "TwoUp" => LayoutMode.TwoUp, _ => LayoutMode.Continuous });
         UpdateChrome();
     }
 
