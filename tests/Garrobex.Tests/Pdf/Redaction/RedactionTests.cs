@@ -51,7 +51,7 @@ public class RedactionTests
             foreach (var hit in TextExtractor.Extract(doc.Pages[p]).Find("alice", true))
             {
                 var box = hit.Aggregate(hit[0].Box, (b, g) => b.Union(g.Box));
-                (marks.TryGetValue(p, out var list) ? list : marks[p] = []).Add(new(box.Left - 1, box.Bottom - 1, box.Right + 1, box.Top + 1));
+                (marks.TryGetValue(p, out var list) ? list : marks[p] = []).Add(new(box.Left, box.Bottom - 1, box.Right, box.Top + 1));
             }
         Assert.Equal([2, 1], marks.Values.Select(m => m.Count));
 
