@@ -32,6 +32,9 @@ public static class PdfWriter
             {
                 File.Move(temp, path);
             }
+
+            doc.ClearDirty();
+            doc.RequiresFullRewrite = false;
         }
         finally
         {
@@ -54,9 +57,6 @@ public static class PdfWriter
         {
             SaveFull(doc, output, options);
         }
-
-        doc.ClearDirty();
-        doc.RequiresFullRewrite = false;
     }
 
     public static byte[] ToBytes(PdfDocument doc, PdfSaveOptions? options = null)
@@ -74,6 +74,11 @@ public static class PdfWriter
     {
         ReadOnlyMemory<byte> original = doc.FileBytes;
         output.Write(original.Span);
+        if (!doc.IsModified)
+        {
+            return;
+        }
+
         long offset = original.Length;
         if (original.Length > 0 && original.Span[original.Length - 1] != (byte)'\n' && original.Span[original.Length - 1] != (byte)'\r')
         {

@@ -1,6 +1,7 @@
 using System.Text;
 using Garrobex.Pdf;
 using Garrobex.Pdf.Document;
+using Garrobex.Pdf.Redaction;
 using Garrobex.Pdf.Security;
 using Garrobex.Pdf.Text;
 using Garrobex.Pdf.Writing;
@@ -86,5 +87,50 @@ public class DocumentFileTests
         var plain = PdfDocument.Load(PdfWriter.ToBytes(asUser));
         Assert.False(plain.IsEncrypted);
         Assert.Equal("Page 1", Text(plain, 0));
+    }
+
+    [Fact]
+    public void Undo_snapshots_between_edits_leave_every_edit_for_the_save()
+    {
+        var doc = PdfDocument.Load(Pages(2));
+        PageOperations.RotatePages(doc, [0], 90);
+        PdfWriter.ToBytes(doc);                 // DocumentView.Remember's snapshot
+        PageOperations.RotatePages(doc, [1], 90);
+        PdfWriter.ToBytes(doc);
+
+        var again = PdfDocument.Load(PdfWriter.ToBytes(doc));
+
+        Assert.Equal([90, 90], again.Pages.Select(p => p.Rotate));
+    }
+
+    [Theory]
+    [InlineData("protect")]
+    [InlineData("redact")]
+    public void An_undo_snapshot_leaves_a_pending_full_rewrite_in_force(string change)
+    {
+        var doc = PdfDocument.Load(Pages(2));
+        if (change == "protect") PdfProtection.Protect(doc, "user", "owner");
+        else Redactor.Apply(doc, new Dictionary<int, List<PdfRectangle>> { [0] = [new(10, 40, 100, 70)] });
+        PdfWriter.ToBytes(doc);
+        PageOperations.RotatePages(doc, [1], 90);
+
+        var saved = PdfWriter.ToBytes(doc);
+        var again = PdfDocument.Load(saved, "user");
+
+        Assert.DoesNotContain("(Page 1)", Encoding.Latin1.GetString(saved));
+        Assert.Equal(change == "protect", again.IsEncrypted);
+        Assert.Equal(change == "protect" ? "Page 1" : "", Text(again, 0));
+        Assert.Equal(90, again.Pages[1].Rotate);
+    }
+
+    [Fact]
+    public void An_incremental_save_with_nothing_changed_gives_the_original_file()
+    {
+        var original = Pages(1);
+
+        var saved = PdfWriter.ToBytes(PdfDocument.Load(original));
+
+        Assert.Equal(original, saved);
+        Assert.False(PdfDocument.Load(saved).WasReconstructed);
     }
 }
