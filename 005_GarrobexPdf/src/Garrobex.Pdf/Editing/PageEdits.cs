@@ -79,6 +79,7 @@ internal static class PageEdits
         while (cat.Get(PdfName.Get(baseName + counter)) is not PdfNull) counter++;
         var key2 = baseName + counter;
         cat.Set(key2, value);
+        doc.MarkDirty(cat);
         if (!doc.MarkDirty(resources)) MarkPageDirty(doc, page);
         return key2;
     }
@@ -125,6 +126,7 @@ internal static class PageEdits
         while (fonts.Get(PdfName.Get(baseName + counter)) is not PdfNull) counter++;
         var key2 = baseName + counter;
         fonts.Set(key2, doc.EnsureIndirect(fontDict));
+        doc.MarkDirty(fonts);
         if (!doc.MarkDirty(resources))
         {
             // resources is a direct value: mark whichever dictionary holds it - the page itself or the nearest ancestor.

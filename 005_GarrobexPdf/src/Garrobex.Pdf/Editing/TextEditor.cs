@@ -554,6 +554,7 @@ public sealed partial class TextEditor
     private void MarkResourcesDirty(PdfPage page)
     {
         PdfDictionary resources = page.Resources;
+        if (resources.GetDictionary((PdfName)"Font") is { } fonts) _doc.MarkDirty(fonts);
         if (_doc.MarkDirty(resources)) return;
         if (ReferenceEquals(page.Dictionary.Get(PdfName.Resources), resources))
         {

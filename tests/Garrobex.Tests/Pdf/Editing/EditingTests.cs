@@ -51,6 +51,18 @@ public class EditingTests
         Assert.False(Stamper.HasStamps(doc.Pages[1]));
     }
 
+    [Fact]
+    public void A_stamp_on_a_page_whose_font_dictionary_is_its_own_object_survives_the_save()
+    {
+        var doc = TestPdf.Load(TestPdf.Page("BT /F1 12 Tf 20 50 Td (Page 1) Tj ET", "<< /Font 5 0 R >>",
+            more: "<< /F1 << /Type /Font /Subtype /Type1 /BaseFont /Helvetica >> >>"));
+
+        Stamper.Apply(doc, new Watermark { Text = "DRAFT", RotationDegrees = 0, FontSize = 10 });
+        doc = Saved(doc);
+
+        Assert.Contains("DRAFT", Plain(doc, 0));
+    }
+
     [Theory]
     [InlineData("The price is 12 euros.", false)]
     [InlineData("Ωmega costs 12 euros.", true)]
