@@ -93,7 +93,7 @@ public sealed partial class DocumentView : UserControl, Garrobex.Pdf.Xfa.Runtime
         _textEditor = new Garrobex.Pdf.Editing.TextEditor(doc);
         _blockCache.Clear(); _textRequested.Clear();
         _hoverBlock = null; _textEditBox = null;
-        _editBlock = null;
+        _editBlock = null; _ocrWriter = null;
         _signatures = new(); UpdateSignatureUi(); VerifySignaturesAsync();
         BuildPageHosts();
         BuildThumbItems();
@@ -232,7 +232,7 @@ public sealed partial class DocumentView : UserControl, Garrobex.Pdf.Xfa.Runtime
         try
         {
             await Task.Run(() => Garrobex.Pdf.Writing.PdfWriter.Save(doc, target, options));
-            var reloaded = await Task.Run(() => PdfDocument.Load(target, null));
+            var reloaded = await Task.Run(() => PdfDocument.Load(target, doc.Password));
             var undo = _undo.ToList(); var redo = _redo.ToList();
             Load(reloaded, target);
             _undo.AddRange(undo); _redo.AddRange(redo);

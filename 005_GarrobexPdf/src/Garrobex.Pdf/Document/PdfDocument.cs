@@ -15,7 +15,7 @@ public sealed class PdfDocument : IPdfResolver
     private readonly int _headerOffset;
     private XrefTable _xref;
     private StandardSecurityHandler? _security;
-    private readonly string? _password;
+    private string? _password;
 
     private readonly Dictionary<int, PdfObject> _cache = new();
     private readonly HashSet<int> _parsing = new();
@@ -38,6 +38,10 @@ public sealed class PdfDocument : IPdfResolver
     public bool IsOwnerAuthenticated => _security?.IsOwnerAuthenticated ?? true;
     public int Permissions => _security?.Permissions ?? -1;
     public bool TryAuthenticateOwner(string password) => _security?.TryAuthenticateOwner(password) ?? true;
+
+    /// <summary>The password the document was opened with, or the owner password it was last protected with.</summary>
+    public string? Password { get => _password; internal set => _password = value; }
+
     public bool WasReconstructed => _reconstructed;
     public PdfDictionary Trailer => _xref.Trailer;
     public XrefTable Xref => _xref;

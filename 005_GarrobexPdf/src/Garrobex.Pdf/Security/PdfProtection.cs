@@ -47,6 +47,7 @@ public static class PdfProtection {
         PdfReference encRef = doc.AddObject(enc);
         doc.Trailer.Set(PdfName.Encrypt, encRef);
         doc.SetSecurity(handler);
+        doc.Password = owner;
         doc.RequiresFullRewrite = true;
     }
 
