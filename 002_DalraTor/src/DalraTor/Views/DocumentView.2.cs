@@ -220,6 +220,7 @@ public sealed partial class DocumentView
         if (_doc == null || _restoring) return;
         try
         {
+            Xfa?.StoreData();
             byte[] bytes = PdfWriter.ToBytes(_doc);
             _undo.Add(new Snapshot(label, bytes, _currentPage, _zoom));
             _redo.Clear();
@@ -251,7 +252,7 @@ public sealed partial class DocumentView
     {
         if (_undo.Count == 0 || _doc == null) { ShowStatus("There is nothing to undo.", 3); return; }
         var step = _undo[^1]; _undo.RemoveAt(_undo.Count - 1);
-        try { _redo.Add(new Snapshot(step.Label, PdfWriter.ToBytes(_doc), _currentPage, _zoom)); } catch (Exception ex) { Log.Warn("Nothing to redo after this undo: " + ex.Message); }
+        try { Xfa?.StoreData(); _redo.Add(new Snapshot(step.Label, PdfWriter.ToBytes(_doc), _currentPage, _zoom)); } catch (Exception ex) { Log.Warn("Nothing to redo after this undo: " + ex.Message); }
         Restore(step, "Undone: " + step.Label + ".");
     }
 
@@ -259,7 +260,7 @@ public sealed partial class DocumentView
     {
         if (_redo.Count == 0 || _doc == null) { ShowStatus("There is nothing to redo.", 3); return; }
         var step = _redo[^1]; _redo.RemoveAt(_redo.Count - 1);
-        try { _undo.Add(new Snapshot(step.Label, PdfWriter.ToBytes(_doc), _currentPage, _zoom)); } catch (Exception ex) { Log.Warn("This will not be undoable again: " + ex.Message); }
+        try { Xfa?.StoreData(); _undo.Add(new Snapshot(step.Label, PdfWriter.ToBytes(_doc), _currentPage, _zoom)); } catch (Exception ex) { Log.Warn("This will not be undoable again: " + ex.Message); }
         Restore(step, "Redone: " + step.Label + ".");
     }
 

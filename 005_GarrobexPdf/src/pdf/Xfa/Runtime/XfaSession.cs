@@ -492,6 +492,12 @@ public sealed class XfaSession
         RunAll("preSave");
         RunCalculations();
         if (_dirty) { Relayout(); Build(); }
+        StoreData();
+    }
+
+    /// <summary>The form's current data is written into the datasets packet, without running any of its scripts.</summary>
+    public void StoreData()
+    {
         try { XfaDataBinder.Write(this, _datasets); StoreDatasetsPacket(); }
         catch (Exception ex) { Diagnostics?.Warn($"XFA data could not be written: {ex.Message}"); }
     }
