@@ -125,7 +125,7 @@ public sealed partial class DocumentView : UserControl, Garrobex.Pdf.Xfa.Runtime
                         var result = await Task.Run(() =>
                         {
                                 // The copy is converted and written; the open document stays as it was.
-                                var copy = PdfDocument.Load(Garrobex.Pdf.Writing.PdfWriter.ToBytes(source));
+                                var copy = PdfDocument.Load(Garrobex.Pdf.Writing.PdfWriter.ToBytes(source), source.Password);
                                 var converted = PdfAConverter.Convert(copy, flavour, wantedTitle, language2);
                                 Garrobex.Pdf.Writing.PdfWriter.Save(copy, destination.Path);
                                 return converted;

@@ -269,7 +269,7 @@ public sealed partial class DocumentView
         try
         {
             _restoring = true;
-            var document = PdfDocument.Load(step.Bytes);
+            var document = PdfDocument.Load(step.Bytes, _doc?.Password);
             string path = FilePath;
             Load(document, path);
             _historyRewrote = true;
