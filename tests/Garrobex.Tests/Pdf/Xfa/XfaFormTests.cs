@@ -226,6 +226,25 @@ public sealed class XfaFormTests
         Assert.Equal("line 1", Field(reopened, "desc").Value);
     }
 
+    [Fact]
+    public void RadioGroup_FirstOptionChosenInSession_IsKept()
+    {
+        var doc = Open(Data("Ada", 1), headContent: """
+            <exclGroup name="pay" x="3.5in" y="0" w="2in" h="0.3in">
+              <field name="card" x="0" y="0" w="1in" h="0.3in"><ui><checkButton shape="round"/></ui><items><text>card</text></items></field>
+              <field name="cash" x="1in" y="0" w="1in" h="0.3in"><ui><checkButton shape="round"/></ui><items><text>cash</text></items></field>
+            </exclGroup>
+            """);
+        // As the viewer does: the radio is set, then the form hears of it.
+        var pay = Field(doc, "pay");
+        var card = pay.Widgets[0];
+        pay.SetValue(card.OnState!);
+        doc.XfaForm!.FieldEdited(card.Dictionary, card.OnState);
+        doc.XfaForm.BeforeSave();
+
+        Assert.Equal("card", Field(PdfDocument.Load(PdfWriter.ToBytes(doc)), "pay").Value);
+    }
+
     [Theory]
     [InlineData("", "", 1, 36 + 72)]                             // items follow the head
     [InlineData("presence=\"invisible\"", "", 1, 36 + 72)]       // keeps its room

@@ -602,6 +602,9 @@ internal sealed class XfaPdfBuilder
                 if (_radios.TryGetValue(f.Group, out var parent))
                 {
                     var option = form.AddRadioOption(parent, p.Page, p.Rect, onValue);
+                    // The second option turns the first's widget into the parent field: map the first's new widget.
+                    if (WidgetMap.Remove(parent.Dictionary, out var first))
+                        WidgetMap[parent.Widgets[0].Dictionary] = first;
                     Style(option.Dictionary, true, f);
                     WidgetMap[option.Dictionary] = f;
                     if (f.Group.RawValue == onValue)
