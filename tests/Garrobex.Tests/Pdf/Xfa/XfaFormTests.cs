@@ -170,6 +170,7 @@ public sealed class XfaFormTests
     [InlineData("xdp", XfaSubmitFormat.Xdp, "<customer>Ada</customer>")]
     [InlineData("xml", XfaSubmitFormat.Xml, "<customer>Ada</customer>")]
     [InlineData("urlencoded", XfaSubmitFormat.UrlEncoded, "head.customer=Ada&head.qty=3")]
+    [InlineData("formdata", XfaSubmitFormat.FormData, "head.customer=Ada&head.qty=3")]   // URL-encoded, as its Content-Type says
     public void SubmitForm_HandsHostTheDataInTheTemplatesFormat(string format, XfaSubmitFormat expected, string body)
     {
         var doc = Open(Data("Ada", 1), format);
