@@ -344,7 +344,7 @@ public static class ImageDecoder
 
     /// <summary>JPEG YCbCr → RGB in place with the given stride; a fourth (K) byte of
     /// YCCK data is left as it is.</summary>
-    private static void YccToRgb(byte[] d, int stride)
+    internal static void YccToRgb(byte[] d, int stride)
     {
         for (int i = 0; i + 2 < d.Length; i += stride)
         {

@@ -1,6 +1,7 @@
 using Garrobex.Pdf;
 using Garrobex.Pdf.Annotations;
 using Garrobex.Pdf.Graphics;
+using Garrobex.Pdf.Images;
 using Garrobex.Pdf.Objects;
 using Garrobex.Pdf.Rendering;
 using Garrobex.Pdf.Text;
@@ -76,6 +77,19 @@ public class CommentTests
         var left = Assert.Single(Annotator.ListAll(TestDocs.Reopen(saved)));
         Assert.Equal(("Edited", "Bob"), (left.Contents, left.Author));
         Assert.NotNull(left.Modified);
+    }
+
+    [Fact]
+    public void A_JPEG_photo_signature_keeps_its_ink_colour()
+    {
+        // An 8x8 JPEG (YCbCr, as JPEG photos are) of solid dark blue, rgb(30, 60, 160).
+        var photo = Convert.FromBase64String(
+            "/9j/4AAQSkZJRgABAQAAAQABAAD/2wBDAAEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQH/2wBDAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQH/wAARCAAIAAgDASIAAhEBAxEB/8QAFQABAQAAAAAAAAAAAAAAAAAAAAr/xAAUEAEAAAAAAAAAAAAAAAAAAAAA/8QAFQEBAQAAAAAAAAAAAAAAAAAACAn/xAAUEQEAAAAAAAAAAAAAAAAAAAAA/9oADAMBAAIRAxEAPwCe8BbgR3//2Q==");
+
+        var ink = PngReader.Decode(SignatureImage.FromPhoto(photo))!;
+
+        var (r, g, b) = (ink.Rgb[0], ink.Rgb[1], ink.Rgb[2]);
+        Assert.True(Math.Abs(r - 30) + Math.Abs(g - 60) + Math.Abs(b - 160) <= 8, $"the ink came out rgb({r}, {g}, {b})");
     }
 
     private static (double, double, double)? Round(AnnotationColor? c) =>

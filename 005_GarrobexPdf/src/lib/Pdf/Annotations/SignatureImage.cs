@@ -196,6 +196,7 @@ public static class SignatureImage
 		try { j = JpegDecoder.Decode(data); }
 		catch { return null; }
 		if (j.Width <= 0 || j.Height <= 0 || j.Components < 1) return null;
+		if (j.NeedsYccTransform) ImageDecoder.YccToRgb(j.Data, j.Components);
 		int count = j.Width * j.Height;
 		var rgb = new byte[count * 3];
 		for (int i = 0; i < count; i++)
