@@ -62,9 +62,15 @@ public sealed class UpdatePackage
 /// </summary>
 public static class UpdateChecker
 {
-    /// <summary>Reads the channel document at <paramref name="url"/>.</summary>
+    /// <summary>Reads the channel document at <paramref name="url"/>; a package named by file name
+    /// is taken from beside it.</summary>
     public static async Task<UpdateManifest> FetchAsync(HttpClient http, string url, CancellationToken ct = default)
-        => UpdateManifest.Parse(await http.GetStringAsync(url, ct));
+    {
+        var manifest = UpdateManifest.Parse(await http.GetStringAsync(url, ct));
+        foreach (var package in manifest.Packages.Values)
+            package.Url = new Uri(new Uri(url), package.Url).AbsoluteUri;
+        return manifest;
+    }
 
     /// <summary>True when <paramref name="candidate"/> is a later version than <paramref name="current"/>,
     /// compared part by part as numbers (3.10.2 is later than 3.9.9).</summary>

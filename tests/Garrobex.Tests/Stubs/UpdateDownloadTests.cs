@@ -21,9 +21,9 @@ public sealed class UpdateDownloadTests : IDisposable
         File.WriteAllBytes(Path.Combine(folder, "DalraTor-3.10.2.msi"), _package);
     }
 
-    private async Task<UpdatePackage> Publish(string channel, string sha256)
+    private async Task<UpdatePackage> Publish(string channel, string sha256, string? url = null)
     {
-        var package = new UpdatePackage { Url = _stub.BaseUrl + "/updates/DalraTor-3.10.2.msi", Sha256 = sha256, Size = _package.Length };
+        var package = new UpdatePackage { Url = url ?? _stub.BaseUrl + "/updates/DalraTor-3.10.2.msi", Sha256 = sha256, Size = _package.Length };
         var manifest = new UpdateManifest { Version = "3.10.2", Channel = channel, Packages = { ["x64"] = package, ["arm64"] = package } };
         File.WriteAllText(Path.Combine(_stub.Storage, "updates", channel + ".json"), manifest.ToJson());
 
@@ -44,6 +44,16 @@ public sealed class UpdateDownloadTests : IDisposable
         Assert.Equal(2, cut.Ranges.Count);
         Assert.Null(cut.Ranges[0]);
         Assert.Equal(100_000, cut.Ranges[1]!.Ranges.Single().From);
+    }
+
+    [Fact]
+    public async Task PackageNamedByFileNameDownloadsFromBesideTheManifest()
+    {
+        var package = await Publish("nearby", Convert.ToHexStringLower(SHA256.HashData(_package)), "DalraTor-3.10.2.msi");
+
+        string file = await ResumableDownload.RunAsync(_stub.Http, package, Path.Combine(_target, "DalraTor.msi"));
+
+        Assert.Equal(_package, File.ReadAllBytes(file));
     }
 
     [Fact]
