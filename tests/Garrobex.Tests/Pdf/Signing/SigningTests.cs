@@ -138,6 +138,21 @@ public sealed class SigningTests(StubFixture stub)
     }
 
     [Fact]
+    public async Task FailedSigningLeavesTheDocumentForAGoodOne()
+    {
+        var doc = Blank();
+        var closed = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        closed.Start();
+        string unreachable = $"http://127.0.0.1:{((System.Net.IPEndPoint)closed.LocalEndpoint).Port}/tsa";
+        closed.Stop();
+        var signer = await Issue("Ana Signer");
+        Assert.Throws<PdfException>(() => PdfSigner.Sign(doc, Options(signer, timestampUrl: unreachable)));
+
+        var info = Assert.Single(SignatureVerifier.Verify(PdfDocument.Load(PdfSigner.Sign(doc, Options(signer)))));
+        Assert.Equal((SignatureStatus.ValidUntrusted, "Signature1"), (info.Status, info.FieldName));
+    }
+
+    [Fact]
     public async Task OcspReportsARevokedCertificate()
     {
         var signer = await Issue("Ana Signer");
