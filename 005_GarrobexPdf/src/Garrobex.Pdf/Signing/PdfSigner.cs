@@ -14,43 +14,16 @@ namespace Garrobex.Pdf.Signing;
 /// <summary>Signs a PDF.</summary>
 public static class PdfSigner
 {
-    /// <summary>
-    /// Signs the document and returns the signed file. A failed attempt (an unreachable
-    /// timestamp authority, most often) leaves the document as it was.
-    /// </summary>
     public static byte[] Sign(PdfDocument doc, SignOptions o)
-    {
-        // What signing may change: the catalog, the form and its resources, the page's
-        // annotations and the target field. Their entries are kept to be put back on failure.
-        var form = AcroForm.Load(doc);
-        var dr = form.Dictionary.GetDictionary("DR");
-        var page = doc.Pages.ElementAtOrDefault(o.PageIndex)?.Dictionary;
-        var target = o.FieldName == null ? null : form[o.FieldName];
-        PdfObject?[] changed = [doc.Catalog, doc.Catalog.GetDictionary("Perms"), form.Dictionary, form.Dictionary.GetArray("Fields"),
-            dr, dr?.GetDictionary("Font"), page, page?.GetArray(PdfName.Annots), target?.Dictionary, target?.Widgets.FirstOrDefault()?.Dictionary];
-        var dicts = changed.OfType<PdfDictionary>().Select(d => (d, Was: d.Clone())).ToList();
-        var arrays = changed.OfType<PdfArray>().Select(a => (a, Was: a.ToList())).ToList();
-        var dirty = doc.DirtyObjectNumbers;
-        bool fullRewrite = doc.RequiresFullRewrite;
-        try { return SignChanging(doc, o); }
-        catch
-        {
-            foreach (var (d, was) in dicts) { foreach (var k in d.Keys.Except(was.Keys).ToList()) d.Remove(k); d.Merge(was, true); }
-            foreach (var (a, was) in arrays) { a.Clear(); foreach (var item in was) a.Add(item); }
-            doc.ClearDirty();
-            foreach (int n in dirty) doc.MarkDirty(n);
-            doc.RequiresFullRewrite = fullRewrite;
-            throw;
-        }
-    }
-
-    private static byte[] SignChanging(PdfDocument doc, SignOptions o)
     {
         if (doc.SecurityHandler != null)
             throw new PdfException("Signing encrypted documents is not supported yet.");
         var cert = o.Certificate;
         if (!cert.HasPrivateKey)
             throw new PdfException("The selected certificate has no private key.");
+
+        // The signature is made on a copy, so a failed attempt leaves the open document as it was.
+        doc = PdfDocument.Load(PdfWriter.ToBytes(doc));
 
         // A document may be certified once, by its first signature.
         var form = AcroForm.Load(doc);
