@@ -22,6 +22,9 @@ public static class PdfSigner
         if (!cert.HasPrivateKey)
             throw new PdfException("The selected certificate has no private key.");
 
+        // The signature is made on a copy, so a failed attempt leaves the open document as it was.
+        doc = PdfDocument.Load(PdfWriter.ToBytes(doc));
+
         // A document may be certified once, by its first signature.
         var form = AcroForm.Load(doc);
         form.EnsureExists();
