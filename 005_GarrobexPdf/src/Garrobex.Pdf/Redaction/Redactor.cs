@@ -619,7 +619,8 @@ public static partial class Redactor
             foreach (var area in _areas)
             {
                 var inter = area.Intersect(box);
-                if (!inter.IsEmpty)
+                // A glyph that only shares an edge with the area, give or take rounding, is beside it.
+                if (inter.Width > 1e-6 && inter.Height > 1e-6)
                 {
                     Hits.Add(new Hit(source, advance, fontSize,
                         source.NumBytes == 1 && source.Code == 32));
