@@ -220,14 +220,20 @@ public sealed partial class DocumentView
         if (_doc == null || _restoring) return;
         try
         {
-            Xfa?.StoreData();
-            byte[] bytes = PdfWriter.ToBytes(_doc);
+            byte[] bytes = SnapshotBytes();
             _undo.Add(new Snapshot(label, bytes, _currentPage, _zoom));
             _redo.Clear();
             Trim();
             HistoryChanged?.Invoke(this, EventArgs.Empty);
         }
         catch (Exception ex) { Log.Warn($"No undo step for “{label}”: " + ex.Message); }
+    }
+
+    /// <summary>The document as it is now, with a live form's current data, for the history.</summary>
+    private byte[] SnapshotBytes()
+    {
+        Xfa?.StoreData();
+        return PdfWriter.ToBytes(_doc!);
     }
 
     private void Trim()
@@ -252,7 +258,7 @@ public sealed partial class DocumentView
     {
         if (_undo.Count == 0 || _doc == null) { ShowStatus("There is nothing to undo.", 3); return; }
         var step = _undo[^1]; _undo.RemoveAt(_undo.Count - 1);
-        try { Xfa?.StoreData(); _redo.Add(new Snapshot(step.Label, PdfWriter.ToBytes(_doc), _currentPage, _zoom)); } catch (Exception ex) { Log.Warn("Nothing to redo after this undo: " + ex.Message); }
+        try { _redo.Add(new Snapshot(step.Label, SnapshotBytes(), _currentPage, _zoom)); } catch (Exception ex) { Log.Warn("Nothing to redo after this undo: " + ex.Message); }
         Restore(step, "Undone: " + step.Label + ".");
     }
 
@@ -260,7 +266,7 @@ public sealed partial class DocumentView
     {
         if (_redo.Count == 0 || _doc == null) { ShowStatus("There is nothing to redo.", 3); return; }
         var step = _redo[^1]; _redo.RemoveAt(_redo.Count - 1);
-        try { Xfa?.StoreData(); _undo.Add(new Snapshot(step.Label, PdfWriter.ToBytes(_doc), _currentPage, _zoom)); } catch (Exception ex) { Log.Warn("This will not be undoable again: " + ex.Message); }
+        try { _undo.Add(new Snapshot(step.Label, SnapshotBytes(), _currentPage, _zoom)); } catch (Exception ex) { Log.Warn("This will not be undoable again: " + ex.Message); }
         Restore(step, "Redone: " + step.Label + ".");
     }
 

@@ -485,8 +485,9 @@ public sealed partial class DocumentView
         _dragMoves++;
         if (_tool == ViewTool.Hand)
         {
-            double dx = e.GetCurrentPoint(Scroller).Position.X - _dragStart.X;
-            double dy = e.GetCurrentPoint(Scroller).Position.Y - _dragStart.Y;
+            var at = e.GetCurrentPoint(Scroller).Position;
+            double dx = at.X - _dragStart.X;
+            double dy = at.Y - _dragStart.Y;
             Scroller.ChangeView(_dragScrollX - dx, _dragScrollY - dy, null, disableAnimation: true);
         }
         else if (_tool == ViewTool.Select)
@@ -533,9 +534,10 @@ public sealed partial class DocumentView
             SignPointerReleased(point.Position);
             return;
         }
+        var end = e.GetCurrentPoint(Scroller).Position;
         bool wasClick = _dragging && _dragMoves < 3 &&
-                        Math.Abs(e.GetCurrentPoint(Scroller).Position.X - _dragStart.X) < 4 &&
-                        Math.Abs(e.GetCurrentPoint(Scroller).Position.Y - _dragStart.Y) < 4;
+                        Math.Abs(end.X - _dragStart.X) < 4 &&
+                        Math.Abs(end.Y - _dragStart.Y) < 4;
         EndDrag(e.Pointer);
 
         if (_tool == ViewTool.Select && _annotTool is null) EndSelectionDrag(wasClick);
