@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
@@ -111,7 +112,7 @@ public sealed partial class DocumentView
 
             // Default appearance and default value.
             var da = fld.DA;
-            double.TryParse(PropFontSize.Text.Trim(), out double fs);
+            double.TryParse(PropFontSize.Text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double fs);
             fld.Dictionary.SetText((PdfName)"DA", new DefaultAppearance(da.FontName, fs, da.Color, da.ColorOperator).ToDaString());
             if (fld.Type is FieldType.ComboBox or FieldType.ListBox)
             {
