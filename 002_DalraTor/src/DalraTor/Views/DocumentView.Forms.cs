@@ -127,7 +127,31 @@ public sealed partial class DocumentView
         };
         if (field.Flags.HasFlag(FieldFlags.Password))
         {
-            box.Text = field.Value;
+            var pwd = new PasswordBox
+            {
+                Password = field.Value ?? "",
+                FontSize = box.FontSize, Padding = box.Padding, MinHeight = 0,
+                MaxLength = box.MaxLength,
+                BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(0),
+            };
+            pwd.KeyDown += (s, e) =>
+            {
+                if (e.Key == Windows.System.VirtualKey.Enter) { CommitEditor(); e.Handled = true; }
+                else if (e.Key == Windows.System.VirtualKey.Escape) { CancelEditor(); e.Handled = true; }
+                else if (e.Key == Windows.System.VirtualKey.Tab)
+                {
+                    CommitEditor();
+                    FocusNextField(widget, !e.KeyStatus.IsMenuKeyDown && Microsoft.UI.Input.InputKeyboardSource
+                        .GetKeyStateForCurrentThread(Windows.System.VirtualKey.Shift)
+                        .HasFlag(Windows.UI.Core.CoreVirtualKeyStates.Down) ? -1 : 1);
+                    e.Handled = true;
+                }
+            };
+            pwd.LostFocus += (s, e) => { if (_activeEditor == pwd) CommitEditor(); };
+            PlaceEditor(pwd, widget, page);
+            pwd.Focus(FocusState.Programmatic);
+            pwd.SelectAll();
+            return;
         }
         box.KeyDown += (s, e) =>
         {
@@ -237,6 +261,9 @@ public sealed partial class DocumentView
                 case TextBox t when t.Text != field.Value:
                     Remember("fill in a field");
                     field.SetValue(t.Text); changed = true; break;
+                case PasswordBox p when p.Password != field.Value:
+                    Remember("fill in a field");
+                    field.SetValue(p.Password); changed = true; break;
                 case ComboBox c:
                     var v = c.SelectedItem is ComboBoxItem i ? (string?)i.Tag : c.Text;
                     if (v != field.Value) { Remember("fill in a field"); field.SetValue(v); changed = true; }
@@ -324,8 +351,9 @@ public sealed partial class DocumentView
         var s = action?.GetNameValue((PdfName)"S");
         if (s == "ResetForm" && _form != null)
         {
+            Remember("clear the form");
             foreach (var f in _form.TerminalFields)
-                if (f.Type is not (FieldType.PushButton or FieldType.Signature))
+                if (f.Type is not (FieldType.PushButton or FieldType.Signature) && !f.IsReadOnly)
                     f.SetValue(f.Type is FieldType.CheckBox or FieldType.RadioButton ? "Off" : "");
             AfterFieldEdit(widget.PageIndex);
             return;
