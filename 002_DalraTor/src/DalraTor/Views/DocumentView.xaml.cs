@@ -173,9 +173,10 @@ public sealed partial class DocumentView
                 int pageIndex = (startPage + k) % pageCount;
                 if (cts.IsCancellationRequested)
                     return;
-                PageText text;
+                PageText? text;
                 try { text = worker.GetText(pageIndex); }
-                catch { continue; }
+                catch { text = null; }
+                if (text is not null)
                 foreach (var glyphs in text.Find(term, ignoreCase: false))
                 {
                     int anchor = -1;
