@@ -132,7 +132,8 @@ public sealed class RenderWorker : IDisposable
             if (_textCache.TryGetValue(pageIndex, out var cached)) return cached;
         }
         var extracted = Garrobex.Pdf.Text.TextExtractor.Extract(
-            _document.Pages[pageIndex], _context);
+            _document.Pages[pageIndex],
+            new RenderContext(_document, new RenderOptions { TimeBudgetMs = 30000 }));
         lock (_textCache) _textCache[pageIndex] = extracted;
         return extracted;
     }
