@@ -451,9 +451,16 @@ public static class AppDialogs
             Content = new ProgressBar { IsIndeterminate = true, Width = 300 },
             XamlRoot = root,
         };
+        bool checkDone = false;
+        busy.Opened += (_, _) =>
+        {
+            if (checkDone)
+                busy.Hide();
+        };
         var check = UpdateService.CheckAsync(true);
         var busyShown = ShowQueuedAsync(busy);
         var update = await check;
+        checkDone = true;
         busy.Hide();
         await busyShown;
         if (update == null)
