@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Security;
 using System.Text;
 using Garrobex.Pdf.Annotations;
@@ -23,7 +24,7 @@ public static class XmpMetadata
     {
         var info = doc.Info;
         string Date(string key) =>
-            (Annotator.ParseDate(info?.GetText((PdfName)key)) ?? DateTimeOffset.Now).ToString("yyyy-MM-dd'T'HH:mm:sszzz");
+            (Annotator.ParseDate(info?.GetText((PdfName)key)) ?? DateTimeOffset.Now).ToString("yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.InvariantCulture);
         string E(string s) => SecurityElement.Escape(s) ?? "";
 
         var x = new StringBuilder();
@@ -42,7 +43,7 @@ public static class XmpMetadata
             x.Append("<dc:language><rdf:Bag><rdf:li>").Append(E(language)).Append("</rdf:li></rdf:Bag></dc:language>\n");
         x.Append("<xmp:CreateDate>").Append(Date("CreationDate")).Append("</xmp:CreateDate>\n")
          .Append("<xmp:ModifyDate>").Append(Date("ModDate")).Append("</xmp:ModifyDate>\n")
-         .Append("<xmp:MetadataDate>").Append(DateTimeOffset.Now.ToString("yyyy-MM-dd'T'HH:mm:sszzz")).Append("</xmp:MetadataDate>\n");
+         .Append("<xmp:MetadataDate>").Append(DateTimeOffset.Now.ToString("yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.InvariantCulture)).Append("</xmp:MetadataDate>\n");
         if (info?.GetText((PdfName)"Creator") is { } creator)
             x.Append("<xmp:CreatorTool>").Append(E(creator)).Append("</xmp:CreatorTool>\n");
         if (info?.GetText((PdfName)"Producer") is { } producer)
