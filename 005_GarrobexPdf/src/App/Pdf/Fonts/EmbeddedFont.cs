@@ -134,7 +134,7 @@ public sealed class EmbeddedFont
 
                 // A tab has no glyph — keep the column's word gap as a space instead of failing the write.
                 if (cp == 0x09 && map.TryGetValue(0x20, out gid) && gid > 0)
-                    unit = " ";
+                    { unit = " "; cp = 0x20; }
                 else
                 {
                     miss.Append(unit);
