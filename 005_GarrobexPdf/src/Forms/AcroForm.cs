@@ -346,6 +346,7 @@ public sealed class AcroForm
     /// <summary>Remove a field (and its widgets) from the page annotation lists and the AcroForm field tree.</summary>
     public void DeleteField(FormField field)
     {
+        foreach (var child in field.Children.ToList()) DeleteField(child);
         var doc = Document;
         foreach (var w in field.Widgets)
         {
