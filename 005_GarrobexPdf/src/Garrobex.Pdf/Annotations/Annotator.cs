@@ -552,7 +552,7 @@ public static class Annotator
         var o = t.Offset;
         var sign = o < TimeSpan.Zero ? '-' : '+';
         o = o.Duration();
-        return $"D:{t:yyyyMMddHHmmss}{sign}{o.Hours:00}'{o.Minutes:00}'";
+        return string.Create(CultureInfo.InvariantCulture, $"D:{t:yyyyMMddHHmmss}{sign}{o.Hours:00}'{o.Minutes:00}'");
     }
 
     /// <summary>Parses a PDF (or ISO) date loosely; null when there is nothing usable in it.</summary>
@@ -572,7 +572,14 @@ public static class Annotator
             var minute = digits.Length >= 12 ? int.Parse(digits[10..12], CultureInfo.InvariantCulture) : 0;
             var second = digits.Length >= 14 ? int.Parse(digits[12..14], CultureInfo.InvariantCulture) : 0;
             month = Math.Clamp(month, 1, 12);
-            return new DateTimeOffset(year, month, Math.Clamp(day, 1, DateTime.DaysInMonth(year, month)), Math.Clamp(hour, 0, 23), Math.Clamp(minute, 0, 59), Math.Clamp(second, 0, 59), TimeSpan.Zero);
+            var offset = TimeSpan.Zero;
+            var tz = Regex.Match(s[digits.Length..], @"^([+-])(\d{2})'?(\d{2})?");
+            if (tz.Success)
+            {
+                offset = new TimeSpan(int.Parse(tz.Groups[2].Value, CultureInfo.InvariantCulture), tz.Groups[3].Success ? int.Parse(tz.Groups[3].Value, CultureInfo.InvariantCulture) : 0, 0);
+                if (tz.Groups[1].Value == "-") offset = -offset;
+            }
+            return new DateTimeOffset(year, month, Math.Clamp(day, 1, DateTime.DaysInMonth(year, month)), Math.Clamp(hour, 0, 23), Math.Clamp(minute, 0, 59), Math.Clamp(second, 0, 59), offset);
         }
         catch { return null; }
     }
