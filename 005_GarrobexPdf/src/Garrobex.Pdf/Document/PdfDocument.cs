@@ -198,6 +198,7 @@ public sealed class PdfDocument : IPdfResolver
             }
         }
 
+        var kept = _dirty.Where(_cache.ContainsKey).ToDictionary(d => d, d => _cache[d]);
         _xref = table;
         _cache.Clear();
         _objectStreams.Clear();
@@ -218,6 +219,12 @@ public sealed class PdfDocument : IPdfResolver
         }
 
         _cache.Clear();
+        foreach (var (kn, ko) in kept)
+        {
+            _cache[kn] = ko;
+            if (!table.Entries.TryGetValue(kn, out var ke) || ke.Type == XrefEntryType.Free)
+                table.Entries[kn] = XrefEntry.Direct(-1, 0);
+        }
         return table;
     }
 
@@ -244,6 +251,12 @@ public sealed class PdfDocument : IPdfResolver
         int encNum = (encRaw as PdfReference)?.Number ?? -1;
         var encObj = encNum >= 0 && _cache.TryGetValue(encNum, out var cachedEnc) ? cachedEnc : null;
         _cache.Clear();
+        if (_reconstructed)
+        {
+            // the rebuild read the object streams still encrypted: rebuild again with the handler
+            _reconstructed = false;
+            Reconstruct(null);
+        }
         if (encObj is not null) _cache[encNum] = encObj;
     }
 
