@@ -80,7 +80,14 @@ internal static class PageEdits
         var key2 = baseName + counter;
         cat.Set(key2, value);
         doc.MarkDirty(cat);
-        if (!doc.MarkDirty(resources)) MarkPageDirty(doc, page);
+        if (!doc.MarkDirty(resources))
+        {
+            // resources is a direct value: mark whichever dictionary holds it - the page itself or the nearest ancestor.
+            var holder = page.Dictionary;
+            while (holder is not null && !ReferenceEquals(holder.Get(PdfName.Resources), resources)) holder = holder.GetDictionary("Parent");
+            if (holder is null || ReferenceEquals(holder, page.Dictionary)) MarkPageDirty(doc, page);
+            else doc.MarkDirty(holder);
+        }
         return key2;
     }
 
