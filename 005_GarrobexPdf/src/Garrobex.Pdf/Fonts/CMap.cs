@@ -108,6 +108,7 @@ public sealed class CMap
         var map = new CMap();
         var parser = new ObjectParser(new Lexer(data), null);
         var arguments = new List<PdfObject>();
+        CMap? inherited = null;
         var steps = 0;
         while (steps++ < 5_000_000)
         {
@@ -128,7 +129,7 @@ public sealed class CMap
                         if (parent is not null)
                         {
                             var pmap = Predefined(parent.Value) ?? resolveUseCMap?.Invoke(parent.Value);
-                            if (pmap is not null) map.Merge(pmap);
+                            if (pmap is not null) inherited = pmap;
                         }
                         break;
                     case "def":
@@ -149,6 +150,9 @@ public sealed class CMap
                 if (arguments.Count > 32) arguments.RemoveAt(0);
             }
         }
+
+        // The CMap's own mappings take precedence over those it inherits through usecmap.
+        if (inherited is not null) map.Merge(inherited);
 
         // Infer codespace from what we found if none was declared.
         if (map._codespaces.Count == 0)
