@@ -61,12 +61,15 @@ public sealed class CffFont
     }
 
     /// <summary>The outline of a glyph in glyph space, null for a glyph id the font does not have.</summary>
-    public VectorPath? GetGlyph(int gid)
+    public VectorPath? GetGlyph(int gid) => GetGlyph(gid, false);
+
+    /// <summary>The outline of a glyph; a seac component (<paramref name="seacPart"/>) does not expand seac itself.</summary>
+    private VectorPath? GetGlyph(int gid, bool seacPart)
     {
         if (gid < 0 || gid >= GlyphCount) return null;
         var priv = _privates[_fdSelect != null && gid < _fdSelect.Length && _fdSelect[gid] < _privates.Length ? _fdSelect[gid] : 0];
         var path = new VectorPath();
-        var ctx = new Type2Context(this, priv);
+        var ctx = new Type2Context(this, priv, seacPart);
         try { ctx.Run(_charStrings[gid], path, 0); } catch { /* malformed charstring: keep what was drawn */ }
         path.Close();
         double width = ctx.Width;
@@ -314,7 +317,7 @@ public sealed class CffFont
     // ------------------------------------------------------------------ Type 2 charstrings
 
     /// <summary>Runs one glyph's Type 2 charstring (with its subroutines) into a path.</summary>
-    private sealed class Type2Context(CffFont font, PrivateDict priv)
+    private sealed class Type2Context(CffFont font, PrivateDict priv, bool seacPart)
     {
         private readonly List<double> _stack = [];
         private readonly double[] _transient = new double[32];
@@ -567,9 +570,10 @@ public sealed class CffFont
         {
             if (bchar is < 0 or > 255 || achar is < 0 or > 255) return;
             if (Encodings.Standard[bchar] is not { } baseName || Encodings.Standard[achar] is not { } accentName) return;
+            if (seacPart) return;
             path.Close();
-            if (font.GetGlyph(font.GidForName(baseName)) is { } basePath) path.Append(basePath);
-            if (font.GetGlyph(font.GidForName(accentName)) is { } accentPath)
+            if (font.GetGlyph(font.GidForName(baseName), true) is { } basePath) path.Append(basePath);
+            if (font.GetGlyph(font.GidForName(accentName), true) is { } accentPath)
                 path.Append(accentPath.Transform(Matrix.Translation(adx, ady)));
         }
     }
