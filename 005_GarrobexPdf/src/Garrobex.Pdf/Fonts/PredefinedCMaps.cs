@@ -153,6 +153,12 @@ internal static class PredefinedCMaps
             return null;
         }
 
+        if (root == "Add" || root == "Ext" || root == "NWP")
+        {
+            var euc = Encoding(51932);
+            return euc == null ? null : SevenBitJis(name, vertical, euc);
+        }
+
         var encoding = Encoding(family) ?? Encoding(932);
         return encoding == null ? null : FromCodePage(name, vertical, encoding);
     }
@@ -240,6 +246,28 @@ internal static class PredefinedCMaps
             map.AddCodespace(2, (uint)(start << 8), (uint)((end << 8) | 0xFF));
         }
 
+        return map;
+    }
+
+    /// <summary>Maps the 7-bit two-byte JIS code space by decoding each code with its high bits set.</summary>
+    private static CMap SevenBitJis(string name, bool vertical, Encoding encoding)
+    {
+        var map = CMap.Empty(name, vertical);
+        var pair = new byte[2];
+        for (var hi = 0x21; hi <= 0x7E; hi++)
+        {
+            for (var lo = 0x21; lo <= 0x7E; lo++)
+            {
+                pair[0] = (byte)(hi | 0x80);
+                pair[1] = (byte)(lo | 0x80);
+                if (Try(encoding, pair) is { } text)
+                {
+                    map.AddUnicode((uint)((hi << 8) | lo), text);
+                }
+            }
+        }
+
+        map.AddCodespace(2, 0x2121, 0x7E7E);
         return map;
     }
 
