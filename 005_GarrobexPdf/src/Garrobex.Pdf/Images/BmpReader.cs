@@ -14,8 +14,9 @@ public static class BmpReader
     public static (int w, int h)? Measure(byte[] data)
     {
         if (!IsBmp(data) || data.Length < 26) return null;
-        int w = I32(data, 18);
-        int h = I32(data, 22);
+        bool core = I32(data, 14) == 12;
+        int w = core ? I16(data, 18) : I32(data, 18);
+        int h = core ? I16(data, 20) : I32(data, 22);
         if (w <= 0 || h == 0) return null;
         return (w, Math.Abs(h));
     }
@@ -76,6 +77,7 @@ public static class BmpReader
 
         var rgb = new byte[w * h * 3];
         byte[] alpha = bpp == 32 ? new byte[w * h] : null;
+        bool rgb565 = bpp == 16 && compression == 3 && data.Length >= 62 && I32(data, 58) == 0x07E0;
         bool anyAlpha = false;
 
         for (int row = 0; row < h; row++)
@@ -91,11 +93,11 @@ public static class BmpReader
                     case 24:
                         b = data[src + x * 3]; g = data[src + x * 3 + 1]; r = data[src + x * 3 + 2];
                         break;
-                    case 16: // 5-5-5, the top bit being ignored
+                    case 16: // 5-5-5 (top bit ignored), or 5-6-5 when the bitfield masks say so
                     {
                         int v = data[src + x * 2] | (data[src + x * 2 + 1] << 8);
-                        r = (byte)(((v >> 10) & 0x1F) * 255 / 31);
-                        g = (byte)(((v >> 5) & 0x1F) * 255 / 31);
+                        r = rgb565 ? (byte)(((v >> 11) & 0x1F) * 255 / 31) : (byte)(((v >> 10) & 0x1F) * 255 / 31);
+                        g = rgb565 ? (byte)(((v >> 5) & 0x3F) * 255 / 63) : (byte)(((v >> 5) & 0x1F) * 255 / 31);
                         b = (byte)((v & 0x1F) * 255 / 31);
                         break;
                     }
