@@ -583,7 +583,7 @@ public static class ImageDecoder
                 var result = DecodeCore(maskStream.Dictionary, maskStream.Decode(diagnostics),
                     resources, resolver, diagnostics, isSoftMask: true);
                 if (result is { IsStencil: true })
-                    MultiplyAlpha(bitmap, result.Bitmap, invert: false, stencilPaintIsOpaque: false);
+                    MultiplyAlpha(bitmap, result.Bitmap, invert: true, stencilPaintIsOpaque: false);
             }
             catch (Exception ex)
             {
