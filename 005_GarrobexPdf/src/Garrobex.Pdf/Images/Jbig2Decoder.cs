@@ -501,7 +501,7 @@ public sealed class Jbig2Decoder
                             hr.AlignToByte();
                             var refDec = new MqDecoder(r.Data, r.Pos + (int)(hr.Position / 8), r.End - r.Pos - (int)(hr.Position / 8));
                             var reference = idi < combined.Count ? combined[idi] : new Jbig2Bitmap(1, 1, 0);
-                            decoded = DecodeRefinement(symWidth, hcHeight, rTemplate, reference, -rdxv, -rdyv, false, rAt, refDec, refCx);
+                            decoded = DecodeRefinement(symWidth, hcHeight, rTemplate, reference, rdxv, rdyv, false, rAt, refDec, refCx);
                             hr.Skip(rsize * 8);
                         }
                         else
@@ -510,7 +510,7 @@ public sealed class Jbig2Decoder
                             iardx.Decode(dec!, out var rdxv2);
                             iardy.Decode(dec!, out var rdyv2);
                             var reference = idi < combined.Count ? combined[idi] : new Jbig2Bitmap(1, 1, 0);
-                            decoded = DecodeRefinement(symWidth, hcHeight, rTemplate, reference, -rdxv2, -rdyv2, false, rAt, dec!, refCx);
+                            decoded = DecodeRefinement(symWidth, hcHeight, rTemplate, reference, rdxv2, rdyv2, false, rAt, dec!, refCx);
                         }
                         newSymbols.Add(decoded);
                     }
@@ -732,12 +732,12 @@ public sealed class Jbig2Decoder
                         if (p.Huff)
                         {
                             var refDec = new MqDecoder(r.Data, r.Pos + (int)(br!.Position / 8), r.End - r.Pos - (int)(br.Position / 8));
-                            symbol = DecodeRefinement(rw, rh, p.RTemplate, symbol, -rdxT, -rdyT, false, p.RAt, refDec, refCx);
+                            symbol = DecodeRefinement(rw, rh, p.RTemplate, symbol, rdxT, rdyT, false, p.RAt, refDec, refCx);
                             br!.Skip(rsize * 8);
                         }
                         else
                         {
-                            symbol = DecodeRefinement(rw, rh, p.RTemplate, symbol, -rdxT, -rdyT, false, p.RAt, dec!, refCx);
+                            symbol = DecodeRefinement(rw, rh, p.RTemplate, symbol, rdxT, rdyT, false, p.RAt, dec!, refCx);
                         }
                     }
                 }
@@ -921,7 +921,7 @@ public sealed class Jbig2Decoder
         {
             var t = new HuffTable();
             foreach (var l in lines) t._lines.Add((l.prefLen, l.rangeLen, l.rangeLow, false, false));
-            if (lower is var (rl, low)) t._lines.Add((rl, 32, low, true, false));
+            if (lower is var (rl, low)) t._lines.Insert(t._lines.Count - 1, (rl, 32, low, true, false));
             if (oobPrefLen > 0) t._lines.Add((oobPrefLen, 0, 0, false, true));
             t.AssignCodes();
             return t;
@@ -1017,8 +1017,8 @@ public sealed class Jbig2Decoder
             5 => FromLines(new[] { (7, 8, -255), (1, 0, 1), (2, 0, 2), (3, 0, 3), (4, 3, 4), (5, 6, 12), (6, 32, 76) }, (7, -256)),
             6 => FromLines(new[] { (5, 10, -2048), (4, 9, -1024), (4, 8, -512), (4, 7, -256), (5, 6, -128), (5, 5, -64), (4, 5, -32),
                                    (2, 7, 0), (3, 7, 128), (3, 8, 256), (4, 9, 512), (4, 10, 1024), (6, 32, 2048) }, (6, -2049)),
-            7 => FromLines(new[] { (4, 9, -1024), (3, 8, -512), (4, 7, -256), (5, 6, -128), (5, 5, -64), (4, 5, -32), (4, 9, 0),
-                                   (5, 10, 512), (3, 10, 1536), (6, 32, 2560) }, (6, -1025)),
+            7 => FromLines(new[] { (4, 9, -1024), (3, 8, -512), (4, 7, -256), (5, 6, -128), (5, 5, -64), (4, 5, -32), (4, 5, 0),
+                                   (5, 5, 32), (5, 6, 64), (4, 7, 128), (3, 8, 256), (3, 9, 512), (3, 10, 1024), (5, 32, 2048) }, (5, -1025)),
             8 => FromLines(new[] { (8, 3, -15), (9, 1, -7), (8, 1, -5), (9, 0, -3), (7, 0, -2), (4, 0, -1), (2, 1, 0), (5, 0, 2),
                                    (6, 0, 3), (3, 4, 4), (6, 1, 20), (4, 4, 22), (4, 5, 38), (5, 6, 70), (5, 7, 134), (6, 7, 262),
                                    (7, 8, 390), (6, 10, 646), (9, 32, 1670) }, (9, -16), 2),
@@ -1026,8 +1026,8 @@ public sealed class Jbig2Decoder
                                    (5, 1, 3), (6, 1, 5), (3, 5, 7), (6, 2, 39), (4, 5, 43), (4, 6, 75), (5, 7, 139), (5, 8, 267),
                                    (6, 8, 523), (7, 9, 779), (6, 11, 1291), (9, 32, 3339) }, (9, -32), 2),
             10 => FromLines(new[] { (7, 4, -21), (8, 0, -5), (7, 0, -4), (5, 0, -3), (2, 2, -2), (5, 0, 2), (6, 0, 3), (7, 0, 4),
-                                    (8, 0, 5), (2, 6, 6), (5, 5, 70), (6, 6, 102), (7, 7, 166), (8, 8, 294), (9, 9, 550), (10, 10, 1062),
-                                    (9, 32, 2086) }, (9, -22), 2),
+                                    (8, 0, 5), (2, 6, 6), (5, 5, 70), (6, 5, 102), (6, 6, 134), (6, 7, 198), (6, 8, 326), (6, 9, 582),
+                                    (6, 10, 1094), (7, 11, 2118), (8, 32, 4166) }, (8, -22), 2),
             11 => FromLines(new[] { (1, 0, 1), (2, 1, 2), (4, 0, 4), (4, 1, 5), (5, 1, 7), (5, 2, 9), (6, 2, 13), (7, 2, 17),
                                     (7, 3, 21), (7, 4, 29), (7, 5, 45), (7, 6, 77), (7, 32, 141) }, null),
             12 => FromLines(new[] { (1, 0, 1), (2, 0, 2), (3, 1, 3), (5, 0, 5), (5, 1, 6), (6, 1, 8), (7, 0, 10), (7, 1, 11),
