@@ -254,14 +254,22 @@ internal sealed class JpxCodestream
                         int e2 = Math.Min(tpEnd, q + 2 + l2);
                         switch (m2)
                         {
-                            case 0xFF52: cur.Cod = ParseCod(d, d2, e2); break;
+                            case 0xFF52:
+                                cur.Cod = ParseCod(d, d2, e2);
+                                for (int k = 0; k < cur.Coc.Length; k++)
+                                    if (ReferenceEquals(cur.Coc[k], MainCoc[k])) cur.Coc[k] = null!;
+                                break;
                             case 0xFF53:
                             {
                                 (int comp, CodingStyle c) = ParseCoc(d, d2, e2, cur.Cod);
                                 cur.Coc[comp] = c;
                                 break;
                             }
-                            case 0xFF5C: cur.Qcd = ParseQuant(d, d2, e2); break;
+                            case 0xFF5C:
+                                cur.Qcd = ParseQuant(d, d2, e2);
+                                for (int k = 0; k < cur.Qcc.Length; k++)
+                                    if (ReferenceEquals(cur.Qcc[k], MainQcc[k])) cur.Qcc[k] = null!;
+                                break;
                             case 0xFF5D:
                             {
                                 int comp = Siz.Csiz < 257 ? d[d2] : U16(d, d2);
@@ -920,6 +928,7 @@ internal sealed class JpxCodestream
                 if (_value[l][idx] < min) _value[l][idx] = min;
                 while (_state[l][idx] == 0)
                 {
+                    if (br.PastEnd) throw new PdfException("JPX: truncated packet header");
                     if (br.ReadBit() == 1)
                         _state[l][idx] = 1;
                     else
@@ -935,6 +944,7 @@ internal sealed class JpxCodestream
     {
         private readonly byte[] _data;
         public int Pos;
+        public bool PastEnd;
         private readonly int _end;
         private int _buffer, _bits;
         private bool _prevFF;
@@ -950,6 +960,7 @@ internal sealed class JpxCodestream
         {
             if (_bits == 0)
             {
+                if (Pos >= _end) PastEnd = true;
                 int b = Pos < _end ? _data[Pos++] : 0;
                 if (_prevFF)
                 {
