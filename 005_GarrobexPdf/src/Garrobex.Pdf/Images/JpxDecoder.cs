@@ -249,9 +249,10 @@ public static class JpxDecoder
             int ncOut = cmap.Count;
             var data = new byte[width * height * ncOut];
             var idxPlane = planes[colorIdx[0]];
+            float idxMax = (1 << siz.Precision[colorIdx[0]]) - 1;
             for (int px = 0; px < width * height; px++)
             {
-                int row = Math.Min(idxPlane[px], palette.Count - 1);
+                int row = Math.Min((int)MathF.Round(idxPlane[px] * idxMax / 255f), palette.Count - 1);
                 for (int i = 0; i < ncOut; i++)
                 {
                     var (comp, mapType, col) = cmap[i];
