@@ -234,7 +234,7 @@ internal sealed class MeshPaint : Paint
                 while (reader.HasMore(vpr * (2 * bpc + ncomp * bpcomp)))
                 {
                     var row = new Vertex[vpr];
-                    for (int i = 0; i < vpr; i++) row[i] = ReadVertex();
+                    for (int i = 0; i < vpr; i++) { row[i] = ReadVertex(); reader.Align(); }
                     rows.Add(row);
                     if (rows.Count > 4096) break;
                 }
