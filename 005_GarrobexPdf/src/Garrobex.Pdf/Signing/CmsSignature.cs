@@ -340,7 +340,9 @@ public static class CmsSignature
                 "SHA512" => System.Security.Cryptography.SHA512.HashData(content),
                 _ => System.Security.Cryptography.SHA256.HashData(content),
             };
-            bool digestMatches = messageDigest is null || computed.AsSpan().SequenceEqual(messageDigest);
+            bool digestMatches = messageDigest is null
+                ? signedAttrs is null
+                : computed.AsSpan().SequenceEqual(messageDigest);
 
             X509Certificate2? signer = null;
             foreach (var c in certs)
