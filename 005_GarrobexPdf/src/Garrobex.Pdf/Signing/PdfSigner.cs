@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
@@ -177,10 +178,11 @@ public static class PdfSigner
 
     public static string PdfDate(DateTime t)
     {
+        if (t.Kind == DateTimeKind.Utc) t = t.ToLocalTime();
         var off = TimeZoneInfo.Local.GetUtcOffset(t);
         char sign = off < TimeSpan.Zero ? '-' : '+';
         off = off.Duration();
-        return $"D:{t:yyyyMMddHHmmss}{sign}{off.Hours:00}'{off.Minutes:00}'";
+        return string.Create(CultureInfo.InvariantCulture, $"D:{t:yyyyMMddHHmmss}{sign}{off.Hours:00}'{off.Minutes:00}'");
     }
 
     private static int IndexOf(byte[] hay, byte[] needle, int start)
