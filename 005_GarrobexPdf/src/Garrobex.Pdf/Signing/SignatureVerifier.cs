@@ -84,7 +84,7 @@ public static class SignatureVerifier
             for (int i = 0; i < 4; i++)
                 br[i] = (long)byteRange.GetNumber(i, 0);
 
-            if (br[0] < 0 || br[1] < 0 || br[2] < br[0] + br[1] || br[2] + br[3] > file.Length)
+            if (br[0] < 0 || br[1] < 0 || br[3] < 0 || br[2] < br[0] + br[1] || br[2] + br[3] > file.Length)
             {
                 result.Add(MakeInfo(SignatureStatus.Invalid, null, false, false, null,
                     "ByteRange outside the file"));
@@ -143,8 +143,8 @@ public static class SignatureVerifier
                     // signature was timestamped.
                     if (stampValid && stamp is not null)
                         chain.ChainPolicy.VerificationTime = stamp.GenTime;
-                    else if (r.SigningTime is { } st)
-                        chain.ChainPolicy.VerificationTime = st;
+                    else
+                        chain.ChainPolicy.VerificationTime = DateTime.Now;
 
                     chainTrusted = chain.Build(r.SignerCertificate);
                     chainStatus = chainTrusted ? "Trusted"
@@ -315,8 +315,21 @@ public static class SignatureVerifier
     /// Removes the zero padding an embedding writer adds — a signature is only known
     /// after the file is complete, so the <c>/Contents</c> placeholder is larger than it.
     /// </summary>
-    private static byte[] TrimZeros(byte[] b)
+    internal static byte[] TrimZeros(byte[] b)
     {
+        if (b.Length >= 2 && b[1] != 0x80)
+        {
+            int n = b[1] < 0x80 ? 0 : b[1] & 0x7F;
+            long len = n == 0 ? b[1] : 0;
+            if (n <= 4 && b.Length >= 2 + n)
+            {
+                for (int i = 0; i < n; i++)
+                    len = (len << 8) | b[2 + i];
+                long total = 2 + n + len;
+                if (total <= b.Length)
+                    return total == b.Length ? b : b.AsSpan(0, (int)total).ToArray();
+            }
+        }
         int end = b.Length;
         while (end > 0 && b[end - 1] == 0)
             end--;
