@@ -103,7 +103,7 @@ internal sealed class InstanceManagerObject : ObjectInstance {
                         var inst = list[from];
                         _parent.Children.Remove(inst);
                         var anchor = _parent.Children.IndexOf(list[to]);
-                        _parent.Children.Insert(anchor < 0 ? _parent.Children.Count : anchor, inst);
+                        _parent.Children.Insert(anchor < 0 ? _parent.Children.Count : anchor + (from < to ? 1 : 0), inst);
                         _js.Session.MarkDirty();
                     }
                     return JsValue.Undefined;
