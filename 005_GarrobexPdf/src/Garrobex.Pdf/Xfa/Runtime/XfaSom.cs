@@ -48,7 +48,8 @@ internal static class XfaSom
         var somParent = SomParent(n);
         if (somParent == null) return new() { n };
         var list = new List<XfaNode>();
-        foreach (var c in VisibleChildren(somParent))
+        IEnumerable<XfaNode> scope = n is XfaSubform && string.IsNullOrEmpty(n.Name) ? n.Parent!.ChildNodes : VisibleChildren(somParent);
+        foreach (var c in scope)
         {
             if (string.IsNullOrEmpty(n.Name) ? string.IsNullOrEmpty(c.Name) && c.ClassName == n.ClassName : c.Name == n.Name)
                 list.Add(c);
@@ -87,7 +88,11 @@ internal static class XfaSom
         while (cur != null && cur != s.FormRoot)
         {
             var name = string.IsNullOrEmpty(cur.Name) ? "#" + cur.ClassName : cur.Name;
-            parts.Add($"{name}[{IndexAmongSameName(cur)}]");
+            // Indexed among the siblings Resolve searches from the parent.
+            var peers = cur.Parent is not { } p ? [cur] : string.IsNullOrEmpty(cur.Name)
+                ? p.ChildNodes.Where(c => c.ClassName == cur.ClassName).ToList()
+                : VisibleChildren(p).Where(c => c.Name == cur.Name).ToList();
+            parts.Add($"{name}[{Math.Max(0, peers.IndexOf(cur))}]");
             cur = cur.Parent;
         }
         parts.Reverse();
@@ -249,7 +254,8 @@ internal static class XfaSom
                 goto default;
             default:
                 // Try container DWIM.
-                if (context != null) current = LookupAll(s, context, first.Name);
+                if (first.ByClass) current = (context ?? s.Root).ChildNodes.Where(c => c.ClassName == first.Name).Cast<object>().ToList();
+                else if (context != null) current = LookupAll(s, context, first.Name);
                 else
                 {
                     current = new();
@@ -306,7 +312,7 @@ internal static class XfaSom
                             next.Add(new XfaInstanceManagerRef(subformCtx, manager));
                             break;
                         }
-                        foreach (var c in seg.Descendant ? Descendants(ctx) : VisibleChildren(ctx))
+                        foreach (var c in seg.Descendant ? Descendants(ctx) : seg.ByClass ? ctx.ChildNodes : VisibleChildren(ctx))
                             if (seg.ByClass ? c.ClassName == seg.Name : c.Name == seg.Name) next.Add(c);
                         // also allow variable lookup
                         if (next.Count == 0 && ctx is XfaSubform sub && !seg.ByClass)
