@@ -218,7 +218,7 @@ internal sealed class XfaLayoutEngine
                 break;
             }
             case XfaLayoutKind.Row:
-                return MeasureRow(n, kids, null, availW, forceW);
+                return MeasureRow(n, children, null, availW, forceW);
             default: // tb
                 foreach (var kid in kids)
                 {
