@@ -194,6 +194,7 @@ internal sealed class XfaSubform : XfaNode
         // to exactly one copy.
         foreach (var child in ((XfaSubform)source).Children)
         {
+            if (child.InstanceIndex > 0) continue;   // later occurrences of a repeat already covered by its first
             var ci = child is XfaSubform { IsRepeatable: true } cs ? Math.Max(cs.OccurMin, Math.Max(1, cs.OccurInitial)) : 1;
             if (child is XfaSubform { OccurMin: 0, OccurInitial: 0 }) ci = 0;
             for (var i = 0; i < ci; i++)
