@@ -173,9 +173,10 @@ internal static class XfaTextLayouter
             if (wrap && !isSpace && w > avail + 0.01)
             {
                 System.Text.StringBuilder fit = new();
-                foreach (char ch in token)
+                for (int k = 0; k < token.Length; k += char.IsSurrogatePair(token, k) ? 2 : 1)
                 {
-                    double cw = face.Width(ch.ToString(), size);
+                    string ch = char.IsSurrogatePair(token, k) ? token.Substring(k, 2) : token[k].ToString();
+                    double cw = face.Width(ch, size);
                     if (fit.Length > 0 && line.Width + face.Width(fit.ToString(), size) + cw > avail + 0.01)
                     {
                         EmitSegment(fit.ToString(), face, size, color, underline);
