@@ -181,7 +181,7 @@ public sealed class Type1Font
                 var l = len.IntValue;
                 if (l < 0 || start + l > priv.Length) break;
                 var enc = priv[start..(start + l)].ToArray();
-                var plain = Decrypt(enc, 4330, lenIV);
+                var plain = lenIV < 0 ? enc : Decrypt(enc, 4330, lenIV);
                 while (_subrs.Count <= idx.IntValue) _subrs.Add(Array.Empty<byte>());
                 if (idx.IntValue >= 0) _subrs[idx.IntValue] = plain;
                 lx.Position = start + l;
@@ -211,7 +211,7 @@ public sealed class Type1Font
                 var l = lenTok.IntValue;
                 if (l < 0 || start + l > priv.Length) break;
                 var enc = priv[start..(start + l)].ToArray();
-                _charStrings[nameTok.Text] = Decrypt(enc, 4330, lenIV);
+                _charStrings[nameTok.Text] = lenIV < 0 ? enc : Decrypt(enc, 4330, lenIV);
                 lx.Position = start + l;
                 // consume trailing "ND"
                 var nd = lx.Next();
@@ -233,12 +233,15 @@ public sealed class Type1Font
     }
 
     /// <summary>Glyph outline in font design units. Closed subpath per contour.</summary>
-    public VectorPath GetGlyph(string name)
+    public VectorPath GetGlyph(string name) => GetGlyph(name, false);
+
+    /// <summary>Glyph outline; a seac component (<paramref name="seacPart"/>) does not expand seac itself.</summary>
+    private VectorPath GetGlyph(string name, bool seacPart)
     {
         if (_cache.TryGetValue(name, out var c)) return c;
         if (!_charStrings.TryGetValue(name, out var cs)) return null;
         var path = new VectorPath();
-        var ctx = new T1Context(this);
+        var ctx = new T1Context(this, seacPart);
         try { ctx.Run(cs, path, 0); } catch { /* malformed charstring → keep partial */ }
         path.Close();
         _cache[name] = path;
@@ -257,6 +260,7 @@ public sealed class Type1Font
     private sealed class T1Context
     {
         private readonly Type1Font _f;
+        private readonly bool _seacPart;
         private double _x, _y, _sbx, _sby;
         public double Width;
         private readonly List<double> _stack = new List<double>();
@@ -266,7 +270,7 @@ public sealed class Type1Font
         private bool _open;
         private bool _ended;
 
-        public T1Context(Type1Font f) { _f = f; }
+        public T1Context(Type1Font f, bool seacPart) { _f = f; _seacPart = seacPart; }
 
         private void MoveTo(VectorPath p, double x, double y)
         {
@@ -482,11 +486,11 @@ public sealed class Type1Font
             if (bchar < 0 || bchar > 255 || achar < 0 || achar > 255) return;
             var bName = Encodings.Standard[bchar];
             var aName = Encodings.Standard[achar];
-            if (bName == null || aName == null) return;
+            if (bName == null || aName == null || _seacPart) return;
             if (_open) path.Close();
             _open = false;
-            var bPath = _f.GetGlyph(bName);
-            var aPath = _f.GetGlyph(aName);
+            var bPath = _f.GetGlyph(bName, true);
+            var aPath = _f.GetGlyph(aName, true);
             if (bPath != null) path.Append(bPath);
             if (aPath != null)
             {
