@@ -50,7 +50,7 @@ public static class PageSplitter
 				break;
 
 			case SplitMode.AtBookmarks:
-				foreach ( var (page, title) in TopLevelBookmarks(doc) )
+				foreach ( var (page, title) in TopLevelBookmarks(doc).OrderBy(b => b.Page) )
 				{
 					if ( starts.Count == 0 || starts[^1].First != page ) starts.Add((page, title));
 				}
