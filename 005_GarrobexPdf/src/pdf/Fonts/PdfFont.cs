@@ -105,6 +105,7 @@ public sealed class PdfFont
             return map;
 
         // 1. ToUnicode: the declared mapping, seeded with its exact codes.
+        bool toUnicodeSeeded = false;
         if (_toUnicode != null)
             foreach (var (code, s) in _toUnicode.UnicodeMappings())
             {
@@ -116,11 +117,12 @@ public sealed class PdfFont
                 if (!HasUsableGlyph(code, c, cpPre))
                     continue;
                 Add(cpPre, code, _cmap.CodeLength(code));
+                toUnicodeSeeded = true;
             }
 
         // 2. Programs without usable ToUnicode: give each Unicode cmap entry of the
         // program whose glyph is reachable through a CID a code.
-        if (map.Count == 0 && _ttf?.UnicodeMap is { } uni)
+        if (!toUnicodeSeeded && _ttf?.UnicodeMap is { } uni)
         {
             Dictionary<int, int> gidToCid = null;
             if (_cidToGid is { } c2g)
