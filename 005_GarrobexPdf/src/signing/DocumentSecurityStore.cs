@@ -146,6 +146,11 @@ public static class DocumentSecurityStore
                 }
             }
         }
+        else if (certificates.Values.Any(c => !IsSelfSigned(c)))
+        {
+            result.Complete = false;
+            result.Warn("Revocation information was not fetched, so only the certificates were embedded.");
+        }
 
         if (options.RequireComplete && !result.Complete)
             throw new PdfException("Long-term validation data is incomplete: " + string.Join(" ", result.Warnings));
@@ -235,10 +240,7 @@ public static class DocumentSecurityStore
             if (v.Get(PdfName.Get("Contents")) is not PdfString contents) return null;
 
             // The token rides in the SignerInfo's unsigned attributes
-            var der = contents.Bytes;
-            int end = der.Length;
-            while (end > 0 && der[end - 1] == 0) end--;
-            var result = CmsSignature.Verify(der.AsSpan(0, end).ToArray(), []);
+            var result = CmsSignature.Verify(SignatureVerifier.TrimZeros(contents.Bytes), []);
             if (result.TimestampToken == null) return null;
             return TimestampClient.Read(result.TimestampToken)?.Authority;
         }
