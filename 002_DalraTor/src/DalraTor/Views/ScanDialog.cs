@@ -111,6 +111,7 @@ public static class ScanDialog
                 progress.Text = page == 1 ? "One page scanned…" : $"{page} pages scanned…"),
             cancellation.Token);
 
+        scanning.Opened += (_, _) => { if (start.IsCompleted) scanning.Hide(); };
         var shown = scanning.ShowAsync();
         List<byte[]> pictures;
         try
