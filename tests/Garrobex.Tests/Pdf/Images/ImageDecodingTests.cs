@@ -97,6 +97,41 @@ public class ImageDecodingTests
                 Assert.Equal(squares[x / 2 + 2 * (y / 2)], pixels[y * 4 + x]);
     }
 
+    [Fact]
+    public void Bmp16BitWithRgb565Bitfields_DecodesSixBitGreen()
+    {
+        // 2×1, BI_BITFIELDS with masks F800 / 07E0 / 001F, pixels pure red and pure green.
+        var bmp = new byte[70];
+        bmp[0] = (byte)'B'; bmp[1] = (byte)'M';
+        BitConverter.TryWriteBytes(bmp.AsSpan(10), 66);
+        BitConverter.TryWriteBytes(bmp.AsSpan(14), 40);
+        BitConverter.TryWriteBytes(bmp.AsSpan(18), 2);
+        BitConverter.TryWriteBytes(bmp.AsSpan(22), 1);
+        bmp[26] = 1; bmp[28] = 16; bmp[30] = 3;
+        BitConverter.TryWriteBytes(bmp.AsSpan(54), 0xF800);
+        BitConverter.TryWriteBytes(bmp.AsSpan(58), 0x07E0);
+        BitConverter.TryWriteBytes(bmp.AsSpan(62), 0x001F);
+        BitConverter.TryWriteBytes(bmp.AsSpan(66), (ushort)0xF800);
+        BitConverter.TryWriteBytes(bmp.AsSpan(68), (ushort)0x07E0);
+
+        Assert.Equal(new byte[] { 255, 0, 0, 0, 255, 0 }, BmpReader.Decode(bmp)!.Rgb);
+    }
+
+    [Fact]
+    public void BmpWithOs2CoreHeader_MeasuresItsSixteenBitSize()
+    {
+        // BITMAPCOREHEADER: 12 bytes, 16-bit width and height, then 24-bit pixels (3×2, rows of 12 bytes).
+        var bmp = new byte[26 + 24];
+        bmp[0] = (byte)'B'; bmp[1] = (byte)'M';
+        BitConverter.TryWriteBytes(bmp.AsSpan(10), 26);
+        BitConverter.TryWriteBytes(bmp.AsSpan(14), 12);
+        BitConverter.TryWriteBytes(bmp.AsSpan(18), (ushort)3);
+        BitConverter.TryWriteBytes(bmp.AsSpan(20), (ushort)2);
+        bmp[22] = 1; bmp[24] = 24;
+
+        Assert.Equal((3, 2), BmpReader.Measure(bmp));
+    }
+
     /// <summary>Three rows "..###...", "..####..", ".......#" coded so that the 2-D rows use
     /// horizontal, vertical (V0, VR1, VL1) and pass modes.</summary>
     [Theory]
