@@ -47,6 +47,21 @@ public class RenderRuleTests
         Assert.True(TestPdf.Near(right, Pixel(pdf, 175, 50), 3), $"right {Pixel(pdf, 175, 50):X6}");
     }
 
+    [Fact]
+    public void Explicit_image_mask_paints_where_its_samples_are_0()
+    {
+        // A 2×1 red image whose /Mask has samples 0 1: the left half is painted, the right left as it was.
+        var pdf = TestPdf.Page("q 200 0 0 100 0 0 cm /Im Do Q", "<< /XObject << /Im 5 0 R >> >>", more:
+        [
+            TestPdf.Stream("FF0000FF0000>", "/Type /XObject /Subtype /Image /Width 2 /Height 1 /ColorSpace /DeviceRGB " +
+                "/BitsPerComponent 8 /Filter /ASCIIHexDecode /Mask 6 0 R"),
+            TestPdf.Stream("40>", "/Type /XObject /Subtype /Image /Width 2 /Height 1 /ImageMask true /Filter /ASCIIHexDecode"),
+        ]);
+
+        Assert.Equal(0xFF0000, Pixel(pdf, 50, 50));
+        Assert.Equal(0xFFFFFF, Pixel(pdf, 150, 50));
+    }
+
     [Theory]
     [InlineData("0 0 200 100 re 50 25 100 50 re W* n 1 0 0 rg 0 0 200 100 re f", 0xFF0000, 0xFFFFFF)] // even-odd: hole in the middle
     [InlineData("0 0 200 100 re 50 25 100 50 re W n 1 0 0 rg 0 0 200 100 re f", 0xFF0000, 0xFF0000)]  // non-zero: no hole
