@@ -47,12 +47,13 @@ public class PageOrganiseTests
     [InlineData(SplitMode.EveryNPages, "Page 1 Page 2|Page 3 Page 4|Page 5")]
     [InlineData(SplitMode.AtPages, "Page 1 Page 2 Page 3|Page 4 Page 5")]
     [InlineData(SplitMode.AtBookmarks, "Page 1|Page 2 Page 3 Page 4|Page 5")]
-    public void Split_writes_one_file_per_piece(SplitMode mode, string expected)
+    [InlineData(SplitMode.AtBookmarks, "Page 1|Page 2 Page 3 Page 4|Page 5", true)]
+    public void Split_writes_one_file_per_piece(SplitMode mode, string expected, bool bookmarksReversed = false)
     {
         var doc = PdfDocument.Load(Pages(5));
-        // Two top-level bookmarks, at pages 2 and 5.
+        // Two top-level bookmarks, at pages 2 and 5 (or 5 and 2).
         var outlines = new PdfDictionary(doc);
-        var items = new[] { (1, "Two"), (4, "Five") }.Select(b =>
+        var items = (bookmarksReversed ? new[] { (4, "Five"), (1, "Two") } : new[] { (1, "Two"), (4, "Five") }).Select(b =>
         {
             var item = new PdfDictionary(doc);
             item.SetText("Title", b.Item2);
