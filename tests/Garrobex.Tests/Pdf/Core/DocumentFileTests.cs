@@ -124,6 +124,21 @@ public class DocumentFileTests
     }
 
     [Fact]
+    public void An_xref_rebuilt_after_an_edit_keeps_the_edit()
+    {
+        var s = Encoding.Latin1.GetString(Pages(3));
+        int at = s.IndexOf(" 00000 n \ntrailer") - 10;   // the last page's content stream is not where the xref says
+        var doc = PdfDocument.Load(Encoding.Latin1.GetBytes(s[..at] + "0000000009" + s[(at + 10)..]));
+        PageOperations.InsertBlankPage(doc, 3, 300, 300);
+
+        Assert.Equal("Page 3", Text(doc, 2));
+        var again = PdfDocument.Load(PdfWriter.ToBytes(doc));
+
+        Assert.True(doc.WasReconstructed);
+        Assert.Equal(["Page 1", "Page 2", "Page 3", ""], Enumerable.Range(0, 4).Select(i => Text(again, i)));
+    }
+
+    [Fact]
     public void An_incremental_save_with_nothing_changed_gives_the_original_file()
     {
         var original = Pages(1);
