@@ -2,6 +2,7 @@ using Garrobex.Pdf;
 using Garrobex.Pdf.Forms;
 using Garrobex.Pdf.Objects;
 using Garrobex.Pdf.Text;
+using Garrobex.Tests.Pdf.Rendering;
 
 namespace Garrobex.Tests.Pdf.Forms;
 
@@ -135,6 +136,26 @@ public class FormTests
         Assert.Null(again["Signature"]);
         Assert.Equal(6, again.TerminalFields.Count());
         Assert.Equal(6, saved.Pages[0].Annotations!.Count);
+    }
+
+    [Fact]
+    public void Deleting_a_parent_field_deletes_its_child_fields_and_their_widgets()
+    {
+        const string kid = "<< /Type /Annot /Subtype /Widget /FT /Tx /Parent 5 0 R /P 3 0 R /T ";
+        var doc = TestPdf.Load(TestPdf.Page("", pageExtra: "/Annots [6 0 R 7 0 R]", more:
+            ["<< /T (person) /Kids [6 0 R 7 0 R] >>", kid + "(first) /Rect [10 10 90 30] >>", kid + "(last) /Rect [10 40 90 60] >>"]));
+        var acroForm = new PdfDictionary(doc);
+        acroForm.Set("Fields", new PdfArray([new PdfReference(5, 0)], doc));
+        doc.Catalog.Set("AcroForm", doc.AddObject(acroForm));
+        doc.MarkCatalogDirty();
+        var form = AcroForm.Load(doc);
+
+        form.DeleteField(form["person"]!);
+
+        Assert.Null(form["person.first"]);
+        var saved = TestDocs.Reopen(doc);
+        Assert.Empty(saved.Pages[0].Annotations!);
+        Assert.Empty(AcroForm.Load(saved).TerminalFields);
     }
 
     [Fact]
