@@ -79,6 +79,21 @@ public class CommentTests
         Assert.NotNull(left.Modified);
     }
 
+    [Theory]
+    [InlineData("D:20240102030405-08'00'", -8 * 60)]
+    [InlineData("D:20240102030405+05'30'", 5 * 60 + 30)]
+    [InlineData("D:20240102030405Z", 0)]
+    public void A_comment_date_is_read_with_its_time_zone(string date, int offsetMinutes)
+    {
+        var doc = TestDocs.Page();
+        var note = Annotator.AddNote(doc, doc.Pages[0], 50, 150, AnnotationColor.Yellow, "Note", "Ann");
+        note.Set("M", new PdfString(date));
+
+        var listed = Assert.Single(Annotator.ListAll(TestDocs.Reopen(doc)));
+
+        Assert.Equal(new DateTimeOffset(2024, 1, 2, 3, 4, 5, TimeSpan.FromMinutes(offsetMinutes)), listed.Modified);
+    }
+
     [Fact]
     public void A_JPEG_photo_signature_keeps_its_ink_colour()
     {
