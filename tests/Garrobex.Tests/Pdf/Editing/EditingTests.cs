@@ -63,6 +63,22 @@ public class EditingTests
         Assert.Contains("DRAFT", Plain(doc, 0));
     }
 
+    [Fact]
+    public void A_picture_stamp_on_a_page_that_inherits_its_resources_survives_the_save()
+    {
+        var doc = TestPdf.Load(TestPdf.Build([3], [
+            "<< /Type /Pages /Parent 2 0 R /Count 1 /Kids [4 0 R] /Resources << >> >>",
+            "<< /Type /Page /Parent 3 0 R /MediaBox [0 0 200 100] /Contents 5 0 R >>",
+            TestPdf.Stream("")]));
+        var picture = Convert.FromBase64String(
+            "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC");
+
+        Stamper.Apply(doc, new Watermark { Text = "", Image = picture, Opacity = 1, RotationDegrees = 0 });
+        doc = Saved(doc);
+
+        Assert.Equal(0xFF0000, PageRenderer.Render(doc.Pages[0], 1).Rgb(100, 50));
+    }
+
     [Theory]
     [InlineData("The price is 12 euros.", false)]
     [InlineData("Ωmega costs 12 euros.", true)]
