@@ -1,4 +1,5 @@
 using System.Text;
+using Garrobex.Pdf.Document;
 using Garrobex.Pdf.Fonts;
 using Garrobex.Pdf.Objects;
 using static Garrobex.Tests.Pdf.Fonts.FontData;
@@ -148,6 +149,64 @@ public class FontProgramTests
 
         Assert.Equal(advance, cff.GetAdvance(1));
         Assert.Equal(new Garrobex.Pdf.PdfRectangle(left, bottom, right, top), Round(cff.GetGlyph(1)!.Bounds()));
+    }
+
+    [Fact]
+    public void CffSeac_NamingItsOwnGlyph_DrawsTheBaseOnly()
+    {
+        // Glyph 2 (B) is seac of base A and accent B: itself.
+        var cff = CffFont.Parse(Cff(["endchar", "0 0 rmoveto 100 hlineto 100 vlineto -100 hlineto endchar", "0 300 65 66 endchar"]));
+
+        Assert.Equal(new Garrobex.Pdf.PdfRectangle(0, 0, 100, 100), Round(cff.GetGlyph(2)!.Bounds()));
+    }
+
+    [Fact]
+    public void UseCMap_OwnRangesOverrideTheInheritedOnes()
+    {
+        var parent = CMap.Parse(Encoding.ASCII.GetBytes("1 begincodespacerange <00> <FF> endcodespacerange\n"
+            + "1 begincidrange <20> <7E> 1 endcidrange\n1 beginbfrange <41> <5A> <0061> endbfrange\n"));
+        var child = CMap.Parse(Encoding.ASCII.GetBytes("/Parent usecmap\n"
+            + "1 begincidrange <41> <5A> 500 endcidrange\n1 beginbfrange <41> <5A> <0041> endbfrange\n"), n => n == "Parent" ? parent : null);
+
+        Assert.Equal(501, child.ToCid(0x42));
+        Assert.Equal("B", child.ToUnicode(0x42));
+        Assert.Equal(17, child.ToCid(0x30));
+    }
+
+    [Fact]
+    public void PredefinedSevenBitJisCMap_ReadsTwoByteCodes()
+    {
+        var font = PdfFont.Load(Dict(("Type", Name("Font")), ("Subtype", Name("Type0")), ("BaseFont", Name("Ryumin-Light")),
+            ("Encoding", Name("Add-H")), ("DescendantFonts", new PdfArray([Dict(("Type", Name("Font")),
+                ("Subtype", Name("CIDFontType0")), ("BaseFont", Name("Ryumin-Light")))]))), null!);
+
+        var codes = font.Decode([0x30, 0x21, 0x46, 0x7C]).ToList();
+
+        Assert.Equal("亜日", string.Concat(codes.Select(c => font.ToUnicode(c))));
+    }
+
+    [Fact]
+    public void EmbeddedFont_TabWrittenAsSpace_ExtractsAsSpace()
+    {
+        var doc = PdfDocument.CreateNew();
+        var embedded = EmbeddedFont.Create(doc, SystemFonts.Find("DejaVuSans")!)!;
+        var glyphs = new List<EncodedGlyph>();
+
+        Assert.True(embedded.TryEncode("a\tb c", glyphs, out _));
+        embedded.Flush();
+
+        var font = PdfFont.Load(embedded.Dictionary, doc);
+        Assert.Equal("a b c", string.Concat(glyphs.Select(g => font.ToUnicode(Code((g.Bytes[0] << 8) | g.Bytes[1], 2)))));
+    }
+
+    [Fact]
+    public void ObservedCodes_LeaveTheProgramCmapToEncodeOtherCharacters()
+    {
+        byte[] program = DejaVuSans();
+        var font = PdfFont.Load(Type0("CIDFontType2", "FontFile2", Stream(program)), null!);
+        font.RegisterObservedCode("A", (uint)TrueTypeFont.Parse(program).UnicodeMap!['A'], 2);
+
+        Assert.True(font.TryEncode("AB", [], out _));
     }
 
     [Theory]
