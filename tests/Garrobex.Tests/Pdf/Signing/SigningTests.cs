@@ -138,6 +138,25 @@ public sealed class SigningTests(StubFixture stub)
     }
 
     [Fact]
+    public async Task SignatureEndingInAZeroByteIsIntact()
+    {
+        // Re-sign the same bytes at other signing times until the DER ends in 0x00, as one in 256 does.
+        var signer = await Issue("Ana Signer");
+        byte[] file = PdfSigner.Sign(Blank(), Options(signer));
+        var v = AcroForm.Load(PdfDocument.Load(file))["Signature1"]!.Dictionary.GetDictionary("V")!;
+        var br = Enumerable.Range(0, 4).Select(i => (int)v.GetArray("ByteRange")!.GetNumber(i, -1)).ToArray();
+        byte[] signed = [.. file.AsSpan(br[0], br[1]), .. file.AsSpan(br[2], br[3])];
+        byte[] cms;
+        var when = DateTime.UtcNow;
+        do cms = CmsSignature.SignDetached(signed, signer, signingTime: when = when.AddSeconds(-1));
+        while (cms[^1] != 0);
+        System.Text.Encoding.ASCII.GetBytes(Convert.ToHexString(cms).PadRight(br[2] - br[1] - 2, '0')).CopyTo(file, br[1] + 1);
+
+        var info = Assert.Single(SignatureVerifier.Verify(PdfDocument.Load(file)));
+        Assert.Equal(SignatureStatus.ValidUntrusted, info.Status);
+    }
+
+    [Fact]
     public async Task FailedSigningLeavesTheDocumentForAGoodOne()
     {
         var doc = Blank();
