@@ -213,6 +213,45 @@ public sealed class XfaFormTests
     }
 
     [Theory]
+    [InlineData(0, 2, "line 2", "line 3", "line 1")]
+    [InlineData(2, 0, "line 3", "line 1", "line 2")]
+    public void MoveInstance_PutsTheItemAtTheIndexAsked(int from, int to, params string[] expected)
+    {
+        var doc = Open(Data("Ada", 3), headContent: $"""
+            <field name="move" x="6.5in" y="0" w="1in" h="0.3in"><ui><button/></ui>
+              <event activity="click"><script contentType="application/x-javascript">_item.moveInstance({from}, {to});</script></event>
+            </field>
+            """);
+        var session = doc.XfaForm!;
+        session.Host = new Host();
+
+        session.Click(Field(doc, "move").Widgets[0].Dictionary);
+
+        var items = System.Xml.Linq.XElement.Parse(session.DatasetsXml()).Descendants("desc").Select(d => d.Value);
+        Assert.Equal(expected, items);
+    }
+
+    [Theory]
+    [InlineData("xfa.resolveNode(xfa.resolveNode('order.head.b').somExpression)")]   // somExpression resolves back
+    [InlineData("this.parent.resolveNode('#subform[1].#field')")]                    // class references, first and later
+    public void SomExpressions_ReachFieldsOfUnnamedSubforms(string expression)
+    {
+        var doc = Open(Data("Ada", 1), headContent: $"""
+            <subform x="0" y="0.8in" w="1in" h="0.2in"><field name="a" w="1in" h="0.2in"/></subform>
+            <subform x="1in" y="0.8in" w="1in" h="0.2in"><field name="b" w="1in" h="0.2in"/></subform>
+            <field name="probe" x="6.5in" y="0" w="1in" h="0.3in"><ui><button/></ui>
+              <event activity="click"><script contentType="application/x-javascript">xfa.host.messageBox({expression}.name);</script></event>
+            </field>
+            """);
+        var host = new Host();
+        doc.XfaForm!.Host = host;
+
+        doc.XfaForm.Click(Field(doc, "probe").Widgets[0].Dictionary);
+
+        Assert.Equal(["b"], host.Messages);
+    }
+
+    [Theory]
     [InlineData(false)]
     [InlineData(true)]
     public void SavedForm_KeepsWhatWasTyped(bool packets)
@@ -260,6 +299,18 @@ public sealed class XfaFormTests
         var item = XfaMaterializer.LastLayoutDump.Select(l => l.Split('\t')).First(c => c[6] == "item");
         Assert.Equal(pages.ToString(), item[0]);
         Assert.Equal(firstItemY, double.Parse(item[1], System.Globalization.CultureInfo.InvariantCulture), 1);
+    }
+
+    [Fact]
+    public void OverlongWordOfAstralCharacters_IsBrokenAcrossLines()
+    {
+        var word = string.Concat(Enumerable.Repeat("\U0001D400", 40));
+        var doc = Open(Data("Ada", 1), headContent: $"""
+            <draw name="note" x="3.5in" y="0" w="1in" h="0.3in"><value><text>{word}</text></value></draw>
+            """);
+
+        Assert.True(doc.XfaMaterialized);
+        Assert.Equal(1, doc.PageCount);
     }
 
     [Fact]
