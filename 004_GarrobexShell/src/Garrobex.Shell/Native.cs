@@ -26,9 +26,8 @@ public static class Native
             Marshal.Copy((nint)data, bytes, 0, length);
             var doc = PdfDocument.Load(bytes, null);
             var context = new RenderContext(doc, new RenderOptions { TimeBudgetMs = TimeBudgetMs, Background = uint.MaxValue });
-            var pageCount0 = doc.PageCount;
+            *pageCount = doc.PageCount;
             *handle = GCHandle.ToIntPtr(GCHandle.Alloc(new OpenDocument { Document = doc, Context = context }));
-            *pageCount = pageCount0;
             return ShellStatus.Ok;
         }
         catch (PdfPasswordException) { return ShellStatus.Password; }

@@ -6,7 +6,7 @@ using static Garrobex.Tests.Pdf.Fonts.FontData;
 
 namespace Garrobex.Tests.Pdf.Fonts;
 
-/// <summary>Issue 6: TrueType/OpenType and CFF font programs, the standard encodings.</summary>
+/// <summary>TrueType/OpenType and CFF font programs, the standard encodings.</summary>
 public class FontProgramTests
 {
     // ------------------------------------------------------------------ jobs
