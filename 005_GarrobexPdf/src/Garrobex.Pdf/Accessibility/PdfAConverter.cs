@@ -71,7 +71,7 @@ public static class PdfAConverter
         AddOutputIntent(doc, done);
 
         // Metadata goes in last so it cannot be out of step with itself.
-        var title0 = title ?? Document.DocumentInfo.Title(doc);
+        var metadataTitle = title ?? Document.DocumentInfo.Title(doc);
         if (!string.IsNullOrWhiteSpace(title))
         {
             Document.DocumentInfo.SetTitle(doc, title);
@@ -92,7 +92,7 @@ public static class PdfAConverter
         bool conforming = remaining.Count == 0;
         // A document that does not qualify keeps no claim of conformance,
         // because a false claim is worse than an absent one.
-        XmpMetadata.Write(doc, title0, Document.DocumentInfo.Author(doc), language
+        XmpMetadata.Write(doc, metadataTitle, Document.DocumentInfo.Author(doc), language
             ?? Document.DocumentInfo.Language(doc), conforming ? (2, flavour == PdfAFlavour.A2a ? "A" : "B") : null);
         done.Add(conforming
             ? "Wrote the metadata claiming PDF/A-" + (flavour == PdfAFlavour.A2a ? "2a" : "2b") + "."

@@ -77,8 +77,8 @@ internal static class PageEdits
 
         int counter = 1;
         while (cat.Get(PdfName.Get(baseName + counter)) is not PdfNull) counter++;
-        var key2 = baseName + counter;
-        cat.Set(key2, value);
+        var name = baseName + counter;
+        cat.Set(name, value);
         doc.MarkDirty(cat);
         if (!doc.MarkDirty(resources))
         {
@@ -88,7 +88,7 @@ internal static class PageEdits
             if (holder is null || ReferenceEquals(holder, page.Dictionary)) MarkPageDirty(doc, page);
             else doc.MarkDirty(holder);
         }
-        return key2;
+        return name;
     }
 
     /// <summary>Marks the page's dictionary dirty so it is written back when saving.</summary>
@@ -131,8 +131,8 @@ internal static class PageEdits
 
         int counter = 1;
         while (fonts.Get(PdfName.Get(baseName + counter)) is not PdfNull) counter++;
-        var key2 = baseName + counter;
-        fonts.Set(key2, doc.EnsureIndirect(fontDict));
+        var name = baseName + counter;
+        fonts.Set(name, doc.EnsureIndirect(fontDict));
         doc.MarkDirty(fonts);
         if (!doc.MarkDirty(resources))
         {
@@ -155,6 +155,6 @@ internal static class PageEdits
                 }
             }
         }
-        return key2;
+        return name;
     }
 }

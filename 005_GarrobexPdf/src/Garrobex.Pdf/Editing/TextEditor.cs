@@ -85,15 +85,15 @@ public sealed partial class TextEditor
             cut = end;
         }
         cs.Write(original, cut, original.Length - cut);
-        byte[] original2 = cs.ToArray();
+        byte[] stripped = cs.ToArray();
 
         // Wrap the original content in a balanced q/Q so its graphics state does not leak into ours -
         // but only if it is not already there, or re-editing a block would nest an extra level every time.
         byte[] prefix = Encoding.Latin1.GetBytes("q " + Marker + '\n');
-        bool alreadyOwned = original2.Length >= prefix.Length && original2.AsSpan(0, prefix.Length).SequenceEqual(prefix);
-        var content = new MemoryStream(original2.Length + 1024);
+        bool alreadyOwned = stripped.Length >= prefix.Length && stripped.AsSpan(0, prefix.Length).SequenceEqual(prefix);
+        var content = new MemoryStream(stripped.Length + 1024);
         if (!alreadyOwned) content.Write(prefix);
-        content.Write(original2);
+        content.Write(stripped);
         if (!alreadyOwned) content.Write(Encoding.Latin1.GetBytes("\nQ " + Marker + '\n'));
 
         // Styles, padded/truncated to the new length by best-effort LCS against the old text.
@@ -190,15 +190,15 @@ public sealed partial class TextEditor
         // printable area on the side its alignment fills, so a short caption or title does not wrap to a
         // second line; multi-line text keeps its measure.
         double frameWidth = block.Right - block.Left, maxWidth = frameWidth + block.FontSize * 0.5;
-        PdfRectangle page0 = page.CropBox;
+        PdfRectangle cropBox = page.CropBox;
         if (block.Lines.Count == 1)
         {
             const double printableMargin = 36;   // half an inch
             maxWidth = align switch
             {
-                TextAlignment.Center => Math.Max(maxWidth, 2 * Math.Min((block.Left + block.Right) / 2 - (page0.Left + printableMargin), page0.Right - printableMargin - (block.Left + block.Right) / 2)),
-                TextAlignment.Right => Math.Max(maxWidth, block.Right - (page0.Left + printableMargin)),
-                _ => Math.Max(maxWidth, page0.Right - printableMargin - block.Left),
+                TextAlignment.Center => Math.Max(maxWidth, 2 * Math.Min((block.Left + block.Right) / 2 - (cropBox.Left + printableMargin), cropBox.Right - printableMargin - (block.Left + block.Right) / 2)),
+                TextAlignment.Right => Math.Max(maxWidth, block.Right - (cropBox.Left + printableMargin)),
+                _ => Math.Max(maxWidth, cropBox.Right - printableMargin - block.Left),
             };
         }
 
@@ -208,11 +208,11 @@ public sealed partial class TextEditor
         // Greedy wrap, recording each line's left edge. A word wider than the line is emitted on its own
         // (it overflows); nothing is ever dropped.
         var lines = new List<(List<Word> Words, bool IsLast, double Left)>();
-        for (int para0 = 0, p = 0; p <= newText.Length;)
+        for (int paraIndex = 0, p = 0; p <= newText.Length;)
         {
             int nl = newText.IndexOf('\n', p);
             if (nl < 0) nl = newText.Length;
-            TextParagraph par = block.Paragraphs[Math.Min(para0, block.Paragraphs.Count - 1)];
+            TextParagraph par = block.Paragraphs[Math.Min(paraIndex, block.Paragraphs.Count - 1)];
             double lineLeft = align is TextAlignment.Left or TextAlignment.Justify ? par.FirstLeft : block.Left;
             double bodyLeft = align is TextAlignment.Left or TextAlignment.Justify ? par.BodyLeft : block.Left;
             var words = new List<Word>();
@@ -249,7 +249,7 @@ public sealed partial class TextEditor
                 }
                 lines.Add((line, true, nLine == 0 ? lineLeft : bodyLeft));
             }
-            para0++;
+            paraIndex++;
             p = nl + 1;
         }
 

@@ -310,8 +310,8 @@ public sealed class PdfFont
     private void LoadSubstitute(PdfDictionary fontDict)
     {
         _stdFont = StandardFonts.Match(BaseFont, Flags) ?? StandardFonts.Fallback(BaseFont, Flags);
-        bool bold = (Flags & 2) != 0;
-        var entry = SystemFonts.Find(BaseFont, Flags, bold, _cjkOrdering);
+        bool serif = (Flags & 2) != 0;
+        var entry = SystemFonts.Find(BaseFont, Flags, serif, _cjkOrdering);
         if (entry != null && SystemFonts.Load(entry) is { HasOutlines: true } ttf)
         {
             _ttf = ttf;
@@ -376,7 +376,7 @@ public sealed class PdfFont
         }
         if (builtIn != null) Array.Copy(builtIn, _encodingNames, 256);
 
-        if (encObj is PdfDictionary enc2 && enc2.GetArray((PdfName)"Differences") is { } diffs)
+        if (encObj is PdfDictionary encDict && encDict.GetArray((PdfName)"Differences") is { } diffs)
         {
             _hasDifferences = true;
             int code = 0;

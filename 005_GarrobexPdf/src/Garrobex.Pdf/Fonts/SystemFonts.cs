@@ -68,12 +68,12 @@ public static class SystemFonts
             fs.ReadExactly(b, 0, length);
             return b;
         }
-        var head0 = Read(0, 12, fs);
-        if (head0.Length < 12) yield break;
+        var fileHeader = Read(0, 12, fs);
+        if (fileHeader.Length < 12) yield break;
         var offsets = new List<int>();
-        if (U32(head0, 0) == 0x74746366)
+        if (U32(fileHeader, 0) == 0x74746366)
         {
-            int num = Math.Min(U32(head0, 8), 64);
+            int num = Math.Min(U32(fileHeader, 8), 64);
             var dir = Read(12, num * 4, fs);
             for (int i = 0; i < num && (i + 1) * 4 <= dir.Length; i++)
                 offsets.Add(U32(dir, i * 4));
@@ -83,9 +83,9 @@ public static class SystemFonts
         for (var face = 0; face < offsets.Count; face++)
         {
             int o = offsets[face];
-            var dir12 = Read(o, 12, fs);
-            if (dir12.Length < 12) continue;
-            int n = Math.Min(U16(dir12, 4), 64);
+            var offsetTable = Read(o, 12, fs);
+            if (offsetTable.Length < 12) continue;
+            int n = Math.Min(U16(offsetTable, 4), 64);
             var tables = Read(o + 12, n * 16, fs);
             int nameOffset = -1, nameLength = 0, os2Offset = -1;
             for (int t = 0; t < n && (t + 1) * 16 <= tables.Length; t++)

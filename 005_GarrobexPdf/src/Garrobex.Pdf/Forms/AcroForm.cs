@@ -424,7 +424,7 @@ public sealed class AcroForm
                 var ap = a.GetDictionary(PdfName.Get("AP"))?.Get(PdfName.Get("N"));
                 if (ap is not PdfStream fstream)
                 {
-                    fstream = ap is PdfDictionary st2 ? st2.GetStream(a.GetName(PdfName.Get("AS")) ?? PdfName.Get("Off")) : null;
+                    fstream = ap is PdfDictionary states ? states.GetStream(a.GetName(PdfName.Get("AS")) ?? PdfName.Get("Off")) : null;
                 }
                 var rect = PdfRectangle.FromArray(a.GetArray(PdfName.Get("Rect")));
                 if (fstream != null && rect != null)
@@ -447,7 +447,7 @@ public sealed class AcroForm
                 var cur = page.Dictionary.Get(PdfName.Contents);
                 var arr = new PdfArray(doc);
                 if (cur is PdfStream) arr.Add(page.Dictionary.GetRaw(PdfName.Contents)!);
-                else if (cur is PdfArray ca2) foreach (var e in ca2) arr.Add(e);
+                else if (cur is PdfArray contents) foreach (var e in contents) arr.Add(e);
                 arr.Add(addRef);
                 page.Dictionary.Set(PdfName.Contents, arr);
                 page.Dictionary.Set(PdfName.Annots, keep);

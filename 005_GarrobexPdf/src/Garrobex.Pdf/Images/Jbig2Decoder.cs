@@ -216,11 +216,11 @@ public sealed class Jbig2Decoder
             for (int x = 0; x < w; x++)
             {
                 if (skip != null && skip.Get(x, y) != 0) { bits[row + x] = 0; continue; }
-                int ctx2;
+                int ctx;
                 switch (template)
                 {
                     case 0:
-                        ctx2 = (P(x + at[3].Item1, y + at[3].Item2) << 15)
+                        ctx = (P(x + at[3].Item1, y + at[3].Item2) << 15)
                              | (P(x - 1, y - 2) << 14) | (P(x, y - 2) << 13) | (P(x + 1, y - 2) << 12)
                              | (P(x + at[2].Item1, y + at[2].Item2) << 11)
                              | (P(x + at[1].Item1, y + at[1].Item2) << 10)
@@ -230,23 +230,23 @@ public sealed class Jbig2Decoder
                              | (P(x - 4, y) << 3) | (P(x - 3, y) << 2) | (P(x - 2, y) << 1) | P(x - 1, y);
                         break;
                     case 1:
-                        ctx2 = (P(x - 1, y - 2) << 12) | (P(x, y - 2) << 11) | (P(x + 1, y - 2) << 10) | (P(x + 2, y - 2) << 9)
+                        ctx = (P(x - 1, y - 2) << 12) | (P(x, y - 2) << 11) | (P(x + 1, y - 2) << 10) | (P(x + 2, y - 2) << 9)
                              | (P(x - 2, y - 1) << 8) | (P(x - 1, y - 1) << 7) | (P(x, y - 1) << 6) | (P(x + 1, y - 1) << 5)
                              | (P(x + 2, y - 1) << 4) | (P(x + at[0].Item1, y + at[0].Item2) << 3)
                              | (P(x - 3, y) << 2) | (P(x - 2, y) << 1) | P(x - 1, y);
                         break;
                     case 2:
-                        ctx2 = (P(x - 1, y - 2) << 9) | (P(x, y - 2) << 8) | (P(x + 1, y - 2) << 7)
+                        ctx = (P(x - 1, y - 2) << 9) | (P(x, y - 2) << 8) | (P(x + 1, y - 2) << 7)
                              | (P(x - 2, y - 1) << 6) | (P(x - 1, y - 1) << 5) | (P(x, y - 1) << 4) | (P(x + 1, y - 1) << 3)
                              | (P(x + at[0].Item1, y + at[0].Item2) << 2) | (P(x - 2, y) << 1) | P(x - 1, y);
                         break;
                     default:
-                        ctx2 = (P(x - 3, y - 1) << 9) | (P(x - 2, y - 1) << 8) | (P(x - 1, y - 1) << 7)
+                        ctx = (P(x - 3, y - 1) << 9) | (P(x - 2, y - 1) << 8) | (P(x - 1, y - 1) << 7)
                              | (P(x, y - 1) << 6) | (P(x + 1, y - 1) << 5) | (P(x + at[0].Item1, y + at[0].Item2) << 4)
                              | (P(x - 4, y) << 3) | (P(x - 3, y) << 2) | (P(x - 2, y) << 1) | P(x - 1, y);
                         break;
                 }
-                bits[row + x] = (byte)dec.Decode(ref cx[ctx2]);
+                bits[row + x] = (byte)dec.Decode(ref cx[ctx]);
             }
         }
         return bmp;
@@ -507,10 +507,10 @@ public sealed class Jbig2Decoder
                         else
                         {
                             int idi = (int)iaid.Decode(dec!);
-                            iardx.Decode(dec!, out var rdxv2);
-                            iardy.Decode(dec!, out var rdyv2);
+                            iardx.Decode(dec!, out var rdxv);
+                            iardy.Decode(dec!, out var rdyv);
                             var reference = idi < combined.Count ? combined[idi] : new Jbig2Bitmap(1, 1, 0);
-                            decoded = DecodeRefinement(symWidth, hcHeight, rTemplate, reference, rdxv2, rdyv2, false, rAt, dec!, refCx);
+                            decoded = DecodeRefinement(symWidth, hcHeight, rTemplate, reference, rdxv, rdyv, false, rAt, dec!, refCx);
                         }
                         newSymbols.Add(decoded);
                     }

@@ -761,9 +761,9 @@ internal sealed class JpxCodestream
                 foreach (var cb in pb.Blocks)
                 {
                     int bx = cb.Cbx - pb.CbxMin, by = cb.Cby - pb.CbyMin;
-                    bool included_ = cb.Included ? br.ReadBit() == 1 : pb.Inclusion.Decode(br, bx, by, pk.Layer + 1);
+                    bool isIncluded = cb.Included ? br.ReadBit() == 1 : pb.Inclusion.Decode(br, bx, by, pk.Layer + 1);
 
-                    if (!included_) continue;
+                    if (!isIncluded) continue;
 
                     if (!cb.Included)
                     {

@@ -55,15 +55,15 @@ public static class JpxDecoder
                 }
                 else if (len == 0) len = end - p;
                 if (len < hdr) break;
-                int cs2 = (int)p + hdr;
-                int ce = (int)Math.Min(end, p + len);
+                int bodyStart = (int)p + hdr;
+                int bodyEnd = (int)Math.Min(end, p + len);
                 switch (type)
                 {
                     case "jp2h":
-                        ParseBoxes(cs2, ce);
+                        ParseBoxes(bodyStart, bodyEnd);
                         break;
-                    case "colr" when (int)(d[cs2]) == 1 && c.Kind == JpxColorKind.Unknown:
-                        c.Kind = U32(d, cs2 + 3) switch
+                    case "colr" when (int)(d[bodyStart]) == 1 && c.Kind == JpxColorKind.Unknown:
+                        c.Kind = U32(d, bodyStart + 3) switch
                         {
                             16 => JpxColorKind.Rgb,
                             17 => JpxColorKind.Gray,
@@ -77,9 +77,9 @@ public static class JpxDecoder
                     case "colr":
                         // An ICC-profile colour specification: the component count and kind come from the
                         // profile header's colour-space signature.
-                        if (d[cs2] is 2 or 3 && cs2 + 3 + 20 <= ce)
+                        if (d[bodyStart] is 2 or 3 && bodyStart + 3 + 20 <= bodyEnd)
                         {
-                            string tag = System.Text.Encoding.ASCII.GetString(d, cs2 + 3 + 16, 4);
+                            string tag = System.Text.Encoding.ASCII.GetString(d, bodyStart + 3 + 16, 4);
                             c.IccComponents = tag switch { "GRAY" => 1, "RGB " => 3, "CMYK" => 4, _ => 0 };
                             if (c.Kind == JpxColorKind.Unknown) c.Kind = tag switch
                             {
@@ -89,18 +89,18 @@ public static class JpxDecoder
                         break;
                     case "pclr":
                     {
-                        int entries = U16(d, cs2), channels = d[cs2 + 2];
+                        int entries = U16(d, bodyStart), channels = d[bodyStart + 2];
                         var depths = new int[channels];
-                        for (int i = 0; i < channels; i++) depths[i] = (d[cs2 + 3 + i] & 0x7F) + 1;
-                        int p2 = cs2 + 3 + channels;
+                        for (int i = 0; i < channels; i++) depths[i] = (d[bodyStart + 3 + i] & 0x7F) + 1;
+                        int p2 = bodyStart + 3 + channels;
                         var palette = new List<byte[]>(entries);
-                        for (int e = 0; e < entries && p2 < ce; e++)
+                        for (int e = 0; e < entries && p2 < bodyEnd; e++)
                         {
                             var color = new byte[channels];
                             for (int i = 0; i < channels; i++)
                             {
                                 int bytes = (depths[i] + 7) / 8, v = 0;
-                                for (int b = 0; b < bytes && p2 < ce; b++) v = (v << 8) | d[p2++];
+                                for (int b = 0; b < bytes && p2 < bodyEnd; b++) v = (v << 8) | d[p2++];
                                 color[i] = (byte)(depths[i] > 8 ? v >> (depths[i] - 8)
                                                  : depths[i] < 8 ? v * 255 / ((1 << depths[i]) - 1) : v);
                             }
@@ -112,22 +112,22 @@ public static class JpxDecoder
                     }
                     case "cmap":
                         c.Cmap = [];
-                        for (int q = cs2; q + 4 <= ce; q += 4)
+                        for (int q = bodyStart; q + 4 <= bodyEnd; q += 4)
                             c.Cmap.Add((U16(d, q), d[q + 2], d[q + 3]));
                         break;
                     case "cdef":
                     {
                         c.Cdef = [];
-                        int n = U16(d, cs2);
-                        for (int i = 0; i < n && cs2 + 2 + i * 6 + 6 <= ce; i++)
+                        int n = U16(d, bodyStart);
+                        for (int i = 0; i < n && bodyStart + 2 + i * 6 + 6 <= bodyEnd; i++)
                         {
-                            int q = cs2 + 2 + i * 6;
+                            int q = bodyStart + 2 + i * 6;
                             c.Cdef.Add((U16(d, q), U16(d, q + 2), U16(d, q + 4)));
                         }
                         break;
                     }
                     case "jp2c":
-                        if (c.CsEnd < 0) { c.CsStart = cs2; c.CsEnd = ce; }
+                        if (c.CsEnd < 0) { c.CsStart = bodyStart; c.CsEnd = bodyEnd; }
                         break;
                 }
                 p = p + len <= p ? end : Math.Min(end, p + len);

@@ -123,11 +123,11 @@ public static partial class Redactor
         if (options.Verify)
         {
             var rescan = new GlyphScan(boxes);
-            var r2 = new ContentRenderer(
+            var verifier = new ContentRenderer(
                 new RenderContext(doc, new RenderOptions { DrawAnnotations = false, RespectOptionalContent = false }),
                 new Canvas(new Bitmap(1, 1)))
             { TextSink = rescan, PaintingDisabled = true };
-            r2.RenderPageContent(page.GetContentBytes(), page.Resources, Matrix.Identity);
+            verifier.RenderPageContent(page.GetContentBytes(), page.Resources, Matrix.Identity);
             if (rescan.Hits.Count > 0)
                 throw new PdfException($"Redaction failed: {rescan.Hits.Count} character(s) are " +
                                        "still inside the area. Do not distribute this file.");

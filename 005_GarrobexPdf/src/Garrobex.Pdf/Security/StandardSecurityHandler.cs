@@ -594,14 +594,14 @@ public sealed class StandardSecurityHandler : IObjectCrypt
             byte[] userBytes = System.Text.Encoding.Latin1.GetBytes(userPassword);
 
             // Owner entry: RC4 encryption of the padded user password keyed from MD5(pad(owner)).
-            var handler0 = new StandardSecurityHandler(dict, ids, new PdfDiagnostics());
-            byte[] ownerHash = MD5.HashData(handler0.PadPassword(ownerBytes));
+            var padHandler = new StandardSecurityHandler(dict, ids, new PdfDiagnostics());
+            byte[] ownerHash = MD5.HashData(padHandler.PadPassword(ownerBytes));
             for (int i = 0; i < 50; i++)
             {
                 ownerHash = MD5.HashData(ownerHash.AsSpan(0, 16));
             }
             byte[] ownerKey = ownerHash.AsSpan(0, 16).ToArray();
-            byte[] o = Rc4.Transform(ownerKey, handler0.PadPassword(userBytes));
+            byte[] o = Rc4.Transform(ownerKey, padHandler.PadPassword(userBytes));
             byte[] stepKey = new byte[16];
             for (int round = 1; round <= 19; round++)
             {

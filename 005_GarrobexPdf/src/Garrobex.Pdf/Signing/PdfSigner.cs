@@ -86,15 +86,15 @@ public static class PdfSigner
             sigObj.Set("Reference", new PdfArray(new PdfObject[] { sigRef }, doc));
         }
 
-        var sigRef2 = doc.AddObject(sigObj);
-        field.Set("V", sigRef2);
+        var sigObjRef = doc.AddObject(sigObj);
+        field.Set("V", sigObjRef);
         doc.MarkDirty(field);
 
         if (o.CertifyPermission > 0)
         {
             // Certification lives in the catalog's Perms dictionary.
             var perms = doc.Catalog.GetDictionary("Perms") ?? new PdfDictionary(doc);
-            perms.Set("DocMDP", sigRef2);
+            perms.Set("DocMDP", sigObjRef);
             doc.Catalog.Set("Perms", perms);
             doc.MarkCatalogDirty();
         }
@@ -252,10 +252,10 @@ public static class PdfSigner
         }
         sb.Append("ET\n");
 
-        var form2 = new PdfStream(Encoding.Latin1.GetBytes(sb.ToString()), doc);
-        form2.Dictionary.Set(PdfName.Type, "XObject");
-        form2.Dictionary.Set(PdfName.Subtype, "Form");
-        form2.Dictionary.Set("BBox", new PdfArray(new double[] { 0, 0, w, h }));
+        var appearance = new PdfStream(Encoding.Latin1.GetBytes(sb.ToString()), doc);
+        appearance.Dictionary.Set(PdfName.Type, "XObject");
+        appearance.Dictionary.Set(PdfName.Subtype, "Form");
+        appearance.Dictionary.Set("BBox", new PdfArray(new double[] { 0, 0, w, h }));
         var res = new PdfDictionary(doc);
         var fonts = new PdfDictionary(doc);
         fonts.Set("Helv", form.ResolveFont("Helv"));
@@ -264,9 +264,9 @@ public static class PdfSigner
         boldFont.Set("BaseFont", "Helvetica-Bold"); boldFont.Set("Encoding", "WinAnsiEncoding");
         fonts.Set("HeBo", doc.AddObject(boldFont));
         res.Set("Font", fonts);
-        form2.Dictionary.Set(PdfName.Resources, res);
+        appearance.Dictionary.Set(PdfName.Resources, res);
         var ap = new PdfDictionary(doc);
-        ap.Set("N", doc.AddObject(form2));
+        ap.Set("N", doc.AddObject(appearance));
         widget.Set("AP", ap);
         widget.Remove("MK");
         doc.MarkDirty(widget);

@@ -291,8 +291,8 @@ internal sealed class XfaPdfBuilder
                 emb.TryEncode(s.Text, glyphs, out _);
                 if (glyphs.Count == 0)
                     continue;
-                string font_ = pw.Font(s.Face);
-                sb.Append($"BT /{font_} {F(s.Size)} Tf {F(s.Color[0])} {F(s.Color[1])} {F(s.Color[2])} rg ");
+                string fontName = pw.Font(s.Face);
+                sb.Append($"BT /{fontName} {F(s.Size)} Tf {F(s.Color[0])} {F(s.Color[1])} {F(s.Color[2])} rg ");
                 sb.Append($"1 0 0 1 {F(x + s.X)} {F(ph - baseline)} Tm <");
                 foreach (var g in glyphs)
                     foreach (var b2 in g.Bytes)
@@ -613,14 +613,14 @@ internal sealed class XfaPdfBuilder
                 }
                 else
                 {
-                    var parent2 = form.CreateField(FieldType.RadioButton, UniqueName(f.Group), p.Page, p.Rect,
+                    var group = form.CreateField(FieldType.RadioButton, UniqueName(f.Group), p.Page, p.Rect,
                         options: null, onStateName: onValue);
-                    _radios[f.Group] = parent2;
-                    Style(parent2.Dictionary, true, f);
-                    WidgetMap[parent2.Dictionary] = f;
+                    _radios[f.Group] = group;
+                    Style(group.Dictionary, true, f);
+                    WidgetMap[group.Dictionary] = f;
                     if (f.Group.RawValue == onValue)
-                        parent2.SetValue(onValue);
-                    form.RegenerateAppearances(parent2);
+                        group.SetValue(onValue);
+                    form.RegenerateAppearances(group);
                 }
                 return;
             }

@@ -160,9 +160,9 @@ internal sealed class NodeObject : ObjectInstance
             var sib = XfaSom.SameNameSiblings(Node);
             return di < sib.Count ? _js.Wrap(sib[di]) : JsValue.Undefined;
         }
-        if (p.StartsWith('_') && p.Length > 1 && ChildInstanceTemplate(p[1..]) is { } t && Node is XfaSubform ish)
-            return new InstanceManagerObject(Engine, _js, ish, t);
-        if (Child(p) is { } ch2) return _js.WrapAny(ch2, Node);
+        if (p.StartsWith('_') && p.Length > 1 && ChildInstanceTemplate(p[1..]) is { } t && Node is XfaSubform subform)
+            return new InstanceManagerObject(Engine, _js, subform, t);
+        if (Child(p) is { } child) return _js.WrapAny(child, Node);
         return base.Get(property, receiver);
     }
 

@@ -123,10 +123,10 @@ namespace Garrobex.Pdf.Xfa.Runtime
         /// <summary>A script variable as a scriptObject: a surface exposing its top-level names, run by the page scripts.</summary>
         public JsValue Variable(XfaVariable v, XfaNode owner)
         {
-            XfaSubform houser = owner as XfaSubform ?? _s.Root;
+            XfaSubform scopeSubform = owner as XfaSubform ?? _s.Root;
             for (var w = owner; w is not null; w = w.Parent)
-                if (w is XfaSubform sf && sf.Variables.Contains(v)) { houser = sf; break; }
-            var key = (v, houser);
+                if (w is XfaSubform sf && sf.Variables.Contains(v)) { scopeSubform = sf; break; }
+            var key = (v, scopeSubform);
             if (_variables.TryGetValue(key, out var cached)) return cached;
             JsValue val;
             if (v.Kind == "manifest")
@@ -150,7 +150,7 @@ namespace Garrobex.Pdf.Xfa.Runtime
                 try
                 {
                     var factory = Engine.Evaluate(wrapper, new ScriptParsingOptions { Tolerant = true });
-                    val = Engine.Invoke(factory, ScopeFor(houser));
+                    val = Engine.Invoke(factory, ScopeFor(scopeSubform));
                 }
                 catch (Exception ex)
                 {
