@@ -234,8 +234,8 @@ public static class PageAnalyzer
         {
             // единичный квадрат изображения через CTM в пространство страницы
             var corners = new[] { ctm.Transform(0, 0), ctm.Transform(1, 0), ctm.Transform(1, 1), ctm.Transform(0, 1) };
-            double minX = corners.Min(c => c.Item1), minY = corners.Min(c => c.Item2);
-            double maxX = corners.Max(c => c.Item1), maxY = corners.Max(c => c.Item2);
+            double minX = corners.Min(c => c.x), minY = corners.Min(c => c.y);
+            double maxX = corners.Max(c => c.x), maxY = corners.Max(c => c.y);
             var box = new PdfRectangle(minX, minY, maxX, maxY);
             if (box.Width < 6 || box.Height < 6 || Images.Count >= 200) return;
             try { Images.Add(new ExportImage { Box = box, Png = bitmap.ToPng() }); }

@@ -62,7 +62,7 @@ public sealed class PdfFont
     // Reverse cmap, built lazily for text encoding. Priority wins per codepoint:
     // observed usage 3 → an encoding name that maps to the codepoint 2 → anything else 1.
     // Every seed must be a code whose glyph can actually be drawn.
-    private Dictionary<int, (uint, int)> _reverse;
+    private Dictionary<int, (uint Code, int NumBytes)> _reverse;
     private Dictionary<int, (uint Code, int NumBytes)> _observed;
 
     /// <summary>Whether a code has a glyph that can actually be drawn.</summary>
@@ -607,10 +607,10 @@ public sealed class PdfFont
             string ch = char.ConvertFromUtf32(cp);
             if (cp > 0xFFFF) i++;
             if (_reverse.TryGetValue(cp, out var hit))
-                output.Add(new EncodedGlyph(CodeBytes(hit.Item1, hit.Item2), WidthOfCode(hit.Item1, hit.Item2), ch));
+                output.Add(new EncodedGlyph(CodeBytes(hit.Code, hit.NumBytes), WidthOfCode(hit.Code, hit.NumBytes), ch));
             else if (cp == 0xA0 && _reverse.TryGetValue(32, out var space))
                 // No-break space falls back to the plain space.
-                output.Add(new EncodedGlyph(CodeBytes(space.Item1, space.Item2), WidthOfCode(space.Item1, space.Item2), " "));
+                output.Add(new EncodedGlyph(CodeBytes(space.Code, space.NumBytes), WidthOfCode(space.Code, space.NumBytes), " "));
             else
                 missed.Append(ch);
         }

@@ -194,7 +194,7 @@ public static class AppearanceGenerator
         if (field.Type == FieldType.ComboBox)
         {
             // Show the option label rather than its export value when one matches.
-            (string export, string label) = field.Options.FirstOrDefault(o => o.Item1 == value);
+            (string export, string label) = field.Options.FirstOrDefault(o => o.Export == value);
             if (!string.IsNullOrEmpty(label))
                 value = label;
         }

@@ -461,7 +461,7 @@ public static class JpxDecoder
         if (topPlane < 0) return;
 
         // Concatenate all chunks and split them into codeword segments: (end offset, cumulative pass count).
-        int totalPasses = cb.Chunks.Sum(c => c.Item4);
+        int totalPasses = cb.Chunks.Sum(c => c.Passes);
         var stream = new MemoryStream();
         var segments = new List<(int End, int Passes)>();
         int passesSeen = 0, pending = 0;

@@ -111,7 +111,7 @@ public sealed class XrefParser
             // cross-reference stream: "N G obj << ... >> stream ..."
             var parser = new ObjectParser(lexer, _resolver, _diagnostics);
             var indirect = parser.ParseIndirectObject();
-            if (indirect?.Item2 is PdfStream stream && (stream.Dictionary.GetName(PdfName.Type)?.Equals(PdfName.XRef) ?? true))
+            if (indirect?.Body is PdfStream stream && (stream.Dictionary.GetName(PdfName.Type)?.Equals(PdfName.XRef) ?? true))
                 return ParseXrefStream(stream, table);
         }
         return null;

@@ -247,7 +247,7 @@ public sealed partial class ContentRenderer
         {
             for (int i = 0; i < p.Points.Count; i++)
             {
-                var (dx, dy) = ctm.Transform(p.Points[i].Item1, p.Points[i].Item2);
+                var (dx, dy) = ctm.Transform(p.Points[i].X, p.Points[i].Y);
                 p.Points[i] = (dx, dy);
             }
         }

@@ -90,10 +90,10 @@ public static class TextExtractor {
       var p2 = m.Transform(advance, ascent);
       var p3 = m.Transform(0, ascent);
       var box = new PdfRectangle(
-          Math.Min(Math.Min(p0.Item1, p1.Item1), Math.Min(p2.Item1, p3.Item1)),
-          Math.Min(Math.Min(p0.Item2, p1.Item2), Math.Min(p2.Item2, p3.Item2)),
-          Math.Max(Math.Max(p0.Item1, p1.Item1), Math.Max(p2.Item1, p3.Item1)),
-          Math.Max(Math.Max(p0.Item2, p1.Item2), Math.Max(p2.Item2, p3.Item2)));
+          Math.Min(Math.Min(p0.x, p1.x), Math.Min(p2.x, p3.x)),
+          Math.Min(Math.Min(p0.y, p1.y), Math.Min(p2.y, p3.y)),
+          Math.Max(Math.Max(p0.x, p1.x), Math.Max(p2.x, p3.x)),
+          Math.Max(Math.Max(p0.y, p1.y), Math.Max(p2.y, p3.y)));
       (double X, double Y) start = m.Transform(0, 0);
       (double X, double Y) end = m.Transform(advance, 0);
       double size = Math.Sqrt(Math.Abs(m.Determinant));
