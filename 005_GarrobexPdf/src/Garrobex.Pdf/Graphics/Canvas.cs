@@ -261,7 +261,7 @@ public sealed class ImagePaint(Bitmap image, in Matrix deviceToUnit, bool biline
 #region Compositing of colours with blend modes
 /// <summary>
 /// Compositing of colours into the raster with the blend modes of PDF (§11.3.5). The source colour
-/// (<paramref name="src"/>) is not premultiplied; the raster is premultiplied.
+/// (<c>src</c>) is not premultiplied; the raster is premultiplied.
 /// </summary>
 public static class Compositor
 {

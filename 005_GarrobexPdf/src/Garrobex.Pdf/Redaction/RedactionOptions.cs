@@ -2,7 +2,7 @@ using Garrobex.Pdf.Graphics;
 
 namespace Garrobex.Pdf.Redaction;
 
-/// <summary>Options for <see cref="RedactionEngine.Apply"/>.</summary>
+/// <summary>Options for <see cref="Redactor.Apply"/>.</summary>
 public sealed class RedactionOptions
 {
     /// <summary>Draw a filled box over each redacted area. Default: true.</summary>
@@ -22,7 +22,7 @@ public sealed class RedactionOptions
     public bool Verify { get; init; } = true;
 }
 
-/// <summary>What <see cref="RedactionEngine.Apply"/> removed.</summary>
+/// <summary>What <see cref="Redactor.Apply"/> removed.</summary>
 public sealed class RedactionResult
 {
     /// <summary>Number of single characters removed from content streams.</summary>

@@ -4,7 +4,7 @@ namespace Garrobex.Pdf.Text;
 
 /// <summary>
 /// Glyph-to-source metadata.
-/// Emitted by <see cref="ContentRenderer"/> at every OnGlyph call so edit
+/// Emitted by <see cref="Garrobex.Pdf.Rendering.ContentRenderer"/> at every OnGlyph call so edit
 /// tools and text-stream analyzers can map a rendered glyph back to its
 /// source location in the content-stream bytes.
 /// </summary>

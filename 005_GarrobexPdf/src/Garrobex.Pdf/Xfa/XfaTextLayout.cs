@@ -67,7 +67,7 @@ internal sealed class XfaSegment
 /// <summary>
 /// Paragraph layout at the field's width: greedy word wrap within the content area, lines
 /// as tall as their tallest font (or the paragraph's line height), and horizontal alignment
-/// per line. With <paramref name="wrap"/> off every paragraph line is laid out unbroken.
+/// per line. With <c>wrap</c> off every paragraph line is laid out unbroken.
 /// </summary>
 internal static class XfaTextLayouter
 {
