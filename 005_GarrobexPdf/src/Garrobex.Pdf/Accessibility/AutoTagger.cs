@@ -169,7 +169,7 @@ public static class AutoTagger
             foreach (var (element, elementRef, mcids) in linked)
             {
                 element.Set(PdfName.K,
-                    mcids.Count == 1 ? new PdfNumber(mcids[0]) : (PdfObject)Numbers(doc, mcids));
+                    mcids.Count == 1 ? new PdfNumber(mcids[0]) : Numbers(doc, mcids));
                 topKids.Add(elementRef);
                 tagged++;
             }

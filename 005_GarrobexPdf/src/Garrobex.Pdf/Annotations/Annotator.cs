@@ -512,7 +512,7 @@ public static class Annotator
                     sb.Append(' ');
                     break;
                 default:
-                    sb.Append(ch < 0x20 || ch > 0xFF ? '?' : (char)ch);
+                    sb.Append(ch < 0x20 || ch > 0xFF ? '?' : ch);
                     break;
             }
         }

@@ -97,7 +97,7 @@ public sealed class PdfFont
                 if (s.Length != (cpPre > 0xFFFF ? 2 : 1) || !HasUsableGlyph(c, (int)c, cpPre))
                     continue;
                 var nm = _encodingNames[(int)c];
-                Add(cpPre, (uint)c, 1, nm != null && GlyphList.ToUnicode(nm) == cpPre ? 2 : 1);
+                Add(cpPre, c, 1, nm != null && GlyphList.ToUnicode(nm) == cpPre ? 2 : 1);
             }
             return map;
         }

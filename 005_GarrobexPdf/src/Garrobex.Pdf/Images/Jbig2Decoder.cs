@@ -73,7 +73,7 @@ public sealed class Jbig2Decoder
         seg.Page = pageAssoc4 ? r.U32() : (uint)r.U8();
         uint len = r.U32();
         seg.DataStart = r.Pos;
-        seg.DataEnd = len == 0xFFFFFFFF ? r.End : (int)Math.Min(r.End, r.Pos + (long)len);
+        seg.DataEnd = len == 0xFFFFFFFF ? r.End : (int)Math.Min(r.End, r.Pos + len);
         seg.Data = r.Data;
         return seg;
     }
@@ -712,7 +712,7 @@ public sealed class Jbig2Decoder
                 int t = tStrip + curt;
 
                 int symId;
-                if (p.Huff) symId = symCodes != null && symCodes.Decode(br!, out var sv) ? (int)sv : 0;
+                if (p.Huff) symId = symCodes != null && symCodes.Decode(br!, out var sv) ? sv : 0;
                 else symId = (int)iaid.Decode(dec!);
                 var symbol = symId >= 0 && symId < symbols.Count ? symbols[symId] : new Jbig2Bitmap(1, 1, 0);
 

@@ -62,7 +62,7 @@ public static class JpxDecoder
                     case "jp2h":
                         ParseBoxes(bodyStart, bodyEnd);
                         break;
-                    case "colr" when (int)(d[bodyStart]) == 1 && c.Kind == JpxColorKind.Unknown:
+                    case "colr" when d[bodyStart] == 1 && c.Kind == JpxColorKind.Unknown:
                         c.Kind = U32(d, bodyStart + 3) switch
                         {
                             16 => JpxColorKind.Rgb,

@@ -55,7 +55,7 @@ public class PdfDictionary : PdfObject, IEnumerable<KeyValuePair<PdfName, PdfObj
     public double GetNumber(PdfName key, double fallback = 0) =>
         Get(key) is PdfNumber n ? n.Value : fallback;
 
-    public double? GetNumberOrNull(PdfName key) => Get(key) is PdfNumber n ? (double?)n.Value : null;
+    public double? GetNumberOrNull(PdfName key) => Get(key) is PdfNumber n ? n.Value : null;
 
     public int GetInt(PdfName key, int fallback = 0) =>
         Get(key) is PdfNumber n ? n.IntValue : fallback;

@@ -141,7 +141,7 @@ public static class OcspClient
                 responseReader.ReadEnumeratedValue<OcspResponseStatus>();
             if (status != OcspResponseStatus.Successful || !responseReader.HasData)
                 return new OcspAnswer(OcspStatus.NoAnswer, Array.Empty<byte>(),
-                    (DateTime?)null, null, null);
+                    null, null, null);
 
             AsnReader bytesWrapper = responseReader
                 .ReadSequence(new Asn1Tag(TagClass.ContextSpecific, 0, true))

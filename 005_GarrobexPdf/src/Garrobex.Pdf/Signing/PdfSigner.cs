@@ -278,7 +278,7 @@ public static class PdfSigner
         for (int i = 128; i < 256; i++)
         {
             string? n = Fonts.Encodings.WinAnsi[i];
-            if (n != null && Fonts.GlyphList.ToUnicode(n) == (int)ch) return i;
+            if (n != null && Fonts.GlyphList.ToUnicode(n) == ch) return i;
         }
         return '?';
     }

@@ -272,7 +272,7 @@ public static class SignatureVerifier
                     return false;
             }
 
-            var signedDoc = PdfDocument.Load(file.Span.Slice(0, (int)signedEnd).ToArray(), (string?)null);
+            var signedDoc = PdfDocument.Load(file.Span.Slice(0, (int)signedEnd).ToArray(), null);
             var pages = doc.Catalog.GetRaw(PdfName.Pages) as PdfReference;
             var signedPages = signedDoc.Catalog.GetRaw(PdfName.Pages) as PdfReference;
             if (pages is null || signedPages is null || pages.Number != signedPages.Number)

@@ -120,7 +120,7 @@ internal sealed class XfaPdfBuilder
             kids.Add(_doc.AddObject(page));
         }
 
-        pages.Set((PdfName)"Kids", (PdfObject)kids);
+        pages.Set((PdfName)"Kids", kids);
         pages.Set((PdfName)"Count", kids.Count);
 
         // The inheritable frame of the old tree comes off once every page carries its

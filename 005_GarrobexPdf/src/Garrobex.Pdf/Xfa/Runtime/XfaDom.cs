@@ -96,7 +96,7 @@ internal sealed class DataObject : ObjectInstance
             case "parent":
                 if (_attribute != null) return new DataObject(Engine, _js, Element);
                 var up = Element.Parent;
-                return up == null ? (JsValue)Null : new DataObject(Engine, _js, up);
+                return up == null ? Null : new DataObject(Engine, _js, up);
             case "nodes":
                 return new PropObject(Engine, new Dictionary<string, System.Func<JsValue>>
                 {
@@ -105,7 +105,7 @@ internal sealed class DataObject : ObjectInstance
                     {
                         var n = XfaJs.Int(a, 0);
                         var child = Element.Elements().Skip(n).FirstOrDefault();
-                        return child != null ? (JsValue)new DataObject(Engine, _js, child) : Null;
+                        return child != null ? new DataObject(Engine, _js, child) : Null;
                     }),
                     ["append"] = () => _js.Fn("append", (t, a) =>
                     {
@@ -122,11 +122,11 @@ internal sealed class DataObject : ObjectInstance
                     {
                         var n = XfaJs.Arg(a, 0) ?? "";
                         var child = Element.Elements().FirstOrDefault(x => x.Name.LocalName == n);
-                        return child != null ? (JsValue)new DataObject(Engine, _js, child) : Null;
+                        return child != null ? new DataObject(Engine, _js, child) : Null;
                     }),
                 });
             case "resolveNode":
-                return _js.Fn("resolveNode", (t, a) => { var w = Walk(XfaJs.Arg(a, 0) ?? ""); return w.Count > 0 ? w[0] : (JsValue)Null; });
+                return _js.Fn("resolveNode", (t, a) => { var w = Walk(XfaJs.Arg(a, 0) ?? ""); return w.Count > 0 ? w[0] : Null; });
             case "resolveNodes":
                 return _js.Fn("resolveNodes", (t, a) => _js.List(Walk(XfaJs.Arg(a, 0) ?? "")));
             case "createNode":

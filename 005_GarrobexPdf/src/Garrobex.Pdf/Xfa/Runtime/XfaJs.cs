@@ -227,7 +227,7 @@ namespace Garrobex.Pdf.Xfa.Runtime
             {
                 var ds = _s.DatasetsObject(this);
                 if (rest.Length == 0) return ds;
-                var resolveNodes = ((JsValue)ds).Get("resolveNodes") as ObjectInstance;
+                var resolveNodes = ds.Get("resolveNodes") as ObjectInstance;
                 var nl = resolveNodes.Call(ds, JsString.Create(rest));
                 return all ? nl : (nl is NodeListObject one && one.Count > 0 ? one.Item(0) : JsValue.Null);
             }
