@@ -153,8 +153,7 @@ public sealed class ContentParser
         int length = _inlineImageLength?.Invoke(dict) ?? -1;
         if (length >= 0 && dataStart + length <= _lexer.End)
         {
-            int afterJump = dataStart + length;
-            int q = afterJump;
+            int q = dataStart + length;
             while (q < _lexer.End && Lexer.IsWhitespace(data[q]))
                 q++;
             if (q + 1 < _lexer.End && data[q] == 'E' && data[q + 1] == 'I' &&

@@ -415,8 +415,7 @@ public sealed partial class ContentRenderer
 
         var r = new ContentRenderer(_ctx, new Canvas(offscreen)) { _formDepth = _formDepth + 1, _opCount = _opCount };
         // The group is drawn under the current CTM into a canvas of the same size as the target.
-        var gs0 = new GraphicsState { Ctm = _gs.Ctm };
-        r._gs = gs0;
+        r._gs = new GraphicsState { Ctm = _gs.Ctm };
         r._patternBase = _patternBase;
         try { r.DrawForm(group, parentResources: null, isolated: true); }
         catch (RenderTimeout) { throw; }
