@@ -37,12 +37,12 @@ public sealed class EmbeddedFont
         var descriptor = new PdfDictionary(doc);
         descriptor.Set(PdfName.Type, "FontDescriptor");
         descriptor.Set("FontName", PdfName.Get(BaseFont));
-        int flags = 4; // symbolic — we supply our own cmap
+        int flags = (int)FontFlags.Symbolic; // symbolic — we supply our own cmap
         var post = ttf.PostMetrics;
-        if (post.isFixedPitch) flags |= 1;
-        if (entry.Italic || post.italicAngle != 0) flags |= 1 << 6;
+        if (post.isFixedPitch) flags |= (int)FontFlags.FixedPitch;
+        if (entry.Italic || post.italicAngle != 0) flags |= (int)FontFlags.Italic;
         var os2 = ttf.Os2Metrics;
-        if (entry.Bold || os2.weightClass >= 600) flags |= 1 << 18;
+        if (entry.Bold || os2.weightClass >= 600) flags |= (int)FontFlags.ForceBold;
         descriptor.Set("Flags", flags);
         var bb = ttf.FontBBox;
         double scale = 1000.0 / ttf.UnitsPerEm;

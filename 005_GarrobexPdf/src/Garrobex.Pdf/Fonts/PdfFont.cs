@@ -176,7 +176,7 @@ public sealed class PdfFont
         }
         var descriptor = desc.GetDictionary((PdfName)"FontDescriptor");
         Flags = descriptor?.GetInt((PdfName)"Flags") ?? 0;
-        IsSymbolic = (Flags & (1 << 2)) != 0 && (Flags & (1 << 5)) == 0;
+        IsSymbolic = (Flags & (int)FontFlags.Symbolic) != 0 && (Flags & (int)FontFlags.Nonsymbolic) == 0;
         _missingWidth = descriptor?.GetNumber((PdfName)"MissingWidth") ?? 0;
 
         // Metric box. Invented metrics on garbage producers are worse than defaults.
@@ -310,7 +310,7 @@ public sealed class PdfFont
     private void LoadSubstitute(PdfDictionary fontDict)
     {
         _stdFont = StandardFonts.Match(BaseFont, Flags) ?? StandardFonts.Fallback(BaseFont, Flags);
-        bool serif = (Flags & 2) != 0;
+        bool serif = (Flags & (int)FontFlags.Serif) != 0;
         var entry = SystemFonts.Find(BaseFont, Flags, serif, _cjkOrdering);
         if (entry != null && SystemFonts.Load(entry) is { HasOutlines: true } ttf)
         {

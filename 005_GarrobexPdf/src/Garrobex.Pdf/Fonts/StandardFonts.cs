@@ -54,8 +54,8 @@ public static class StandardFonts
         string n = StripSubsetPrefix(baseFont).ToLowerInvariant().Replace(" ", "").Replace("_", "");
 
         bool bold = n.Contains("bold") || n.Contains("black") || n.Contains("heavy")
-                 || n.Contains("semibold") || n.Contains("demibold") || (flags & (1 << 18)) != 0;
-        bool italic = n.Contains("italic") || n.Contains("oblique") || (flags & (1 << 6)) != 0;
+                 || n.Contains("semibold") || n.Contains("demibold") || (flags & (int)FontFlags.ForceBold) != 0;
+        bool italic = n.Contains("italic") || n.Contains("oblique") || (flags & (int)FontFlags.Italic) != 0;
 
         // Strip any "-style" suffix, keep the family part: "arial-bolditalicmt" → "arial".
         int comma = n.IndexOf(',');
@@ -89,10 +89,10 @@ public static class StandardFonts
     {
         if (Match(baseFont, flags) is { } hit) return hit;
         string n = (baseFont ?? "").ToLowerInvariant();
-        bool bold = n.Contains("bold") || n.Contains("black") || n.Contains("heavy") || (flags & (1 << 18)) != 0;
-        bool italic = n.Contains("italic") || n.Contains("oblique") || (flags & (1 << 6)) != 0;
-        bool mono = (flags & 1) != 0 || n.Contains("mono") || n.Contains("consol") || n.Contains("courier");
-        bool serif = (flags & 2) != 0 || n.Contains("georgia") || n.Contains("garamond") || n.Contains("book")
+        bool bold = n.Contains("bold") || n.Contains("black") || n.Contains("heavy") || (flags & (int)FontFlags.ForceBold) != 0;
+        bool italic = n.Contains("italic") || n.Contains("oblique") || (flags & (int)FontFlags.Italic) != 0;
+        bool mono = (flags & (int)FontFlags.FixedPitch) != 0 || n.Contains("mono") || n.Contains("consol") || n.Contains("courier");
+        bool serif = (flags & (int)FontFlags.Serif) != 0 || n.Contains("georgia") || n.Contains("garamond") || n.Contains("book")
                      || n.Contains("roman") || n.Contains("cambria") || n.Contains("palatino") || n.Contains("century");
         if (mono) return new StdFont(Family.Courier, bold, italic);
         if (serif) return new StdFont(Family.Times, bold, italic);

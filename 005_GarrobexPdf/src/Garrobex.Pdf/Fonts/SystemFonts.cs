@@ -306,9 +306,9 @@ public static class SystemFonts
         var low = name.ToLowerInvariant();
         bool wantBold = low.Contains("bold") || low.Contains("black")
                      || low.Contains("heavy") || low.Contains("semibold")
-                     || (flags & 0x40000) != 0;
+                     || (flags & (int)FontFlags.ForceBold) != 0;
         bool wantItalic = low.Contains("italic") || low.Contains("oblique")
-                     || (flags & 0x40) != 0;
+                     || (flags & (int)FontFlags.Italic) != 0;
 
         // CJK shape first, and it ranks above name matching: the registry
         // table wins whenever the descriptor declares Ordering or the name
@@ -316,8 +316,8 @@ public static class SystemFonts
         var cjk = CjkFontNamed(name);
         if (cjkOrdering != null || cjk != null)
         {
-            bool cjkSerif = cjk?.Serif ?? (serifHint || (flags & 2) != 0);
-            bool bold = low.Contains("bold") || (flags & 0x40000) != 0;
+            bool cjkSerif = cjk?.Serif ?? (serifHint || (flags & (int)FontFlags.Serif) != 0);
+            bool bold = low.Contains("bold") || (flags & (int)FontFlags.ForceBold) != 0;
             bool italic = low.Contains("italic") || low.Contains("oblique");
             var cjkHit = FindCjk(cjkOrdering ?? cjk!.Value.Ordering, cjkSerif, bold, italic);
             if (cjkHit != null) return cjkHit;
@@ -355,8 +355,8 @@ public static class SystemFonts
         if (candidates.Count > 0) return PickStyle(candidates, wantBold, wantItalic);
 
         // 3. Generic fallback by descriptor flags.
-        bool mono = (flags & 1) != 0 || low.Contains("mono") || low.Contains("courier") || low.Contains("consol");
-        bool serif = serifHint || (flags & 2) != 0 || low.Contains("times") || low.Contains("georgia")
+        bool mono = (flags & (int)FontFlags.FixedPitch) != 0 || low.Contains("mono") || low.Contains("courier") || low.Contains("consol");
+        bool serif = serifHint || (flags & (int)FontFlags.Serif) != 0 || low.Contains("times") || low.Contains("georgia")
                   || low.Contains("garamond") || low.Contains("cambria") || low.Contains("book")
                   || low.Contains("roman") || low.Contains("palatino");
         var generic = mono ? "Courier New" : serif ? "Times New Roman" : "Arial";
