@@ -232,13 +232,13 @@ public sealed class AcroForm
                 widget.Set(PdfName.Get("FT"), "Btn"); mk.SetText(PdfName.Get("CA"), "4"); break;   // ZapfDingbat check
             case FieldType.RadioButton:
                 widget.Set(PdfName.Get("FT"), "Btn");
-                widget.Set(PdfName.Get("Ff"), (1 << 14) | (1 << 15));                              // NoToggleToOff | Radio
+                widget.Set(PdfName.Get("Ff"), (int)FieldFlags.NoToggleToOff | (int)FieldFlags.Radio);   // NoToggleToOff | Radio
                 mk.SetText(PdfName.Get("CA"), "l"); break;                                         // ZapfDingbat ●
             case FieldType.PushButton:
-                widget.Set(PdfName.Get("FT"), "Btn"); widget.Set(PdfName.Get("Ff"), 1 << 16);
+                widget.Set(PdfName.Get("FT"), "Btn"); widget.Set(PdfName.Get("Ff"), (int)FieldFlags.PushButton);
                 mk.SetText(PdfName.Get("CA"), name); break;
             case FieldType.ComboBox:
-                widget.Set(PdfName.Get("FT"), "Ch"); widget.Set(PdfName.Get("Ff"), (1 << 17) | (1 << 18)); break;
+                widget.Set(PdfName.Get("FT"), "Ch"); widget.Set(PdfName.Get("Ff"), (int)FieldFlags.Combo | (int)FieldFlags.Edit); break;
             case FieldType.ListBox:
                 widget.Set(PdfName.Get("FT"), "Ch"); break;
             case FieldType.Signature:

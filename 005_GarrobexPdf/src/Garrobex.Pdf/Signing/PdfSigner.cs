@@ -51,7 +51,7 @@ public static class PdfSigner
         var widget = existing.Widgets.Count > 0 ? existing.Widgets[0].Dictionary : field;
         if (o.Rect != null) { widget.Set("Rect", o.Rect.Value.ToArray()); doc.MarkDirty(widget); }
         widget.Set("F", 4 | 128);               // Print | Locked
-        field.Set("Ff", 1);                     // ReadOnly
+        field.Set("Ff", (int)FieldFlags.ReadOnly); // ReadOnly
 
         // ----- the signature dictionary ----------------------------------------
 
