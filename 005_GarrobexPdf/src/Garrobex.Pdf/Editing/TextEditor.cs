@@ -9,9 +9,6 @@ namespace Garrobex.Pdf.Editing;
 
 public sealed partial class TextEditor
 {
-    // `%VPE` marks the q/Q pair that wraps the page's original content, so a re-edit does not wrap it again.
-    private const string Marker = "%VPE";
-
     // Font descriptor flags.
     private const int FlagSerif = 1 << 1, FlagItalic = 1 << 6, FlagForceBold = 1 << 18;
 
@@ -89,12 +86,12 @@ public sealed partial class TextEditor
 
         // Wrap the original content in a balanced q/Q so its graphics state does not leak into ours -
         // but only if it is not already there, or re-editing a block would nest an extra level every time.
-        byte[] prefix = Encoding.Latin1.GetBytes("q " + Marker + '\n');
+        byte[] prefix = Encoding.Latin1.GetBytes("q " + PageEdits.Marker + '\n');
         bool alreadyOwned = stripped.Length >= prefix.Length && stripped.AsSpan(0, prefix.Length).SequenceEqual(prefix);
         var content = new MemoryStream(stripped.Length + 1024);
         if (!alreadyOwned) content.Write(prefix);
         content.Write(stripped);
-        if (!alreadyOwned) content.Write(Encoding.Latin1.GetBytes("\nQ " + Marker + '\n'));
+        if (!alreadyOwned) content.Write(Encoding.Latin1.GetBytes("\nQ " + PageEdits.Marker + '\n'));
 
         // Styles, padded/truncated to the new length by best-effort LCS against the old text.
         var styles = StylesForNewText(block, newText);
