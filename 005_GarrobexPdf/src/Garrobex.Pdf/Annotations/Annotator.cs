@@ -123,7 +123,7 @@ public static class Annotator
     // --- Drawing ------------------------------------------------------------------------
 
     /// <summary>Freehand ink: one or more strokes, each a list of points, in page space.</summary>
-    public static PdfDictionary AddInk(PdfDocument doc, PdfPage page, IReadOnlyList<IReadOnlyList<(double X, double Y)>> strokes, AnnotationColor color, double width = 2, string? author = null, string? contents = null, double opacity = 1)
+    public static PdfDictionary AddInk(PdfDocument doc, PdfPage page, IReadOnlyList<IReadOnlyList<(double X, double Y)>> strokes, AnnotationColor color, double width = DefaultBorderWidth, string? author = null, string? contents = null, double opacity = 1)
     {
         var all = strokes.SelectMany(s => s).ToList();
         if (all.Count == 0) throw new ArgumentException("Ink needs at least one point.", nameof(strokes));
@@ -173,7 +173,7 @@ public static class Annotator
     }
 
     /// <summary>A rectangle or an ellipse, with an optional fill.</summary>
-    public static PdfDictionary AddShape(PdfDocument doc, PdfPage page, AnnotationKind kind, PdfRectangle rect, AnnotationColor stroke, AnnotationColor? fill = null, double width = 2, string? author = null, string? contents = null, double opacity = 1)
+    public static PdfDictionary AddShape(PdfDocument doc, PdfPage page, AnnotationKind kind, PdfRectangle rect, AnnotationColor stroke, AnnotationColor? fill = null, double width = DefaultBorderWidth, string? author = null, string? contents = null, double opacity = 1)
     {
         var subtype = kind switch
         {
@@ -199,7 +199,7 @@ public static class Annotator
     }
 
     /// <summary>A straight line, optionally with an arrowhead at the end.</summary>
-    public static PdfDictionary AddLine(PdfDocument doc, PdfPage page, double x1, double y1, double x2, double y2, AnnotationColor color, double width = 2, bool arrow = false, string? author = null, string? contents = null, double opacity = 1)
+    public static PdfDictionary AddLine(PdfDocument doc, PdfPage page, double x1, double y1, double x2, double y2, AnnotationColor color, double width = DefaultBorderWidth, bool arrow = false, string? author = null, string? contents = null, double opacity = 1)
     {
         var head = arrow ? Math.Max(6, width * 4) : 0;
         var pad = width + head + 2;
