@@ -68,12 +68,12 @@ public static class SystemFonts
             fs.ReadExactly(b, 0, length);
             return b;
         }
-        var head0 = Read(0, 12, fs);
-        if (head0.Length < 12) yield break;
+        var fileHeader = Read(0, 12, fs);
+        if (fileHeader.Length < 12) yield break;
         var offsets = new List<int>();
-        if (U32(head0, 0) == 0x74746366)
+        if (U32(fileHeader, 0) == 0x74746366)
         {
-            int num = Math.Min(U32(head0, 8), 64);
+            int num = Math.Min(U32(fileHeader, 8), 64);
             var dir = Read(12, num * 4, fs);
             for (int i = 0; i < num && (i + 1) * 4 <= dir.Length; i++)
                 offsets.Add(U32(dir, i * 4));
@@ -83,9 +83,9 @@ public static class SystemFonts
         for (var face = 0; face < offsets.Count; face++)
         {
             int o = offsets[face];
-            var dir12 = Read(o, 12, fs);
-            if (dir12.Length < 12) continue;
-            int n = Math.Min(U16(dir12, 4), 64);
+            var offsetTable = Read(o, 12, fs);
+            if (offsetTable.Length < 12) continue;
+            int n = Math.Min(U16(offsetTable, 4), 64);
             var tables = Read(o + 12, n * 16, fs);
             int nameOffset = -1, nameLength = 0, os2Offset = -1;
             for (int t = 0; t < n && (t + 1) * 16 <= tables.Length; t++)
@@ -306,9 +306,9 @@ public static class SystemFonts
         var low = name.ToLowerInvariant();
         bool wantBold = low.Contains("bold") || low.Contains("black")
                      || low.Contains("heavy") || low.Contains("semibold")
-                     || (flags & 0x40000) != 0;
+                     || (flags & (int)FontFlags.ForceBold) != 0;
         bool wantItalic = low.Contains("italic") || low.Contains("oblique")
-                     || (flags & 0x40) != 0;
+                     || (flags & (int)FontFlags.Italic) != 0;
 
         // CJK shape first, and it ranks above name matching: the registry
         // table wins whenever the descriptor declares Ordering or the name
@@ -316,8 +316,8 @@ public static class SystemFonts
         var cjk = CjkFontNamed(name);
         if (cjkOrdering != null || cjk != null)
         {
-            bool cjkSerif = cjk?.Serif ?? (serifHint || (flags & 2) != 0);
-            bool bold = low.Contains("bold") || (flags & 0x40000) != 0;
+            bool cjkSerif = cjk?.Serif ?? (serifHint || (flags & (int)FontFlags.Serif) != 0);
+            bool bold = low.Contains("bold") || (flags & (int)FontFlags.ForceBold) != 0;
             bool italic = low.Contains("italic") || low.Contains("oblique");
             var cjkHit = FindCjk(cjkOrdering ?? cjk!.Value.Ordering, cjkSerif, bold, italic);
             if (cjkHit != null) return cjkHit;
@@ -355,8 +355,8 @@ public static class SystemFonts
         if (candidates.Count > 0) return PickStyle(candidates, wantBold, wantItalic);
 
         // 3. Generic fallback by descriptor flags.
-        bool mono = (flags & 1) != 0 || low.Contains("mono") || low.Contains("courier") || low.Contains("consol");
-        bool serif = serifHint || (flags & 2) != 0 || low.Contains("times") || low.Contains("georgia")
+        bool mono = (flags & (int)FontFlags.FixedPitch) != 0 || low.Contains("mono") || low.Contains("courier") || low.Contains("consol");
+        bool serif = serifHint || (flags & (int)FontFlags.Serif) != 0 || low.Contains("times") || low.Contains("georgia")
                   || low.Contains("garamond") || low.Contains("cambria") || low.Contains("book")
                   || low.Contains("roman") || low.Contains("palatino");
         var generic = mono ? "Courier New" : serif ? "Times New Roman" : "Arial";

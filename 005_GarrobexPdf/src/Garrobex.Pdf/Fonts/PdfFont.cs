@@ -62,7 +62,7 @@ public sealed class PdfFont
     // Reverse cmap, built lazily for text encoding. Priority wins per codepoint:
     // observed usage 3 → an encoding name that maps to the codepoint 2 → anything else 1.
     // Every seed must be a code whose glyph can actually be drawn.
-    private Dictionary<int, (uint, int)> _reverse;
+    private Dictionary<int, (uint Code, int NumBytes)> _reverse;
     private Dictionary<int, (uint Code, int NumBytes)> _observed;
 
     /// <summary>Whether a code has a glyph that can actually be drawn.</summary>
@@ -97,7 +97,7 @@ public sealed class PdfFont
                 if (s.Length != (cpPre > 0xFFFF ? 2 : 1) || !HasUsableGlyph(c, (int)c, cpPre))
                     continue;
                 var nm = _encodingNames[(int)c];
-                Add(cpPre, (uint)c, 1, nm != null && GlyphList.ToUnicode(nm) == cpPre ? 2 : 1);
+                Add(cpPre, c, 1, nm != null && GlyphList.ToUnicode(nm) == cpPre ? 2 : 1);
             }
             return map;
         }
@@ -176,7 +176,7 @@ public sealed class PdfFont
         }
         var descriptor = desc.GetDictionary((PdfName)"FontDescriptor");
         Flags = descriptor?.GetInt((PdfName)"Flags") ?? 0;
-        IsSymbolic = (Flags & (1 << 2)) != 0 && (Flags & (1 << 5)) == 0;
+        IsSymbolic = (Flags & (int)FontFlags.Symbolic) != 0 && (Flags & (int)FontFlags.Nonsymbolic) == 0;
         _missingWidth = descriptor?.GetNumber((PdfName)"MissingWidth") ?? 0;
 
         // Metric box. Invented metrics on garbage producers are worse than defaults.
@@ -310,8 +310,8 @@ public sealed class PdfFont
     private void LoadSubstitute(PdfDictionary fontDict)
     {
         _stdFont = StandardFonts.Match(BaseFont, Flags) ?? StandardFonts.Fallback(BaseFont, Flags);
-        bool bold = (Flags & 2) != 0;
-        var entry = SystemFonts.Find(BaseFont, Flags, bold, _cjkOrdering);
+        bool serif = (Flags & (int)FontFlags.Serif) != 0;
+        var entry = SystemFonts.Find(BaseFont, Flags, serif, _cjkOrdering);
         if (entry != null && SystemFonts.Load(entry) is { HasOutlines: true } ttf)
         {
             _ttf = ttf;
@@ -376,7 +376,7 @@ public sealed class PdfFont
         }
         if (builtIn != null) Array.Copy(builtIn, _encodingNames, 256);
 
-        if (encObj is PdfDictionary enc2 && enc2.GetArray((PdfName)"Differences") is { } diffs)
+        if (encObj is PdfDictionary encDict && encDict.GetArray((PdfName)"Differences") is { } diffs)
         {
             _hasDifferences = true;
             int code = 0;
@@ -607,10 +607,10 @@ public sealed class PdfFont
             string ch = char.ConvertFromUtf32(cp);
             if (cp > 0xFFFF) i++;
             if (_reverse.TryGetValue(cp, out var hit))
-                output.Add(new EncodedGlyph(CodeBytes(hit.Item1, hit.Item2), WidthOfCode(hit.Item1, hit.Item2), ch));
+                output.Add(new EncodedGlyph(CodeBytes(hit.Code, hit.NumBytes), WidthOfCode(hit.Code, hit.NumBytes), ch));
             else if (cp == 0xA0 && _reverse.TryGetValue(32, out var space))
                 // No-break space falls back to the plain space.
-                output.Add(new EncodedGlyph(CodeBytes(space.Item1, space.Item2), WidthOfCode(space.Item1, space.Item2), " "));
+                output.Add(new EncodedGlyph(CodeBytes(space.Code, space.NumBytes), WidthOfCode(space.Code, space.NumBytes), " "));
             else
                 missed.Append(ch);
         }

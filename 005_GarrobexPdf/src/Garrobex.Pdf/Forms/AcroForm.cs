@@ -232,13 +232,13 @@ public sealed class AcroForm
                 widget.Set(PdfName.Get("FT"), "Btn"); mk.SetText(PdfName.Get("CA"), "4"); break;   // ZapfDingbat check
             case FieldType.RadioButton:
                 widget.Set(PdfName.Get("FT"), "Btn");
-                widget.Set(PdfName.Get("Ff"), (1 << 14) | (1 << 15));                              // NoToggleToOff | Radio
+                widget.Set(PdfName.Get("Ff"), (int)FieldFlags.NoToggleToOff | (int)FieldFlags.Radio);   // NoToggleToOff | Radio
                 mk.SetText(PdfName.Get("CA"), "l"); break;                                         // ZapfDingbat ●
             case FieldType.PushButton:
-                widget.Set(PdfName.Get("FT"), "Btn"); widget.Set(PdfName.Get("Ff"), 1 << 16);
+                widget.Set(PdfName.Get("FT"), "Btn"); widget.Set(PdfName.Get("Ff"), (int)FieldFlags.PushButton);
                 mk.SetText(PdfName.Get("CA"), name); break;
             case FieldType.ComboBox:
-                widget.Set(PdfName.Get("FT"), "Ch"); widget.Set(PdfName.Get("Ff"), (1 << 17) | (1 << 18)); break;
+                widget.Set(PdfName.Get("FT"), "Ch"); widget.Set(PdfName.Get("Ff"), (int)FieldFlags.Combo | (int)FieldFlags.Edit); break;
             case FieldType.ListBox:
                 widget.Set(PdfName.Get("FT"), "Ch"); break;
             case FieldType.Signature:
@@ -424,7 +424,7 @@ public sealed class AcroForm
                 var ap = a.GetDictionary(PdfName.Get("AP"))?.Get(PdfName.Get("N"));
                 if (ap is not PdfStream fstream)
                 {
-                    fstream = ap is PdfDictionary st2 ? st2.GetStream(a.GetName(PdfName.Get("AS")) ?? PdfName.Get("Off")) : null;
+                    fstream = ap is PdfDictionary states ? states.GetStream(a.GetName(PdfName.Get("AS")) ?? PdfName.Get("Off")) : null;
                 }
                 var rect = PdfRectangle.FromArray(a.GetArray(PdfName.Get("Rect")));
                 if (fstream != null && rect != null)
@@ -447,7 +447,7 @@ public sealed class AcroForm
                 var cur = page.Dictionary.Get(PdfName.Contents);
                 var arr = new PdfArray(doc);
                 if (cur is PdfStream) arr.Add(page.Dictionary.GetRaw(PdfName.Contents)!);
-                else if (cur is PdfArray ca2) foreach (var e in ca2) arr.Add(e);
+                else if (cur is PdfArray contents) foreach (var e in contents) arr.Add(e);
                 arr.Add(addRef);
                 page.Dictionary.Set(PdfName.Contents, arr);
                 page.Dictionary.Set(PdfName.Annots, keep);
