@@ -7,7 +7,7 @@ namespace Garrobex.Stubs;
 /// <summary>
 /// Stands in for the certificate authority behind a signing certificate: the CA whose OCSP responder
 /// (Signing/OcspClient.cs, from the certificate's AIA) and CRL distribution point
-/// (signing/DocumentSecurityStore.cs) the engine asks about a signer, and which also certifies the
+/// (Signing/DocumentSecurityStore.cs) the engine asks about a signer, and which also certifies the
 /// timestamp authority. The CA is made on first start and kept in its folder (<c>ca.pfx</c>); every
 /// certificate it issues is kept in <c>issued/</c>, every revocation in <c>revoked/</c>.
 /// </summary>
