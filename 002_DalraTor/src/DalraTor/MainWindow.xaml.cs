@@ -20,6 +20,10 @@ using WinRT.Interop;
 
 namespace DalraTor;
 
+/// <summary>
+/// The main window. Hosts the tabbed documents, file open/drag-in, the document toolbar,
+/// the find bar, and the account, license and XFA bars.
+/// </summary>
 public sealed partial class MainWindow : Window
 {
     private readonly DispatcherQueueTimer _findTimer;
