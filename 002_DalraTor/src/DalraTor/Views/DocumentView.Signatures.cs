@@ -12,7 +12,6 @@ using Windows.ApplicationModel.DataTransfer;
 using Windows.Foundation;
 using Windows.Storage;
 using Windows.UI;
-using WndwPdf = Garrobex.Pdf;
 using Microsoft.UI;
 using Microsoft.UI.Input;
 using Microsoft.UI.Text;
@@ -215,7 +214,7 @@ namespace DalraTor.Views
 
             var (x1, y1) = ToUserSpace(page, new Windows.Foundation.Point(_signStart.X - page.X, _signStart.Y - page.Y));
             var (x2, y2) = ToUserSpace(page, new Windows.Foundation.Point(canvasPoint.X - page.X, canvasPoint.Y - page.Y));
-            var rect = WndwPdf.PdfRectangle.Normalised(x1, y1, x2, y2);
+            var rect = Garrobex.Pdf.PdfRectangle.Normalised(x1, y1, x2, y2);
 
             string? field = null;
             if (rect.Width < 8 || rect.Height < 8)
@@ -248,7 +247,7 @@ namespace DalraTor.Views
         /// a file somebody else signed. It reaches the network — OCSP
         /// responders and download points — which is why it is explicit.
         /// </remarks>
-        public async Task<WndwPdf.Signing.LtvResult?> AddValidationDataAsync()
+        public async Task<Garrobex.Pdf.Signing.LtvResult?> AddValidationDataAsync()
         {
             if (_doc == null) return null;
             if (_signatures.Count == 0)
@@ -260,10 +259,10 @@ namespace DalraTor.Views
             ShowStatus("Collecting certificates, revocation lists and OCSP answers…", 60);
 
             var doc = _doc;
-            WndwPdf.Signing.LtvResult result;
+            Garrobex.Pdf.Signing.LtvResult result;
             try
             {
-                result = await Task.Run(() => WndwPdf.Signing.DocumentSecurityStore.Add(doc));
+                result = await Task.Run(() => Garrobex.Pdf.Signing.DocumentSecurityStore.Add(doc));
             }
             catch (Exception ex)
             {
