@@ -145,20 +145,20 @@ public sealed partial class DocumentView : IXfaHost
 
         var start = ToUserSpace(page, new Windows.Foundation.Point(_annotStart.X - page.X, _annotStart.Y - page.Y));
         var end   = ToUserSpace(page, new Windows.Foundation.Point(canvasPoint.X - page.X, canvasPoint.Y - page.Y));
-        var impage = _doc.Pages[page.Index];
+        var pdfPage = _doc.Pages[page.Index];
 
         switch (tool)
         {
             case AnnotationKind.Ink:
                 if (stroke is null || stroke.Count < 2) { ShowStatus("Nothing was drawn.", 3); return; }
                 Remember("draw");
-                Annotator.AddInk(_doc, impage, [stroke], _annotColor, 2, CommentAuthor());
+                Annotator.AddInk(_doc, pdfPage, [stroke], _annotColor, 2, CommentAuthor());
                 break;
             case AnnotationKind.Line:
             case AnnotationKind.Arrow:
                 if (Distance(start, end) < 4) { ShowStatus("Drag further to draw a line.", 3); return; }
                 Remember("draw a line");
-                Annotator.AddLine(_doc, impage, start.x, start.y, end.x, end.y, _annotColor, 2, tool == AnnotationKind.Arrow, CommentAuthor());
+                Annotator.AddLine(_doc, pdfPage, start.x, start.y, end.x, end.y, _annotColor, 2, tool == AnnotationKind.Arrow, CommentAuthor());
                 break;
             case AnnotationKind.Square:
             case AnnotationKind.Circle:
@@ -166,7 +166,7 @@ public sealed partial class DocumentView : IXfaHost
                 var rect = PdfRectangle.Normalised(start.x, start.y, end.x, end.y);
                 if (rect.Width < 4 || rect.Height < 4) { ShowStatus("Drag out a larger shape.", 3); return; }
                 Remember("draw a shape");
-                Annotator.AddShape(_doc, impage, tool.Value, rect, _annotColor, null, 2, CommentAuthor());
+                Annotator.AddShape(_doc, pdfPage, tool.Value, rect, _annotColor, null, 2, CommentAuthor());
                 break;
             }
             case AnnotationKind.FreeText:

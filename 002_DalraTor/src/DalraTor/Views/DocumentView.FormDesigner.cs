@@ -43,9 +43,9 @@ public sealed partial class DocumentView
                 Canvas.SetLeft(box, r.X); Canvas.SetTop(box, r.Y);
                 page.Overlay.Children.Add(box);
                 var nameTag = new TextBlock { Text = w.Field.FullName, FontSize = 10, Foreground = new SolidColorBrush(Colors.White), Padding = new Thickness(3, 0, 3, 1) };
-                var ctag = new Border { Background = sel ? label : stroke, Child = nameTag, CornerRadius = new CornerRadius(2) };
-                Canvas.SetLeft(ctag, r.X); Canvas.SetTop(ctag, r.Y - Margin);
-                page.Overlay.Children.Add(ctag);
+                var nameChip = new Border { Background = sel ? label : stroke, Child = nameTag, CornerRadius = new CornerRadius(2) };
+                Canvas.SetLeft(nameChip, r.X); Canvas.SetTop(nameChip, r.Y - Margin);
+                page.Overlay.Children.Add(nameChip);
                 if (sel)
                     foreach (var (hx, hy) in HandlePoints(r))
                     {

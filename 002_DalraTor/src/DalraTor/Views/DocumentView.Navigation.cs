@@ -264,8 +264,8 @@ public sealed partial class DocumentView
     private Windows.Foundation.Rect GlyphRectDips(int pageIndex, PdfRectangle box)
     {
         var bm = PageRenderer.BaseMatrix(_doc!.Pages[pageIndex], Scale, out _, out _, _rotation);
-        var rast = bm.TransformBounds(box);
-        return new Windows.Foundation.Rect(rast.Left, rast.Bottom, rast.Width, rast.Height);
+        var bounds = bm.TransformBounds(box);
+        return new Windows.Foundation.Rect(bounds.Left, bounds.Bottom, bounds.Width, bounds.Height);
     }
 
     private void RedrawOverlays()
