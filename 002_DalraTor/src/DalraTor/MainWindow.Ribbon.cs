@@ -103,11 +103,11 @@ public sealed partial class MainWindow
     private void Root_SizeChanged(object sender, SizeChangedEventArgs e)
     {
         var w = e.NewSize.Width;
-        var vis = w >= 1460 ? Visibility.Visible : Visibility.Collapsed;
+        var groupLabelVisibility = w >= 1460 ? Visibility.Visible : Visibility.Collapsed;
         foreach (var label in new[] { OrganizeLabel, CommentLabel, EditLabel, FormLabel, SignLabel, RedactLabel })
-            if (label.Visibility != vis) label.Visibility = vis;
-        var name = w >= 1120 ? Visibility.Visible : Visibility.Collapsed;
-        if (AccountLabel.Visibility != name) AccountLabel.Visibility = name;
+            if (label.Visibility != groupLabelVisibility) label.Visibility = groupLabelVisibility;
+        var accountLabelVisibility = w >= 1120 ? Visibility.Visible : Visibility.Collapsed;
+        if (AccountLabel.Visibility != accountLabelVisibility) AccountLabel.Visibility = accountLabelVisibility;
     }
 
     // ---- redaction ----
