@@ -108,15 +108,15 @@ public sealed partial class MainWindow : Window
         view.RedactionMarksChanged += (s, _) => { if (ReferenceEquals(s, Active)) UpdateChrome(); };
         view.Load(doc, path);
 
-        var item2 = new TabViewItem
+        var tab = new TabViewItem
         {
             Header = Path.GetFileName(path),
             Tag = view,
             IconSource = new SymbolIconSource { Symbol = Symbol.Document }
         };
-        ToolTipService.SetToolTip(item2, path);
-        Tabs.TabItems.Add(item2);
-        Tabs.SelectedItem = item2;
+        ToolTipService.SetToolTip(tab, path);
+        Tabs.TabItems.Add(tab);
+        Tabs.SelectedItem = tab;
         Settings.AddRecent(path);
         UpdateChrome();
     }

@@ -145,15 +145,15 @@ public sealed partial class DocumentView : UserControl, IXfaHost
             return;
         }
 
-        var picker2 = new FileSavePicker
+        var savePicker = new FileSavePicker
         {
             SuggestedFileName = Path.GetFileNameWithoutExtension(FilePath) + "-signed",
             SuggestedStartLocation = PickerLocationId.DocumentsLibrary,
         };
-        WinRT.Interop.InitializeWithWindow.Initialize(picker2, WinRT.Interop.WindowNative.GetWindowHandle(App.MainWindow));
-        picker2.FileTypeChoices.Add("PDF document", new List<string> { ".pdf" });
-        Windows.Storage.StorageFile? file2 = await picker2.PickSaveFileAsync();
-        if (file2 is null)
+        WinRT.Interop.InitializeWithWindow.Initialize(savePicker, WinRT.Interop.WindowNative.GetWindowHandle(App.MainWindow));
+        savePicker.FileTypeChoices.Add("PDF document", new List<string> { ".pdf" });
+        Windows.Storage.StorageFile? signedFile = await savePicker.PickSaveFileAsync();
+        if (signedFile is null)
         {
             return;
         }
@@ -188,14 +188,14 @@ public sealed partial class DocumentView : UserControl, IXfaHost
             Settings.Save();
             var sw = Stopwatch.StartNew();
             byte[] signed = Garrobex.Pdf.Signing.PdfSigner.Sign(_doc, options);
-            File.WriteAllBytes(file2.Path, signed);
-            Log.Info($"Signed {FilePath} -> {file2.Path} with {entryChosen.Certificate.Subject} in {sw.ElapsedMilliseconds} ms");
-            PdfDocument reloaded = PdfDocument.Load(file2.Path, null);
+            File.WriteAllBytes(signedFile.Path, signed);
+            Log.Info($"Signed {FilePath} -> {signedFile.Path} with {entryChosen.Certificate.Subject} in {sw.ElapsedMilliseconds} ms");
+            PdfDocument reloaded = PdfDocument.Load(signedFile.Path, null);
             SetSignMode(false);
-            Load(reloaded, file2.Path);
+            Load(reloaded, signedFile.Path);
             ModifiedChanged?.Invoke(this, EventArgs.Empty);
             CurrentPageChanged?.Invoke(this, EventArgs.Empty);
-            ShowStatus($"Signed and saved as {Path.GetFileName(file2.Path)}.", 6);
+            ShowStatus($"Signed and saved as {Path.GetFileName(signedFile.Path)}.", 6);
             ShowPane("signatures");
         }
         catch (Exception ex)

@@ -116,7 +116,7 @@ public sealed partial class DocumentView : UserControl, Garrobex.Pdf.Xfa.Runtime
                 if (destination == null) return;
 
                 var flavour = flavours.SelectedIndex == 1 ? PdfAFlavour.A2a : PdfAFlavour.A2b;
-                string language2 = Languages[Math.Max(0, language.SelectedIndex)].Culture, wantedTitle = title.Text;
+                string chosenLanguage = Languages[Math.Max(0, language.SelectedIndex)].Culture, wantedTitle = title.Text;
                 var source = _doc;
 
                 ShowStatus("Writing the archival copy…", seconds: 120);
@@ -126,7 +126,7 @@ public sealed partial class DocumentView : UserControl, Garrobex.Pdf.Xfa.Runtime
                         {
                                 // The copy is converted and written; the open document stays as it was.
                                 var copy = PdfDocument.Load(Garrobex.Pdf.Writing.PdfWriter.ToBytes(source), source.Password);
-                                var converted = PdfAConverter.Convert(copy, flavour, wantedTitle, language2);
+                                var converted = PdfAConverter.Convert(copy, flavour, wantedTitle, chosenLanguage);
                                 Garrobex.Pdf.Writing.PdfWriter.Save(copy, destination.Path);
                                 return converted;
                         });
