@@ -219,7 +219,7 @@ public sealed partial class DocumentView
         if (page == null || Document == null) return;
         var from = ToUserSpace(page, new Point(_redactStart.X - page.X, _redactStart.Y - page.Y));
         var to = ToUserSpace(page, new Point(canvasPoint.X - page.X, canvasPoint.Y - page.Y));
-        var rect = PdfRectangle.Normalised(from.Item1, from.Item2, to.Item1, to.Item2);
+        var rect = PdfRectangle.Normalised(from.x, from.y, to.x, to.y);
         if (rect.Width < 2 || rect.Height < 2) { ShowStatus("Drag out a larger area to redact.", 3); return; }
         _redactMarks.Add(new RedactionMark(page.Index, rect));
         RedrawOverlays();

@@ -213,8 +213,8 @@ public sealed partial class DocumentView : UserControl, Garrobex.Pdf.Xfa.Runtime
         public string chosenLanguage;
         public StorageFile file;
 
-        internal bool MatchesCurrent((string, string) language) =>
-            string.Equals(language.Item2, current, StringComparison.OrdinalIgnoreCase);
+        internal bool MatchesCurrent((string Label, string Culture) language) =>
+            string.Equals(language.Culture, current, StringComparison.OrdinalIgnoreCase);
 
         internal PdfAConverter.Result Convert()
         {
@@ -305,7 +305,7 @@ public sealed partial class DocumentView : UserControl, Garrobex.Pdf.Xfa.Runtime
                     ? "That would produce no files."
                     : $"{plan.Count} file(s): "
                       + string.Join(", ", plan.Take(4).Select(p =>
-                          p.Item2 == 1 ? $"page {p.Item1 + 1}" : $"pages {p.Item1 + 1}-{p.Item1 + p.Item2}"))
+                          p.PageCount == 1 ? $"page {p.FirstPage + 1}" : $"pages {p.FirstPage + 1}-{p.FirstPage + p.PageCount}"))
                       + (plan.Count > 4 ? ", …" : "");
             }
             catch
