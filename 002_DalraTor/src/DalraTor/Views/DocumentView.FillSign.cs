@@ -301,10 +301,10 @@ public sealed partial class DocumentView
         if (box is not null) RemoveEditor(box);
     }
 
-    private void AfterFillSign(int pageIndex, string said)
+    private void AfterFillSign(int pageIndex, string message)
     {
         RepaintPage(pageIndex);
         RefreshComments();
-        ShowStatus(said + " Ctrl+Z takes it back; Esc puts the tool away.", 5);
+        ShowStatus(message + " Ctrl+Z takes it back; Esc puts the tool away.", 5);
     }
 }

@@ -271,7 +271,7 @@ public sealed partial class DocumentView
         Restore(step, "Redone: " + step.Label + ".");
     }
 
-    private void Restore(Snapshot step, string said)
+    private void Restore(Snapshot step, string message)
     {
         try
         {
@@ -285,7 +285,7 @@ public sealed partial class DocumentView
             GoToPage(_currentPage);
             ModifiedChanged?.Invoke(this, EventArgs.Empty);
             HistoryChanged?.Invoke(this, EventArgs.Empty);
-            ShowStatus(said, 4);
+            ShowStatus(message, 4);
         }
         catch (Exception ex)
         {

@@ -30,13 +30,13 @@ public sealed partial class DocumentView
         if (putAway.Count == 0) return;
 
         string joined = string.Join(" and ", putAway);
-        string said = char.ToUpperInvariant(joined[0]) + joined[1..]
+        string message = char.ToUpperInvariant(joined[0]) + joined[1..]
             + (putAway.Count == 1 ? " is" : " are") + $" put away while you use {label}.";
         // After the caller has shown its own hint, if it has one, so the two are read together.
         DispatcherQueue.TryEnqueue(() =>
         {
             string hint = EditStatus.Visibility == Visibility.Visible ? EditStatusText.Text : "";
-            ShowStatus(hint.Length > 0 && hint != before ? said + " " + hint : said, 8);
+            ShowStatus(hint.Length > 0 && hint != before ? message + " " + hint : message, 8);
         });
     }
 

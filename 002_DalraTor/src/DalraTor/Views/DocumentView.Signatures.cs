@@ -434,14 +434,14 @@ namespace DalraTor.Views
 
         private string Described(int count) => count == 1 ? "1 page" : $"{count} pages";
 
-        private void Run(System.Func<int> work, System.Func<int, string> said, string label = "stamp the pages")
+        private void Run(System.Func<int> work, System.Func<int, string> describe, string label = "stamp the pages")
         {
             try
             {
                 Remember(label);
                 int count = work();
                 RefreshAfterEdit(CurrentPage);
-                ShowStatus(said(count) + " Save to keep it.", 8);
+                ShowStatus(describe(count) + " Save to keep it.", 8);
             }
             catch (System.Exception e)
             {
