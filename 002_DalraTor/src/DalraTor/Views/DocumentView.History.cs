@@ -224,7 +224,7 @@ public sealed partial class DocumentView
             byte[] bytes = SnapshotBytes();
             _undo.Add(new Snapshot(label, bytes, _currentPage, _zoom));
             _redo.Clear();
-            Trim();
+            TrimHistory();
             HistoryChanged?.Invoke(this, EventArgs.Empty);
         }
         catch (Exception ex) { Log.Warn($"No undo step for “{label}”: " + ex.Message); }
@@ -237,7 +237,7 @@ public sealed partial class DocumentView
         return PdfWriter.ToBytes(_doc!);
     }
 
-    private void Trim()
+    private void TrimHistory()
     {
         long total = _undo.Sum(s => (long)s.Bytes.Length) + _redo.Sum(s => (long)s.Bytes.Length);
         bool huge = _undo.Count > 0 && _undo[^1].Bytes.Length > HugeDocument;
