@@ -85,7 +85,7 @@ public static class AppDialogs
     }
 
     /// <summary>
-    /// Confirms removing the areas marked with <see cref="DocumentView.MarkForRedaction"/>
+    /// Confirms removing the areas marked with <see cref="DocumentView.MarkSelectionForRedaction"/>
     /// and then does it. The warning is the point of this dialog: the area underneath
     /// cannot be recovered.
     /// </summary>
