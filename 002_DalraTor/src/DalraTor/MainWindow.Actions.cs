@@ -158,7 +158,7 @@ public sealed partial class MainWindow
         var view = Active;
         // Views stay parented; only the selected one shows.
         foreach (var v in DocumentHost.Children.OfType<DocumentView>().ToList())
-            ((UIElement)v).Visibility = ReferenceEquals(v, view) ? Visibility.Visible : Visibility.Collapsed;
+            v.Visibility = ReferenceEquals(v, view) ? Visibility.Visible : Visibility.Collapsed;
         if (view is not null && !DocumentHost.Children.Contains(view)) DocumentHost.Children.Add(view);
         (view as UIElement)?.Focus(FocusState.Programmatic);
         UpdateChrome();

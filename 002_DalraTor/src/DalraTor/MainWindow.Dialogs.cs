@@ -23,8 +23,8 @@ namespace DalraTor
         {
             var acc = new KeyboardAccelerator { Key = key, Modifiers = mods };
             acc.Invoked += (s, e) => { action(); e.Handled = true; };
-            ((UIElement)Root).KeyboardAccelerators.Add(acc);
-            ((UIElement)Root).KeyboardAcceleratorPlacementMode
+            Root.KeyboardAccelerators.Add(acc);
+            Root.KeyboardAcceleratorPlacementMode
                 = Microsoft.UI.Xaml.Input.KeyboardAcceleratorPlacementMode.Hidden;
         }
 
@@ -177,7 +177,7 @@ namespace DalraTor
 
         private async void AccountSignOut_Click(object sender, RoutedEventArgs e)
         {
-            ((Microsoft.UI.Xaml.Controls.Button)AccountButton).Flyout?.Hide();
+            AccountButton.Flyout?.Hide();
 
             var confirm = new ContentDialog
             {

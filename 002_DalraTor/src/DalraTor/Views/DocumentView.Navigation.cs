@@ -334,7 +334,7 @@ public sealed partial class DocumentView
         if (IsInsideEditor(e.OriginalSource))
             return;   // let the editor control (textbox/checkbox) receive the click normally
         Focus(FocusState.Pointer);
-        var point = e.GetCurrentPoint((UIElement)PagesCanvas);
+        var point = e.GetCurrentPoint(PagesCanvas);
         // A click outside the open editor commits it and falls through.
         if (_activeEditor is not null) CommitEditor();
         if (!point.Properties.IsLeftButtonPressed) return;
@@ -427,7 +427,7 @@ public sealed partial class DocumentView
 
     private void Pages_PointerMoved(object sender, PointerRoutedEventArgs e)
     {
-        var point = e.GetCurrentPoint((UIElement)PagesCanvas);
+        var point = e.GetCurrentPoint(PagesCanvas);
         if (_prepareMode)
         {
             if (_designerCapturing) DesignerPointerMoved(point.Position);
@@ -499,7 +499,7 @@ public sealed partial class DocumentView
 
     private void Pages_PointerReleased(object sender, PointerRoutedEventArgs e)
     {
-        var point = e.GetCurrentPoint((UIElement)PagesCanvas);
+        var point = e.GetCurrentPoint(PagesCanvas);
         if (_designerCapturing)
         {
             _designerCapturing = false;
