@@ -277,8 +277,7 @@ public sealed partial class DocumentView
         {
             _restoring = true;
             var document = PdfDocument.Load(step.Bytes, _doc?.Password);
-            string path = FilePath;
-            Load(document, path);
+            Load(document, FilePath);
             _historyRewrote = true;
             _currentPage = Math.Clamp(step.Page, 0, Math.Max(0, _pages.Count - 1));
             SetZoom(step.Zoom);

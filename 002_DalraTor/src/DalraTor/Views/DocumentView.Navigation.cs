@@ -31,11 +31,10 @@ public sealed partial class DocumentView
             return;
         item.Requested = true;
         double scale = item.Width / Math.Max(1, _pages[item.Index].WidthPt) * RasterScale;
-        int rot = _rotation;
         _worker.Enqueue(new RenderJob
         {
             PageIndex = item.Index, Scale = scale, Kind = RenderKind.Thumbnail,
-            Priority = 10000 + item.Index, ExtraRotation = rot,
+            Priority = 10000 + item.Index, ExtraRotation = _rotation,
             Completed = (bmp, _) =>
             {
                 if (bmp is not null)
