@@ -310,7 +310,7 @@ public sealed partial class DocumentView
                 var field = _form.CreateField(_newFieldType, name, pageIndex, rect, opts);
                 if (_newFieldMultiline && _newFieldType == FieldType.Text)
                 {
-                    field.Dictionary.Set((PdfName)"Ff", 1 << 12);
+                    field.Dictionary.Set((PdfName)"Ff", (int)FieldFlags.Multiline);
                     _doc!.MarkDirty(field.Dictionary);
                     _form.RegenerateAppearances(field);
                 }
