@@ -12,6 +12,7 @@ using Windows.Foundation;
 using DalraTor.Services;
 using Garrobex.Pdf.Compare;
 using Garrobex.Pdf.Document;
+using Garrobex.Pdf.Fonts;
 using PdfTextBlock = Garrobex.Pdf.Editing.TextBlock;
 using TextEditor = Garrobex.Pdf.Editing.TextEditor;
 using VirtualKey = Windows.System.VirtualKey;
@@ -136,10 +137,10 @@ public sealed partial class DocumentView
 
         // Font descriptor flags: bit 19 is ForceBold, bit 7 is Italic.
         var bold = block.Font.BaseFont.Contains("Bold", StringComparison.OrdinalIgnoreCase)
-                   || (styleFlags & 0x40000) != 0;
+                   || (styleFlags & (int)FontFlags.ForceBold) != 0;
         var italic = block.Font.BaseFont.Contains("Italic", StringComparison.OrdinalIgnoreCase)
                      || block.Font.BaseFont.Contains("Oblique", StringComparison.OrdinalIgnoreCase)
-                     || (styleFlags & 0x40) != 0;
+                     || (styleFlags & (int)FontFlags.Italic) != 0;
         var fill = block.FillArgb;
 
         var box = new TextBox
