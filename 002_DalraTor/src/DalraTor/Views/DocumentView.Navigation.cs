@@ -51,7 +51,7 @@ public sealed partial class DocumentView
             GoToPage(item.Index);
     }
 
-    // ------------------------------------------------------------------ bookmarks (F3)
+    // ------------------------------------------------------------------ bookmarks
 
     private void BuildBookmarks()
     {
@@ -136,7 +136,7 @@ public sealed partial class DocumentView
         catch (Exception ex) { Log.Warn("Link failed: " + ex.Message); }
     }
 
-    // ------------------------------------------------------------------ find (F4)
+    // ------------------------------------------------------------------ find
 
     /// <summary>
     /// Search the whole document off-thread, starting at the current page and wrapping.
@@ -597,7 +597,7 @@ public sealed partial class DocumentView
         await Printing.PrintAsync(this, _doc, FilePath);
     }
 
-    // ------------------------------------------------------------------ XFA (F5)
+    // ------------------------------------------------------------------ XFA
 
     XfaSession? Xfa => _doc?.XfaForm;
 
