@@ -4,7 +4,7 @@ using DalraTor;
 
 namespace DalraTor.Services;
 
-/// <summary>Captures the crashes that used to vanish silently, and sends them later.
+/// <summary>Captures unhandled crashes and sends them later.
 /// Each one is written to disk as a small report and sent the next time there is a
 /// connection.</summary>
 public static class CrashReporter
