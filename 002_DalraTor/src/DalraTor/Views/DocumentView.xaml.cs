@@ -1,611 +1,370 @@
 using System;
+using System.Threading.Tasks;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Microsoft.UI.Input;
+using Microsoft.UI;
+using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
+using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Shapes;
-using DalraTor.Services;
-using Garrobex.Pdf;
+using Microsoft.Win32;
+using Windows.Storage.Pickers;
 using Garrobex.Pdf.Document;
-using Garrobex.Pdf.Forms;
-using Garrobex.Pdf.Objects;
+using Garrobex.Pdf.Fonts;
 using Garrobex.Pdf.Rendering;
-using Garrobex.Pdf.Text;
-using Garrobex.Pdf.Xfa.Runtime;
-using Windows.UI;
+using DalraTor.Services;
 
 namespace DalraTor.Views;
 
-public sealed partial class DocumentView
+/// <summary>
+/// Scrollable page viewport: lays out single / two-up pages, drives zoom
+/// (custom / fit width / fit page) and exposes search.
+/// </summary>
+public sealed partial class DocumentView : UserControl, Garrobex.Pdf.Xfa.Runtime.IXfaHost
 {
-    private void ThumbList_ContainerContentChanging(ListViewBase sender, ContainerContentChangingEventArgs args)
+    /// <summary>True when the document has been edited since it was loaded or last saved.</summary>
+    public bool IsModified => (_doc?.IsModified ?? false) || _historyRewrote;
+    public event EventHandler? ModifiedChanged;
+    private readonly List<PageHost> _pages = new();
+    private double _zoom = 1.0;
+    private FitMode _fit = FitMode.Width;
+    public ViewTool Tool => _tool;
+    private Garrobex.Pdf.Annotations.AnnotationColor _annotColor = Garrobex.Pdf.Annotations.AnnotationColor.Yellow;
+    private readonly List<CommentItem> _comments = new();
+    private readonly ObservableCollection<AttachmentItem> _attachments = new();
+    private bool _highlightFields = true;
+    private Garrobex.Pdf.Forms.FieldType _newFieldType = Garrobex.Pdf.Forms.FieldType.Text;
+    private string _newRadioGroup = "Choice";
+    // ----- Redaction marks waiting for "apply" -----
+    private readonly List<RedactionMark> _redactMarks = new();
+    // ----- Copyable text selection -----
+    private int _selAnchorPage = -1;
+    private int _selCaretPage = -1;
+    private readonly List<SelectionPart> _selParts = new();
+    private readonly HashSet<int> _selTextRequested = new();
+    // ----- Signatures -----
+    private List<Garrobex.Pdf.Signing.SignatureInfo> _signatures = new();
+    // ----- In-place text editing -----
+    private readonly Dictionary<int, List<Garrobex.Pdf.Editing.TextBlock>> _blockCache = new();
+    private readonly HashSet<int> _textRequested = new();
+    private int _hoverPage = -1;
+    private int _editPage = -1;
+    private string _findTerm = "";
+    private readonly List<SearchHit> _hits = new();
+    private int _hitIndex = -1;
+    private readonly System.Threading.SemaphoreSlim _xfaGate = new(1, 1);
+
+    public int PageCount => _pages.Count;
+    public int CurrentPage => _currentPage;
+    public double Zoom => _zoom;
+    public FitMode FitMode => _fit;
+    public LayoutMode Layout => _layout;
+    public PdfDocument Document => _doc;
+    public RenderWorker Worker => _worker;
+    public string FilePath { get; private set; } = "";
+
+    public bool IsDynamicXfa => _doc?.Xfa == Garrobex.Pdf.Document.XfaKind.Dynamic && !(_doc?.XfaMaterialized ?? false);
+
+    public event EventHandler? CurrentPageChanged;
+    public event EventHandler? ZoomChanged;
+    public event EventHandler<string>? FindProgress;
+
+    public DocumentView()
     {
-        if (args.Item is not ThumbItem item || item.Requested || _worker is null)
-            return;
-        item.Requested = true;
-        double scale = item.Width / Math.Max(1, _pages[item.Index].WidthPt) * RasterScale;
-        int rot = _rotation;
-        _worker.Enqueue(new RenderJob
+        InitializeComponent();
+        _renderTimer = DispatcherQueue.CreateTimer();
+        _renderTimer.Interval = TimeSpan.FromMilliseconds(70);
+        _renderTimer.IsRepeating = false;
+        _renderTimer.Tick += (_, _) => RequestRenders();
+        KeyDown += DocumentView_KeyDown;
+    }
+
+    public void Load(PdfDocument doc, string path)
+    {
+        _doc = doc; FilePath = path;
+        if (!_restoring) ClearHistory();
+        _worker?.Dispose(); _worker = new RenderWorker(doc);
+        LoadForm();
+        _textEditor = new Garrobex.Pdf.Editing.TextEditor(doc);
+        _blockCache.Clear(); _textRequested.Clear();
+        _hoverBlock = null; _textEditBox = null;
+        _editBlock = null; _ocrWriter = null;
+        _signatures = new(); UpdateSignatureUi(); VerifySignaturesAsync();
+        BuildPageHosts();
+        BuildThumbItems();
+        BuildBookmarks();
+        DoLayout();
+        RequestRenders();
+    }
+
+    private void BuildPageHosts()
+    {
+        var doc = _doc;
+        PagesCanvas.Children.Clear(); _pages.Clear();
+        for (int i = 0; i < doc.PageCount; i++)
         {
-            PageIndex = item.Index, Scale = scale, Kind = RenderKind.Thumbnail,
-            Priority = 10000 + item.Index, ExtraRotation = rot,
-            Completed = (bmp, _) =>
+            var (w, h) = doc.Pages[i].DisplaySize;
+            var img = new Image { Stretch = Stretch.Fill, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
+            var overlay = new Canvas { IsHitTestVisible = false };
+            var editors = new Canvas();
+            var root = new Grid { Background = new SolidColorBrush(Colors.White), BorderBrush = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 90, 90, 90)), BorderThickness = new Thickness(1) };
+            root.Children.Add(img); root.Children.Add(overlay); root.Children.Add(editors);
+            root.Tag = i;
+            PagesCanvas.Children.Add(root);
+            _pages.Add(new PageHost { Index = i, WidthPt = w, HeightPt = h, Root = root, Image = img, Overlay = overlay, Editors = editors });
+        }
+        // Preview rotation: per-page display sizes follow the viewer's display rotation.
+        if (_rotation != 0)
+            foreach (var ph in _pages)
             {
-                if (bmp is not null)
-                    DispatcherQueue.TryEnqueue(() => item.Source = ToWriteableBitmap(bmp));
+                var p = doc.Pages[ph.Index]; var c = p.CropBox;
+                bool sw = (p.Rotate + _rotation) % 180 != 0;
+                ph.WidthPt = sw ? c.Height : c.Width; ph.HeightPt = sw ? c.Width : c.Height;
             }
-        });
     }
 
-    private void ThumbList_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    /// <summary>Rebuilds hosts, thumbnails and layout after the document changed.</summary>
+    private void RefreshAfterEdit(int? goToPage = null)
     {
-        if (_suppressThumbNav || ThumbList.SelectedItems.Count != 1 || ThumbList.SelectedItem is not ThumbItem item)
-            return;
-        if (item.Index != _currentPage)
-            GoToPage(item.Index);
-    }
-
-    // ------------------------------------------------------------------ bookmarks (F3)
-
-    private void BuildBookmarks()
-    {
-        var root = new ObservableCollection<BookmarkNode>();
-        if (_doc is not null)
-        {
-            try
-            {
-                foreach (var it in PdfOutline.Read(_doc))
-                    root.Add(Convert(it));
-            }
-            catch (Exception ex) { Log.Warn("Bookmarks unreadable: " + ex.Message); }
-        }
-        BookmarkTree.ItemsSource = root;
-
-        static BookmarkNode Convert(PdfOutlineItem it)
-        {
-            var n = new BookmarkNode { Title = it.Title, Destination = it.Destination, IsOpen = it.IsOpen };
-            foreach (var c in it.Children) n.Children.Add(Convert(c));
-            return n;
-        }
-    }
-
-    private void BookmarkTree_ItemInvoked(TreeView sender, TreeViewItemInvokedEventArgs args)
-    {
-        if (args.InvokedItem is BookmarkNode { Destination: { } d })
-            NavigateTo(d);
-    }
-
-    /// <summary>Jump to a destination (bookmark click, link click, URI launch).</summary>
-    public void NavigateTo(PdfDestination? dest)
-    {
-        if (dest is null) return;
-        if (dest.Uri is { } uri)
-        {
-            if (Uri.TryCreate(uri, UriKind.Absolute, out var u) &&
-                (u.Scheme == Uri.UriSchemeHttp || u.Scheme == Uri.UriSchemeHttps || u.Scheme == Uri.UriSchemeMailto))
-                _ = Windows.System.Launcher.LaunchUriAsync(u);
-            return;
-        }
-        if (dest.PageIndex < 0) return;
-        GoToPage(dest.PageIndex, dest.Kind is "XYZ" or "FitH" or "FitBH" ? dest.Top : null);
-    }
-
-    // ------------------------------------------------------------------ links
-
-    // Link annotation hit regions are cached per page; clicking a Link follows its destination or URI.
-    private List<LinkArea> LinksOn(PageHost p)
-    {
-        if (p.Links is not null) return p.Links;
-        var list = new List<LinkArea>();
-        try
-        {
-            var annots = _doc!.Pages[p.Index].Annotations;
-            if (annots is not null)
-                for (int i = 0; i < annots.Count && i < 2000; i++)
-                {
-                    var a = annots.GetDictionary(i);
-                    if (a is null || a.GetNameValue(PdfName.Subtype) != "Link") continue;
-                    if (PdfRectangle.FromArray(a.GetArray((PdfName)"Rect")) is { } r)
-                        list.Add(new LinkArea { Rect = r, Annotation = a });
-                }
-        }
-        catch (Exception ex) { Log.Warn($"Links on page {p.Index + 1}: {ex.Message}"); }
-        p.Links = list;
-        return list;
-    }
-
-    private LinkArea? LinkAt(PageHost p, (double x, double y) user)
-        => LinksOn(p).FirstOrDefault(l => l.Rect.Contains(user.x, user.y));
-
-    private void FollowLink(LinkArea link)
-    {
-        try
-        {
-            var dest = PdfOutline.ResolveDestination(_doc!,
-                link.Annotation.Get((PdfName)"Dest"),
-                link.Annotation.GetDictionary((PdfName)"A"),
-                depth: 0);
-            NavigateTo(dest);
-        }
-        catch (Exception ex) { Log.Warn("Link failed: " + ex.Message); }
-    }
-
-    // ------------------------------------------------------------------ find (F4)
-
-    /// <summary>
-    /// Search the whole document off-thread, starting at the current page and wrapping.
-    /// Results stream back in batches so long documents show progress; new queries cancel
-    /// in-flight work via a CTS.
-    /// </summary>
-    public void StartFind(string term)
-    {
-        term = term.Trim();
-        if (term == _findTerm) return;
-        _findTerm = term;
-        _findCts?.Cancel();
-        _hits.Clear();
-        _hitIndex = -1;
+        if (_doc == null || _worker == null) return;
+        int target = goToPage ?? _currentPage;
+        _worker.Reset();
+        CancelEditor(); CancelTextEditor();
+        _blockCache.Clear(); _textRequested.Clear();
+        _hoverBlock = null; _selectedWidget = null;
+        LoadForm();
+        ClearSelection();
+        _hits.Clear(); _hitIndex = -1; _findTerm = "";
         SearchList.ItemsSource = null;
-        RedrawOverlays();
-        if (term.Length == 0 || _worker is null)
-        {
-            FindProgress?.Invoke(this, "");
-            return;
-        }
-
-        var cts = _findCts = new CancellationTokenSource();
-        var worker = _worker;
-        int pageCount = _pages.Count;
-        int startPage = _currentPage;
-        var found = new List<SearchHit>();
-
-        _ = Task.Run(() =>
-        {
-            for (int k = 0; k < pageCount; k++)
-            {
-                int pageIndex = (startPage + k) % pageCount;
-                if (cts.IsCancellationRequested)
-                    return;
-                PageText? text;
-                try { text = worker.GetText(pageIndex); }
-                catch { text = null; }
-                if (text is not null)
-                foreach (var glyphs in text.Find(term, ignoreCase: false))
-                {
-                    int anchor = -1;
-                    for (int i = 0; i < text.PlainMap.Count; i++)
-                        if (ReferenceEquals(text.PlainMap[i], glyphs[0])) { anchor = i; break; }
-                    int s = Math.Max(0, anchor - 30), e = Math.Min(text.Plain.Length, anchor + term.Length + MaxSteps);
-                    string snippet = (anchor < 0 ? "" : text.Plain[s..e].Replace('\n', ' '));
-                    found.Add(new SearchHit
-                    {
-                        PageIndex = pageIndex, Glyphs = glyphs,
-                        Snippet = (s > 0 ? "…" : "") + snippet.Trim() + (e < text.Plain.Length ? "…" : "")
-                    });
-                }
-                // Stream a progress snapshot every 5 pages (and on the last one).
-                if (k % 5 == 4 || k == pageCount - 1)
-                {
-                    var snapshot = found.ToList();
-                    int done = k + 1;
-                    DispatcherQueue.TryEnqueue(() =>
-                    {
-                        if (cts.IsCancellationRequested) return;
-                        _hits.Clear();
-                        _hits.AddRange(snapshot.OrderBy(h => h.PageIndex));
-                        FindProgress?.Invoke(this, done < pageCount
-                            ? $"{_hits.Count} found…"
-                            : _hits.Count == 0 ? "No matches" : $"{_hits.Count} matches");
-                        if (done == pageCount)
-                        {
-                            SearchList.ItemsSource = _hits.ToList();
-                            if (SearchToggle.IsChecked == true) ShowPane("search");
-                        }
-                        RedrawOverlays();
-                        if (_hitIndex < 0 && _hits.Count > 0)
-                            FindNext(1);
-                    });
-                }
-            }
-        }, cts.Token);
+        BuildPageHosts();
+        BuildThumbItems();
+        _currentPage = Math.Clamp(target, 0, Math.Max(0, _pages.Count - 1));
+        DoLayout();
+        GoToPage(_currentPage, null);
+        RequestRenders();
+        ModifiedChanged?.Invoke(this, EventArgs.Empty);
     }
 
-    /// <summary>Jump to next (+1) / previous (-1) match, wrapping around.</summary>
-    public void FindNext(int direction)
-    {
-        if (_hits.Count == 0) return;
-        if (_hitIndex < 0)
-        {
-            // First step goes to the first match at/after the current page.
-            _hitIndex = Math.Max(0, _hits.FindIndex(h => h.PageIndex >= _currentPage));
-            if (direction < 0) _hitIndex = (_hitIndex - 1 + _hits.Count) % _hits.Count;
-        }
-        else _hitIndex = ((_hitIndex + direction) % _hits.Count + _hits.Count) % _hits.Count;
+    #region Page thumbnails and page management
 
-        var hit = _hits[_hitIndex];
-        FindProgress?.Invoke(this, $"{_hitIndex + 1} of {_hits.Count}");
-        ScrollToGlyphs(hit.PageIndex, hit.Glyphs);
-        RedrawOverlays();
+    /// <summary>Selected page indices in document order.</summary>
+    public IReadOnlyList<int> SelectedPageIndices =>
+        ThumbList.SelectedItems.OfType<ThumbItem>().Select(t => t.Index).OrderBy(i => i).ToList() is { Count: > 0 } sel ? sel : new() { _currentPage };
+
+    public void RotatePages(IEnumerable<int> indices, int delta)
+    {
+        if (_doc == null) return; Remember("rotate");
+        try { PageOperations.RotatePages(_doc, indices, delta); RefreshAfterEdit(); }
+        catch (Exception ex) { Log.Error("Rotate failed: " + ex); }
     }
 
-    private void SearchList_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    public async Task DeletePagesAsync(IReadOnlyList<int> indices)
     {
-        if (SearchList.SelectedItem is SearchHit hit)
+        if (_doc == null) return;
+        if (indices.Count >= _doc.PageCount)
         {
-            _hitIndex = _hits.IndexOf(hit);
-            ScrollToGlyphs(hit.PageIndex, hit.Glyphs);
-            RedrawOverlays();
+            Remember("delete pages"); // keep the last page: replace it with a blank one
+            var src = _doc.Pages[Math.Clamp(indices.Max() + 1, 0, _doc.PageCount - 1)];
+            PageOperations.InsertBlankPage(_doc, indices.Max() + 1, src.MediaBox.Width, src.MediaBox.Height);
+            PageOperations.DeletePages(_doc, indices);
         }
-    }
-
-    private void ScrollToGlyphs(int pageIndex, IReadOnlyList<TextGlyph> glyphs)
-    {
-        // Switch page first in single-page mode; in continuous we can go straight there.
-        if (_layout == LayoutMode.SinglePage && pageIndex != _currentPage)
-            GoToPage(pageIndex);
-        var page = _pages[pageIndex];
-        var r = GlyphRectDips(pageIndex, glyphs[0].Box);
-        double y = page.Y + r.Y - Scroller.ViewportHeight / 3;
-        double x = page.X + r.X;
-        // Keep horizontal position if the hit is already in view; otherwise centre it.
-        double? hx = x >= Scroller.HorizontalOffset && x <= Scroller.HorizontalOffset + Scroller.ViewportWidth
-            ? null : Math.Max(0, x - Scroller.ViewportWidth / 2);
-        Scroller.ChangeView(hx, Math.Max(0, y), null, disableAnimation: false);
-    }
-
-    /// <summary>A glyph run's PDF-space box → dips rect inside the page host (host is at 100% zoom).</summary>
-    private Windows.Foundation.Rect GlyphRectDips(int pageIndex, PdfRectangle box)
-    {
-        var bm = PageRenderer.BaseMatrix(_doc!.Pages[pageIndex], Scale, out _, out _, _rotation);
-        var rast = bm.TransformBounds(box);
-        return new Windows.Foundation.Rect(rast.Left, rast.Bottom, rast.Width, rast.Height);
-    }
-
-    private void RedrawOverlays()
-    {
-        foreach (var p in _pages)
-            p.Overlay.Children.Clear();
-        if (_doc is null) return;
-        var brush = new SolidColorBrush(Color.FromArgb(0x5A, 0xFF, 0xC8, 0x00));
-        var current = new SolidColorBrush(Color.FromArgb(0x8C, 0xFF, 0x8C, 0x00));
-        for (int i = 0; i < _hits.Count; i++)
-        {
-            var hit = _hits[i];
-            if (hit.PageIndex >= _pages.Count) continue;
-            var overlay = _pages[hit.PageIndex].Overlay;
-            // One rect per line the hit spans.
-            foreach (var line in LineRects(hit.PageIndex, hit.Glyphs))
-                overlay.Children.Add(MakeRect(line, i == _hitIndex ? current : brush));
-        }
-        DrawFormOverlays();
-        DrawTextEditOverlays();
-        DrawSelection();
-        DrawRedactionMarks();
-    }
-
-    private IEnumerable<Windows.Foundation.Rect> LineRects(int pageIndex, IReadOnlyList<TextGlyph> glyphs)
-    {
-        foreach (var line in glyphs.GroupBy(g => Math.Round(g.BaselineStart.Y)))
-        {
-            PdfRectangle? u = null;
-            foreach (var g in line) u = u is null ? g.Box : u.Value.Union(g.Box);
-            if (u is not null) yield return GlyphRectDips(pageIndex, u.Value);
-        }
-    }
-
-    private static Rectangle MakeRect(Windows.Foundation.Rect r, Brush fill)
-    {
-        var s = new Rectangle
-        {
-            Width = Math.Max(1, r.Width), Height = Math.Max(1, r.Height), Fill = fill,
-            RadiusX = 1, RadiusY = 1,
-        };
-        Canvas.SetLeft(s, r.X); Canvas.SetTop(s, r.Y);
-        return s;
-    }
-
-    // ------------------------------------------------------------------ pointer: pan / select / link-follow
-
-    private (PageHost? page, Windows.Foundation.Point local) HitPage(Windows.Foundation.Point canvasPoint)
-    {
-        foreach (var p in LaidOutPages)
-            if (canvasPoint.X >= p.X && canvasPoint.X <= p.X + p.W &&
-                canvasPoint.Y >= p.Y && canvasPoint.Y <= p.Y + p.H)
-                return (p, new Windows.Foundation.Point(canvasPoint.X - p.X, canvasPoint.Y - p.Y));
-        return (null, default);
-    }
-
-    /// <summary>Device-space (Y-down, includes rotation) → PDF user space (Y-up).</summary>
-    private (double x, double y) ToUserSpace(PageHost p, Windows.Foundation.Point local)
-    {
-        var bm = PageRenderer.BaseMatrix(_doc!.Pages[p.Index], Scale, out _, out _, _rotation);
-        return bm.Invert().Transform(local.X, local.Y);
-    }
-
-    private void Pages_PointerPressed(object sender, PointerRoutedEventArgs e)
-    {
-        if (IsInsideEditor(e.OriginalSource))
-            return;   // let the editor control (textbox/checkbox) receive the click normally
-        Focus(FocusState.Pointer);
-        var point = e.GetCurrentPoint((UIElement)PagesCanvas);
-        // A click outside the open editor commits it and falls through.
-        if (_activeEditor is not null) CommitEditor();
-        if (!point.Properties.IsLeftButtonPressed) return;
-
-        if (_signMode)
-        {
-            var (hitPage, hitLocal) = HitPage(point.Position);
-            PagesCanvas.CapturePointer(e.Pointer);
-            _signCapturing = true;
-            SignPointerPressed(hitPage, hitLocal, point.Position);
-            e.Handled = true;
-            return;
-        }
-        if (_tool == ViewTool.EditText)
-        {
-            var (pg, local) = HitPage(point.Position);
-            TextEditPointerPressed(pg, local);
-            e.Handled = true;
-            return;
-        }
-
-        // Redactions take precedence over any other pointer behaviour.
-        if (_redactMode)
-        {
-            var (rp, rl) = HitPage(point.Position);
-            if (RedactionPointerPressed(rp, rl, point.Position))
-            {
-                PagesCanvas.CapturePointer(e.Pointer);
-                _redactCapturing = true;
-                e.Handled = true;
-                return;
-            }
-        }
-        if (FillSignActive)
-        {
-            var (fp, fl) = HitPage(point.Position);
-            if (FillSignPointerPressed(fp, fl, point.Position))
-            {
-                PagesCanvas.CapturePointer(e.Pointer);
-                _fillSignCapturing = true;
-                e.Handled = true;
-                return;
-            }
-        }
-        if (_annotTool is not null)
-        {
-            var (ap, al) = HitPage(point.Position);
-            if (AnnotationPointerPressed(ap, al, point.Position))
-            {
-                PagesCanvas.CapturePointer(e.Pointer);
-                _annotCapturing = true;
-                e.Handled = true;
-                return;
-            }
-        }
-
-        if (_prepareMode)
-        {
-            var (pg, local) = HitPage(point.Position);
-            PagesCanvas.CapturePointer(e.Pointer);
-            _designerCapturing = true;
-            DesignerPointerPressed(pg, local, point.Position);
-            return;
-        }
-
-        // With the Select tool, clicking a form widget opens it for editing instead of
-        // starting a text selection.
-        if (_tool == ViewTool.Select)
-        {
-            var (pg, local) = HitPage(point.Position);
-            if (pg is not null && TryActivateWidgetAt(pg, local))
-            {
-                e.Handled = true;
-                return;
-            }
-        }
-
-        _dragging = true;
-        _dragMoves = 0;
-        _dragStart = e.GetCurrentPoint(Scroller).Position;
-        _dragScrollX = Scroller.HorizontalOffset;
-        _dragScrollY = Scroller.VerticalOffset;
-        PagesCanvas.CapturePointer(e.Pointer);
-
-        if (_tool == ViewTool.Select)
-            BeginSelection(point.Position, e.GetCurrentPoint(Scroller).Position);
         else
-            ProtectedCursor = InputSystemCursor.Create(InputSystemCursorShape.SizeAll);
+        {
+            var dlg = new ContentDialog { XamlRoot = XamlRoot, Title = "Delete pages", Content = $"Delete {indices.Count} page(s)? You can undo afterwards.", PrimaryButtonText = "Delete", CloseButtonText = "Cancel", DefaultButton = ContentDialogButton.Primary };
+            if (await dlg.ShowAsync() != ContentDialogResult.Primary) return;
+            Remember("delete pages");
+            try { PageOperations.DeletePages(_doc, indices); }
+            catch (Exception ex) { Log.Error("Delete failed: " + ex); return; }
+        }
+        RefreshAfterEdit();
     }
 
-    private void Pages_PointerMoved(object sender, PointerRoutedEventArgs e)
+    public void InsertBlankPage(int afterIndex)
     {
-        var point = e.GetCurrentPoint((UIElement)PagesCanvas);
-        if (_prepareMode)
+        if (_doc == null) return;
+        var src = _doc.Pages[Math.Clamp(afterIndex, 0, _doc.PageCount - 1)];
+        double w, h; (w, h) = (src.MediaBox.Width, src.MediaBox.Height);
+        Remember("insert a blank page");
+        try { PageOperations.InsertBlankPage(_doc, afterIndex + 1, w, h); RefreshAfterEdit(afterIndex + 1); }
+        catch (Exception ex) { Log.Error("Insert blank failed: " + ex); }
+    }
+
+    public async Task ExtractPagesAsync(IReadOnlyList<int> indices)
+    {
+        if (_doc == null || indices.Count == 0) return;
+        var picker = new FileSavePicker();
+        WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(App.MainWindow!));
+        picker.FileTypeChoices.Add("PDF document", new List<string> { ".pdf" });
+        picker.SuggestedFileName = System.IO.Path.GetFileNameWithoutExtension(FilePath) + "-pages";
+        var file = await picker.PickSaveFileAsync();
+        if (file == null) return;
+        try
         {
-            if (_designerCapturing) DesignerPointerMoved(point.Position);
-            else UpdateDesignerCursor(point.Position);
-            return;
+            var part = PageOperations.Extract(_doc, indices);
+            var bytes = Garrobex.Pdf.Writing.PdfWriter.ToBytes(part, new Garrobex.Pdf.Writing.PdfSaveOptions { CompressStreams = true });
+            await Task.Run(() => System.IO.File.WriteAllBytes(file.Path, bytes));
         }
-        if (_redactCapturing)
+        catch (Exception ex) { Log.Error("Extract failed: " + ex); await Message("Extract failed", ex.Message); }
+    }
+
+    public void MovePages(IReadOnlyList<int> from, int to)
+    {
+        if (_doc == null) return; Remember("move pages");
+        try { PageOperations.MovePages(_doc, from, to); RefreshAfterEdit(to); }
+        catch (Exception ex) { Log.Error("Move failed: " + ex); }
+    }
+
+    public async Task<bool> SaveAsync(string? path = null, bool fullRewrite = false, bool compress = false)
+    {
+        CommitPendingEdits();
+        if (_doc == null) return false;
+        await GateXfaSaveAsync();
+        string target = path ?? FilePath;
+        var doc = _doc; int cur = _currentPage;
+        if (doc.XfaMaterialized) fullRewrite = true;
+        if (_historyRewrote) fullRewrite = true;
+        var options = new Garrobex.Pdf.Writing.PdfSaveOptions { Incremental = !fullRewrite && !compress, CompressStreams = compress || fullRewrite, UseObjectStreams = compress || fullRewrite };
+        try
         {
-            RedactionPointerMoved(point.Position);
-            return;
+            await Task.Run(() => Garrobex.Pdf.Writing.PdfWriter.Save(doc, target, options));
+            var reloaded = await Task.Run(() => PdfDocument.Load(target, doc.Password));
+            var undo = _undo.ToList(); var redo = _redo.ToList();
+            Load(reloaded, target);
+            _undo.AddRange(undo); _redo.AddRange(redo);
+            _historyRewrote = false;
+            HistoryChanged?.Invoke(this, EventArgs.Empty);
+            GoToPage(cur, null);
+            ModifiedChanged?.Invoke(this, EventArgs.Empty);
+            Settings.AddRecent(target);
+            return true;
         }
-        if (_fillSignCapturing)
+        catch (Exception ex)
         {
-            FillSignPointerMoved(point.Position);
-            return;
+            Log.Error("Save failed: " + ex);
+            await Message("Cannot save", System.IO.Path.GetFileName(target) + " could not be saved.\n\n" + ex.Message);
+            return false;
         }
-        if (_annotCapturing)
+    }
+
+    private void ThumbRotateLeft_Click(object sender, RoutedEventArgs e) => RotatePages(SelectedPageIndices, -90);
+    private void ThumbRotateRight_Click(object sender, RoutedEventArgs e) => RotatePages(SelectedPageIndices, 90);
+    private void ThumbDelete_Click(object sender, RoutedEventArgs e) => _ = DeletePagesAsync(SelectedPageIndices);
+    private void ThumbInsertBlank_Click(object sender, RoutedEventArgs e) => InsertBlankPage(SelectedPageIndices.Last());
+    private void ThumbInsertFile_Click(object sender, RoutedEventArgs e) => _ = ImportPagesIntoAsync(SelectedPageIndices.Last());
+    private void ThumbExtract_Click(object sender, RoutedEventArgs e) => _ = ExtractPagesAsync(SelectedPageIndices);
+
+    private void ThumbList_RightTapped(object sender, RightTappedRoutedEventArgs e)
+    {
+        if ((e.OriginalSource as FrameworkElement)?.DataContext is ThumbItem it && !ThumbList.SelectedItems.Contains(it))
+            ThumbList.SelectedItem = it;
+    }
+
+    private void ThumbList_DragItemsCompleted(ListViewBase sender, DragItemsCompletedEventArgs args)
+    {
+        if (_doc == null || ThumbList.ItemsSource is not ObservableCollection<ThumbItem> items) return;
+        var newOrder = items.Select(t => t.Index).ToList();
+        if (newOrder.SequenceEqual(Enumerable.Range(0, newOrder.Count))) return; // no change
+        int anchor = args.Items.OfType<ThumbItem>().Select(t => items.IndexOf(t)).DefaultIfEmpty(_currentPage).Min();
+        Remember("reorder pages");
+        try { PageOperations.ReorderPages(_doc, newOrder); RefreshAfterEdit(anchor); }
+        catch (Exception ex) { Log.Error("Reorder failed: " + ex); RefreshAfterEdit(); }
+    }
+    #endregion
+
+    public void Close()
+    {
+        _worker?.Dispose(); _worker = null!;
+        foreach (var p in _pages) { p.Image.Source = null; p.HasBitmap = false; }
+    }
+
+    // ========================= Comparison =========================
+
+    private Border ChangeCard(Garrobex.Pdf.Compare.Change change)
+    {
+        var (fill, stroke, label) = change.Kind switch
         {
-            AnnotationPointerMoved(point.Position);
-            return;
+            Garrobex.Pdf.Compare.ChangeKind.Added => (Windows.UI.Color.FromArgb(255, 236, 247, 236), Windows.UI.Color.FromArgb(255, 191, 223, 191), "Added"),
+            Garrobex.Pdf.Compare.ChangeKind.Removed => (Windows.UI.Color.FromArgb(255, 253, 231, 233), Windows.UI.Color.FromArgb(255, 232, 176, 181), "Removed"),
+            _ => (Windows.UI.Color.FromArgb(255, 255, 247, 224), Windows.UI.Color.FromArgb(255, 232, 216, 168), "Changed"),
+        };
+        string where = change.PageInNew >= 0 ? $"page {change.PageInNew + 1}"
+            : change.PageInOld >= 0 ? $"page {change.PageInOld + 1} of the other document" : "";
+        var body = new StackPanel { Spacing = 3 };
+        body.Children.Add(new TextBlock { Text = label + " · " + where, FontSize = 11, Foreground = Grey });
+        if (change.Removed.Length > 0)
+            body.Children.Add(new TextBlock { Text = "− " + Shorten(change.Removed, 400), FontSize = 13, TextWrapping = TextWrapping.Wrap });
+        if (change.Added.Length > 0)
+            body.Children.Add(new TextBlock { Text = "+ " + Shorten(change.Added, 400), FontSize = 13, TextWrapping = TextWrapping.Wrap });
+        return new Border { Background = new SolidColorBrush(fill), BorderBrush = new SolidColorBrush(stroke), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(4), Padding = new Thickness(10, 8, 10, 8), Child = body };
+    }
+
+    private static string Shorten(string text, int max = 400) => text.Length > max ? text.Substring(0, max) + " …" : text;
+
+    // ========================= Layout =========================
+
+    private double Scale => _zoom * PointsToDips;
+    private double RasterScale => XamlRoot?.RasterizationScale ?? 1.0;
+
+    private IEnumerable<PageHost> LaidOutPages =>
+        _layout != LayoutMode.SinglePage ? _pages : new[] { _pages[Math.Clamp(_currentPage, 0, _pages.Count - 1)] };
+
+    private void DoLayout()
+    {
+        if (_doc == null || _pages.Count == 0) return;
+        if (_activeEditor != null) CommitEditor();
+        if (_textEditBox != null) CommitTextEditor();
+
+        double viewW = Math.Max(1, Scroller.ViewportWidth), viewH = Math.Max(1, Scroller.ViewportHeight);
+        int perRow = _layout == LayoutMode.TwoUp ? 2 : 1;
+        var pages = LaidOutPages.ToList();
+        double maxW = pages.Max(p => p.WidthPt);
+
+        if (_fit != FitMode.None)
+        {
+            var cur = _pages[Math.Clamp(_currentPage, 0, _pages.Count - 1)];
+            double rowW = perRow == 2 ? (2 * maxW * PointsToDips + Gap) : maxW * PointsToDips;
+            double fitW = (viewW - 28 - 2 * perRow) / rowW;
+            double fitH = (viewH - 28 - 2) / (cur.HeightPt * PointsToDips);
+            _zoom = _fit == FitMode.Width ? fitW : Math.Min(fitW, fitH);
+            _zoom = Math.Clamp(_zoom, 0.05, 32.0);
         }
-        if (_signMode)
+
+        double s = Scale;
+        double contentW = perRow == 2 ? (2 * maxW * s + Gap) : (maxW * s);
+        double rowViewW = Math.Max(viewW, contentW + Margin * 2);
+        foreach (var p in _pages) p.Root.Visibility = Visibility.Collapsed;
+
+        double y = Margin;
+        for (int i = 0; i < pages.Count; i += perRow)
         {
-            if (_signCapturing) SignPointerMoved(point.Position);
-            return;
-        }
-        if (_tool == ViewTool.EditText && !_dragging)
-        {
-            TextEditPointerMoved(point.Position);
-            return;
-        }
-        if (!_dragging)
-        {
-            // Hint at widgets/links under the cursor with the link/finger cursor.
-            if (_tool != ViewTool.Select) return;
-            var (pg, local) = HitPage(point.Position);
-            var shape = InputSystemCursorShape.Arrow;
-            if (pg is not null && _worker is not null)
+            var row = pages.Skip(i).Take(perRow).ToList();
+            double rowH = row.Max(p => Math.Round(p.HeightPt * s));
+            double rowTotalW = row.Sum(p => Math.Round(p.WidthPt * s)) + (row.Count - 1) * Gap;
+            double x = Math.Round((rowViewW - rowTotalW) / 2.0);
+            if (perRow == 2 && row.Count == 1) x = Math.Round(rowViewW / 2.0 - Math.Round(row[0].WidthPt * s) - 6);
+            foreach (var p in row)
             {
-                var u = ToUserSpace(pg, local);
-                // Form fields are hit-tested against the form model.
-                var w = _form?.HitTest(pg.Index, u.x, u.y);
-                if (w is { Field: { IsReadOnly: false } f})
-                    shape = f.Type is FieldType.Text or FieldType.ListBox
-                        ? InputSystemCursorShape.IBeam : InputSystemCursorShape.Hand;
-                else if (LinkAt(pg, u) is not null)
-                    shape = InputSystemCursorShape.Hand;
-                else if (_worker.TryGetCachedText(pg.Index, out var pt) && pt is not null &&
-                         pt.Glyphs.Any(g => g.Box.Contains(u.x, u.y)))
-                    shape = InputSystemCursorShape.IBeam;
+                p.W = Math.Round(p.WidthPt * s); p.H = Math.Round(p.HeightPt * s);
+                p.X = x; p.Y = y;
+                Canvas.SetLeft(p.Root, p.X); Canvas.SetTop(p.Root, p.Y);
+                p.Root.Width = p.W; p.Root.Height = p.H;
+                p.Overlay.Width = p.W; p.Overlay.Height = p.H;
+                p.Editors.Width = p.W; p.Editors.Height = p.H;
+                p.Root.Visibility = Visibility.Visible;
+                PositionImage(p);
+                x += p.W + Gap;
             }
-            ProtectedCursor = InputSystemCursor.Create(shape);
-            return;
+            y += rowH + Gap;
         }
 
-        _dragMoves++;
-        if (_tool == ViewTool.Hand)
-        {
-            var at = e.GetCurrentPoint(Scroller).Position;
-            double dx = at.X - _dragStart.X;
-            double dy = at.Y - _dragStart.Y;
-            Scroller.ChangeView(_dragScrollX - dx, _dragScrollY - dy, null, disableAnimation: true);
-        }
-        else if (_tool == ViewTool.Select)
-        {
-            MoveSelection(point.Position, e.GetCurrentPoint(Scroller).Position);
-        }
-    }
-
-    private void Pages_PointerReleased(object sender, PointerRoutedEventArgs e)
-    {
-        var point = e.GetCurrentPoint((UIElement)PagesCanvas);
-        if (_designerCapturing)
-        {
-            _designerCapturing = false;
-            PagesCanvas.ReleasePointerCapture(e.Pointer);
-            DesignerPointerReleased(point.Position);
-            return;
-        }
-        if (_redactCapturing)
-        {
-            _redactCapturing = false;
-            PagesCanvas.ReleasePointerCapture(e.Pointer);
-            RedactionPointerReleased(point.Position);
-            return;
-        }
-        if (_fillSignCapturing)
-        {
-            _fillSignCapturing = false;
-            PagesCanvas.ReleasePointerCapture(e.Pointer);
-            FillSignPointerReleased(point.Position);
-            return;
-        }
-        if (_annotCapturing)
-        {
-            _annotCapturing = false;
-            PagesCanvas.ReleasePointerCapture(e.Pointer);
-            AnnotationPointerReleased(point.Position);
-            return;
-        }
-        if (_signCapturing)
-        {
-            _signCapturing = false;
-            PagesCanvas.ReleasePointerCapture(e.Pointer);
-            SignPointerReleased(point.Position);
-            return;
-        }
-        var end = e.GetCurrentPoint(Scroller).Position;
-        bool wasClick = _dragging && _dragMoves < 3 &&
-                        Math.Abs(end.X - _dragStart.X) < 4 &&
-                        Math.Abs(end.Y - _dragStart.Y) < 4;
-        EndDrag(e.Pointer);
-
-        if (_tool == ViewTool.Select && _annotTool is null) EndSelectionDrag(wasClick);
-        if (_annotTool is not null && !wasClick)
-        {
-            ApplyTextMarkupToSelection();
-            return;
-        }
-        if (wasClick && _tool == ViewTool.Select)
-        {
-            // A click with the select tool follows a link.
-            var (page, local) = HitPage(point.Position);
-            if (page is not null)
-            {
-                if (LinkAt(page, ToUserSpace(page, local)) is { } link)
-                {
-                    ClearSelection();
-                    FollowLink(link);
-                }
-            }
-        }
-    }
-
-    private void Pages_PointerCaptureLost(object sender, PointerRoutedEventArgs e)
-    {
-        if (_designerCapturing) { _designerCapturing = false; DesignerPointerReleased(_designerStart); }
-        EndDrag(null);
-    }
-
-    /// <summary>Is this element (or an ancestor) one of the pages' editor canvases?</summary>
-    private bool IsInsideEditor(object source)
-    {
-        for (DependencyObject? d = source as DependencyObject; d is not null; d = VisualTreeHelper.GetParent(d))
-        {
-            if (d is Canvas c && _pages.Any(p => p.Editors == c))
-                return true;
-            if (d is Popup || d == PagesCanvas) return false;
-        }
-        return false;
-    }
-
-    private void EndDrag(Microsoft.UI.Xaml.Input.Pointer? pointer)
-    {
-        if (!_dragging) return;
-        _dragging = false;
-        StopAutoScroll();
-        if (pointer is not null)
-            PagesCanvas.ReleasePointerCapture(pointer);
-        if (_tool == ViewTool.Hand)
-            ProtectedCursor = InputSystemCursor.Create(InputSystemCursorShape.Hand);
-    }
-
-    public async Task PrintAsync()
-    {
-        // A live XFA form's prePrint scripts run first, under the form's gate, and what they change is redrawn.
-        await XfaAsync(s => { s.BeforePrint(); return true; }, changed => changed);
-        await Printing.PrintAsync(this, _doc, FilePath);
-    }
-
-    // ------------------------------------------------------------------ XFA (F5)
-
-    XfaSession? Xfa => _doc?.XfaForm;
-
-    /// <summary>Commit a changed XFA field value.</summary>
-    private void XfaAfterEdit(FormWidget widget, string value)
-    {
-        if (Xfa is null) return;
-        RunXfaAsync(s => s.FieldEdited(widget.Dictionary, value));
+        PagesCanvas.Width = rowViewW;
+        PagesCanvas.Height = Math.Max(viewH, y - Gap + Margin);
+        ZoomChanged?.Invoke(this, EventArgs.Empty);
+        RedrawOverlays();
     }
 }

@@ -224,7 +224,7 @@ public sealed partial class DocumentView
             byte[] bytes = SnapshotBytes();
             _undo.Add(new Snapshot(label, bytes, _currentPage, _zoom));
             _redo.Clear();
-            Trim();
+            TrimHistory();
             HistoryChanged?.Invoke(this, EventArgs.Empty);
         }
         catch (Exception ex) { Log.Warn($"No undo step for “{label}”: " + ex.Message); }
@@ -237,7 +237,7 @@ public sealed partial class DocumentView
         return PdfWriter.ToBytes(_doc!);
     }
 
-    private void Trim()
+    private void TrimHistory()
     {
         long total = _undo.Sum(s => (long)s.Bytes.Length) + _redo.Sum(s => (long)s.Bytes.Length);
         bool huge = _undo.Count > 0 && _undo[^1].Bytes.Length > HugeDocument;
@@ -271,21 +271,20 @@ public sealed partial class DocumentView
         Restore(step, "Redone: " + step.Label + ".");
     }
 
-    private void Restore(Snapshot step, string said)
+    private void Restore(Snapshot step, string message)
     {
         try
         {
             _restoring = true;
             var document = PdfDocument.Load(step.Bytes, _doc?.Password);
-            string path = FilePath;
-            Load(document, path);
+            Load(document, FilePath);
             _historyRewrote = true;
             _currentPage = Math.Clamp(step.Page, 0, Math.Max(0, _pages.Count - 1));
             SetZoom(step.Zoom);
             GoToPage(_currentPage);
             ModifiedChanged?.Invoke(this, EventArgs.Empty);
             HistoryChanged?.Invoke(this, EventArgs.Empty);
-            ShowStatus(said, 4);
+            ShowStatus(message, 4);
         }
         catch (Exception ex)
         {
