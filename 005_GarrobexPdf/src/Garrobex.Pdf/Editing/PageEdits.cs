@@ -80,15 +80,18 @@ internal static class PageEdits
         var name = baseName + counter;
         cat.Set(name, value);
         doc.MarkDirty(cat);
-        if (!doc.MarkDirty(resources))
-        {
-            // resources is a direct value: mark whichever dictionary holds it - the page itself or the nearest ancestor.
-            var holder = page.Dictionary;
-            while (holder is not null && !ReferenceEquals(holder.Get(PdfName.Resources), resources)) holder = holder.GetDictionary("Parent");
-            if (holder is null || ReferenceEquals(holder, page.Dictionary)) MarkPageDirty(doc, page);
-            else doc.MarkDirty(holder);
-        }
+        MarkResourcesDirty(doc, page, resources);
         return name;
+    }
+
+    /// <summary>Marks the page's resources dirty; when they are a direct value, whichever dictionary holds them - the page itself or the nearest ancestor.</summary>
+    public static void MarkResourcesDirty(PdfDocument doc, PdfPage page, PdfDictionary resources)
+    {
+        if (doc.MarkDirty(resources)) return;
+        var holder = page.Dictionary;
+        while (holder is not null && !ReferenceEquals(holder.Get(PdfName.Resources), resources)) holder = holder.GetDictionary("Parent");
+        if (holder is null || ReferenceEquals(holder, page.Dictionary)) MarkPageDirty(doc, page);
+        else doc.MarkDirty(holder);
     }
 
     /// <summary>Marks the page's dictionary dirty so it is written back when saving.</summary>
@@ -134,27 +137,7 @@ internal static class PageEdits
         var name = baseName + counter;
         fonts.Set(name, doc.EnsureIndirect(fontDict));
         doc.MarkDirty(fonts);
-        if (!doc.MarkDirty(resources))
-        {
-            // resources is a direct value: mark whichever dictionary holds it - the page itself or the nearest ancestor.
-            if (ReferenceEquals(page.Dictionary.Get(PdfName.Resources), resources))
-            {
-                MarkPageDirty(doc, page);
-            }
-            else
-            {
-                var parent = page.Dictionary.GetDictionary("Parent");
-                while (parent is not null)
-                {
-                    if (ReferenceEquals(parent.Get(PdfName.Resources), resources))
-                    {
-                        doc.MarkDirty(parent);
-                        break;
-                    }
-                    parent = parent.GetDictionary("Parent");
-                }
-            }
-        }
+        MarkResourcesDirty(doc, page, resources);
         return name;
     }
 }

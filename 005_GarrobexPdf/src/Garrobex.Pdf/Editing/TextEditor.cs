@@ -552,21 +552,7 @@ public sealed partial class TextEditor
     {
         PdfDictionary resources = page.Resources;
         if (resources.GetDictionary((PdfName)"Font") is { } fonts) _doc.MarkDirty(fonts);
-        if (_doc.MarkDirty(resources)) return;
-        if (ReferenceEquals(page.Dictionary.Get(PdfName.Resources), resources))
-        {
-            MarkPageDirty(page);
-            return;
-        }
-        for (PdfDictionary? parent = page.Dictionary.GetDictionary((PdfName)"Parent"); parent is not null; parent = parent.GetDictionary((PdfName)"Parent"))
-        {
-            if (ReferenceEquals(parent.Get(PdfName.Resources), resources))
-            {
-                _doc.MarkDirty(parent);
-                return;
-            }
-        }
-        MarkPageDirty(page);
+        PageEdits.MarkResourcesDirty(_doc, page, resources);
     }
 
     private void MarkPageDirty(PdfPage page)
