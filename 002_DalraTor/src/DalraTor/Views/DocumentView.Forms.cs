@@ -111,7 +111,8 @@ public sealed partial class DocumentView
     private void ShowTextEditor(FormWidget widget, PageHost page)
     {
         var field = widget.Field;
-        var multiline = field.Flags.HasFlag(FieldFlags.Multiline);
+        // A password box takes one line whatever the flags say.
+        var multiline = field.Flags.HasFlag(FieldFlags.Multiline) && !field.Flags.HasFlag(FieldFlags.Password);
         var box = new TextBox
         {
             Text = field.Value,
@@ -125,35 +126,17 @@ public sealed partial class DocumentView
             { 1 => TextAlignment.Center, 2 => TextAlignment.Right, _ => TextAlignment.Left },
             IsSpellCheckEnabled = false,
         };
-        if (field.Flags.HasFlag(FieldFlags.Password))
-        {
-            var pwd = new PasswordBox
+        var pwd = field.Flags.HasFlag(FieldFlags.Password)
+            ? new PasswordBox
             {
                 Password = field.Value ?? "",
                 FontSize = box.FontSize, Padding = box.Padding, MinHeight = 0,
                 MaxLength = box.MaxLength,
                 BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(0),
-            };
-            pwd.KeyDown += (s, e) =>
-            {
-                if (e.Key == Windows.System.VirtualKey.Enter) { CommitEditor(); e.Handled = true; }
-                else if (e.Key == Windows.System.VirtualKey.Escape) { CancelEditor(); e.Handled = true; }
-                else if (e.Key == Windows.System.VirtualKey.Tab)
-                {
-                    CommitEditor();
-                    FocusNextField(widget, !e.KeyStatus.IsMenuKeyDown && Microsoft.UI.Input.InputKeyboardSource
-                        .GetKeyStateForCurrentThread(Windows.System.VirtualKey.Shift)
-                        .HasFlag(Windows.UI.Core.CoreVirtualKeyStates.Down) ? -1 : 1);
-                    e.Handled = true;
-                }
-            };
-            pwd.LostFocus += (s, e) => { if (_activeEditor == pwd) CommitEditor(); };
-            PlaceEditor(pwd, widget, page);
-            pwd.Focus(FocusState.Programmatic);
-            pwd.SelectAll();
-            return;
-        }
-        box.KeyDown += (s, e) =>
+            }
+            : null;
+        Control editor = pwd is null ? box : pwd;
+        editor.KeyDown += (s, e) =>
         {
             if (e.Key == Windows.System.VirtualKey.Enter)
             {
@@ -172,10 +155,10 @@ public sealed partial class DocumentView
                 e.Handled = true;
             }
         };
-        box.LostFocus += (s, e) => { if (_activeEditor == box) CommitEditor(); };
-        PlaceEditor(box, widget, page);
-        box.Focus(FocusState.Programmatic);
-        box.SelectAll();
+        editor.LostFocus += (s, e) => { if (_activeEditor == editor) CommitEditor(); };
+        PlaceEditor(editor, widget, page);
+        editor.Focus(FocusState.Programmatic);
+        if (pwd is null) box.SelectAll(); else pwd.SelectAll();
     }
 
     private void ShowComboEditor(FormWidget widget, PageHost page)
