@@ -176,19 +176,19 @@ public sealed partial class DocumentView
                 try { text = worker.GetText(pageIndex); }
                 catch { text = null; }
                 if (text is not null)
-                foreach (var glyphs in text.Find(term, ignoreCase: false))
-                {
-                    int anchor = -1;
-                    for (int i = 0; i < text.PlainMap.Count; i++)
-                        if (ReferenceEquals(text.PlainMap[i], glyphs[0])) { anchor = i; break; }
-                    int s = Math.Max(0, anchor - 30), e = Math.Min(text.Plain.Length, anchor + term.Length + MaxSteps);
-                    string snippet = (anchor < 0 ? "" : text.Plain[s..e].Replace('\n', ' '));
-                    found.Add(new SearchHit
+                    foreach (var glyphs in text.Find(term, ignoreCase: false))
                     {
-                        PageIndex = pageIndex, Glyphs = glyphs,
-                        Snippet = (s > 0 ? "…" : "") + snippet.Trim() + (e < text.Plain.Length ? "…" : "")
-                    });
-                }
+                        int anchor = -1;
+                        for (int i = 0; i < text.PlainMap.Count; i++)
+                            if (ReferenceEquals(text.PlainMap[i], glyphs[0])) { anchor = i; break; }
+                        int s = Math.Max(0, anchor - 30), e = Math.Min(text.Plain.Length, anchor + term.Length + MaxSteps);
+                        string snippet = (anchor < 0 ? "" : text.Plain[s..e].Replace('\n', ' '));
+                        found.Add(new SearchHit
+                        {
+                            PageIndex = pageIndex, Glyphs = glyphs,
+                            Snippet = (s > 0 ? "…" : "") + snippet.Trim() + (e < text.Plain.Length ? "…" : "")
+                        });
+                    }
                 // Stream a progress snapshot every 5 pages (and on the last one).
                 if (k % 5 == 4 || k == pageCount - 1)
                 {
