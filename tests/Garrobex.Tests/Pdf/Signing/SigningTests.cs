@@ -125,8 +125,7 @@ public sealed class SigningTests(StubFixture stub)
         var options = Options(await Issue("Ana Signer"));
         byte[] file = PdfSigner.Sign(Blank(), options);
 
-        var v = AcroForm.Load(PdfDocument.Load(file))["Signature1"]!.Dictionary.GetDictionary("V")!;
-        var br = Enumerable.Range(0, 4).Select(i => (int)v.GetArray("ByteRange")!.GetNumber(i, -1)).ToArray();
+        var br = ByteRange(file);
         Assert.Equal(0, br[0]);
         Assert.Equal((byte)'<', file[br[1]]);
         Assert.Equal(br[1] + 2 * options.ReserveBytes + 2, br[2]);
@@ -143,8 +142,7 @@ public sealed class SigningTests(StubFixture stub)
         // Re-sign the same bytes at other signing times until the DER ends in 0x00, as one in 256 does.
         var signer = await Issue("Ana Signer");
         byte[] file = PdfSigner.Sign(Blank(), Options(signer));
-        var v = AcroForm.Load(PdfDocument.Load(file))["Signature1"]!.Dictionary.GetDictionary("V")!;
-        var br = Enumerable.Range(0, 4).Select(i => (int)v.GetArray("ByteRange")!.GetNumber(i, -1)).ToArray();
+        var br = ByteRange(file);
         byte[] signed = [.. file.AsSpan(br[0], br[1]), .. file.AsSpan(br[2], br[3])];
         byte[] cms;
         var when = DateTime.UtcNow;
@@ -213,6 +211,13 @@ public sealed class SigningTests(StubFixture stub)
         var doc = PdfDocument.CreateNew();
         PageOperations.InsertBlankPage(doc, 0);
         return PdfDocument.Load(PdfWriter.ToBytes(doc));
+    }
+
+    /// <summary>The /ByteRange of the file's one signature.</summary>
+    private static int[] ByteRange(byte[] file)
+    {
+        var v = AcroForm.Load(PdfDocument.Load(file))["Signature1"]!.Dictionary.GetDictionary("V")!;
+        return Enumerable.Range(0, 4).Select(i => (int)v.GetArray("ByteRange")!.GetNumber(i, -1)).ToArray();
     }
 
     /// <summary>What the app's Sign dialog passes (DocumentView.OpenSigningCertificateAsync).</summary>
