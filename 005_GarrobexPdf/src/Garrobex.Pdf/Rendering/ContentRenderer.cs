@@ -566,6 +566,7 @@ public sealed partial class ContentRenderer
         var savedBase = _patternBase;
         try
         {
+            _formDepth++;
             var gs = new GraphicsState
             {
                 Ctm = cellCtm, FillAlpha = cp.Alpha, StrokeAlpha = cp.Alpha,
@@ -585,7 +586,6 @@ public sealed partial class ContentRenderer
             _path = new VectorPath();
             _hasCurrentPoint = false;
             _pendingClip = null;
-            _formDepth++;
             Execute(content, resources);
         }
         finally
