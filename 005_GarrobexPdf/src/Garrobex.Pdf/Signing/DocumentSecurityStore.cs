@@ -155,9 +155,9 @@ public static class DocumentSecurityStore
         if (options.RequireComplete && !result.Complete)
             throw new PdfException("Long-term validation data is incomplete: " + string.Join(" ", result.Warnings));
 
-        // ---- Write the DSS -------------------------------------------------
-        var dss = new PdfDictionary(doc);
-        var certArray = new PdfArray(doc);
+        // ---- Write the DSS, adding to what an earlier run embedded -----------
+        var dss = doc.Catalog.GetDictionary(PdfName.Get("DSS")) ?? new PdfDictionary(doc);
+        var certArray = dss.GetArray(PdfName.Get("Certs")) ?? new PdfArray(doc);
         foreach (var cert in certificates.Values)
             certArray.Add(doc.AddObject(new PdfStream(cert.RawData, doc)));
         dss.Set(PdfName.Get("Certs"), doc.AddObject(certArray));
@@ -165,14 +165,14 @@ public static class DocumentSecurityStore
 
         if (crls.Count > 0)
         {
-            var crlArray = new PdfArray(doc);
+            var crlArray = dss.GetArray(PdfName.Get("CRLs")) ?? new PdfArray(doc);
             foreach (var c in crls) crlArray.Add(doc.AddObject(new PdfStream(c, doc)));
             dss.Set(PdfName.Get("CRLs"), doc.AddObject(crlArray));
             result.RevocationListsAdded = crls.Count;
         }
         if (ocspResponses.Count > 0)
         {
-            var ocspArray = new PdfArray(doc);
+            var ocspArray = dss.GetArray(PdfName.Get("OCSPs")) ?? new PdfArray(doc);
             foreach (var o in ocspResponses) ocspArray.Add(doc.AddObject(new PdfStream(o, doc)));
             dss.Set(PdfName.Get("OCSPs"), doc.AddObject(ocspArray));
             result.OcspAnswersAdded = ocspResponses.Count;

@@ -2,6 +2,7 @@ using System.Security.Cryptography.X509Certificates;
 using Garrobex.Pdf;
 using Garrobex.Pdf.Document;
 using Garrobex.Pdf.Forms;
+using Garrobex.Pdf.Objects;
 using Garrobex.Pdf.Rendering;
 using Garrobex.Pdf.Signing;
 using Garrobex.Pdf.Writing;
@@ -117,6 +118,22 @@ public sealed class SigningTests(StubFixture stub)
         Assert.Null(ocsp.Responses.Single().GetCertStatus());   // good
         var info = Assert.Single(SignatureVerifier.Verify(reopened));
         Assert.True(info.LaterRevisionIsValidationDataOnly);
+    }
+
+    [Fact]
+    public async Task ValidationDataAddedAgainKeepsWhatWasEmbeddedBefore()
+    {
+        var signed = PdfDocument.Load(PdfSigner.Sign(Blank(), Options(await Issue("Ana Signer"))));
+        var ca = await CaCertificate();
+        var earlier = new PdfDictionary(signed);
+        earlier.Set("Certs", new PdfArray(signed) { signed.AddObject(new PdfStream(ca.RawData, signed)) });
+        signed.Catalog.Set("DSS", signed.AddObject(earlier));
+
+        DocumentSecurityStore.Add(signed, new LtvOptions { FetchRevocation = false });
+
+        var certs = PdfDocument.Load(PdfWriter.ToBytes(signed)).Catalog.GetDictionary("DSS")!.GetArray("Certs")!;
+        Assert.Equal(ca.RawData, certs.GetStream(0)!.GetDecodedData());
+        Assert.True(certs.Count > 1);
     }
 
     [Fact]
