@@ -72,11 +72,11 @@ public sealed partial class DocumentView : UserControl, IXfaHost
         var reason = new TextBox { Header = "Reason (optional)", PlaceholderText = "e.g. I approve this document" };
         var location = new TextBox { Header = "Location (optional)" };
         var certifyType = new ComboBox { Header = "Type", HorizontalAlignment = HorizontalAlignment.Stretch };
-        certifyType.SelectedIndex = 0;
         certifyType.Items.Add("Approval signature");
         certifyType.Items.Add("Certify: no changes allowed afterwards");
         certifyType.Items.Add("Certify: allow form filling and signing");
         certifyType.Items.Add("Certify: allow form filling, signing and annotations");
+        certifyType.SelectedIndex = 0;
         if (_signatures.Count > 0)
         {
             certifyType.IsEnabled = false;
@@ -219,7 +219,6 @@ public sealed partial class DocumentView : UserControl, IXfaHost
         }
 
         var how = new ComboBox { Header = "Split", HorizontalAlignment = HorizontalAlignment.Stretch };
-        how.SelectedIndex = 1;
         foreach (string m in new[]
         {
             "Into single pages",
@@ -230,6 +229,7 @@ public sealed partial class DocumentView : UserControl, IXfaHost
         {
             how.Items.Add(m);
         }
+        how.SelectedIndex = 1;
         var every = new NumberBox { Header = "Pages in each file", Value = 10, Minimum = 1, Maximum = 10000, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Compact };
         var at = new TextBox { Header = "Start a new file at pages", PlaceholderText = "e.g. 5, 12, 30", Visibility = Visibility.Collapsed };
         var summary = new TextBlock { FontSize = Gap, Foreground = Grey, TextWrapping = TextWrapping.Wrap };

@@ -81,9 +81,10 @@ public sealed partial class DocumentView : UserControl, Garrobex.Pdf.Xfa.Runtime
         {
                 if (_doc == null) return;
 
-                var flavours = new ComboBox { Header = "Flavour", HorizontalAlignment = HorizontalAlignment.Stretch, SelectedIndex = 0 };
+                var flavours = new ComboBox { Header = "Flavour", HorizontalAlignment = HorizontalAlignment.Stretch };
                 flavours.Items.Add("PDF/A-2b — looks the same forever");
                 flavours.Items.Add("PDF/A-2a — that, and readable by a screen reader");
+                flavours.SelectedIndex = 0;
                 var title = new TextBox { Header = "Title", Text = DocumentInfo.Title(_doc) ?? Path.GetFileNameWithoutExtension(FilePath) };
                 var language = new ComboBox { Header = "Language", HorizontalAlignment = HorizontalAlignment.Stretch };
                 foreach (var (name, _) in Languages) language.Items.Add(name);

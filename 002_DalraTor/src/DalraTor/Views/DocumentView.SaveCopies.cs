@@ -34,9 +34,9 @@ public sealed partial class DocumentView
         {
             Header = "Detail",
             HorizontalAlignment = HorizontalAlignment.Stretch,
-            SelectedIndex = 1,
         };
         foreach (string label in new[] { "96 dpi — for the screen", "150 dpi", "300 dpi — for printing", "600 dpi — large" }) resolution.Items.Add(label);
+        resolution.SelectedIndex = 1;
 
         TextBox pages = RangeBox();
 

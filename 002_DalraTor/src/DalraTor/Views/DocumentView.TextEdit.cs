@@ -362,9 +362,10 @@ public sealed partial class DocumentView
     {
         if (_doc == null) return;
 
-        var units = new ComboBox { Header = "Measured in", HorizontalAlignment = HorizontalAlignment.Stretch, SelectedIndex = 0 };
+        var units = new ComboBox { Header = "Measured in", HorizontalAlignment = HorizontalAlignment.Stretch };
         foreach (var unit in new[] { "Millimetres", "Inches", "Points" })
             units.Items.Add(unit);
+        units.SelectedIndex = 0;
 
         var left = MarginBox("Left");
         var right = MarginBox("Right");

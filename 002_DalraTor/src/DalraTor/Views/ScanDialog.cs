@@ -44,12 +44,14 @@ public static class ScanDialog
             return null;
         }
 
-        var source = new ComboBox { Header = "Scanner", HorizontalAlignment = HorizontalAlignment.Stretch, SelectedIndex = 0 };
+        var source = new ComboBox { Header = "Scanner", HorizontalAlignment = HorizontalAlignment.Stretch };
         foreach (var d in devices) source.Items.Add(d.Name);
+        source.SelectedIndex = 0;
 
-        var from = new ComboBox { Header = "From", HorizontalAlignment = HorizontalAlignment.Stretch, SelectedIndex = 0 };
+        var from = new ComboBox { Header = "From", HorizontalAlignment = HorizontalAlignment.Stretch };
         from.Items.Add("The glass (one page)");
         from.Items.Add("The feeder (every page in it)");
+        from.SelectedIndex = 0;
 
         // Surfaced before scanning starts, so the person is not waiting for something they
         // were then asked about. A glass bed has no back to offer.
@@ -57,11 +59,13 @@ public static class ScanDialog
         from.SelectionChanged += (s, e) =>
             duplex.Visibility = from.SelectedIndex == 1 ? Visibility.Visible : Visibility.Collapsed;
 
-        var colour = new ComboBox { Header = "Colour", HorizontalAlignment = HorizontalAlignment.Stretch, SelectedIndex = 0 };
+        var colour = new ComboBox { Header = "Colour", HorizontalAlignment = HorizontalAlignment.Stretch };
         foreach (var c in new[] { "Colour", "Grey", "Black and white" }) colour.Items.Add(c);
+        colour.SelectedIndex = 0;
 
-        var dpi = new ComboBox { Header = "Detail", HorizontalAlignment = HorizontalAlignment.Stretch, SelectedIndex = 2 };
+        var dpi = new ComboBox { Header = "Detail", HorizontalAlignment = HorizontalAlignment.Stretch };
         foreach (var d in new[] { "150 dpi — quick", "200 dpi", "300 dpi — normal", "400 dpi", "600 dpi — slow, large" }) dpi.Items.Add(d);
+        dpi.SelectedIndex = 2;
 
         var recognise = new CheckBox
         {
@@ -149,12 +153,14 @@ public static class ScanDialog
         var pictures = await picker.PickMultipleFilesAsync();
         if (pictures.Count == 0) return null;
 
-        var fit = new ComboBox { Header = "Each page", HorizontalAlignment = HorizontalAlignment.Stretch, SelectedIndex = 0 };
+        var fit = new ComboBox { Header = "Each page", HorizontalAlignment = HorizontalAlignment.Stretch };
         foreach (var f in new[] { "The size of the picture", "Letter", "A4", "The size of the first picture" })
             fit.Items.Add(f);
+        fit.SelectedIndex = 0;
 
-        var dpi = new ComboBox { Header = "The pictures are", HorizontalAlignment = HorizontalAlignment.Stretch, SelectedIndex = 1 };
+        var dpi = new ComboBox { Header = "The pictures are", HorizontalAlignment = HorizontalAlignment.Stretch };
         foreach (var d in new[] { "150 dpi", "300 dpi", "600 dpi", "96 dpi (a screenshot)" }) dpi.Items.Add(d);
+        dpi.SelectedIndex = 1;
 
         var recognise = new CheckBox { Content = "Recognise the text afterwards, so it can be searched" };
 
