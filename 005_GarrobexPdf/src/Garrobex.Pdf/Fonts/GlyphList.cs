@@ -66,13 +66,13 @@ public static class GlyphList
 
     /// <summary>
     /// Inverse: codepoint → first matching PostScript name, or <c>uni{XXXX}</c>
-    /// fallback.
+    /// fallback (<c>u{XXXXX}</c> above U+FFFF).
     /// </summary>
     public static string ToName(int codePoint)
     {
         return Reverse.TryGetValue(codePoint, out string? name)
             ? name
-            : $"uni{codePoint:X4}";
+            : codePoint > 0xFFFF ? $"u{codePoint:X}" : $"uni{codePoint:X4}";
     }
 
     private static Dictionary<int, string> BuildReverse()
@@ -187,7 +187,7 @@ public static class GlyphList
 
         // Cyrillic: U+0410-U+042F and U+0430-U+044F sequential
         Add("GoodA GoodBE GoodVE GoodGE GoodDE GoodIE GoodZHE GoodZE GoodI GoodISHRTI GoodKA GoodEL GoodEM GoodEN GoodO GoodPE GoodER GoodES GoodTE GoodU GoodEF GoodKHA GoodTSE GoodCHE GoodSHA GoodSHCHA GoodER GoodYERI GoodSOFT GoodEREV GoodYU GoodYA", 0x410);
-        Add("goodA goodbe gooda goodve goodgev goodde goodie goodzhe goodze goodi goodishrci goodka goodel goodem goodne goodo goodpe goodere goodes goodte goodu goodef goodkha goodtse goodche goodsha goodshcha goodhardsign goodyeri goodsoftsign goodereversed goodyu goodya", 0x430);
+        Add("gooda goodbe goodve goodgev goodde goodie goodzhe goodze goodi goodishrci goodka goodel goodem goodne goodo goodpe goodere goodes goodte goodu goodef goodkha goodtse goodche goodsha goodshcha goodhardsign goodyeri goodsoftsign goodereversed goodyu goodya", 0x430);
 
         // Extra Cyrillic special chars at U+0401, U+0404, U+0406, etc.
         Pairs(

@@ -52,7 +52,7 @@ internal static class PredefinedCMaps
         {
             932 or 51932 => "Japan1",
             936 => "GB1",
-            950 => "CNS1",
+            950 or 20000 => "CNS1",
             949 => "Korea1",
             _ => root.StartsWith("UniJIS", StringComparison.Ordinal) ? "Japan1"
                 : root.StartsWith("UniGB", StringComparison.Ordinal) ? "GB1"
@@ -84,7 +84,7 @@ internal static class PredefinedCMaps
 
     /// <summary>
     /// The CJK encoding family a CMap name resolves to, as a Windows code page (932, 936, 949,
-    /// 950 or 51932), or <c>0</c> for the Unicode-based maps handled separately, or <c>-1</c> when
+    /// 950, 20000 or 51932), or <c>0</c> for the Unicode-based maps handled separately, or <c>-1</c> when
     /// the name isn't one this synthesises.
     /// </summary>
     private static int Family(string root)
@@ -113,8 +113,13 @@ internal static class PredefinedCMaps
             return 936;
         }
 
+        // CNS 11643: EUC-TW, or the 7-bit planes 1 and 2.
+        if (root.StartsWith("CNS", StringComparison.Ordinal))
+        {
+            return 20000;
+        }
+
         if (root.Contains("B5", StringComparison.Ordinal)
-            || root.StartsWith("CNS", StringComparison.Ordinal)
             || root.StartsWith("HKscs", StringComparison.Ordinal))
         {
             return 950;
@@ -156,7 +161,14 @@ internal static class PredefinedCMaps
         if (root == "Add" || root == "Ext" || root == "NWP")
         {
             var euc = Encoding(51932);
-            return euc == null ? null : SevenBitJis(name, vertical, euc);
+            return euc == null ? null : SevenBitJis(name, vertical, euc, 0x80);
+        }
+
+        if (root == "CNS1" || root == "CNS2")
+        {
+            // Code page 20000 writes plane 1 with both high bits set and plane 2 with the lead's only.
+            var cns = Encoding(20000);
+            return cns == null ? null : SevenBitJis(name, vertical, cns, root == "CNS1" ? 0x80 : 0);
         }
 
         var encoding = Encoding(family) ?? Encoding(932);
@@ -249,8 +261,11 @@ internal static class PredefinedCMaps
         return map;
     }
 
-    /// <summary>Maps the 7-bit two-byte JIS code space by decoding each code with its high bits set.</summary>
-    private static CMap SevenBitJis(string name, bool vertical, Encoding encoding)
+    /// <summary>
+    /// Maps the 7-bit two-byte JIS code space by decoding each code with the lead's high bit set, and
+    /// <paramref name="trailBit"/> on the trail byte.
+    /// </summary>
+    private static CMap SevenBitJis(string name, bool vertical, Encoding encoding, int trailBit)
     {
         var map = CMap.Empty(name, vertical);
         var pair = new byte[2];
@@ -259,7 +274,7 @@ internal static class PredefinedCMaps
             for (var lo = 0x21; lo <= 0x7E; lo++)
             {
                 pair[0] = (byte)(hi | 0x80);
-                pair[1] = (byte)(lo | 0x80);
+                pair[1] = (byte)(lo | trailBit);
                 if (Try(encoding, pair) is { } text)
                 {
                     map.AddUnicode((uint)((hi << 8) | lo), text);

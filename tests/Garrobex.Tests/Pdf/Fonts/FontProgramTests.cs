@@ -173,16 +173,30 @@ public class FontProgramTests
         Assert.Equal(17, child.ToCid(0x30));
     }
 
-    [Fact]
-    public void PredefinedSevenBitJisCMap_ReadsTwoByteCodes()
+    [Theory]
+    [InlineData("Add-H", new byte[] { 0x30, 0x21, 0x46, 0x7C }, "亜日")]
+    [InlineData("CNS1-H", new byte[] { 0x44, 0x21, 0x24, 0x21 }, "一０")]   // CNS 11643 plane 1
+    [InlineData("CNS2-H", new byte[] { 0x21, 0x21 }, "乂")]                   // plane 2
+    [InlineData("CNS-EUC-H", new byte[] { 0xC4, 0xA1, 0x41 }, "一A")]         // EUC-TW, not Big5
+    public void PredefinedCjkCMaps_ReadTwoByteCodes(string encoding, byte[] bytes, string expected)
     {
         var font = PdfFont.Load(Dict(("Type", Name("Font")), ("Subtype", Name("Type0")), ("BaseFont", Name("Ryumin-Light")),
-            ("Encoding", Name("Add-H")), ("DescendantFonts", new PdfArray([Dict(("Type", Name("Font")),
+            ("Encoding", Name(encoding)), ("DescendantFonts", new PdfArray([Dict(("Type", Name("Font")),
                 ("Subtype", Name("CIDFontType0")), ("BaseFont", Name("Ryumin-Light")))]))), null!);
 
-        var codes = font.Decode([0x30, 0x21, 0x46, 0x7C]).ToList();
+        var codes = font.Decode(bytes).ToList();
 
-        Assert.Equal("亜日", string.Concat(codes.Select(c => font.ToUnicode(c))));
+        Assert.Equal(expected, string.Concat(codes.Select(c => font.ToUnicode(c))));
+    }
+
+    [Theory]
+    [InlineData("gooda", 0x430)]      // the lowercase Cyrillic run starts at U+0430…
+    [InlineData("goodya", 0x44F)]     // …and ends at U+044F
+    [InlineData("u1F600", 0x1F600)]   // beyond the BMP, as the name written for it
+    public void GlyphNames_ReadAsTheirCodePoints(string name, int codePoint)
+    {
+        Assert.Equal(codePoint, GlyphList.ToUnicode(name));
+        Assert.Equal(codePoint, GlyphList.ToUnicode(GlyphList.ToName(codePoint)));
     }
 
     [Fact]
